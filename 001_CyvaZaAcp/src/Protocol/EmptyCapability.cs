@@ -1,0 +1,6 @@
+namespace CyvaZa.Acp.Protocol;
+
+/// <summary>
+/// Structure of an empty capability.
+/// </summary>
+public sealed record EmptyCapability();

@@ -1,0 +1,5 @@
+namespace CyvaZa.Voice.Protocol;
+
+public sealed record ConnectParams(
+    string ClientId,
+    string? ClientName = null);
