@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using CyvaZa.Core.Config;
 using CyvaZa.Core.Permissions;
 using CyvaZa.Core.Providers;
 using CyvaZa.Core.Tools;
@@ -416,7 +417,7 @@ public sealed class AgentLoop : IDisposable
         {
             var parse_error = call.Parameters.TryGetValue("error", out var e) ? e : "Malformed tool call.";
             RaiseEvent(() => OnAgentMessage?.Invoke($"Tool call parse error: {parse_error}"));
-            var error_result = new ToolResult(parse_error, is_error: true, is_recoverable: false);
+            var error_result = new ToolResult(parse_error, IsError: true, IsRecoverable: false);
             AppendToolResultXml(tool_results_text, call.Id, "__error", error_result);
         }
 
@@ -488,15 +489,15 @@ public sealed class AgentLoop : IDisposable
             }
             catch (Exception ex)
             {
-                var param_error = new ToolResult($"Failed to convert tool parameters: {ex.Message}", is_error: true, is_recoverable: false);
+                var param_error = new ToolResult($"Failed to convert tool parameters: {ex.Message}", IsError: true, IsRecoverable: false);
                 RaiseEvent(() => OnToolCallComplete?.Invoke(call.Id, call.ToolName, param_error));
                 UpdateCircuitBreaker(param_error);
                 results.Add((call, param_error));
                 continue;
             }
 
-            var result = await _tool_executor.ExecuteAsync(call.ToolName, args, context, cancellation_token, toolCallId: call.Id,
-                onPrepared: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(call.Id)));
+            var result = await _tool_executor.ExecuteAsync(call.ToolName, args, context, cancellation_token, tool_call_id: call.Id,
+                on_executing: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(call.Id)));
             RaiseEvent(() => OnToolCallComplete?.Invoke(call.Id, call.ToolName, result));
             results.Add((call, result));
             UpdateCircuitBreaker(result);
@@ -535,7 +536,7 @@ public sealed class AgentLoop : IDisposable
             }
             catch (Exception ex)
             {
-                var param_error = new ToolResult($"Failed to convert tool parameters: {ex.Message}", is_error: true, is_recoverable: false);
+                var param_error = new ToolResult($"Failed to convert tool parameters: {ex.Message}", IsError: true, IsRecoverable: false);
                 results[i] = (call, param_error);
                 has_result[i] = true;
             }
@@ -543,8 +544,8 @@ public sealed class AgentLoop : IDisposable
 
         var tasks = args_list.Select(async p =>
         {
-            var result = await _tool_executor.ExecuteAsync(p.Call.ToolName, p.Args, context, cancellation_token, toolCallId: p.Call.Id,
-                onPrepared: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(p.Call.Id)));
+            var result = await _tool_executor.ExecuteAsync(p.Call.ToolName, p.Args, context, cancellation_token, tool_call_id: p.Call.Id,
+                on_executing: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(p.Call.Id)));
             return (p.Call, result);
         });
 
@@ -647,7 +648,7 @@ public sealed class AgentLoop : IDisposable
                             // Model emitted malformed JSON for a tool call's arguments. We still
                             // owe a tool_result for this call_id later — record the failure and
                             // emit an error result in the tool_result batch.
-                            var param_error = new ToolResult($"Failed to convert tool arguments: {ex.Message}", is_error: true, is_recoverable: false);
+                            var param_error = new ToolResult($"Failed to convert tool arguments: {ex.Message}", IsError: true, IsRecoverable: false);
                             param_errors.Add((call, param_error));
                             continue;
                         }
@@ -734,8 +735,8 @@ public sealed class AgentLoop : IDisposable
 
             RaiseEvent(() => OnToolCallStart?.Invoke(call.CallId, call.Name, SummarizeInput(call)));
 
-            var result = await _tool_executor.ExecuteAsync(call.Name, args, context, cancellation_token, toolCallId: call.CallId,
-                onPrepared: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(call.CallId)));
+            var result = await _tool_executor.ExecuteAsync(call.Name, args, context, cancellation_token, tool_call_id: call.CallId,
+                on_executing: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(call.CallId)));
             RaiseEvent(() => OnToolCallComplete?.Invoke(call.CallId, call.Name, result));
 
             tool_results_message.Contents.Add(new FunctionResultContent(call.CallId, result.Content));
@@ -753,8 +754,8 @@ public sealed class AgentLoop : IDisposable
         // Caller (RunFunctionCallingTurnAsync) enforces this — routing is all-or-nothing.
         var tasks = calls.Select(async p =>
         {
-            var result = await _tool_executor.ExecuteAsync(p.Call.Name, p.Args, context, cancellation_token, toolCallId: p.Call.CallId,
-                onPrepared: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(p.Call.CallId)));
+            var result = await _tool_executor.ExecuteAsync(p.Call.Name, p.Args, context, cancellation_token, tool_call_id: p.Call.CallId,
+                on_executing: () => RaiseEvent(() => OnToolCallExecuting?.Invoke(p.Call.CallId)));
             return (p.Call, result);
         });
 

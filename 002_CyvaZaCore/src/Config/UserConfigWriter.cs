@@ -133,7 +133,7 @@ namespace CyvaZa.Core.Config
                     // UserConfig entries are left as stored. Any other match, including one with
                     // no Source, is rebuilt from the catalog, keeping stored keys the catalog
                     // entry lacks.
-                    if (!string.Equals(existing_source, nameof(ModelSource.UserConfig), StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(existing_source, nameof(ModelInfoSource.UserConfig), StringComparison.OrdinalIgnoreCase))
                     {
                         JsonObject refreshed = ModelInfoToJson(catalog_model);
 
@@ -178,7 +178,7 @@ namespace CyvaZa.Core.Config
 
                 // Only ProviderApi entries can be disabled. UserConfig entries and those with no
                 // Source are never touched.
-                if (!string.Equals(source, nameof(ModelSource.ProviderApi), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(source, nameof(ModelInfoSource.ProviderApi), StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -388,9 +388,9 @@ namespace CyvaZa.Core.Config
                 json["OutputTokenCostPer1M"] = model.OutputTokenCostPer1M.Value;
             }
 
-            // BuiltInCatalog is written by leaving Source out. In this file a missing Source
+            // Hardcoded (built-in catalog) is written by leaving Source out. In this file a missing Source
             // matches neither UserConfig nor ProviderApi.
-            if (model.Source != ModelSource.BuiltInCatalog)
+            if (model.Source != ModelInfoSource.Hardcoded)
             {
                 json["Source"] = model.Source.ToString();
             }

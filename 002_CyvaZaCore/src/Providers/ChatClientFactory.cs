@@ -80,7 +80,7 @@ public sealed class ChatClientFactory : IChatClientFactory, IDisposable
         // passing disposal down to the inner SDK client.
         if (decorated is IDisposable disposable)
         {
-            _created_clients.Add(disposable);
+            lock (_created_clients) _created_clients.Add(disposable);
         }
 
         return decorated;
@@ -107,7 +107,9 @@ public sealed class ChatClientFactory : IChatClientFactory, IDisposable
         {
             // Remove returns false for unknown instances, which prevents disposing a client this
             // factory does not own.
-            if (_created_clients.Remove(disposable))
+            bool owned;
+            lock (_created_clients) owned = _created_clients.Remove(disposable);
+            if (owned)
             {
                 disposable.Dispose();
             }

@@ -65,25 +65,3 @@ public sealed record ModelInfo
     /// </summary>
     public bool IsEnabled { get; init; } = true;
 }
-
-/// <summary>
-/// Where ModelInfo data came from. Used for observability and ordering
-/// precedence during resolution.
-/// </summary>
-public enum ModelInfoSource
-{
-    /// <summary>From the bundled hardcoded knowledge.</summary>
-    Hardcoded,
-
-    /// <summary>From the provider's server-side models endpoint.</summary>
-    ProviderReported,
-
-    /// <summary>From an external metadata source.</summary>
-    ExternalApi,
-
-    /// <summary>From user configuration.</summary>
-    Configured,
-
-    /// <summary>No metadata found; using sensible defaults.</summary>
-    Default,
-}

@@ -443,13 +443,13 @@ public sealed class SqliteSessionStore : ISessionStore, IDisposable
 		await transaction.CommitAsync(ct);
 	}
 
-	public async Task UpdateModelAsync(string session_id, string model_id, CancellationToken ct)
+	public async Task UpdateModelAsync(string session_id, string? model_id, CancellationToken ct)
 	{
 		await using var connection = CreateConnection();
 		await using var cmd = connection.CreateCommand();
 		cmd.CommandText = "UPDATE sessions SET model = $model, last_active_at = $active WHERE id = $id";
 		cmd.Parameters.AddWithValue("$id", session_id);
-		cmd.Parameters.AddWithValue("$model", model_id);
+		cmd.Parameters.AddWithValue("$model", model_id ?? "");
 		cmd.Parameters.AddWithValue("$active", DateTime.UtcNow.ToString("o"));
 		await cmd.ExecuteNonQueryAsync(ct);
 	}

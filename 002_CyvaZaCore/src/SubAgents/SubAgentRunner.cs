@@ -78,8 +78,7 @@ public sealed class SubAgentRunner
             var base_prompt = SystemPromptBuilder.Build(
                 parent_context.WorkingDirectory,
                 filtered_registry,
-                custom_instructions: definition.SystemPrompt,
-                user_id: null,
+                instructions: definition.SystemPrompt,
                 is_plan_mode: parent_context.IsPlanMode,
                 allowed_tool_names: allowed_tools_list);
 
@@ -126,7 +125,7 @@ public sealed class SubAgentRunner
         }
         finally
         {
-            (chat_client as IDisposable)?.Dispose();
+            _client_factory.DisposeClient(chat_client);
         }
     }
 

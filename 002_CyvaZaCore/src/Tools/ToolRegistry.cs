@@ -30,6 +30,7 @@ public sealed class ToolRegistry
             new WebFetchTool(),
             new WebSearchTool(),
             new ApplyPatchTool(),
+            new NotebookEditTool(),
             new AgentTool(sub_agent_runner, model, custom_agents),
             new AskUserQuestionTool(),
             new EnterPlanModeTool(),

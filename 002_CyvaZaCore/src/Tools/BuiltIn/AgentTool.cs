@@ -27,8 +27,8 @@ public sealed class AgentTool : ITool
         Description: "Spawns a sub-agent with its own context window for complex research or multi-step tasks. " +
                      "Sub-agents cannot spawn further sub-agents. Types: Explore (fast read-only), Plan (read-only planning), General (full tool access).",
         InputSchema: Schema,
-        IsConcurrencySafe: true,
-        IsReadOnly: true,
+        IsMutating: false,
+        RequiresPermission: false,
         Category: ToolCategory.BuiltIn
     );
 

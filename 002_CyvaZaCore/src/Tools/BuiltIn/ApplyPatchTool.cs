@@ -54,7 +54,7 @@ public sealed class ApplyPatchTool : ITool
         result.AppendLine($"Result: {success_count} file(s) patched, {failure_count} failed");
 
         // The overall result is an error if any single file failed, even when others were patched.
-        return new ToolResult(result.ToString().TrimEnd(), is_error: failure_count > 0);
+        return new ToolResult(result.ToString().TrimEnd(), IsError: failure_count > 0);
     }
 
     private sealed class FilePatch
@@ -333,6 +333,6 @@ public sealed class ApplyPatchTool : ITool
         }
         """).RootElement,
         IsMutating: true,
-        RequiresApproval: true,
+        RequiresPermission: true,
         ToolCategory.BuiltIn);
 }

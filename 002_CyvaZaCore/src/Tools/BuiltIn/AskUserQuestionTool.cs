@@ -37,6 +37,6 @@ public sealed class AskUserQuestionTool : ITool
         Description: "Asks the user a question and returns their response. Use to clarify requirements or get decisions.",
         InputSchema: Schema,
         IsMutating: false,
-        RequiresApproval: false,
+        RequiresPermission: false,
         ToolCategory.BuiltIn);
 }

@@ -71,11 +71,11 @@ public sealed class BashTool : ITool
                 was_truncated = true;
             }
 
-            return new ToolResult(text, is_error: result.ExitCode != 0, was_truncated: was_truncated);
+            return new ToolResult(text, IsError: result.ExitCode != 0, WasTruncated: was_truncated);
         }
         catch (OperationCanceledException) when (!cancellation_token.IsCancellationRequested)
         {
-            return new ToolResult($"Command timed out after {timeout_ms}ms", is_error: true);
+            return new ToolResult($"Command timed out after {timeout_ms}ms", IsError: true);
         }
         catch (OperationCanceledException)
         {
@@ -83,7 +83,7 @@ public sealed class BashTool : ITool
         }
         catch (Exception ex)
         {
-            return new ToolResult($"Error executing command ({ex.GetType().Name}): {ex.Message}", is_error: true);
+            return new ToolResult($"Error executing command ({ex.GetType().Name}): {ex.Message}", IsError: true);
         }
     }
 
@@ -103,6 +103,6 @@ public sealed class BashTool : ITool
         Description: "Executes a bash command in the working directory. Returns stdout and stderr. Use for running builds, tests, git commands, and other shell operations.",
         InputSchema: Schema,
         IsMutating: true,
-        RequiresApproval: true,
+        RequiresPermission: true,
         ToolCategory.BuiltIn);
 }

@@ -96,7 +96,7 @@ public sealed class EditTool : ITool
                 // The original and new content are returned together with the path so the change
                 // can be shown as a diff.
                 return new ToolResult($"Edit applied to {file_path}", false, false, false, null, file_path,
-                    original_content: content, new_content: updated_content);
+                    OldText: content, NewText: updated_content);
             }
 
             var count = CountOccurrences(content, old_string);
@@ -108,7 +108,7 @@ public sealed class EditTool : ITool
             updated_content = content.Replace(old_string, new_string, StringComparison.Ordinal);
             await File.WriteAllTextAsync(file_path, updated_content, cancellation_token);
             return new ToolResult($"Replaced {count} occurrence(s) in {file_path}", false, false, false, null, file_path,
-                original_content: content, new_content: updated_content);
+                OldText: content, NewText: updated_content);
         }
         catch (FileNotFoundException)
         {
@@ -120,7 +120,7 @@ public sealed class EditTool : ITool
         }
         catch (Exception ex)
         {
-            return new ToolResult($"Error editing file ({ex.GetType().Name}): {ex.Message}", is_error: true);
+            return new ToolResult($"Error editing file ({ex.GetType().Name}): {ex.Message}", IsError: true);
         }
     }
 
@@ -178,6 +178,6 @@ public sealed class EditTool : ITool
         Description: "Performs exact string replacement in a file. The old_string must appear exactly once (unless replace_all is true). The old_string must be different from new_string.",
         InputSchema: Schema,
         IsMutating: true,
-        RequiresApproval: true,
+        RequiresPermission: true,
         ToolCategory.BuiltIn);
 }

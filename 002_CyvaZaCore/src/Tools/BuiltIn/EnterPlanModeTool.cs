@@ -26,6 +26,6 @@ public sealed class EnterPlanModeTool : ITool
         Description: "Switches to plan mode for read-only exploration and design. In plan mode, mutating tools are disabled. Use this when you want to research and plan before making changes.",
         InputSchema: Schema,
         IsMutating: false,
-        RequiresApproval: false,
+        RequiresPermission: false,
         ToolCategory.BuiltIn);
 }

@@ -37,7 +37,7 @@ public sealed class ExitPlanModeTool : ITool
         Name: "ExitPlanMode",
         Description: "Presents a plan for user approval and exits plan mode. Only use this after creating a thorough plan.",
         InputSchema: Schema,
-        IsMutating: true,
-        RequiresApproval: true,
+        IsMutating: false,
+        RequiresPermission: true,
         ToolCategory.BuiltIn);
 }

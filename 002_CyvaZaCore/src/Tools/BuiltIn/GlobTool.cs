@@ -80,7 +80,7 @@ public sealed class GlobTool : ITool
             if (files.Count == 0)
             {
                 return Task.FromResult(new ToolResult("No files matched the pattern.", false, false, false,
-                    StructuredContent: JsonSerializer.SerializeToElement(new
+                    StructuredOutput: JsonSerializer.SerializeToElement(new
                     {
                         pattern,
                         files = Array.Empty<object>(),
@@ -101,7 +101,7 @@ public sealed class GlobTool : ITool
                 files = files.Select(f => new { path = f.Path, modified = f.LastModified.ToString("o") }).ToArray(),
             });
 
-            return Task.FromResult(new ToolResult(sb.ToString(), false, truncated, false, StructuredContent: structured));
+            return Task.FromResult(new ToolResult(sb.ToString(), false, truncated, false, StructuredOutput: structured));
         }
         catch (Exception ex)
         {

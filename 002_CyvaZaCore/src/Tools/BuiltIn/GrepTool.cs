@@ -77,7 +77,7 @@ public sealed class GrepTool : ITool
             if (result.ExitCode == 1)
             {
                 return new ToolResult("No matches found.", false, false, false,
-                    StructuredContent: BuildStructuredHits(pattern, Array.Empty<(string Path, int LineNumber, string Text)>(), false));
+                    StructuredOutput: BuildStructuredHits(pattern, Array.Empty<(string Path, int LineNumber, string Text)>(), false));
             }
 
             if (result.ExitCode != 0 && result.ExitCode != 1)
@@ -96,7 +96,7 @@ public sealed class GrepTool : ITool
                 truncated = true;
             }
             var structured = BuildStructuredHits(pattern, ParseRgHits(output), truncated);
-            return new ToolResult(output, false, truncated, false, StructuredContent: structured);
+            return new ToolResult(output, false, truncated, false, StructuredOutput: structured);
         }
         catch (OperationCanceledException)
         {
@@ -167,12 +167,12 @@ public sealed class GrepTool : ITool
 
             if (matchCount == 0)
                 return Task.FromResult(new ToolResult("No matches found.", false, false, false,
-                    StructuredContent: BuildStructuredHits(pattern, Array.Empty<(string Path, int LineNumber, string Text)>(), false)));
+                    StructuredOutput: BuildStructuredHits(pattern, Array.Empty<(string Path, int LineNumber, string Text)>(), false)));
             var fallbackText = sb.ToString();
             // Reaching exactly 100 matches counts as truncated, even when no further match exists.
             var fallbackTruncated = matchCount >= MaxResults;
             var fallbackStructured = BuildStructuredHits(pattern, ParseRgHits(fallbackText), fallbackTruncated);
-            return Task.FromResult(new ToolResult(fallbackText, false, fallbackTruncated, false, StructuredContent: fallbackStructured));
+            return Task.FromResult(new ToolResult(fallbackText, false, fallbackTruncated, false, StructuredOutput: fallbackStructured));
         }
         catch (Exception ex)
         {

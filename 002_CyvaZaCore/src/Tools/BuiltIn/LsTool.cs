@@ -82,10 +82,10 @@ public sealed class LsTool : ITool
             // reported as "(empty directory)".
             if (sb.Length == 0)
             {
-                return Task.FromResult(new ToolResult("(empty directory)", false, false, false, StructuredContent: structured));
+                return Task.FromResult(new ToolResult("(empty directory)", false, false, false, StructuredOutput: structured));
             }
 
-            return Task.FromResult(new ToolResult(sb.ToString(), false, false, false, StructuredContent: structured));
+            return Task.FromResult(new ToolResult(sb.ToString(), false, false, false, StructuredOutput: structured));
         }
         catch (Exception ex)
         {

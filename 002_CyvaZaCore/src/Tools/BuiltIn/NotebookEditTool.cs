@@ -11,9 +11,8 @@ public sealed class NotebookEditTool : ITool
     public ToolDescriptor Descriptor { get; } = new(
         Name: "NotebookEdit",
         Description: "Modifies a cell in a Jupyter notebook (.ipynb file).",
-        Schema: Schema,
-        ConcurrencySafe: true,
-        ReadOnly: true,
+        InputSchema: Schema,
+        IsMutating: true,
         Category: ToolCategory.BuiltIn);
 
     /// <summary>

@@ -20,7 +20,7 @@ static readonly System.Text.Json.JsonElement Schema = System.Text.Json.JsonDocum
 public ToolDescriptor Descriptor { get; } = new(
     Name: "Read",
     Description: "Reads a file from the filesystem. Returns the file content with line numbers. Supports offset and limit parameters for large files.",
-    InputSchema: Schema, IsReadOnly: false, IsConcurrencySafe: false, Category: ToolCategory.BuiltIn);
+    InputSchema: Schema, IsMutating: false, RequiresPermission: false, Category: ToolCategory.BuiltIn);
 
 public async Task<ToolResult> ExecuteAsync(
         System.Text.Json.JsonElement input, IToolContext context,
@@ -77,7 +77,7 @@ public async Task<ToolResult> ExecuteAsync(
             if (lineTruncated)
                 sb.AppendLine($"\n[Showing lines {offset + 1}-{end} of {allLines.Length} total. Use offset/limit to read more.]");
 
-            return new ToolResult(sb.ToString(), LineTruncated: lineTruncated);
+            return new ToolResult(sb.ToString(), WasTruncated: lineTruncated);
         }
         catch (FileNotFoundException)
         {

@@ -34,7 +34,7 @@ public sealed class RenameReplaceTool : ITool
     public ToolDescriptor Descriptor { get; } = new(
         Name: "RenameReplace",
         Description: "Bulk rename across a directory tree: renames directories (inside-out), renames files, and replaces text in file contents. Excludes .git directories and binary files. Case-sensitive.",
-        InputSchema: Schema, IsReadOnly: true, IsConcurrencySafe: true, Category: ToolCategory.BuiltIn);
+        InputSchema: Schema, IsMutating: true, Category: ToolCategory.BuiltIn);
 
     public Task<ToolResult> ExecuteAsync(
         System.Text.Json.JsonElement input, IToolContext context,
@@ -132,7 +132,7 @@ public sealed class RenameReplaceTool : ITool
             var isError = renamedDirs.Count == 0 && renamedFiles.Count == 0
                 && updatedFiles.Count == 0 && errors.Count > 0;
 
-            return Task.FromResult(new ToolResult(output, IsError: isError, LineTruncated: lineTruncated));
+            return Task.FromResult(new ToolResult(output, IsError: isError, WasTruncated: lineTruncated));
         }
         catch (Exception ex)
         {

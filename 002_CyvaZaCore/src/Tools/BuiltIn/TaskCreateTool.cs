@@ -23,7 +23,7 @@ public sealed class TaskCreateTool : ITool
     public ToolDescriptor Descriptor { get; } = new(
         Name: "TaskCreate",
         Description: "Creates a tracked task for organizing multi-step work. Returns the task ID.",
-        InputSchema: Schema, IsReadOnly: true, IsConcurrencySafe: false, Category: ToolCategory.BuiltIn);
+        InputSchema: Schema, IsMutating: false, RequiresPermission: false, Category: ToolCategory.BuiltIn);
 
     public Task<ToolResult> ExecuteAsync(
         System.Text.Json.JsonElement input,
@@ -75,7 +75,7 @@ public sealed class TaskUpdateTool : ITool
     public ToolDescriptor Descriptor { get; } = new(
         Name: "TaskUpdate",
         Description: "Updates the status of a tracked task.",
-        InputSchema: Schema, IsReadOnly: true, IsConcurrencySafe: false, Category: ToolCategory.BuiltIn);
+        InputSchema: Schema, IsMutating: false, RequiresPermission: false, Category: ToolCategory.BuiltIn);
 
     public Task<ToolResult> ExecuteAsync(
         System.Text.Json.JsonElement input,
@@ -115,7 +115,7 @@ public sealed class TaskListTool : ITool
     public ToolDescriptor Descriptor { get; } = new(
         Name: "TaskList",
         Description: "Lists all tracked tasks with their status.",
-        InputSchema: Schema, IsReadOnly: false, IsConcurrencySafe: false, Category: ToolCategory.BuiltIn);
+        InputSchema: Schema, IsMutating: false, RequiresPermission: false, Category: ToolCategory.BuiltIn);
 
     public Task<ToolResult> ExecuteAsync(
         System.Text.Json.JsonElement input,

@@ -1,0 +1,302 @@
+#!/usr/bin/env python3
+"""Stand-in for an IDE acting as an Agent Client Protocol (ACP) client.
+
+It plays the IDE's part to drive `cyvaza --acp` here: it starts the agent as a
+child process and speaks newline-delimited JSON-RPC 2.0 over the child's
+stdin/stdout. It sends initialize, (authenticate), session/new and one
+session/prompt per --prompt, and answers the agent's requests: fs/read_text_file,
+fs/write_text_file, terminal/*, session/request_permission, elicitation/create.
+Every frame is printed to stdout as one JSON per line: `>> ` sent, `<< ` received.
+The child's stderr passes through. Python 3 standard library only.
+
+Usage:
+  python3 stubs/acp_client.py [options] -- cyvaza --acp
+
+Options:
+  --prompt TEXT            prompt to send (repeatable; each waits for its reply)
+  --cwd DIR                session working directory (default: current folder)
+  --protocol-version N     protocolVersion sent in initialize (default 1)
+  --no-fs                  do not offer fs.readTextFile / fs.writeTextFile
+  --no-terminal            do not offer terminal
+  --auth METHOD_ID         call authenticate when initialize lists authMethods
+  --permission KIND        answer to session/request_permission: an option kind
+                           or optionId (default allow_once; also allow_always,
+                           reject_once, reject_always), or `cancel`
+  --answer TEXT            answer to elicitation/create (without it: decline)
+
+Exit code: 0, or 1 when a request got an error reply (or the agent went away).
+"""
+import argparse, json, os, queue, signal, subprocess, sys, threading
+
+out_lock = threading.Lock()
+POSIX = os.name == "posix"
+
+
+class RpcError(Exception):
+    """Raised by a handler to answer with a JSON-RPC error: RpcError(code, message)."""
+
+
+class Connection:
+    """JSON-RPC over the child's pipes: our requests, its requests, notifications."""
+
+    def __init__(self, proc, handlers):
+        self.proc, self.handlers = proc, handlers
+        self.next_id, self.pending, self.failed, self.closed = 0, {}, False, False
+        self.lock = threading.Lock()
+        threading.Thread(target=self._read_loop, daemon=True).start()
+
+    def send(self, msg):
+        line = json.dumps(msg, ensure_ascii=False, separators=(",", ":"))
+        with out_lock:
+            print(">> " + line, flush=True)
+            try:
+                self.proc.stdin.write((line + "\n").encode())
+                self.proc.stdin.flush()
+            except (BrokenPipeError, ValueError, OSError):
+                pass
+
+    def call(self, method, params):
+        """Send a request and block until its reply; returns result or None on error."""
+        with self.lock:
+            if self.closed:
+                self.failed = True
+                return None
+            self.next_id += 1
+            rid, box = self.next_id, queue.Queue(1)
+            self.pending[rid] = box
+        self.send({"jsonrpc": "2.0", "id": rid, "method": method, "params": params})
+        reply = box.get()
+        if "error" in reply:
+            self.failed = True
+            return None
+        return reply.get("result")
+
+    def _read_loop(self):
+        for raw in self.proc.stdout:
+            line = raw.decode("utf-8", "replace").strip()
+            if not line:
+                continue
+            with out_lock:
+                print("<< " + line, flush=True)
+            try:
+                msg = json.loads(line)
+            except ValueError:
+                continue
+            if "method" in msg and "id" in msg:  # request from the agent
+                threading.Thread(target=self._answer, args=(msg,), daemon=True).start()
+            elif "method" not in msg:  # reply to one of our requests
+                with self.lock:
+                    box = self.pending.pop(msg.get("id"), None)
+                if box:
+                    box.put(msg)
+            # notifications (session/update, $/cancel_request, ...) are only printed
+        with self.lock:  # agent closed its stdout: fail whoever still waits
+            self.closed = True
+            for box in self.pending.values():
+                box.put({"error": {"code": -32000, "message": "agent exited"}})
+            self.pending.clear()
+
+    def _answer(self, msg):
+        reply = {"jsonrpc": "2.0", "id": msg["id"]}
+        handler = self.handlers.get(msg["method"])
+        try:
+            if handler is None:
+                raise RpcError(-32601, "Method not found: " + msg["method"])
+            reply["result"] = handler(msg.get("params") or {})
+        except RpcError as e:
+            reply["error"] = {"code": e.args[0], "message": e.args[1]}
+        except Exception as e:  # disk / process errors become internal errors
+            reply["error"] = {"code": -32603, "message": "%s: %s" % (type(e).__name__, e)}
+        self.send(reply)
+
+
+class Terminal:
+    """A command run for terminal/create, output captured in the background."""
+
+    def __init__(self, p):
+        env = dict(os.environ, **{e["name"]: e["value"] for e in p.get("env") or []})
+        self.limit, self.buf = p.get("outputByteLimit"), bytearray()
+        self.truncated, self.lock = False, threading.Lock()
+        self.proc = subprocess.Popen([p["command"]] + list(p.get("args") or []),
+                                     cwd=p.get("cwd") or None, env=env,
+                                     stdin=subprocess.DEVNULL, stdout=subprocess.PIPE,
+                                     stderr=subprocess.STDOUT, start_new_session=POSIX)
+        self.reader = threading.Thread(target=self._pump, daemon=True)
+        self.reader.start()
+
+    def _pump(self):
+        for chunk in iter(lambda: self.proc.stdout.read1(65536), b""):
+            with self.lock:
+                self.buf += chunk
+                if self.limit is not None and len(self.buf) > self.limit:
+                    cut = len(self.buf) - self.limit  # drop from the start, on a char boundary
+                    while cut < len(self.buf) and (self.buf[cut] & 0xC0) == 0x80:
+                        cut += 1
+                    del self.buf[:cut]
+                    self.truncated = True
+
+    def kill(self):  # the whole process group, so `bash -lc` grandchildren go too
+        if self.proc.poll() is None:
+            try:
+                os.killpg(self.proc.pid, signal.SIGKILL) if POSIX else self.proc.kill()
+            except OSError:
+                pass
+            self.proc.wait()
+
+    def exit_status(self):
+        rc = self.proc.returncode
+        if rc is None:
+            return None  # still running
+        if rc >= 0:
+            return {"exitCode": rc, "signal": None}
+        sig = signal.Signals(-rc).name if -rc in signal.valid_signals() else str(-rc)
+        return {"exitCode": None, "signal": sig}
+
+    def output(self):
+        if self.proc.poll() is not None:
+            self.reader.join(2)
+        with self.lock:
+            res = {"output": self.buf.decode("utf-8", "replace"), "truncated": self.truncated}
+        status = self.exit_status()
+        if status is not None:
+            res["exitStatus"] = status
+        return res
+
+
+def make_handlers(opts):
+    terminals, counter = {}, [0]
+
+    def term(p):
+        t = terminals.get(p.get("terminalId"))
+        if t is None:
+            raise RpcError(-32602, "Unknown terminalId: %s" % p.get("terminalId"))
+        return t
+
+    def read_text_file(p):
+        with open(p["path"], encoding="utf-8", errors="replace", newline="") as f:
+            lines = f.read().splitlines(keepends=True)
+        start = max((p.get("line") or 1) - 1, 0)
+        end = start + p["limit"] if p.get("limit") else None
+        return {"content": "".join(lines[start:end])}
+
+    def write_text_file(p):
+        os.makedirs(os.path.dirname(os.path.abspath(p["path"])), exist_ok=True)
+        with open(p["path"], "w", encoding="utf-8", newline="") as f:
+            f.write(p["content"])
+        return {}
+
+    def terminal_create(p):
+        counter[0] += 1
+        tid = "term-%d" % counter[0]
+        terminals[tid] = Terminal(p)
+        return {"terminalId": tid}
+
+    def terminal_wait(p):
+        t = term(p)
+        t.proc.wait()
+        t.reader.join(2)
+        return t.exit_status()  # ACP spec: exitCode / signal at the top level
+
+    def terminal_kill(p):
+        term(p).kill()  # the terminal stays: output / wait_for_exit still work until release
+        return {}
+
+    def terminal_release(p):
+        terminal_kill(p)
+        terminals.pop(p["terminalId"], None)
+        return {}
+
+    def request_permission(p):
+        if opts.permission == "cancel":
+            return {"outcome": {"outcome": "cancelled"}}
+        pick = next((o for o in p.get("options") or []
+                     if opts.permission in (o.get("kind"), o.get("optionId"))), None)
+        if pick is None:
+            print("acp_client: no permission option %r; answering cancelled" % opts.permission,
+                  file=sys.stderr)
+            return {"outcome": {"outcome": "cancelled"}}
+        return {"outcome": {"outcome": "selected", "optionId": pick["optionId"]}}
+
+    def elicitation_create(p):
+        if opts.answer is None:
+            return {"action": "decline"}
+        props = ((p.get("requestedSchema") or {}).get("properties") or {"answer": {}})
+        return {"action": "accept", "content": {k: opts.answer for k in props}}
+
+    handlers = {  # agent -> client requests; anything else gets -32601
+        "fs/read_text_file": read_text_file,
+        "fs/write_text_file": write_text_file,
+        "terminal/create": terminal_create,
+        "terminal/output": lambda p: term(p).output(),
+        "terminal/wait_for_exit": terminal_wait,
+        "terminal/kill": terminal_kill,
+        "terminal/release": terminal_release,
+        "session/request_permission": request_permission,
+        "elicitation/create": elicitation_create,
+    }
+    return handlers, terminals
+
+
+def parse_args(argv):
+    split = argv.index("--") if "--" in argv else len(argv)
+    ap = argparse.ArgumentParser(usage="%(prog)s [options] -- cyvaza --acp", description=__doc__,
+                                 formatter_class=argparse.RawDescriptionHelpFormatter)
+    ap.add_argument("--prompt", action="append", default=[])
+    ap.add_argument("--cwd", default=os.getcwd())
+    ap.add_argument("--protocol-version", type=int, default=1)
+    ap.add_argument("--no-fs", action="store_true")
+    ap.add_argument("--no-terminal", action="store_true")
+    ap.add_argument("--auth", metavar="METHOD_ID")
+    ap.add_argument("--permission", default="allow_once")
+    ap.add_argument("--answer")
+    opts = ap.parse_args(argv[:split])
+    opts.command = argv[split + 1:]
+    if not opts.command:
+        ap.error("missing agent command after --")
+    return opts
+
+
+def main(argv):
+    opts = parse_args(argv)
+    sys.stdout.reconfigure(errors="backslashreplace")  # never die printing odd text
+    handlers, terminals = make_handlers(opts)
+    try:
+        proc = subprocess.Popen(opts.command, stdin=subprocess.PIPE, stdout=subprocess.PIPE)
+    except OSError as e:
+        sys.exit("acp_client: cannot start %s: %s" % (opts.command[0], e))
+    conn = Connection(proc, handlers)
+    try:  # client -> agent requests, in order; later: session/load, set_mode, cancel ...
+        caps = {"terminal": not opts.no_terminal}
+        if not opts.no_fs:
+            caps["fs"] = {"readTextFile": True, "writeTextFile": True}
+        init = conn.call("initialize", {
+            "protocolVersion": opts.protocol_version,
+            "clientCapabilities": caps,
+            "clientInfo": {"name": "acp_client.py", "title": "ACP stand-in client", "version": "0.1.0"},
+        })
+        if init is not None and opts.auth and init.get("authMethods"):
+            conn.call("authenticate", {"methodId": opts.auth})
+        session = init and conn.call("session/new", {"cwd": os.path.abspath(opts.cwd), "mcpServers": []})
+        if session:
+            for text in opts.prompt:
+                conn.call("session/prompt", {"sessionId": session["sessionId"],
+                                             "prompt": [{"type": "text", "text": text}]})
+    except KeyboardInterrupt:
+        conn.failed = True
+    finally:
+        for t in list(terminals.values()):
+            t.kill()
+        try:
+            proc.stdin.close()
+            proc.wait(timeout=2)  # give the agent a moment to exit on stdin EOF
+        except (OSError, subprocess.TimeoutExpired):
+            proc.terminate()
+            try:
+                proc.wait(timeout=3)
+            except subprocess.TimeoutExpired:
+                proc.kill()
+    return 1 if conn.failed else 0
+
+
+if __name__ == "__main__":
+    sys.exit(main(sys.argv[1:]))
