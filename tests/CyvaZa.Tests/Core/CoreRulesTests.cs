@@ -1,0 +1,143 @@
+using System.Text.Json;
+using CyvaZa.Core.Config;
+using CyvaZa.Core.Permissions;
+using CyvaZa.Core.Providers;
+using CyvaZa.Core.Tools;
+using CyvaZa.Core.Tools.BuiltIn;
+
+namespace CyvaZa.Tests.Core;
+
+public class ToolCallXmlParserTests
+{
+    [Fact]
+    public void Parses_call_with_parameters_and_cdata_between_text_in_any_chunking()
+    {
+        const string wire = "Let me look.\n<tool_call>\n<tool> Write </tool> <file_path>a.txt</file_path> <content><![CDATA[  <b>x</b></content>\n]]></content>\n</tool_call>\nDone.";
+        foreach (var chunk in new[] { 1, 7, wire.Length })
+        {
+            var parser = new ToolCallXmlParser();
+            for (int i = 0; i < wire.Length; i += chunk)
+                parser.Feed(wire.Substring(i, Math.Min(chunk, wire.Length - i)));
+            parser.Flush();
+
+            var call = Assert.Single(parser.GetCompletedCalls());
+            Assert.Equal("Write", call.ToolName);
+            Assert.Equal("a.txt", call.Parameters["file_path"]);
+            Assert.Equal("  <b>x</b></content>\n", call.Parameters["content"]);
+            var text = string.Concat(parser.GetEvents().OfType<TextEvent>().Select(e => e.Text));
+            Assert.Contains("Let me look.", text);
+            Assert.Contains("Done.", text);
+        }
+    }
+
+    [Fact]
+    public void Block_without_tool_name_becomes_an_error_call()
+    {
+        var parser = new ToolCallXmlParser();
+        parser.Feed("<tool_call>\n<path>x</path>\n</tool_call>\n");
+        parser.Flush();
+        var call = Assert.Single(parser.GetCompletedCalls());
+        Assert.Equal("__error", call.ToolName);
+        Assert.Contains("<tool>", call.Parameters["error"]);
+    }
+}
+
+public class PermissionEvaluatorTests
+{
+    private static readonly ITool Bash = new BashTool();
+    private static readonly ITool Read = new ReadTool();
+    private static readonly ITool Write = new WriteTool();
+
+    private static JsonElement Input(string json) => JsonDocument.Parse(json).RootElement;
+
+    [Fact]
+    public void Deny_beats_ask_beats_allow_with_wildcards()
+    {
+        var evaluator = new PermissionEvaluator([
+            new PermissionRule("Bash(git *)", PermissionVerdict.Allow, null),
+            new PermissionRule("Bash(git push*)", PermissionVerdict.AskUser, null),
+            new PermissionRule("Bash(git push --force*)", PermissionVerdict.Deny, null),
+        ]);
+        PermissionVerdict Verdict(string command) =>
+            evaluator.Evaluate(Bash.Descriptor, Input($$"""{"command":"{{command}}"}"""), PermissionMode.Default, false).Verdict;
+
+        Assert.Equal(PermissionVerdict.Allow, Verdict("git status"));
+        Assert.Equal(PermissionVerdict.AskUser, Verdict("git push origin"));
+        Assert.Equal(PermissionVerdict.Deny, Verdict("git push --force origin"));
+        Assert.Equal(PermissionVerdict.AskUser, Verdict("rm -rf x"));
+    }
+
+    [Theory]
+    [InlineData(PermissionMode.Default, "Write", PermissionVerdict.AskUser)]
+    [InlineData(PermissionMode.Default, "Bash", PermissionVerdict.AskUser)]
+    [InlineData(PermissionMode.AcceptEdits, "Write", PermissionVerdict.Allow)]
+    [InlineData(PermissionMode.AcceptEdits, "Bash", PermissionVerdict.AskUser)]
+    [InlineData(PermissionMode.Plan, "Write", PermissionVerdict.Deny)]
+    [InlineData(PermissionMode.Plan, "Read", PermissionVerdict.Allow)]
+    [InlineData(PermissionMode.Auto, "Bash", PermissionVerdict.Allow)]
+    [InlineData(PermissionMode.Default, "Read", PermissionVerdict.Allow)]
+    public void Each_mode_decides_mutating_and_read_only_tools(PermissionMode mode, string tool, PermissionVerdict expected)
+    {
+        var descriptor = new[] { Bash, Read, Write }.Single(t => t.Descriptor.Name == tool).Descriptor;
+        var verdict = new PermissionEvaluator().Evaluate(descriptor, Input("""{"file_path":"a","command":"ls"}"""), mode, false).Verdict;
+        Assert.Equal(expected, verdict);
+    }
+
+    [Fact]
+    public void Plan_flag_denies_mutating_tools_even_with_an_allow_rule()
+    {
+        var evaluator = new PermissionEvaluator([new PermissionRule("Write", PermissionVerdict.Allow, null)]);
+        Assert.Equal(PermissionVerdict.Deny, evaluator.Evaluate(Write.Descriptor, Input("""{"file_path":"a"}"""), PermissionMode.Auto, true).Verdict);
+    }
+}
+
+public class ConfigAndModelTests : IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("cyvaza-home").FullName;
+    private readonly string _project = Directory.CreateTempSubdirectory("cyvaza-proj").FullName;
+    private readonly string? _old_home = Environment.GetEnvironmentVariable("HOME");
+
+    public ConfigAndModelTests() => Environment.SetEnvironmentVariable("HOME", _home);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _old_home);
+        Directory.Delete(_home, true);
+        Directory.Delete(_project, true);
+    }
+
+    [Fact]
+    public void Load_merges_user_then_project_then_local()
+    {
+        Directory.CreateDirectory(Path.Combine(_home, ".cyvaza"));
+        Directory.CreateDirectory(Path.Combine(_project, ".cyvaza"));
+        File.WriteAllText(Path.Combine(_home, ".cyvaza", "config.json"),
+            """{"DefaultModel":"anthropic/a","ContextWindowTokens":1000,"Permissions":{"Allow":["Read"]},"Providers":{"local":{"Endpoint":"http://u"}}}""");
+        File.WriteAllText(Path.Combine(_project, ".cyvaza", "config.json"),
+            """
+            {"DefaultModel":"local/b", // project wins
+             "Permissions":{"Deny":["Bash(rm*)"]},"Providers":{"local":{"Endpoint":"http://p"}},}
+            """);
+        File.WriteAllText(Path.Combine(_project, ".cyvaza", "config.local.json"),
+            """{"defaultPermissionMode":"acceptEdits","ToolInvocationMode":"function-calling"}""");
+
+        var config = ConfigLoader.Load(_project);
+
+        Assert.Equal("local/b", config.DefaultModel);
+        Assert.Equal(1000, config.ContextWindowTokens);
+        Assert.Equal(PermissionMode.AcceptEdits, config.DefaultPermissionMode);
+        Assert.Equal(ToolInvocationMode.FunctionCalling, config.ToolInvocationMode);
+        Assert.Equal("http://p", config.Providers["local"].Endpoint);
+        Assert.True(config.Providers.ContainsKey("anthropic"));
+        Assert.Equal(["Read", "Bash(rm*)"], config.PermissionRules.Select(r => r.ToolPattern));
+    }
+
+    [Theory]
+    [InlineData("ollama/library/llama3", "ollama", "library/llama3")]
+    [InlineData("gpt-4o", "anthropic", "gpt-4o")]
+    [InlineData("/gpt-4o", "anthropic", "/gpt-4o")]
+    public void ModelResolver_splits_on_the_first_slash(string id, string provider, string model)
+    {
+        Assert.Equal((provider, model), ModelResolver.Parse(id));
+    }
+}
