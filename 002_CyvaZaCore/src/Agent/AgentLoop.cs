@@ -860,6 +860,10 @@ public sealed class AgentLoop : IDisposable
                     case "number" when double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d):
                         writer.WriteNumberValue(d);
                         break;
+                    // Arrays and objects arrive as JSON text inside the parameter element.
+                    case "array" or "object" when TryParseJson(value, declared_type) is { } json:
+                        json.WriteTo(writer);
+                        break;
                     default:
                         writer.WriteStringValue(value);
                         break;
@@ -873,6 +877,24 @@ public sealed class AgentLoop : IDisposable
         // Clone is required because the document is disposed on return, and a RootElement left
         // uncloned would point at freed memory.
         return doc.RootElement.Clone();
+    }
+
+    /// <summary>
+    /// The parsed value when the text is JSON of the declared kind ("array" or "object"), else
+    /// null so the caller keeps the raw text.
+    /// </summary>
+    private static JsonElement? TryParseJson(string value, string declared_type)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(value);
+            var expected = declared_type == "array" ? JsonValueKind.Array : JsonValueKind.Object;
+            return doc.RootElement.ValueKind == expected ? doc.RootElement.Clone() : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 
     /// <summary>

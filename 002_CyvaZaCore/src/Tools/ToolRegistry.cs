@@ -89,20 +89,14 @@ public sealed class ToolRegistry
             // Keep these filters in step with ToolPromptGenerator.Generate.
             if (allowed_tool_names != null && !allowed_tool_names.Contains(tool.Descriptor.Name, StringComparer.OrdinalIgnoreCase)) continue;
             if (is_plan_mode && tool.Descriptor.IsMutating) continue;
-            var captured = tool; // capture for closure
-            // The model sees the descriptor's name and description. The delegate gets the call's
-            // arguments as a single JsonElement.
-            var ai_function = AIFunctionFactory.Create(
-                (JsonElement input) => ExecuteToolForAi(captured, input),
+            // The model sees the descriptor's name, description and input schema. Only a
+            // declaration is needed: AgentLoop executes the calls itself through ToolExecutor.
+            var ai_function = AIFunctionFactory.CreateDeclaration(
                 tool.Descriptor.Name,
-                tool.Descriptor.Description);
+                tool.Descriptor.Description,
+                tool.Descriptor.InputSchema);
             ai_tools.Add(ai_function);
         }
         return ai_tools;
-    }
-
-    private static string ExecuteToolForAi(ITool tool, JsonElement input)
-    {
-        return string.Empty;
     }
 }

@@ -41,7 +41,9 @@ public sealed class ApplyPatchTool : ITool
             try
             {
                 await ApplyFilePatch(file_patch, cancellation_token);
-                result.AppendLine($"Applied patch to {file_patch.FilePath} ({file_patch.Hunks.Count} hunk(s))");
+                result.AppendLine(file_patch.IsDelete
+                    ? $"Deleted {file_patch.FilePath}"
+                    : $"Applied patch to {file_patch.FilePath} ({file_patch.Hunks.Count} hunk(s))");
                 success_count++;
             }
             catch (Exception error)
@@ -60,6 +62,8 @@ public sealed class ApplyPatchTool : ITool
     private sealed class FilePatch
     {
         public required string FilePath { get; init; }
+        /// <summary>Set by a "+++ /dev/null" header: the "--- " file is removed.</summary>
+        public bool IsDelete { get; init; }
         public List<Hunk> Hunks { get; } = [];
     }
 
@@ -91,21 +95,24 @@ public sealed class ApplyPatchTool : ITool
         var lines = diff.Split('\n');
         FilePatch? current_file_patch = null;
         Hunk? current_hunk = null;
+        string? old_path = null;
 
         for (var index = 0; index < lines.Length; index++)
         {
             var line = lines[index];
 
-            // The "--- " header is skipped; the target path comes only from "+++ ".
+            // The "--- " path is kept only for a deletion; otherwise the target comes from "+++ ".
             if (line.StartsWith("--- "))
             {
+                old_path = line[4..].Trim();
                 continue;
             }
 
             if (line.StartsWith("+++ "))
             {
                 var file_path = line[4..].Trim();
-                file_path = StripPathPrefix(file_path);
+                var is_delete = file_path == "/dev/null" && old_path != null;
+                file_path = StripPathPrefix(is_delete ? old_path! : file_path);
 
                 if (!Path.IsPathRooted(file_path))
                 {
@@ -119,12 +126,13 @@ public sealed class ApplyPatchTool : ITool
                 // inside "/work".
                 if ((!file_path.StartsWith(working_dir_normalized + Path.DirectorySeparatorChar) && file_path != working_dir_normalized))
                 {
-                    // current_file_patch keeps pointing at the previous file, so "@@" hunks that
-                    // follow a rejected header attach to the last accepted file.
+                    // The rejected file's hunks are dropped rather than attached to the previous file.
+                    current_file_patch = null;
+                    current_hunk = null;
                     continue;
                 }
 
-                current_file_patch = new FilePatch { FilePath = file_path };
+                current_file_patch = new FilePatch { FilePath = file_path, IsDelete = is_delete };
                 file_patches.Add(current_file_patch);
                 // Starting a new file clears the hunk so that body lines cannot spill into the
                 // previous file's last hunk.
@@ -249,6 +257,14 @@ public sealed class ApplyPatchTool : ITool
     /// </summary>
     private static async Task ApplyFilePatch(FilePatch file_patch, CancellationToken cancellation_token)
     {
+        if (file_patch.IsDelete)
+        {
+            if (!File.Exists(file_patch.FilePath))
+                throw new FileNotFoundException("file to delete does not exist");
+            File.Delete(file_patch.FilePath);
+            return;
+        }
+
         string[] original_lines;
         if (File.Exists(file_patch.FilePath))
         {
