@@ -792,7 +792,27 @@ public sealed class AgentLoop : IDisposable
 
         RaiseEvent(() => OnAgentMessage?.Invoke($"Compacting context ({estimated_tokens} tokens, {_messages.Count} messages)..."));
 
-        var compacted = await _compaction_service.CompactAsync(_messages, estimated_tokens, effective_window, cancellation_token);
+        await CompactCoreAsync(estimated_tokens, cancellation_token);
+    }
+
+    /// <summary>
+    /// Compacts now, whatever the estimate: the /compact command. Returns the message counts and
+    /// token estimates before and after, or null when there is no compaction service or model.
+    /// </summary>
+    public async Task<(int MessagesBefore, int MessagesAfter, int TokensBefore, int TokensAfter)?> CompactNowAsync(CancellationToken cancellation_token)
+    {
+        if (_compaction_service is null || _holder.Current is null)
+            return null;
+        var tokens_before = CompactionService.EstimateTokens(_messages);
+        var messages_before = _messages.Count;
+        await CompactCoreAsync(tokens_before, cancellation_token);
+        return (messages_before, _messages.Count, tokens_before, CompactionService.EstimateTokens(_messages));
+    }
+
+    private async Task CompactCoreAsync(int estimated_tokens, CancellationToken cancellation_token)
+    {
+        var effective_window = _active_context_window;
+        var compacted = await _compaction_service!.CompactAsync(_messages, estimated_tokens, effective_window, cancellation_token);
 
         int before;
         int after_count;

@@ -234,10 +234,9 @@ public sealed class CompactionService(IChatClientHolder holder, ILogger<Compacti
 
             // Validate the compacted result is actually smaller
             var compacted_tokens = EstimateTokens(compacted);
-            // Index 3 is the first kept message only when a system message is present. Without
-            // one, this removal also takes the first message of to_keep together with the
-            // acknowledgement.
-            if (compacted_tokens > context_window * 0.85 && compacted.Count > 3)
+            // The kept messages start after the header: system (if any) + summary + ack.
+            var header_count = compacted.Count - to_keep.Count;
+            if (compacted_tokens > context_window * 0.85 && compacted.Count > header_count)
             {
                 _logger.LogWarning(
                     "Compacted messages still large (~{Tokens} tokens), trimming kept messages",
@@ -246,9 +245,11 @@ public sealed class CompactionService(IChatClientHolder holder, ILogger<Compacti
                 var min_kept = Math.Max(1, to_keep.Count / 2);
                 // Example: 10 kept messages give min_kept 5, so the 5 oldest kept messages are
                 // removed.
-                var excess = compacted.Count - 3; // system + summary + ack
-                if (excess > 0)
-                    compacted.RemoveRange(3, Math.Min(min_kept, excess));
+                compacted.RemoveRange(header_count, Math.Min(min_kept, to_keep.Count));
+                // A tool result left first would answer a call that was just removed, which
+                // providers refuse, so it goes too.
+                while (compacted.Count > header_count && compacted[header_count].Role == ChatRole.Tool)
+                    compacted.RemoveAt(header_count);
             }
 
             _logger.LogInformation("Tier 2 compaction complete: {Before} -> {After} messages",

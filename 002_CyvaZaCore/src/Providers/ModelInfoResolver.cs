@@ -56,9 +56,11 @@ public static class ModelInfoResolver
         }
 
         // Fill in remaining values from defaults
-        ctx_window ??= ModelCapabilities.GetContextWindow(model_id);
+        // An unknown model keeps a null window (GetContextWindow's fallback is 0 here), so callers
+        // such as AgentLoop keep the configured ContextWindowTokens instead of a generic default.
+        ctx_window ??= ModelCapabilities.GetContextWindow(model_id, fallback: 0) is > 0 and var known_window ? known_window : null;
         // Capability fallbacks use only the model id with no provider type, so an unprefixed id
-        // gets false for vision and thinking and the 128_000 context default.
+        // gets false for vision and thinking.
         vision ??= ModelCapabilities.ModelSupportsVision(model_id);
         thinking ??= ModelCapabilities.ModelSupportsThinking(model_id);
 
