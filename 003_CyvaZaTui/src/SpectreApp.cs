@@ -853,7 +853,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             Model: _model,
             CostText: snapshot.CostText,
             TokenText: snapshot.TokenText,
-            SessionId: short_session,
+            SessionShortId: short_session,
             QueuedCount: Interlocked.CompareExchange(ref _queued_count, 0, 0),
             VoiceActivity: _voice_client?.Activity ?? _voice_state?.Activity ?? VoiceActivity.Idle,
             TtsAutoMode: _voice_client?.TtsAutoMode ?? _voice_state?.TtsAutoMode ?? false,
@@ -1251,10 +1251,10 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         PickerModal<ModelInfo> modal = new PickerModal<ModelInfo>(
             title: "Switch model",
             items: items,
-            label: FormatModelRow,
+            formatter: FormatModelRow,
             empty_message: "No models available.",
-            width: 80,
-            footer_override: "↑↓ select  Enter confirm  Esc cancel");
+            max_width: 80,
+            hint: "↑↓ select  Enter confirm  Esc cancel");
         ModelInfo? picked = await _modal_coordinator.RunAsync(_sink!, modal, token).ConfigureAwait(false);
         // This equality is ordinal and case-sensitive, unlike the "(current)" marker. Picking the
         // current id with different casing still switches models.
@@ -1303,12 +1303,12 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             PickerModal<ModelInfo> modal = new PickerModal<ModelInfo>(
                 title: "Model manager",
                 items: items,
-                label: m => ReferenceEquals(m, add_sentinel) || ReferenceEquals(m, refresh_sentinel)
+                formatter: m => ReferenceEquals(m, add_sentinel) || ReferenceEquals(m, refresh_sentinel)
                     ? m.Id
                     : FormatModelRow(m),
                 empty_message: "No models available.",
-                width: 80,
-                footer_override: "↑↓ select  Enter manage  Esc close");
+                max_width: 80,
+                hint: "↑↓ select  Enter manage  Esc close");
 
             ModelInfo? selected = await _modal_coordinator.RunAsync(_sink!, modal, token).ConfigureAwait(false);
 
@@ -1356,10 +1356,10 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             PickerModal<string> actions_modal = new PickerModal<string>(
                 title: $"Actions: {selected.Id}",
                 items: actions,
-                label: a => a,
+                formatter: a => a,
                 empty_message: "No items.",
-                width: 50,
-                footer_override: "↑↓ select  Enter confirm  Esc cancel");
+                max_width: 50,
+                hint: "↑↓ select  Enter confirm  Esc cancel");
 
             string? action = await _modal_coordinator.RunAsync(_sink!, actions_modal, token).ConfigureAwait(false);
 
@@ -1374,12 +1374,12 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             {
                 ModelInfo edited = await ShowModelEditorAsync(selected, token).ConfigureAwait(false);
                 await UserConfigWriter.UpsertModelAsync(
-                    edited with { Source = ModelInfoSource.Configured }, token).ConfigureAwait(false);
+                    edited with { Source = ModelInfoSource.UserConfig }, token).ConfigureAwait(false);
                 _renderer.WriteSystemMessage($"  Saved properties for {edited.Id}.");
             }
             else if (action == "Toggle enabled/disabled")
             {
-                ModelInfo edited = selected with { IsEnabled = !selected.IsEnabled, Source = ModelInfoSource.Configured };
+                ModelInfo edited = selected with { IsEnabled = !selected.IsEnabled, Source = ModelInfoSource.UserConfig };
                 await UserConfigWriter.UpsertModelAsync(edited, token).ConfigureAwait(false);
                 _renderer.WriteSystemMessage($"  {edited.Id} is now {(edited.IsEnabled ? "enabled" : "disabled")}.");
             }
@@ -1489,7 +1489,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                 SupportsToolCalls = tool_calls,
                 SupportsStreaming = streaming,
             },
-            labelWidth: 60);
+            max_width: 60);
 
         return await _modal_coordinator.RunAsync(_sink!, modal, ct).ConfigureAwait(false);
     }
@@ -1657,10 +1657,10 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             PickerModal<ProviderConfig> modal = new PickerModal<ProviderConfig>(
                 title: "Providers",
                 items: items,
-                label: FormatProviderRow,
+                formatter: FormatProviderRow,
                 empty_message: "No providers configured.",
-                width: 70,
-                footer_override: "↑↓ select  Enter manage  Esc close");
+                max_width: 70,
+                hint: "↑↓ select  Enter manage  Esc close");
 
             ProviderConfig? selected = await _modal_coordinator.RunAsync(_sink!, modal, token).ConfigureAwait(false);
 
@@ -1677,10 +1677,10 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             PickerModal<string> actions_modal = new PickerModal<string>(
                 title: $"Actions: {selected.Name}",
                 items: actions,
-                label: a => a,
+                formatter: a => a,
                 empty_message: "No items.",
-                width: 50,
-                footer_override: "↑↓ select  Enter confirm  Esc cancel");
+                max_width: 50,
+                hint: "↑↓ select  Enter confirm  Esc cancel");
 
             string? action = await _modal_coordinator.RunAsync(_sink!, actions_modal, token).ConfigureAwait(false);
 
@@ -1921,7 +1921,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                     FoundryApiKeyEnvVar = foundry_api_key_env_var,
                 };
             },
-            labelWidth: 65);
+            max_width: 65);
 
         return await _modal_coordinator.RunAsync(_sink!, modal, ct).ConfigureAwait(false);
     }
@@ -2162,14 +2162,14 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
     private void CyclePermissionMode()
     {
-        // Shift+Tab cycles Default, Edit, Plan, FullAccess and back to Default. Any unlisted value
+        // Shift+Tab cycles Default, AcceptEdits, Plan, Auto and back to Default. Any unlisted value
         // resets to Default.
         PermissionMode new_mode = _current_mode switch
         {
-            PermissionMode.Default => PermissionMode.Edit,
-            PermissionMode.Edit => PermissionMode.Plan,
-            PermissionMode.Plan => PermissionMode.FullAccess,
-            PermissionMode.FullAccess => PermissionMode.Default,
+            PermissionMode.Default => PermissionMode.AcceptEdits,
+            PermissionMode.AcceptEdits => PermissionMode.Plan,
+            PermissionMode.Plan => PermissionMode.Auto,
+            PermissionMode.Auto => PermissionMode.Default,
             _ => PermissionMode.Default,
         };
 

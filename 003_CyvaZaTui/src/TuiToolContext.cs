@@ -85,7 +85,7 @@ public sealed class TuiToolContext : IToolContext
 
             return choice.Action switch
             {
-                PermissionAction.Allow => new PermissionDecision(PermissionVerdict.Allow),
+                PermissionAction.AllowOnce => new PermissionDecision(PermissionVerdict.Allow),
                 PermissionAction.AlwaysAllow => ApplyAlwaysAllow(choice.Pattern ?? tool_specifier, choice.Scope),
                 PermissionAction.Deny => new PermissionDecision(PermissionVerdict.Deny, "Denied by user."),
                 _ => new PermissionDecision(PermissionVerdict.Deny, "Denied by user."),
@@ -98,7 +98,7 @@ public sealed class TuiToolContext : IToolContext
     }
 
     /// <summary>
-    /// Updates the session set, the pattern list and the evaluator. Project or Global scope also
+    /// Updates the session set, the pattern list and the evaluator. Project or User scope also
     /// writes to config. A failed write is only reported through progress, and the rule still holds
     /// for the session.
     /// </summary>
@@ -108,13 +108,13 @@ public sealed class TuiToolContext : IToolContext
         _session_patterns.Add(pattern);
         _permission_evaluator.AddAllowRule(pattern);
 
-        if (scope == PersistenceScope.Project || scope == PersistenceScope.Global)
+        if (scope == PersistenceScope.Project || scope == PersistenceScope.User)
         {
             try
             {
                 var allow_scope = scope == PersistenceScope.Project
                     ? ConfigWriter.AllowScope.Project
-                    : ConfigWriter.AllowScope.Global;
+                    : ConfigWriter.AllowScope.User;
                 ConfigWriter.AppendAllowRule(allow_scope, _working_directory, pattern);
             }
             catch (Exception ex)

@@ -21,5 +21,11 @@ public enum VoiceActivity
     Synthesizing,
 
     /// <summary>Outputting TTS audio.</summary>
-    Speaking
+    Speaking,
+
+    /// <summary>
+    /// Speech held by the daemon while a modal has the user's attention; Esc stops it like
+    /// Speaking.
+    /// </summary>
+    PausedForModal
 }

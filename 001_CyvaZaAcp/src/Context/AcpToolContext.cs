@@ -228,8 +228,7 @@ public sealed class AcpToolContext : IToolContext, ISessionAware, ITrackingToolC
         _server.EnqueueNotification(new SessionUpdateParams(
             SessionId: _session_id,
             Update: new AgentMessageChunkUpdate(
-                Content: new TextContentBlock(message),
-                Annotations: null)));
+                Content: new TextContentBlock(message))));
     }
 
     /// <summary>

@@ -6,8 +6,11 @@ namespace CyvaZa.Acp.Protocol;
 
 // Discriminated union for session/update notification payloads. The JSON shape is pinned
 // via a custom converter.
+// The kind is ignored by the serializer because the converter writes it as "sessionUpdate"; a
+// concrete update serialized without the converter (the toolCall of session/request_permission)
+// must not carry it under its C# name.
 [JsonConverter(typeof(SessionUpdateJsonConverter))]
-public abstract record SessionUpdate(string SessionUpdateKind);
+public abstract record SessionUpdate([property: JsonIgnore] string SessionUpdateKind);
 
 // agent_message_chunk: a streamed chunk of assistant text/content.
 public sealed record AgentMessageChunkUpdate(

@@ -58,8 +58,8 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     public const string EnvVarAuthMethodId = "env-var-keys";
 
     // ──── JSON-RPC error codes ────
-    private const int JsonRpcInvalidRequest = (int)StreamJsonRpc.JsonRpcErrorCode.InvalidRequest;
-    private const int JsonRpcInvalidParams = (int)StreamJsonRpc.JsonRpcErrorCode.InvalidParams;
+    private const int JsonRpcInvalidRequest = (int)StreamJsonRpc.Protocol.JsonRpcErrorCode.InvalidRequest;
+    private const int JsonRpcInvalidParams = (int)StreamJsonRpc.Protocol.JsonRpcErrorCode.InvalidParams;
 
     private readonly CyvaZaConfig _config;
     private readonly string _default_model;
@@ -94,6 +94,13 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     private JsonRpc? _rpc;
     private LoggingMessageHandler? _rpc_logging_handler;
     private Task? _notification_pump_task;
+    /// <summary>
+    /// Updates accepted by the channel and updates the pump has finished with. A session/prompt
+    /// reply ends the turn for the client, so it waits until the second count reaches the first:
+    /// updates that arrive after the reply would be shown outside their turn, or dropped.
+    /// </summary>
+    private long _notifications_queued;
+    private long _notifications_done;
     private CancellationTokenSource? _pump_cts;
     private readonly ILogger<AcpServer> _logger;
 
@@ -247,7 +254,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
 
         _logger.LogInformation(
             "ACP initialize: client={Name} v{Version}, requestedProtocol={Proto}",
-            init_params.ClientInfo.Name, init_params.ClientInfo.Version, init_params.ProtocolVersion);
+            init_params.ClientInfo?.Name, init_params.ClientInfo?.Version, init_params.ProtocolVersion);
 
         // Prefer the client's requested version when it falls within our supported range, otherwise clamp to our max.
         var agreedVersion = Math.Min(init_params.ProtocolVersion, ProtocolVersion);
@@ -519,7 +526,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var session_infos = page.Sessions
             .Select(r => new SessionInfo(
                 SessionId: r.Id,
-                Cwd: r.WorkingDirectory,
+                WorkingDirectory: r.WorkingDirectory,
                 Title: r.Title,
                 UpdatedAt: r.LastActiveAt.ToString("o")))
             .ToArray();
@@ -804,6 +811,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var slash_result = await TryDispatchSlashCommandAsync(session, resolved_blocks, prompt_params.MessageId, cancellation_token);
         if (slash_result is not null)
         {
+            await WaitForQueuedNotificationsAsync();
             // Round-trip any client `_meta` so per-turn correlation IDs on the request side
             // are visible in the IDE response, matching the non-slash-command path below.
             return prompt_params.Meta is not null
@@ -832,6 +840,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             "session/prompt completed for session {SessionId}, stopReason={StopReason}",
             prompt_params.SessionId, result.StopReason);
 
+        await WaitForQueuedNotificationsAsync();
         // Round-trip any client `_meta` so per-turn correlation IDs on the request side
         // are visible in the IDE response.
         return prompt_params.Meta is not null ? result with { Meta = prompt_params.Meta } : result;
@@ -1563,7 +1572,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             _logger.LogDebug("elicitation/create not implemented by IDE; AskUser falls back to empty answer");
             return null;
         }
-        catch (RemoteRpcException rex) when (rex.ErrorCode == JsonRpcErrorCode.MethodNotFound)
+        catch (RemoteRpcException rex) when (rex.ErrorCode == StreamJsonRpc.Protocol.JsonRpcErrorCode.MethodNotFound)
         {
             _logger.LogDebug("IDE returned -32601 for elicitation/create; falling back");
             return null;
@@ -1608,6 +1617,25 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             // With FullMode=DropOldest a write only fails once the channel has been completed.
             _logger.LogWarning("Dropped session/update — notification channel closed");
         }
+        else
+        {
+            Interlocked.Increment(ref _notifications_queued);
+        }
+    }
+
+    /// <summary>
+    /// Waits until the pump has sent every update queued so far, so a reply written after this
+    /// reaches the client behind them. An update dropped by DropOldest is never counted as done,
+    /// hence the time limit: the reply is then sent anyway rather than held forever.
+    /// </summary>
+    private async Task WaitForQueuedNotificationsAsync()
+    {
+        if (_notification_pump_task is not null)
+            return;
+        var queued = Interlocked.Read(ref _notifications_queued);
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (Interlocked.Read(ref _notifications_done) < queued && !_notification_pump_task.IsCompleted && DateTime.UtcNow < deadline)
+            await Task.Delay(5);
     }
 
     /// <summary>
@@ -1667,6 +1695,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
                         _logger.LogWarning(ex, "Failed to send session/update notification");
                     }
                 }
+                Interlocked.Increment(ref _notifications_done);
             }
         }
         catch (OperationCanceledException)
@@ -1734,12 +1763,12 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             agent.LoadMessages(restoredMessages);
 
         var tool_context = new AcpToolContext(
-            WorkingDirectory: working_directory,
-            CurrentPermissionMode: initial_mode,
-            PermissionEvaluator: permission_evaluator,
-            Server: this,
-            SessionId: session_record.Id,
-            RulePersister: _rule_persister);
+            working_directory: working_directory,
+            initial_mode: initial_mode,
+            permission_evaluator: permission_evaluator,
+            server: this,
+            session_id: session_record.Id,
+            rule_persister: _rule_persister);
         // A session resumed in plan mode starts with this flag already set.
         tool_context.IsPlanMode = initial_mode == PermissionMode.Plan;
 
@@ -1747,7 +1776,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var cost_tracking = CostTrackingChatClient.FindIn(primary_client);
 
         // A non-blank stored title is passed as already generated.
-        var session = new AcpSession(session_record.Id, agent, tool_context, EnqueueNotification, _session_store, _logger_factory.CreateLogger<AcpSession>(), recapService, is_session_title_generated: !string.IsNullOrWhiteSpace(session_record.Title), cost_tracking, _config.ContextWindowTokens, updateFactory: BuildConfigOptionUpdateAsync, chat_client_holder: primary_holder, chat_client_factory: _client_factory);
+        var session = new AcpSession(session_record.Id, agent, tool_context, EnqueueNotification, _session_store, _logger_factory.CreateLogger<AcpSession>(), recapService, has_existing_title: !string.IsNullOrWhiteSpace(session_record.Title), cost_tracking, _config.ContextWindowTokens, build_config_option_update: BuildConfigOptionUpdateAsync, chat_client_holder: primary_holder, client_factory: _client_factory);
         session.SetInitialModel(session_record.Model ?? _default_model);
         // The indexer replaces any session already registered under the same id, so a repeated
         // load of an open id leaves the newly built session in the map.

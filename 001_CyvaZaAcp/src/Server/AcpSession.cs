@@ -13,6 +13,7 @@ using CyvaZa.Core.Tools;
 using CyvaZa.Core.Tools.BuiltIn;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
+using ToolCallContent = CyvaZa.Acp.Protocol.ToolCallContent;
 
 namespace CyvaZa.Acp.Server;
 
@@ -231,9 +232,10 @@ public sealed class AcpSession : IAsyncDisposable
 			_logger.LogDebug(
 				"Returning session/prompt result (stopReason={StopReason}) for session {SessionId}",
 				acp_stop_reason, _session_id);
-			// Fire-and-forget so the prompt result isn't held up by title generation. The method
-			// catches its own non-cancellation failures.
-			_ = TryDeriveAndEmitTitleAsync(CancellationToken.None);
+			// Awaited so the title update is queued before the prompt result: a client may close
+			// the connection once the result arrives, and an update sent later would be lost. It
+			// runs once per session, and the method catches its own non-cancellation failures.
+			await TryDeriveAndEmitTitleAsync(CancellationToken.None);
 			return new SessionPromptResult(acp_stop_reason, usage, user_message_id);
 		}
 		catch (OperationCanceledException)
@@ -560,7 +562,7 @@ public sealed class AcpSession : IAsyncDisposable
 			Status: result.IsError ? "failed" : "completed",
 			Content: content_blocks,
 			Locations: locations,
-			StructuredOutput: result.StructuredOutput);
+			RawOutput: result.StructuredOutput);
 
 		SendUpdate(progress);
 
@@ -576,7 +578,7 @@ public sealed class AcpSession : IAsyncDisposable
 		}
 		else if (tool_name == "ExitPlanMode")
 		{
-			SetMode(PermissionMode.Build);
+			SetMode(PermissionMode.Default);
 		}
 		else if (tool_name == "TaskCreate" || tool_name == "TaskUpdate" || tool_name == "TaskList")
 		{
@@ -602,7 +604,7 @@ public sealed class AcpSession : IAsyncDisposable
 					Path: result.FilePath!,
 					OldText: result.OldText,
 					NewText: result.NewText!,
-					IsDelete: result.IsDelete ? true : null),
+					Deleted: result.IsDelete ? true : null),
 			};
 		}
 
@@ -766,11 +768,11 @@ public sealed class AcpSession : IAsyncDisposable
 	private static string MapStopReason(AgentStopReason reason) =>
 		reason switch
 		{
-			AgentStopReason.MaxOutputTokens => "max_tokens",
-			AgentStopReason.MaxTurnsExceeded => "max_turn_requests",
+			AgentStopReason.MaxTokens => "max_tokens",
+			AgentStopReason.MaxTurnRequests => "max_turn_requests",
 			AgentStopReason.Refusal => "refusal",
 			AgentStopReason.Cancelled => "cancelled",
-			AgentStopReason.Error => "refusal",
+			AgentStopReason.NoModelConfigured => "refusal",
 			_ => "end_turn",
 		};
 

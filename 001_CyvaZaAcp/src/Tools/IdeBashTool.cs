@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using CyvaZa.Acp.Client;
 using CyvaZa.Acp.Protocol;
 using CyvaZa.Acp.Server;
 using CyvaZa.Core.Tools;
@@ -69,13 +70,13 @@ public sealed class IdeBashTool : ITool
         try
         {
             create = await _server.TerminalCreateAsync(
-                sessionId: session_id,
+                session_id: session_id,
                 command: shell,
                 args: shell_args,
                 cwd: null,
                 env: null,
-                outputByteLimit: 1024 * 1024, // 1 MiB scrollback ceiling
-                cancellationToken: cancellation_token);
+                output_byte_limit: 1024 * 1024, // 1 MiB scrollback ceiling
+                cancellation_token: cancellation_token);
         }
         catch (OperationCanceledException)
         {

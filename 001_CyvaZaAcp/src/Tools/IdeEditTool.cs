@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CyvaZa.Acp.Client;
 using CyvaZa.Core.Tools;
 using Microsoft.Extensions.Logging;
 using CyvaZa.Acp.Server;

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using CyvaZa.Acp.Client;
+using CyvaZa.Acp.Protocol;
 using CyvaZa.Acp.Server;
 using CyvaZa.Core.Tools;
 using Microsoft.Extensions.Logging;
@@ -81,7 +83,7 @@ public sealed class IdeReadTool : ITool
         {
             // Only this call sees the resolved absolute path. Every fallback below gets the
             // original input and resolves the path itself.
-            FileReadResult ide = await _server.ReadTextFileAsync(session_id, file_path, ideLine, ideLimit, cancellation_token);
+            FsReadTextFileResult ide = await _server.ReadTextFileAsync(session_id, file_path, ideLine, ideLimit, cancellation_token);
 
             // Lines prefixed with their 1-based line number + a tab. The IDE
             // returns the raw content slice; we add the numbering client-side

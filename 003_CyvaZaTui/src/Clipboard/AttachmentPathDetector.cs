@@ -254,7 +254,7 @@ public static class AttachmentPathDetector
     }
 
     /// <summary>Map a file extension to a MIME type the API accepts.</summary>
-    private static bool TryGetImageMediaType(string path, out string? media_type, out bool is_heic)
+    internal static bool TryGetImageMediaType(string path, out string? media_type, out bool is_heic)
     {
         // Lower-casing lets "SHOT.PNG" match. A path with no extension gives "", which matches
         // neither list.

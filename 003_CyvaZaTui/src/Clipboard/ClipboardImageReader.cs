@@ -197,3 +197,76 @@ internal sealed class LinuxX11ClipboardImageReader(ILogger? _logger) : IClipboar
         }
     }
 }
+
+/// <summary>
+/// macOS reader. <c>osascript</c> ships with the OS and writes the clipboard's PNG flavour
+/// (<c>«class PNGf»</c>) into a temp file; AppleScript cannot write raw bytes to stdout.
+/// </summary>
+internal sealed class MacosClipboardImageReader(ILogger? _logger) : IClipboardImageReader
+{
+    public Task<ClipboardImage?> TryReadImageAsync(CancellationToken cancellation_token) =>
+        TempFileClipboardTool.ReadPngAsync("osascript", path =>
+        [
+            "-e", $"set f to open for access POSIX file \"{path}\" with write permission",
+            "-e", "write (the clipboard as «class PNGf») to f",
+            "-e", "close access f",
+        ], _logger, cancellation_token);
+}
+
+/// <summary>
+/// Windows reader. Windows PowerShell's <c>Get-Clipboard -Format Image</c> yields a bitmap,
+/// which is saved as PNG into a temp file.
+/// </summary>
+internal sealed class WindowsClipboardImageReader(ILogger? _logger) : IClipboardImageReader
+{
+    public Task<ClipboardImage?> TryReadImageAsync(CancellationToken cancellation_token) =>
+        TempFileClipboardTool.ReadPngAsync("powershell", path =>
+        [
+            "-NoProfile", "-NonInteractive", "-Command",
+            "Add-Type -AssemblyName System.Drawing; $img = Get-Clipboard -Format Image; "
+                + $"if ($null -eq $img) {{ exit 1 }}; $img.Save('{path.Replace("'", "''")}', [System.Drawing.Imaging.ImageFormat]::Png)",
+        ], _logger, cancellation_token);
+}
+
+/// <summary>
+/// Shared run for tools that can only save the clipboard image to a file: the same 5-second cap,
+/// "no image" on a non-zero exit or empty file, and missing-tool handling as the Linux readers.
+/// </summary>
+internal static class TempFileClipboardTool
+{
+    public static async Task<ClipboardImage?> ReadPngAsync(
+        string tool, Func<string, string[]> arguments_for_path, ILogger? logger, CancellationToken cancellation_token)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"cyvaza-clip-{Guid.NewGuid():N}.png");
+        try
+        {
+            using var timeout_cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            using var linked_cts = CancellationTokenSource.CreateLinkedTokenSource(cancellation_token, timeout_cts.Token);
+            var result = await Cli.Wrap(tool)
+                .WithArguments(arguments_for_path(path))
+                .WithValidation(CommandResultValidation.None)
+                .ExecuteAsync(linked_cts.Token);
+
+            if (result.ExitCode != 0 || !File.Exists(path) || new FileInfo(path).Length == 0)
+            {
+                logger?.LogDebug("{Tool} returned exit={Exit} — no image on clipboard.", tool, result.ExitCode);
+                return null;
+            }
+            return new ClipboardImage(await File.ReadAllBytesAsync(path, cancellation_token), "image/png");
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            logger?.LogInformation("{Tool} not found on PATH; clipboard image paste is unavailable.", tool);
+            return null;
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            logger?.LogWarning(e, "{Tool} invocation failed", tool);
+            return null;
+        }
+        finally
+        {
+            try { File.Delete(path); } catch { /* temp file cleanup is best-effort */ }
+        }
+    }
+}

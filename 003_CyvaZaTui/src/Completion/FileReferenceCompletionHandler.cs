@@ -35,7 +35,7 @@ public sealed class FileReferenceCompletionHandler
 
         return new CompletionResult(
             IsActive: true,
-            Candidates: matches,
+            Items: matches,
             ReplaceStart: at_index,
             ReplaceLength: caret_position - at_index);
     }

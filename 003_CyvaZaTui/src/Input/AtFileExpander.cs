@@ -140,9 +140,9 @@ public static class AtFileExpander
         // GetFullPath normalizes the combined path, e.g. "a/../b.png" becomes an absolute path to
         // b.png.
         attachments.Add(new DetectedAttachment(
-            AbsolutePath: Path.GetFullPath(abs),
+            ResolvedPath: Path.GetFullPath(abs),
             MediaType: media_type,
-            SourceLabel: $"@{relative_path}"));
+            OriginalToken: $"@{relative_path}"));
         placeholder = $"[image: {Path.GetFileName(abs)}]";
         return true;
     }

@@ -17,10 +17,10 @@ public sealed class SessionPicker : ITuiModal<SessionRecord>
         _inner = new PickerModal<SessionRecord>(
             title: "Resume session",
             items: sessions,
-            label_fn: FormatRow,
+            formatter: FormatRow,
             empty_message: "No sessions found.",
-            max_info_width: 60,
-            hints: "↑↓ select  Enter resume  Esc cancel");
+            max_width: 60,
+            hint: "↑↓ select  Enter resume  Esc cancel");
     }
 
     public string Title => _inner.Title;

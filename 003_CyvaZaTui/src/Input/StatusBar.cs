@@ -72,7 +72,7 @@ public sealed class StatusBar
             if (voice_segment.Length > 0) return voice_segment;
         }
 
-        if (state.IsRunning)
+        if (state.AgentIsRunning)
         {
             var elapsed = (DateTime.UtcNow - state.RunningStartedAt).TotalSeconds;
             // The verb changes every 3 seconds and wraps through the list; at 7.5 s the index is
@@ -119,10 +119,10 @@ public sealed class StatusBar
         // Each segment is rendered with its markup and visible width; we measure ahead so we can
         // do fits/doesn't-fit decisions without re-rendering.
         var segments = new List<StatusSegment>();
-        segments.Add(new StatusSegment(3, $"[bold]{Escape(state.Cost)}[/]", MarkupMeasure.VisibleLength(state.Cost)));
+        segments.Add(new StatusSegment(3, $"[bold]{Escape(state.CostText)}[/]", MarkupMeasure.VisibleLength(state.CostText)));
         segments.Add(new StatusSegment(2, $"[{ThemeColors.Markup.Dim}]{Escape(model)}[/]", MarkupMeasure.VisibleLength(model)));
-        if (state.Tokens is not null)
-            segments.Add(new StatusSegment(1, $"[{ThemeColors.Markup.Dim}]{Escape(state.Tokens)}[/]", MarkupMeasure.VisibleLength(state.Tokens)));
+        if (state.TokenText is not null)
+            segments.Add(new StatusSegment(1, $"[{ThemeColors.Markup.Dim}]{Escape(state.TokenText)}[/]", MarkupMeasure.VisibleLength(state.TokenText)));
         if (state.SessionShortId is not null)
             segments.Add(new StatusSegment(0, $"[{ThemeColors.Markup.Dim}]{Escape(state.SessionShortId)}[/]", MarkupMeasure.VisibleLength(state.SessionShortId)));
 
@@ -148,7 +148,7 @@ public sealed class StatusBar
         // The guard above always keeps the first segment, so this branch cannot run.
         if (chosen.Count == 0)
         {
-            var cost_only = MarkupMeasure.TruncateByWidth(state.Cost, Math.Max(1, budget));
+            var cost_only = MarkupMeasure.TruncateByWidth(state.CostText, Math.Max(1, budget));
             return $"[bold]{Escape(cost_only)}[/]";
         }
 
@@ -186,7 +186,7 @@ public sealed class StatusBar
         PermissionMode.Default => "[Default]",
         PermissionMode.AcceptEdits => "[AcceptEdits]",
         PermissionMode.Plan => "[Plan]",
-        PermissionMode.YoloDenySafe => "[Auto]",
+        PermissionMode.Auto => "[Auto]",
         _ => $"[{mode}]",
     };
 

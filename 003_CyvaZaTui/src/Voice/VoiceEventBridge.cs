@@ -136,7 +136,7 @@ internal sealed class VoiceEventBridge : IDisposable
             {
                 try
                 {
-                    await _tts_engine.SpeakLastResponseAsync(_agent_loop.Messages, true);
+                    await _tts_engine.SpeakLastResponseAsync(_agent_loop.Messages, true, CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
@@ -155,7 +155,7 @@ internal sealed class VoiceEventBridge : IDisposable
                     // Nothing is spoken when there is no assistant text.
                     if (text is not null)
                     {
-                        await _voice_client.SpeakAsync(text, true);
+                        await _voice_client.SpeakAsync(text, true, CancellationToken.None);
                     }
                 }
                 catch (Exception ex)

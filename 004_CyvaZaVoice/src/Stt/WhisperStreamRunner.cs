@@ -65,7 +65,10 @@ internal sealed partial class WhisperStreamRunner : IDisposable
           "--length", "3000",
           "-l", "auto"])
         .WithValidation(CommandResultValidation.None)
-        .WithStandardOutputPipe(PipeTarget.Create(ReadOutputLoop))
+        // A synchronous delegate would run on the caller's thread and hold Start until the
+        // process exits, so the blocking reads get a thread of their own and Start returns.
+        .WithStandardOutputPipe(PipeTarget.Create((stdout, _) => Task.Factory.StartNew(
+          () => ReadOutputLoop(stdout), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)))
         .WithStandardErrorPipe(PipeTarget.ToDelegate(line =>
         {
           VoiceLog.Write("Whisper.stderr", line);

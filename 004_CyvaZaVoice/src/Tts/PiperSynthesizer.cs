@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CliWrap;
 using CyvaZa.Core.Config;
-using CyvaZa.Core.Exceptions;
 
 namespace CyvaZa.Voice.Tts;
 

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaZa.Core.Config;
-using CyvaZa.Core.Exceptions;
 
 namespace CyvaZa.Voice.Tts;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using CyvaZa.Core.Config;
-using CyvaZa.Core.Exceptions;
 using CyvaZa.Core.Providers;
 using Microsoft.Extensions.AI;
 
@@ -66,7 +65,9 @@ public sealed class TtsEngine : IDisposable
                 normalized = await _normalizer.NormalizeForManualAsync(text, playback_token);
             }
 
-            _state.SetActivity(VoiceActivity.Synthesizing);
+            // piper and play run together through a pipe, so sound starts with the first audio:
+            // the whole call counts as Speaking, which is what lets Esc stop it.
+            _state.SetActivity(VoiceActivity.Speaking);
 
             await _synthesizer.SynthesizeAndPlayAsync(
                 normalized, _config.TtsVoice, _config.TtsSampleRate, playback_token);

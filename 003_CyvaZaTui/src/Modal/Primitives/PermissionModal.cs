@@ -78,7 +78,7 @@ public sealed class PermissionModal : ITuiModal<PermissionChoice>
                         // First pattern is "Allow this once".
                         sink.ClearEphemeral();
                         PrintOutcome(sink, pattern, ThemeColors.Markup.ToolSuccess);
-                        return new PermissionChoice(PermissionAction.Allow);
+                        return new PermissionChoice(PermissionAction.AllowOnce);
                     }
 
                     // The prefix match is case-insensitive, so any row beginning with "Deny"
@@ -129,7 +129,7 @@ public sealed class PermissionModal : ITuiModal<PermissionChoice>
                         ThemeColors.Markup.ToolSuccess);
                     // Persist carries both the rule and the chosen scope; the other outcomes carry
                     // only the action.
-                    return new PermissionChoice(PermissionAction.Persist, rule, scope);
+                    return new PermissionChoice(PermissionAction.AlwaysAllow, rule, scope);
                 }
                 case ConsoleKey.Escape:
                 // Ctrl+C is matched through the modifier mask, so a plain "c" falls through and is
@@ -173,12 +173,12 @@ public sealed class PermissionModal : ITuiModal<PermissionChoice>
     }
 
     /// <summary>
-    /// Any scope other than Project or Global, including Session, is described as "this session".
+    /// Any scope other than Project or User, including Session, is described as "this session".
     /// </summary>
     private static string DescribeScope(PersistenceScope scope) => scope switch
     {
         PersistenceScope.Project => "this project",
-        PersistenceScope.Global => "everywhere",
+        PersistenceScope.User => "everywhere",
         _ => "this session",
     };
 

@@ -60,7 +60,7 @@ public sealed class PickerModal<T> : ITuiModal<T>
                 {
                     new Markup($"[{ThemeColors.Markup.Dim}]{MarkupEscape.For(_empty_message)}[/]"),
                 },
-                hint: "Press any key");
+                hint_text: "Press any key");
             sink.WriteEphemeral(ModalChrome.BuildPanel(_title, body));
             // Cancellation or a closed channel ends the wait as though a key had been pressed.
             try { _ = await keys.ReadAsync(ct).ConfigureAwait(false); }

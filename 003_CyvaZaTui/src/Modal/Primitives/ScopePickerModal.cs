@@ -26,7 +26,7 @@ public sealed class ScopePickerModal : ITuiModal<PersistenceScope>
     {
         (PersistenceScope.Session, "This session only", "discarded when you exit"),
         (PersistenceScope.Project, "This project", "saved to .cyvaza/config.local.json"),
-        (PersistenceScope.Global, "Everywhere", "saved to ~/.cyvaza/config.json"),
+        (PersistenceScope.User, "Everywhere", "saved to ~/.cyvaza/config.json"),
     };
 
     private readonly string _pattern;

@@ -1,0 +1,194 @@
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using CyvaZa.Acp.Protocol;
+using CyvaZa.Acp.Server;
+using CyvaZa.Core.Config;
+using CyvaZa.Core.Providers;
+using Microsoft.Extensions.AI;
+using Microsoft.Extensions.Logging.Abstractions;
+using Nerdbank.Streams;
+using StreamJsonRpc;
+
+namespace CyvaZa.Tests.Acp;
+
+/// <summary>
+/// A2 through the server's stream entry: the test plays the IDE on one end of a duplex pipe.
+/// </summary>
+public sealed class AcpServerStreamTests : IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("cyvaza-acp-home").FullName;
+    private readonly string _work = Directory.CreateTempSubdirectory("cyvaza-acp-work").FullName;
+    private readonly string? _old_home = Environment.GetEnvironmentVariable("HOME");
+
+    public AcpServerStreamTests() => Environment.SetEnvironmentVariable("HOME", _home);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _old_home);
+        try { Directory.Delete(_home, true); Directory.Delete(_work, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task Prompt_reply_comes_after_the_turns_message_chunks_and_title()
+    {
+        var (client_stream, server_stream) = FullDuplexStream.CreatePair();
+        var config = new CyvaZaConfig { DefaultModel = "fake/model" };
+        await using var server = new AcpServer(config, new FakeFactory(), NullLoggerFactory.Instance, _work);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        // Slow writes let updates pile up in the queue, where a reply could overtake them.
+        var run = server.RunAsync(server_stream, new SlowWriteStream(server_stream), cts.Token);
+
+        var reader = new StreamReader(client_stream);
+        var writer = new StreamWriter(client_stream) { AutoFlush = true, NewLine = "\n" };
+        var frames = new List<JsonElement>();
+
+        // Sends a request and collects every frame up to and including its reply.
+        async Task<JsonElement> Call(int id, string method, object call_params)
+        {
+            await writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = call_params }));
+            while (true)
+            {
+                var line = await reader.ReadLineAsync(cts.Token) ?? throw new EndOfStreamException();
+                var frame = JsonDocument.Parse(line).RootElement.Clone();
+                frames.Add(frame);
+                if (frame.TryGetProperty("id", out var frame_id) && frame_id.ValueKind == JsonValueKind.Number
+                    && frame_id.GetInt32() == id && !frame.TryGetProperty("method", out _))
+                    return frame;
+            }
+        }
+
+        var init = await Call(1, "initialize", new { protocolVersion = 1, clientCapabilities = new { } });
+        Assert.Equal(1, init.GetProperty("result").GetProperty("protocolVersion").GetInt32());
+        var session_id = (await Call(2, "session/new", new { cwd = _work, mcpServers = Array.Empty<object>() }))
+            .GetProperty("result").GetProperty("sessionId").GetString();
+        var reply = await Call(3, "session/prompt", new { sessionId = session_id, prompt = new[] { new { type = "text", text = "hi" } } });
+        Assert.Equal("end_turn", reply.GetProperty("result").GetProperty("stopReason").GetString());
+
+        // Call stops reading at the reply, so every update collected here arrived before it.
+        var updates = frames
+            .Where(f => f.TryGetProperty("method", out var m) && m.GetString() == "session/update")
+            .Select(f => f.GetProperty("params").GetProperty("update"))
+            .ToList();
+        var text = string.Concat(updates
+            .Where(u => u.GetProperty("sessionUpdate").GetString() == "agent_message_chunk")
+            .Select(u => u.GetProperty("content").GetProperty("text").GetString()));
+        Assert.Equal("Hello, world", text);
+        Assert.Contains(updates, u => u.GetProperty("sessionUpdate").GetString() == "session_info_update"
+            && u.TryGetProperty("title", out var title) && title.GetString() == "Greeting");
+
+        cts.Cancel();
+        await run;
+    }
+
+    private sealed class SlowWriteStream(Stream inner) : Stream
+    {
+        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            await Task.Delay(100, cancellationToken);
+            await inner.WriteAsync(buffer, cancellationToken);
+        }
+
+        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            => WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+        public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count, default).GetAwaiter().GetResult();
+        public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
+        public override void Flush() => inner.Flush();
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+    }
+
+    private sealed class FakeFactory : IChatClientFactory
+    {
+        public IChatClient Create(string model_id) => new FakeChatClient();
+        public void DisposeClient(IChatClient client) => client.Dispose();
+    }
+
+    /// <summary>Streams "Hello, world" in pieces; a non-streaming call (the title) answers "Greeting".</summary>
+    private sealed class FakeChatClient : IChatClient
+    {
+        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "Greeting")));
+
+        public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            foreach (var part in new[] { "Hello", ", ", "world" })
+            {
+                await Task.Delay(30, cancellationToken);
+                yield return new ChatResponseUpdate(ChatRole.Assistant, part);
+            }
+        }
+
+        public object? GetService(Type serviceType, object? serviceKey = null) => null;
+        public void Dispose() { }
+    }
+}
+
+/// <summary>
+/// Shapes a client parses; the options are the server's: its formatter's, nulls left out.
+/// </summary>
+public sealed class AcpWireShapeTests
+{
+    private static readonly JsonSerializerOptions Options = CreateOptions();
+
+    private static JsonSerializerOptions CreateOptions()
+    {
+        var options = new SystemTextJsonFormatter().JsonSerializerOptions;
+        options.DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull;
+        return options;
+    }
+
+    [Fact]
+    public void Permission_outcomes_round_trip_tagged_by_outcome()
+    {
+        const string selected = """{"outcome":{"outcome":"selected","optionId":"allow_always"}}""";
+        Assert.Equal(selected, JsonSerializer.Serialize(new RequestPermissionResult(new SelectedPermissionOutcome("allow_always")), Options));
+        var read = JsonSerializer.Deserialize<RequestPermissionResult>(selected, Options)!;
+        Assert.Equal("allow_always", Assert.IsType<SelectedPermissionOutcome>(read.Outcome).OptionId);
+
+        const string cancelled = """{"outcome":{"outcome":"cancelled"}}""";
+        Assert.Equal(cancelled, JsonSerializer.Serialize(new RequestPermissionResult(new CancelledPermissionOutcome()), Options));
+        Assert.IsType<CancelledPermissionOutcome>(JsonSerializer.Deserialize<RequestPermissionResult>(cancelled, Options)!.Outcome);
+
+        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<PermissionOutcome>("""{"outcome":"maybe"}""", Options));
+    }
+
+    [Theory]
+    [InlineData("""{"sessionUpdate":"agent_message_chunk","content":{"type":"text","text":"hi"},"messageId":"m1"}""")]
+    [InlineData("""{"sessionUpdate":"tool_call","toolCallId":"t1","title":"Write a.txt","kind":"edit","status":"pending","rawInput":{"file_path":"a.txt"}}""")]
+    [InlineData("""{"sessionUpdate":"tool_call_update","toolCallId":"t1","status":"completed","content":[{"type":"diff","path":"/w/a.txt","oldText":"a","newText":"b"}]}""")]
+    [InlineData("""{"sessionUpdate":"plan","entries":[{"content":"Write tests","priority":"high","status":"pending"}]}""")]
+    [InlineData("""{"sessionUpdate":"usage_update","used":10,"size":100,"cost":{"amount":0.5,"currency":"USD"}}""")]
+    [InlineData("""{"sessionUpdate":"session_info_update","title":"T"}""")]
+    public void Session_updates_round_trip_in_the_client_shape(string update_json)
+    {
+        var wire = $$"""{"sessionId":"s1","update":{{update_json}}}""";
+        var read = JsonSerializer.Deserialize<SessionUpdateParams>(wire, Options)!;
+        Assert.Equal("s1", read.SessionId);
+        Assert.Equal(wire, JsonSerializer.Serialize(read, Options));
+    }
+
+    [Fact]
+    public void Agent_requests_and_client_replies_use_acp_field_names()
+    {
+        var request = new RequestPermissionParams("s1",
+            new ToolCallStartUpdate("t1", "Bash", "execute", "pending"),
+            [new PermissionOption("allow_once", "Allow once", PermissionOptionKinds.AllowOnce)]);
+        Assert.Equal(
+            """{"sessionId":"s1","toolCall":{"toolCallId":"t1","title":"Bash","kind":"execute","status":"pending"},"options":[{"optionId":"allow_once","name":"Allow once","kind":"allow_once"}]}""",
+            JsonSerializer.Serialize(request, Options));
+
+        var exit = JsonSerializer.Deserialize<TerminalWaitForExitResult>("""{"exitCode":3,"signal":null}""", Options)!;
+        Assert.Equal(3, exit.ExitCode);
+        Assert.Null(exit.Signal);
+        Assert.Equal(
+            """{"sessionId":"s1","command":"bash","args":["-lc","ls"],"cwd":"/w","outputByteLimit":10}""",
+            JsonSerializer.Serialize(new TerminalCreateParams("s1", "bash", ["-lc", "ls"], null, "/w", 10), Options));
+    }
+}
