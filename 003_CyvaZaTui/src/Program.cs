@@ -36,8 +36,7 @@ internal static class Program
         {
             try
             {
-                await VoiceSetup.RunAsync(Console.Out, cancellation.Token);
-                return 0;
+                return await VoiceSetup.RunAsync(Console.Out, cancellation.Token) ? 0 : 1;
             }
             catch (Exception ex)
             {
@@ -132,10 +131,7 @@ internal static class Program
         var system_prompt = SystemPromptBuilder.Build(working_directory, tool_registry, instructions);
 
         var permission_evaluator = new PermissionEvaluator(config.PermissionRules);
-        var tool_context = new TuiToolContext(working_directory, config.DefaultPermissionMode, permission_evaluator)
-        {
-            IsPlanMode = config.DefaultPermissionMode == PermissionMode.Plan,
-        };
+        var tool_context = new TuiToolContext(working_directory, config.DefaultPermissionMode, permission_evaluator);
 
         var session_store = new SqliteSessionStore(logger: logger_factory.CreateLogger<SqliteSessionStore>());
         var session = await session_store.CreateSessionAsync(working_directory, model, cancellation_token);
@@ -179,7 +175,15 @@ internal static class Program
                 saved_totals[tracker] = (tracker.TotalCostUsd, tracker.TotalInputTokens, tracker.TotalOutputTokens);
             }
         };
-        app.OnRecapRequested += () => recap_service.GenerateAsync(agent_loop.GetMessagesSnapshot(), CancellationToken.None);
+        // The recap is also the session's title, as in ACP: the welcome list and the /resume picker
+        // leave untitled sessions out.
+        app.OnRecapRequested += async () =>
+        {
+            var recap = await recap_service.GenerateAsync(agent_loop.GetMessagesSnapshot(), CancellationToken.None);
+            if (recap is not null)
+                await session_store.UpdateTitleAsync(app.CurrentSessionId, recap, CancellationToken.None);
+            return recap;
+        };
 
         try
         {

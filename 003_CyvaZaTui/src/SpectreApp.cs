@@ -138,7 +138,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             () => _tool_context.WorkingDirectory);
         _session_id = session_id;
         _history.SessionId = session_id;
-        _current_mode = initial_mode;
+        // Through ApplyMode so a plan-mode start also hides the mutating tools from the model.
+        ApplyMode(initial_mode);
 
         _stt_engine = stt_engine;
         _tts_engine = tts_engine;
@@ -148,6 +149,13 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         // Status is refreshed after every turn from the loop's own event, independent of this
         // class's save and recap hooks.
         _agent_loop.OnTurnComplete += _status.Refresh;
+        // EnterPlanMode and ExitPlanMode leave the switch to the surface, as AcpSession does.
+        _agent_loop.OnToolCallComplete += (_, tool_name, result) =>
+        {
+            if (result.IsError) return;
+            if (tool_name == "EnterPlanMode") ApplyMode(PermissionMode.Plan);
+            else if (tool_name == "ExitPlanMode") ApplyMode(PermissionMode.Default);
+        };
         if (_chat_client_holder is not null)
         {
             _status.WatchHolder(_chat_client_holder);
@@ -201,11 +209,15 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             return Task.CompletedTask;
         });
 
-        // /compact is declared but manual compaction is not wired.
-        _slash_actions.Register("compact", _ =>
+        // /compact runs the loop's own compaction now; the loop reports the message counts, this
+        // adds the estimated tokens before and after.
+        _slash_actions.Register("compact", async _ =>
         {
-            _renderer.WriteSystemMessage("  Manual compaction not yet wired.");
-            return Task.CompletedTask;
+            var compacted = await _agent_loop.CompactNowAsync(_agent_run.CurrentToken).ConfigureAwait(false);
+            _renderer.WriteSystemMessage(compacted is { } c
+                ? $"  Context: ~{c.TokensBefore:N0} → ~{c.TokensAfter:N0} tokens."
+                : "  Nothing to compact: no model configured.");
+            _status.Refresh();
         });
 
         _slash_actions.Register("context", _ =>
@@ -641,17 +653,17 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                         _voice_client.StopSpeaking();
                     else
                     {
-                        _voice_client.ForceStop();
+                        _voice_client.CancelListening();
                         _editor.Clear();
                     }
                     break;
                 }
                 // Same intent for the legacy STT path: stop the
                 // listen cycle early. Clear the editor too — orphaned
-                // dictation text would be a surprise.
-                if (_stt_engine is not null && _voice_state?.Activity is not null and not VoiceActivity.Idle)
+                // dictation text would be a surprise. While speaking, the branch below stops playback.
+                if (_stt_engine is not null && _voice_state?.Activity is not null and not VoiceActivity.Idle and not VoiceActivity.Speaking)
                 {
-                    _stt_engine.ForceStop();
+                    _stt_engine.Cancel();
                     _editor.Clear();
                     break;
                 }
@@ -728,15 +740,17 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                         catch (Exception ex) { VoiceLog.Write(nameof(SpectreApp), $"Start error: {ex}"); _state.VoiceErrorMessage = $"  Voice: {ex.Message}"; Interlocked.Exchange(ref _state.RefreshRequestedFlag, 1); }
                     });
                 }
-                else
+                // Only a recording is stopped: while the answer is spoken or the text normalised
+                // there is nothing to stop, and a stop would hand back the last dictation again.
+                else if (_voice_state?.Activity == VoiceActivity.Recording)
                 {
-                    VoiceLog.Write(nameof(SpectreApp), $"Force-stopping from state {_voice_state?.Activity}...");
+                    VoiceLog.Write(nameof(SpectreApp), $"Stopping from state {_voice_state?.Activity}...");
                     // Run in the background so a slow stop doesn't stall
                     // the input loop.
-                    Task.Run(() =>
+                    Task.Run(async () =>
                     {
-                        try { _stt_engine.ForceStop(); }
-                        catch (Exception ex) { VoiceLog.Write(nameof(SpectreApp), $"ForceStop error: {ex}"); _state.VoiceErrorMessage = $"  Voice: {ex.Message}"; Interlocked.Exchange(ref _state.RefreshRequestedFlag, 1); }
+                        try { await _stt_engine.StopAndNormalizeAsync(); }
+                        catch (Exception ex) { VoiceLog.Write(nameof(SpectreApp), $"Stop error: {ex}"); _state.VoiceErrorMessage = $"  Voice: {ex.Message}"; Interlocked.Exchange(ref _state.RefreshRequestedFlag, 1); }
                     });
                 }
                 break;
@@ -874,8 +888,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         if (!input.AlreadyRendered)
             _renderer.WriteUserMessage(input.Text);
 
-        // Vision-capable models get images attached inline.
-        bool vision = ModelCapabilities.ModelSupportsVision(_model);
+        // Vision-capable models get images attached inline. The holder's model info carries the
+        // config's SupportsVision; ModelCapabilities fills in when it says nothing.
+        bool vision = ModelInfoResolver.Resolve(_model, _chat_client_holder?.CurrentModelInfo).SupportsVision == true;
 
         // First pass: extract absolute image-path mentions (drag-into-terminal case).
         AttachmentExtraction extracted = AttachmentPathDetector.ExtractAndStrip(input.Text, _tool_context.WorkingDirectory);
@@ -1093,6 +1108,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
         if (result.Message is not null)
             _renderer.WriteSystemMessage(result.Message);
+        // The input loop redraws only on keys or while a modal is open, so the status bar would
+        // keep showing the old model, mode or modal title until the next key.
+        Interlocked.Exchange(ref _state.RefreshRequestedFlag, 1);
     }
 
     /// <summary>
@@ -1116,6 +1134,12 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
         try
         {
+            // /sessions and the status bar show 8 characters of an id, so an id that names no
+            // session whole is taken as the start of one of this folder's sessions.
+            SessionRecord? record = await _session_store.GetSessionAsync(session_id, CancellationToken.None).ConfigureAwait(false)
+                ?? (await _session_store.ListSessionsAsync(_tool_context.WorkingDirectory, CancellationToken.None).ConfigureAwait(false))
+                    .FirstOrDefault(s => s.Id.StartsWith(session_id, StringComparison.Ordinal));
+            session_id = record?.Id ?? session_id;
             IReadOnlyList<ChatMessage> messages = await _session_store.LoadMessagesAsync(session_id, CancellationToken.None).ConfigureAwait(false);
 
             // An empty session is refused before anything changes, so the current conversation and
@@ -1136,6 +1160,10 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
             _renderer.Clear();
             _renderer.WriteSessionHistory(messages);
+
+            // The session's model comes back with it; the config default is left as it is.
+            if (record is { Model.Length: > 0 } && !string.Equals(record.Model, _model, StringComparison.Ordinal))
+                await ApplyModelSwitchAsync(record.Model, persist_default: false).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1176,14 +1204,24 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         {
             try
             {
-                IReadOnlyList<ModelInfo> catalog = await _model_catalog.ListModelsAsync(ct).ConfigureAwait(false);
-                items.AddRange(catalog);
+                // A failed listing is null by the catalog's contract and adds nothing.
+                IReadOnlyList<ModelInfo>? catalog = await _model_catalog.ListModelsAsync(ct).ConfigureAwait(false);
+                items.AddRange(catalog ?? []);
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex)
             {
                 _renderer.WriteErrorMessage($"  Failed to list models: {ex.Message}");
             }
+        }
+
+        // What /models saved (added, edited, toggled) is read back from the config files and laid
+        // over the listed entries, so the lists show each model as it was saved.
+        foreach (ModelInfo configured in ConfigLoader.Load(_tool_context.WorkingDirectory).Models)
+        {
+            int index = items.FindIndex(m => string.Equals(m.Id, configured.Id, StringComparison.OrdinalIgnoreCase));
+            if (index >= 0) items[index] = ModelInfoResolver.Merge(configured, items[index]);
+            else items.Add(configured);
         }
 
         // The fallback list is only used when the catalog gave nothing, whether because it is
@@ -1227,6 +1265,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                     + (eff.SupportsToolCalls == true ? "F" : "");
         string caps_str = caps.Length > 0 ? $" [{caps}]" : "";
         string mark = string.Equals(m.Id, _model, StringComparison.OrdinalIgnoreCase) ? "  (current)" : "";
+        if (!m.IsEnabled) mark += "  (disabled)";
         return $"{m.Id}  {context}{caps_str}{mark}";
     }
 
@@ -1246,7 +1285,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
         // The list is copied so the sentinel can be added without changing what GetModelListAsync
         // returned.
-        List<ModelInfo> items = [.. await GetModelListAsync(token).ConfigureAwait(false)];
+        // Models disabled in /models are left out of the picker.
+        List<ModelInfo> items = [.. (await GetModelListAsync(token).ConfigureAwait(false)).Where(m => m.IsEnabled)];
         items.Add(s_custom_model_sentinel);
         PickerModal<ModelInfo> modal = new PickerModal<ModelInfo>(
             title: "Switch model",
@@ -1340,7 +1380,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                 _renderer.WriteSystemMessage("  Refreshing model catalog…");
                 try
                 {
-                    IReadOnlyList<ModelInfo> fresh = await _model_catalog.ListModelsAsync(token).ConfigureAwait(false);
+                    IReadOnlyList<ModelInfo> fresh = await _model_catalog.ListModelsAsync(token).ConfigureAwait(false)
+                        ?? throw new InvalidOperationException("the providers gave no model list.");
                     await UserConfigWriter.SyncModelsFromCatalogAsync(fresh, token).ConfigureAwait(false);
                     _renderer.WriteSystemMessage($"  Synced {fresh.Count} models to config.");
                 }
@@ -1506,9 +1547,11 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         while (true)
         {
             // A blank or whitespace-only answer is treated as Esc and returns null. Any other bad
-            // input loops back to the same prompt instead of returning.
-            string raw = await HandleAskUserAsync("Enter model id (provider/model). Esc to cancel.", cancellation_token).ConfigureAwait(false);
-            string chosen = raw.Trim();
+            // input loops back to the same prompt instead of returning. A text modal, since the
+            // editor-backed ask prompt only ends through a run's cancellation, which is absent here.
+            string? raw = await _modal_coordinator.RunAsync(_sink!,
+                new TextInputModal("Custom model", "Enter model id (provider/model). Esc to cancel."), cancellation_token).ConfigureAwait(false);
+            string chosen = raw?.Trim() ?? "";
             if (string.IsNullOrEmpty(chosen))
                 return null;
 
@@ -1554,7 +1597,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     /// swap it into the holder, and update the session row + status
     /// snapshot. Refused while the agent is running.
     /// </summary>
-    private async Task ApplyModelSwitchAsync(string chosen)
+    private async Task ApplyModelSwitchAsync(string chosen, bool persist_default = true)
     {
         if (_chat_client_holder is null || _client_factory is null)
             return;
@@ -1571,7 +1614,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         {
             // The config write happens first. If building the client then fails, the new default
             // is still saved and the message below tells the user a restart is needed.
-            await UserConfigWriter.SetDefaultModelAsync(chosen, CancellationToken.None).ConfigureAwait(false);
+            if (persist_default)
+                await UserConfigWriter.SetDefaultModelAsync(chosen, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1600,8 +1644,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         {
             try
             {
-                IReadOnlyList<ModelInfo> catalog = await _model_catalog.ListModelsAsync(CancellationToken.None).ConfigureAwait(false);
-                cached = catalog.FirstOrDefault(m => string.Equals(m.Id, chosen, StringComparison.OrdinalIgnoreCase));
+                IReadOnlyList<ModelInfo>? catalog = await _model_catalog.ListModelsAsync(CancellationToken.None).ConfigureAwait(false);
+                cached = catalog?.FirstOrDefault(m => string.Equals(m.Id, chosen, StringComparison.OrdinalIgnoreCase));
             }
             catch { /* catalog lookup is best-effort; resolver falls back to static table */ }
         }
@@ -1943,8 +1987,10 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             // The fetch gets its own 10-second limit on top of the caller's token. The HttpClient
             // timeout gives the same bound.
             timeout_cts.CancelAfter(TimeSpan.FromSeconds(10));
-            IReadOnlyList<ModelInfo> models = await fetcher.FetchModelsAsync(provider, timeout_cts.Token).ConfigureAwait(false);
-            var msg = new MessageModal("Connection test", $"Connected to {provider.Name}. Found {models.Count} model(s).", "Press any key to dismiss");
+            IReadOnlyList<ModelInfo>? models = await fetcher.FetchModelsAsync(provider, timeout_cts.Token).ConfigureAwait(false);
+            var msg = new MessageModal("Connection test", models is null
+                ? $"Failed: {provider.Name} gave no model list."
+                : $"Connected to {provider.Name}. Found {models.Count} model(s).", "Press any key to dismiss");
             await _modal_coordinator.RunAsync(_sink!, msg, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
@@ -1979,8 +2025,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         if (_model_catalog is not ProviderModelCatalog catalog || _config is null)
             return;
 
-        // The HttpClient is disposed when this method returns.
-        using var http = new HttpClient();
+        // The new fetchers keep the HttpClient, so they get the run's shared one, never disposed.
+        var http = Program.CatalogHttp;
         var new_fetchers = new List<IProviderModelFetcher>();
         foreach (KeyValuePair<string, ProviderConfig> kvp in _config.Providers)
         {
@@ -2180,17 +2226,20 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     /// <summary>
     /// Single source of truth for mode: writes <c>_current_mode</c> AND
     /// pushes it through to <c>_agent_loop.CurrentPermissionMode</c> +
-    /// <c>IsPlanMode</c>. Both <c>CyclePermissionMode</c> (Shift+Tab)
+    /// <c>IsPlanMode</c>, and to the TUI tool context, whose copy the permission checks read.
+    /// Both <c>CyclePermissionMode</c> (Shift+Tab)
     /// and the slash-command <c>result.NewMode</c> path route through
     /// here so they can't drift apart.
     /// </summary>
-    private void ApplyMode(PermissionMode mode)
+    internal void ApplyMode(PermissionMode mode)
     {
         _current_mode = mode;
         _agent_loop.CurrentPermissionMode = mode;
         // Plan mode is held both as the mode and as a separate flag on the loop. Setting them
         // together here keeps them from disagreeing.
         _agent_loop.IsPlanMode = mode == PermissionMode.Plan;
+        if (_tool_context is TuiToolContext tui_context)
+            (tui_context.CurrentPermissionMode, tui_context.IsPlanMode) = (mode, _agent_loop.IsPlanMode);
     }
 
     /// <summary>

@@ -1630,7 +1630,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     /// </summary>
     private async Task WaitForQueuedNotificationsAsync()
     {
-        if (_notification_pump_task is not null)
+        if (_notification_pump_task is null)
             return;
         var queued = Interlocked.Read(ref _notifications_queued);
         var deadline = DateTime.UtcNow.AddSeconds(5);

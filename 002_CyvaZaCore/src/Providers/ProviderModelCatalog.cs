@@ -114,7 +114,8 @@ public sealed class ProviderModelCatalog : IProviderModelCatalog
         }
 
         try {
-            return await fetcher.FetchModelsAsync(config, ct).ConfigureAwait(false);
+            // A fetcher's null (failure, by its contract) contributes nothing, like a throw.
+            return await fetcher.FetchModelsAsync(config, ct).ConfigureAwait(false) ?? [];
         } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
             throw;
         } catch (Exception ex) {

@@ -5,7 +5,7 @@ namespace CyvaZa.Core.SubAgents;
 
 /// <summary>
 /// Loads custom agent definitions from markdown files with YAML frontmatter.
-/// Searches both user-level (~/.telmevex/agents/) and project-level (.telmevex/agents/).
+/// Searches both user-level (~/.cyvaza/agents/) and project-level (.cyvaza/agents/).
 /// </summary>
 public static class CustomAgentLoader
 {
@@ -14,8 +14,9 @@ public static class CustomAgentLoader
     /// </summary>
     public static IReadOnlyList<SubAgentDefinition> LoadAll(string working_directory, ILogger? logger = null)
     {
-        // User agents are added before project agents, and same-named definitions are both kept;
-        // lookup order elsewhere decides which wins.
+        // User agents are added before project agents, and a later definition replaces an earlier
+        // one of the same name (ignoring case), since the callers key them by name and a duplicate
+        // key would throw.
         var agents = new List<SubAgentDefinition>();
         var dirs = new[] { ConfigPaths.UserAgentsDir, ConfigPaths.AgentsDir(working_directory) };
 
@@ -28,7 +29,10 @@ public static class CustomAgentLoader
             {
                 var definition = ParseAgentFile(file, logger);
                 if (definition is not null)
+                {
+                    agents.RemoveAll(a => string.Equals(a.Name, definition.Name, StringComparison.OrdinalIgnoreCase));
                     agents.Add(definition);
+                }
             }
         }
 

@@ -31,7 +31,7 @@ public sealed class ToolRegistry
             new WebSearchTool(),
             new ApplyPatchTool(),
             new NotebookEditTool(),
-            new AgentTool(sub_agent_runner, model, custom_agents),
+            new AgentTool(sub_agent_runner, model, custom_agents, chat_client_holder),
             new AskUserQuestionTool(),
             new EnterPlanModeTool(),
             new ExitPlanModeTool(),

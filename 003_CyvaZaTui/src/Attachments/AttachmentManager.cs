@@ -216,7 +216,7 @@ public sealed class AttachmentManager
 
     private void ReportQueued(string name)
     {
-        string warning = ModelCapabilities.ModelSupportsVision(_model)
+        string warning = ModelInfoResolver.Resolve(_model, _watched_holder?.CurrentModelInfo).SupportsVision == true
             ? ""
             : $" ({(_model.Length == 0 ? "no model" : _model)} does not take images)";
         _renderer.WriteSystemMessage($"  📎 {name} attached for the next message ({PendingCount} pending){warning}.");

@@ -32,6 +32,9 @@ public sealed class FileReferenceCompletionHandler
         List<CompletionItem> matches = SearchFiles(query);
 
         if (matches.Count == 0) return CompletionResult.Inactive;
+        // A query that already names the one match is done, so Enter sends instead of accepting it
+        // again (the same rule as the slash completion).
+        if (matches.Count == 1 && matches[0].DisplayLabel == query) return CompletionResult.Inactive;
 
         return new CompletionResult(
             IsActive: true,

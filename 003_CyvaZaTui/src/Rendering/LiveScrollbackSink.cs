@@ -236,7 +236,8 @@ internal sealed class PaddedRenderable(Spectre.Console.Rendering.IRenderable inn
 	/// <summary>
 	/// Per-rune cell-width approximation. Letters and digits at or above
 	/// U+1100 that fall in an East-Asian wide / fullwidth range occupy
-	/// 2 cells; control + format characters occupy 0; everything else 1.
+	/// 2 cells; other runes from U+1100 up (emoji) take Spectre's cell width,
+	/// as the terminal does; control + format characters occupy 0; everything else 1.
 	/// </summary>
 	private static int CellWidth(string text)
 	{
@@ -246,10 +247,12 @@ internal sealed class PaddedRenderable(Spectre.Console.Rendering.IRenderable inn
 			var category = System.Text.Rune.GetUnicodeCategory(rune);
 			if (category is System.Globalization.UnicodeCategory.Control or System.Globalization.UnicodeCategory.Format)
 				continue;
-			// Only letters and digits from U+1100 up are tested for wide ranges. Wide punctuation
-			// and emoji count as one cell here.
+			// Only letters and digits from U+1100 up are tested for wide ranges. Emoji such as the
+			// status bar's 📎 are two cells wide; counted as one, the padded row wraps.
 			if (System.Text.Rune.IsLetterOrDigit(rune) && rune.Value >= 0x1100)
 				w += IsEastAsianWide(rune) ? 2 : 1;
+			else if (rune.Value >= 0x1100)
+				w += Math.Max(1, rune.ToString().GetCellWidth());
 			else
 				w++;
 		}

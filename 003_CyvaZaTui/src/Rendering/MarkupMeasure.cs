@@ -54,8 +54,8 @@ public static class MarkupMeasure
 	/// fixed-width column when its content carries style markup. Handles
 	/// surrogate pairs and multi-byte grapheme clusters via
 	/// <see cref="StringInfo.GetNextTextElementLength(string, int)"/> so each
-	/// grapheme counts as 1. Note: a single CJK / emoji codepoint counts as 1
-	/// here; East-Asian cell-width math is done during layout-time padding.
+	/// grapheme counts by its cell width: a wide CJK / emoji glyph takes the 2
+	/// cells the terminal gives it, so a padded line does not wrap.
 	/// </summary>
 	public static int VisibleLength(string markup)
 	{
@@ -122,10 +122,10 @@ public static class MarkupMeasure
 				continue;
 			}
 			// Text content — grapheme-cluster-aware so a multi-byte glyph
-			// (CJK, emoji with skin-tone / ZWJ) counts as 1 cell rather
-			// than having its surrogate halves counted separately.
+			// (CJK, emoji with skin-tone / ZWJ) counts by Spectre's cell width
+			// rather than having its surrogate halves counted separately.
 			int cluster_len = StringInfo.GetNextTextElementLength(markup, i);
-			visible++;
+			visible += Math.Max(1, markup.Substring(i, Math.Max(1, cluster_len)).GetCellWidth());
 			// This guard makes sure the loop always advances, even if no text element length is
 			// returned.
 			i += cluster_len > 0 ? cluster_len : 1;

@@ -353,9 +353,9 @@ internal sealed class WelcomeRenderer
             {
                 // Skip empty rows and compaction summaries.
                 var user_text = ExtractText(msg);
-                // Compaction summaries are stored as user messages and would otherwise appear as
-                // if the user had typed them.
-                if (string.IsNullOrEmpty(user_text) || user_text.StartsWith("[Conversation compacted"))
+                // Compaction summaries and XML-mode tool results are stored as user messages and
+                // would otherwise appear as if the user had typed them.
+                if (string.IsNullOrEmpty(user_text) || user_text.StartsWith("[Conversation compacted") || user_text.StartsWith("[Tool Results]"))
                 {
                     continue;
                 }

@@ -77,8 +77,9 @@ public sealed class VoiceDaemonClient : IDisposable
     {
         var socketPath = ConfigPaths.VoiceSocketPath;
 
-        // Check if daemon is running
-        if (!File.Exists(socketPath))
+        // Check if daemon is running; a socket file left by a dead daemon refuses the connection,
+        // and then the daemon is started too (its start removes the stale file)
+        if (!File.Exists(socketPath) || !await ConnectToSocketAsync(socketPath, ct).ConfigureAwait(false))
         {
             // Try to start the daemon
             if (!await TryStartDaemonAsync(ct).ConfigureAwait(false))
@@ -87,7 +88,8 @@ public sealed class VoiceDaemonClient : IDisposable
             }
         }
 
-        return await ConnectToSocketAsync(socketPath, ct).ConfigureAwait(false);
+        // Connected already when the running daemon answered above
+        return IsConnected || await ConnectToSocketAsync(socketPath, ct).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -21,7 +21,10 @@ public static class VoiceSetup
     const string SileroVadModel = "silero_vad.onnx";
     const string SileroVadUrl = "https://github.com/snakers4/silero-vad/raw/master/src/silero_vad/data/silero_vad.onnx";
 
-    public static async Task RunAsync(TextWriter console, CancellationToken ct)
+    /// <summary>
+    /// True when every tool and model is in place; the caller turns it into the exit code.
+    /// </summary>
+    public static async Task<bool> RunAsync(TextWriter console, CancellationToken ct)
     {
         var bin_dir = ConfigPaths.VoiceBinDir;
         var whisper_models_dir = ConfigPaths.WhisperModelsDir;
@@ -53,12 +56,13 @@ public static class VoiceSetup
         console.WriteLine();
         if (sox_ok && whisper_ok && piper_ok && model_ok && voice_ok && vad_ok)
         {
-            console.WriteLine("Voice setup complete. Use Ctrl+R to record and /speak to read responses.");
-            return;
+            console.WriteLine("Voice setup complete. Use Ctrl+Y (/voice) to dictate and Ctrl+S (/tts) to hear answers.");
+            return true;
         }
 
         console.WriteLine("Some components could not be installed. See messages above for details.");
         console.WriteLine("Re-run --setup-voice after installing missing dependencies.");
+        return false;
     }
 
     static (string os, string arch) DetectPlatform()
@@ -84,7 +88,8 @@ public static class VoiceSetup
     static async Task<bool> InstallSoxAsync(TextWriter console, string bin_dir, string os, CancellationToken ct)
     {
         var sox_name = os == "windows" ? "sox.exe" : "sox";
-        if (File.Exists(Path.Combine(bin_dir, sox_name)))
+        // A system sox (the package manager's, which the message below asks for) counts too
+        if (File.Exists(Path.Combine(bin_dir, sox_name)) || ProcessHelper.ResolveBinary("sox") != "sox")
         {
             console.WriteLine("[sox] Already installed, skipping.");
             return true;

@@ -36,17 +36,19 @@ public sealed class AcpServerStreamTests : IDisposable
         var config = new CyvaZaConfig { DefaultModel = "fake/model" };
         await using var server = new AcpServer(config, new FakeFactory(), NullLoggerFactory.Instance, _work);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        // Slow writes let updates pile up in the queue, where a reply could overtake them.
-        var run = server.RunAsync(server_stream, new SlowWriteStream(server_stream), cts.Token);
+        var run = server.RunAsync(server_stream, server_stream, cts.Token);
 
         var reader = new StreamReader(client_stream);
         var writer = new StreamWriter(client_stream) { AutoFlush = true, NewLine = "\n" };
         var frames = new List<JsonElement>();
 
-        // Sends a request and collects every frame up to and including its reply.
-        async Task<JsonElement> Call(int id, string method, object call_params)
+        // Sends a request and collects every frame up to and including its reply. Reading late
+        // lets the pipe fill, so the server's update sender stalls behind a large update while the
+        // turn ends: the later updates are then still queued when the reply is ready.
+        async Task<JsonElement> Call(int id, string method, object call_params, int read_delay_ms = 0)
         {
             await writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = call_params }));
+            await Task.Delay(read_delay_ms, cts.Token);
             while (true)
             {
                 var line = await reader.ReadLineAsync(cts.Token) ?? throw new EndOfStreamException();
@@ -62,7 +64,7 @@ public sealed class AcpServerStreamTests : IDisposable
         Assert.Equal(1, init.GetProperty("result").GetProperty("protocolVersion").GetInt32());
         var session_id = (await Call(2, "session/new", new { cwd = _work, mcpServers = Array.Empty<object>() }))
             .GetProperty("result").GetProperty("sessionId").GetString();
-        var reply = await Call(3, "session/prompt", new { sessionId = session_id, prompt = new[] { new { type = "text", text = "hi" } } });
+        var reply = await Call(3, "session/prompt", new { sessionId = session_id, prompt = new[] { new { type = "text", text = "hi" } } }, read_delay_ms: 500);
         Assert.Equal("end_turn", reply.GetProperty("result").GetProperty("stopReason").GetString());
 
         // Call stops reading at the reply, so every update collected here arrived before it.
@@ -73,35 +75,12 @@ public sealed class AcpServerStreamTests : IDisposable
         var text = string.Concat(updates
             .Where(u => u.GetProperty("sessionUpdate").GetString() == "agent_message_chunk")
             .Select(u => u.GetProperty("content").GetProperty("text").GetString()));
-        Assert.Equal("Hello, world", text);
+        Assert.Equal(string.Concat(FakeChatClient.Parts), text);
         Assert.Contains(updates, u => u.GetProperty("sessionUpdate").GetString() == "session_info_update"
             && u.TryGetProperty("title", out var title) && title.GetString() == "Greeting");
 
         cts.Cancel();
         await run;
-    }
-
-    private sealed class SlowWriteStream(Stream inner) : Stream
-    {
-        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
-        {
-            await Task.Delay(100, cancellationToken);
-            await inner.WriteAsync(buffer, cancellationToken);
-        }
-
-        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-            => WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
-        public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count, default).GetAwaiter().GetResult();
-        public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
-        public override void Flush() => inner.Flush();
-        public override bool CanRead => false;
-        public override bool CanSeek => false;
-        public override bool CanWrite => true;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
     }
 
     private sealed class FakeFactory : IChatClientFactory
@@ -110,17 +89,20 @@ public sealed class AcpServerStreamTests : IDisposable
         public void DisposeClient(IChatClient client) => client.Dispose();
     }
 
-    /// <summary>Streams "Hello, world" in pieces; a non-streaming call (the title) answers "Greeting".</summary>
+    /// <summary>Streams Parts, the last larger than the pipes hold; a non-streaming call (the title)
+    /// answers "Greeting".</summary>
     private sealed class FakeChatClient : IChatClient
     {
+        public static readonly string[] Parts = ["Hello", ", ", "world", new string('.', 300_000)];
+
         public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
             => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "Greeting")));
 
         public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
-            foreach (var part in new[] { "Hello", ", ", "world" })
+            foreach (var part in Parts)
             {
-                await Task.Delay(30, cancellationToken);
+                await Task.Delay(20, cancellationToken);
                 yield return new ChatResponseUpdate(ChatRole.Assistant, part);
             }
         }

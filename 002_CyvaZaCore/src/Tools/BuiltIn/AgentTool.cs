@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CyvaZa.Core.Providers;
 using CyvaZa.Core.SubAgents;
 
 namespace CyvaZa.Core.Tools.BuiltIn;
@@ -11,12 +12,21 @@ public sealed class AgentTool : ITool
     private SubAgentRunner _runner;
     private string _parent_model;
     private IReadOnlyDictionary<string, SubAgentDefinition>? _custom_agents;
+    /// <summary>
+    /// When given, its current model is used, so sub-agents follow a model chosen after start-up
+    /// (/model, session/set_model); _parent_model is the fallback.
+    /// </summary>
+    private IChatClientHolder? _holder;
 
-    public AgentTool(SubAgentRunner _runner, string _parent_model, IReadOnlyDictionary<string, SubAgentDefinition>? _custom_agents = null)
+    public AgentTool(SubAgentRunner _runner, string _parent_model, IReadOnlyDictionary<string, SubAgentDefinition>? _custom_agents = null, IChatClientHolder? _holder = null)
     {
         this._runner = _runner;
         this._parent_model = _parent_model;
         this._custom_agents = _custom_agents;
+        this._holder = _holder;
+        // The model can only pick a custom agent it has been told about.
+        if (_custom_agents is { Count: > 0 })
+            Descriptor = Descriptor with { Description = Descriptor.Description + " Custom types: " + string.Join("; ", _custom_agents.Values.Select(a => $"{a.Name} ({a.Description})")) + "." };
     }
 
     /// <summary>
@@ -73,7 +83,7 @@ public sealed class AgentTool : ITool
         try
         {
             context.ReportProgress($"Spawning {definition.Name} sub-agent...");
-            var result = await _runner.RunAsync(definition, prompt, context, _parent_model, cancellation_token);
+            var result = await _runner.RunAsync(definition, prompt, context, _holder?.CurrentModel ?? _parent_model, cancellation_token);
             // An empty or whitespace answer still counts as success and becomes a placeholder, so
             // the caller always gets readable text.
             if (string.IsNullOrWhiteSpace(result))

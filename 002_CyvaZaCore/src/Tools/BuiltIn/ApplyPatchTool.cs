@@ -35,12 +35,13 @@ public sealed class ApplyPatchTool : ITool
         var result = new StringBuilder();
         var success_count = 0;
         var failure_count = 0;
+        (string? OldText, string? NewText) texts = default;
 
         foreach (var file_patch in file_patches)
         {
             try
             {
-                await ApplyFilePatch(file_patch, cancellation_token);
+                texts = await ApplyFilePatch(file_patch, cancellation_token);
                 result.AppendLine(file_patch.IsDelete
                     ? $"Deleted {file_patch.FilePath}"
                     : $"Applied patch to {file_patch.FilePath} ({file_patch.Hunks.Count} hunk(s))");
@@ -55,6 +56,10 @@ public sealed class ApplyPatchTool : ITool
 
         result.AppendLine($"Result: {success_count} file(s) patched, {failure_count} failed");
 
+        // A one-file patch carries its path and texts as Edit's result does, so the change can be
+        // shown as a diff and mirrored to an editor.
+        if (file_patches.Count == 1 && failure_count == 0)
+            return new ToolResult(result.ToString().TrimEnd(), FilePath: file_patches[0].FilePath, OldText: texts.OldText, NewText: texts.NewText, IsDelete: file_patches[0].IsDelete);
         // The overall result is an error if any single file failed, even when others were patched.
         return new ToolResult(result.ToString().TrimEnd(), IsError: failure_count > 0);
     }
@@ -87,12 +92,13 @@ public sealed class ApplyPatchTool : ITool
 
     /// <summary>
     /// Splits only on '\n', so a trailing '\r' stays in each line's content. Lines before the first
-    /// "+++ " header, or after a rejected one, are ignored.
+    /// "+++ " header, or after a rejected one, are ignored. The patch's final newline is dropped
+    /// first, so it does not become an empty context line of the last hunk.
     /// </summary>
     private static List<FilePatch> ParseUnifiedDiff(string diff, string working_directory)
     {
         var file_patches = new List<FilePatch>();
-        var lines = diff.Split('\n');
+        var lines = diff.TrimEnd('\n').Split('\n');
         FilePatch? current_file_patch = null;
         Hunk? current_hunk = null;
         string? old_path = null;
@@ -102,7 +108,9 @@ public sealed class ApplyPatchTool : ITool
             var line = lines[index];
 
             // The "--- " path is kept only for a deletion; otherwise the target comes from "+++ ".
-            if (line.StartsWith("--- "))
+            // Only a "--- " line followed by "+++ " is a header, so removing a line that starts
+            // with "-- " (an SQL comment, say) stays a hunk line.
+            if (line.StartsWith("--- ") && index + 1 < lines.Length && lines[index + 1].StartsWith("+++ "))
             {
                 old_path = line[4..].Trim();
                 continue;
@@ -187,8 +195,8 @@ public sealed class ApplyPatchTool : ITool
     }
 
     /// <summary>
-    /// Missing or malformed parts fall back to start 1 and count 0. Only the starts and the line
-    /// order are used when applying; the counts are not checked.
+    /// Missing or malformed parts fall back to start 1 and count 0. Only the old start is used when
+    /// applying, as the place to look first; the counts are not checked.
     /// </summary>
     private static (int OldStart, int OldCount, int NewStart, int NewCount) ParseHunkHeader(string line)
     {
@@ -252,22 +260,28 @@ public sealed class ApplyPatchTool : ITool
     }
 
     /// <summary>
-    /// Hunks are applied by position only, and context lines are not compared with the file. A
-    /// missing file is created along with its directories and treated as empty.
+    /// Each hunk's old lines (context and removed) are looked up in the file, nearest to the
+    /// header's start first, since models often get line numbers wrong; a hunk that is not found
+    /// fails the file before anything is written. Trailing whitespace is ignored in the
+    /// comparison. A missing file is created along with its directories and treated as empty.
+    /// Returns the file's text before and after; after is null for a deleted file.
     /// </summary>
-    private static async Task ApplyFilePatch(FilePatch file_patch, CancellationToken cancellation_token)
+    private static async Task<(string? OldText, string? NewText)> ApplyFilePatch(FilePatch file_patch, CancellationToken cancellation_token)
     {
         if (file_patch.IsDelete)
         {
             if (!File.Exists(file_patch.FilePath))
                 throw new FileNotFoundException("file to delete does not exist");
+            var deleted_text = await File.ReadAllTextAsync(file_patch.FilePath, cancellation_token);
             File.Delete(file_patch.FilePath);
-            return;
+            return (deleted_text, null);
         }
 
+        string? old_text = null;
         string[] original_lines;
         if (File.Exists(file_patch.FilePath))
         {
+            old_text = await File.ReadAllTextAsync(file_patch.FilePath, cancellation_token);
             original_lines = await File.ReadAllLinesAsync(file_patch.FilePath, cancellation_token);
         }
         else
@@ -285,52 +299,25 @@ public sealed class ApplyPatchTool : ITool
 
         foreach (var hunk in file_patch.Hunks)
         {
+            var old_lines = hunk.Lines.Where(l => l.Type != HunkLineType.Add).Select(l => l.Content.TrimEnd()).ToList();
+            var new_lines = hunk.Lines.Where(l => l.Type != HunkLineType.Remove).Select(l => l.Content).ToList();
             // OldStart is 1-based. line_offset shifts later hunks by the net lines added or
-            // removed so far, so hunks must arrive in file order.
-            var target_start = Math.Max(0, hunk.OldStart - 1) + line_offset;
+            // removed so far.
+            var expected_start = Math.Max(0, hunk.OldStart - 1) + line_offset;
+            var target_start = Enumerable.Range(0, Math.Max(0, result_lines.Count - old_lines.Count + 1))
+                .Where(start => result_lines.Skip(start).Take(old_lines.Count).Select(l => l.TrimEnd()).SequenceEqual(old_lines))
+                .OrderBy(start => Math.Abs(start - expected_start))
+                .Cast<int?>().FirstOrDefault()
+                ?? throw new InvalidDataException($"hunk @@ -{hunk.OldStart},{hunk.OldCount} @@ does not match the file");
 
-            var new_lines = new List<string>();
-            var current_pos = target_start;
-
-            foreach (var hunk_line in hunk.Lines)
-            {
-                switch (hunk_line.Type)
-                {
-                    case HunkLineType.Context:
-                        // Context lines are re-emitted from the hunk text and also replace the
-                        // file's line at that position.
-                        current_pos++;
-                        new_lines.Add(hunk_line.Content);
-                        break;
-                    case HunkLineType.Remove:
-                        // A removal past the end of the file is not counted, so the span removed
-                        // never extends beyond the list.
-                        if (current_pos < result_lines.Count)
-                        {
-                            current_pos++;
-                        }
-                        break;
-                    case HunkLineType.Add:
-                        new_lines.Add(hunk_line.Content);
-                        break;
-                }
-            }
-
-            var hunk_length = current_pos - target_start;
-
-            // A hunk that starts past the end of the file is skipped silently and does not change
-            // the offset.
-            if (target_start >= 0 && target_start <= result_lines.Count)
-            {
-                var remove_count = Math.Min(hunk_length, result_lines.Count - target_start);
-                result_lines.RemoveRange(target_start, remove_count);
-                result_lines.InsertRange(target_start, new_lines);
-                line_offset += new_lines.Count - remove_count;
-            }
+            result_lines.RemoveRange(target_start, old_lines.Count);
+            result_lines.InsertRange(target_start, new_lines);
+            line_offset += new_lines.Count - old_lines.Count;
         }
 
         // WriteAllLines writes the platform newline after every line, including the last.
         await File.WriteAllLinesAsync(file_patch.FilePath, result_lines, cancellation_token);
+        return (old_text, string.Concat(result_lines.Select(line => line + Environment.NewLine)));
     }
 
     public ToolDescriptor Descriptor { get; } = new(

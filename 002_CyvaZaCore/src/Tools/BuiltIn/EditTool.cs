@@ -26,9 +26,9 @@ public sealed class EditTool : ITool
             return new ToolResult("file_path is required", true, false, true);
         }
 
-        // An empty old_string passes this check. IndexOf with ordinal comparison matches it at
-        // index 0.
-        if (old_string == null)
+        // An empty old_string is refused too: it matches everywhere, and counting its matches
+        // would never end.
+        if (string.IsNullOrEmpty(old_string))
         {
             return new ToolResult("old_string is required", true, false, true);
         }

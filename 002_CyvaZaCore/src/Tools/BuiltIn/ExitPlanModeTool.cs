@@ -3,8 +3,9 @@ using System.Text.Json;
 namespace CyvaZa.Core.Tools.BuiltIn;
 
 /// <summary>
-/// Needs non-empty plan text and echoes it back to the model. It is marked mutating and needing
-/// approval, so leaving plan mode goes through user consent.
+/// Needs non-empty plan text and echoes it back to the model. It is not mutating, so plan mode
+/// does not deny it, and like EnterPlanMode it does not switch the mode itself: the surface does
+/// when the call completes (AcpSession does).
 /// </summary>
 public sealed class ExitPlanModeTool : ITool
 {

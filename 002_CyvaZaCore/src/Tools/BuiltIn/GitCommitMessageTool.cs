@@ -52,8 +52,6 @@ public sealed class GitCommitMessageTool : ITool
             return new ToolResult($"Failed to get git diff ({ex.GetType().Name}): {ex.Message}", true, false, false);
         }
 
-        // A failed git call returns null, which lands here too, so a nonzero git exit is reported
-        // as "No changes detected." rather than as an error.
         if (string.IsNullOrWhiteSpace(diff))
         {
             return new ToolResult("No changes detected.", true, false, true);
@@ -130,10 +128,10 @@ public sealed class GitCommitMessageTool : ITool
     ];
 
     /// <summary>
-    /// Returns null on a nonzero exit code; validation is off so CliWrap does not throw for it. In
-    /// a repository with no commits, diffing against HEAD fails and so yields null.
+    /// A nonzero exit code (not a repository, or no commit yet to diff against HEAD) throws with
+    /// git's own message, so it is reported as a failure and not as "No changes detected.".
     /// </summary>
-    private static async Task<string?> GetGitDiffAsync(string working_directory, bool staged_only, CancellationToken cancellation_token)
+    private static async Task<string> GetGitDiffAsync(string working_directory, bool staged_only, CancellationToken cancellation_token)
     {
         string[] args =
         [
@@ -148,7 +146,7 @@ public sealed class GitCommitMessageTool : ITool
                              .WithValidation(CommandResultValidation.None)
                              .ExecuteBufferedAsync(cancellation_token);
 
-        return result.ExitCode == 0 ? result.StandardOutput : null;
+        return result.ExitCode == 0 ? result.StandardOutput : throw new InvalidOperationException(result.StandardError.Trim());
     }
 
     private const int MaxDiffSize = 100_000; // Max chars to send to model

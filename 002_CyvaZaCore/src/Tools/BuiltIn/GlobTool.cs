@@ -34,6 +34,12 @@ public sealed class GlobTool : ITool
         {
             return Task.FromResult(new ToolResult("pattern is required", true, false, true));
         }
+        // The matcher follows ".." segments, so such patterns could list files outside the
+        // working directory.
+        if (pattern.Split('/', '\\').Contains(".."))
+        {
+            return Task.FromResult(new ToolResult($"Access denied: pattern reaches outside the working directory: {pattern}", true, false, true));
+        }
 
         try
         {

@@ -7,7 +7,8 @@ namespace CyvaZa.Core.Tools.BuiltIn;
 
 /// <summary>
 /// Tool that searches file contents with ripgrep when it runs, and with a .NET line scan as a
-/// fallback.
+/// fallback. Both skip hidden, binary and build or dependency folders and report paths the same
+/// way; only ripgrep also honours .gitignore files inside a git repository.
 /// </summary>
 public sealed class GrepTool : ITool
 {
@@ -60,6 +61,8 @@ public sealed class GrepTool : ITool
                 args.Add("--glob");
                 args.Add(include);
             }
+            // The folders the .NET scan excludes; ripgrep skips hidden ones such as .git itself.
+            args.AddRange(["--glob=!node_modules/", "--glob=!bin/", "--glob=!obj/"]);
             // "--" ends option parsing, so a pattern that begins with "-" is taken as the pattern
             // and not as a flag.
             args.Add("--");
@@ -86,8 +89,11 @@ public sealed class GrepTool : ITool
                 return await FallbackGrep(pattern, include, literal, context, cancellation_token);
             }
 
-            var output = result.StandardOutput;
-            var truncated = false;
+            // Ripgrep names files "./dir/file" and its --max-count caps each file, so the prefix
+            // is dropped and the total cut to MaxResults, as the .NET scan reports them.
+            var hit_lines = result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var truncated = hit_lines.Length > MaxResults;
+            var output = string.Join("\n", hit_lines.Take(MaxResults).Select(l => l.StartsWith("./") ? l[2..] : l)) + "\n";
             if (output.Length > 50000)
             {
                 // The truncation note starts with "[", which ParseRgHits skips, so the note does
@@ -109,7 +115,7 @@ public sealed class GrepTool : ITool
         }
     }
 
-    private static Task<ToolResult> FallbackGrep(string pattern, string? include, bool literal, IToolContext context, CancellationToken cancellation_token)
+    internal static Task<ToolResult> FallbackGrep(string pattern, string? include, bool literal, IToolContext context, CancellationToken cancellation_token)
     {
         try
         {
@@ -124,9 +130,8 @@ public sealed class GrepTool : ITool
                 ? new Regex(Regex.Escape(pattern), RegexOptions.Compiled)
                 : new Regex(pattern, RegexOptions.Compiled, TimeSpan.FromSeconds(5));
             var matcher = new Microsoft.Extensions.FileSystemGlobbing.Matcher();
-            // The include glob is passed as given, so "*.cs" matches only at the top level here,
-            // while ripgrep's --glob matches basenames at any depth.
-            matcher.AddInclude(include ?? "**/*");
+            // A glob without a slash matches file names at any depth, as ripgrep's --glob does.
+            matcher.AddInclude(string.IsNullOrEmpty(include) ? "**/*" : include.Contains('/') ? include : "**/" + include);
             matcher.AddExclude("**/node_modules/**");
             matcher.AddExclude("**/.git/**");
             matcher.AddExclude("**/bin/**");
@@ -143,13 +148,18 @@ public sealed class GrepTool : ITool
                 if (matchCount >= MaxResults)
                     break;
                 cancellation_token.ThrowIfCancellationRequested();
+                // Hidden files and folders are skipped, as ripgrep skips them.
+                if (file.Path.Split('/').Any(segment => segment.StartsWith('.')))
+                    continue;
 
                 var fullPath = Path.Combine(context.WorkingDirectory, file.Path);
                 try
                 {
                     // Each file is read whole into memory; files that cannot be read or decoded as
-                    // text lines are skipped silently.
+                    // text lines are skipped silently, and so are binary ones (a NUL), as in ripgrep.
                     var lines = File.ReadAllLines(fullPath);
+                    if (lines.Any(line => line.Contains('\0')))
+                        continue;
                     for (var i = 0; i < lines.Length && matchCount < MaxResults; i++)
                     {
                         if (regex.IsMatch(lines[i]))

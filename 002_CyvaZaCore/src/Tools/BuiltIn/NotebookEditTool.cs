@@ -156,7 +156,8 @@ public sealed class NotebookEditTool : ITool
             var output = System.Text.Encoding.UTF8.GetString(stream.ToArray());
             await File.WriteAllTextAsync(file_path, output, cancellation_token);
 
-            return new ToolResult($"Cell {cell_index} updated in {file_path}");
+            // Path and texts let the change be shown as a diff and mirrored to an editor.
+            return new ToolResult($"Cell {cell_index} updated in {file_path}", FilePath: file_path, OldText: json, NewText: output);
         }
         catch (Exception ex)
         {

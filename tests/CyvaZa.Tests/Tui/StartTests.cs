@@ -1,0 +1,131 @@
+using System.Runtime.CompilerServices;
+using CyvaZa.Core.Agent;
+using CyvaZa.Core.Config;
+using CyvaZa.Core.Permissions;
+using CyvaZa.Core.Providers;
+using CyvaZa.Core.SubAgents;
+using CyvaZa.Core.Tools;
+using CyvaZa.Tui;
+using CyvaZa.Tui.Completion;
+using CyvaZa.Tui.Input;
+using CyvaZa.Voice;
+using Microsoft.Extensions.AI;
+using Microsoft.Extensions.Logging.Abstractions;
+using Spectre.Console;
+using Spectre.Console.Rendering;
+
+namespace CyvaZa.Tests.Tui;
+
+/// <summary>
+/// T2 through the pieces Program.RunTuiAsync wires, and the rules the screen rests on.
+/// </summary>
+[Collection("HOME")]
+public sealed class StartTests : IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("cyvaza-home").FullName;
+    private readonly string _project = Directory.CreateTempSubdirectory("cyvaza-proj").FullName;
+    private readonly string? _old_home = Environment.GetEnvironmentVariable("HOME");
+
+    public StartTests() => Environment.SetEnvironmentVariable("HOME", _home);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _old_home);
+        Directory.Delete(_home, true);
+        Directory.Delete(_project, true);
+    }
+
+    [Fact]
+    public async Task A_prompt_streams_the_answer_in_with_the_system_prompt_sent()
+    {
+        var config = ConfigLoader.Load(_project);
+        var client = new EchoClient();
+        var holder = new ChatClientHolder(client, "fake/model");
+        var registry = new ToolRegistry();
+        using var factory = new ChatClientFactory(config.Providers, config.DefaultProvider, NullLoggerFactory.Instance);
+        registry.RegisterRange(ToolRegistry.CreateBuiltInTools(new SubAgentRunner(factory, registry, NullLoggerFactory.Instance),
+            "fake/model", new Dictionary<string, SubAgentDefinition>(), holder));
+        var options = new AgentOptions
+        {
+            WorkingDirectory = _project,
+            Model = "fake/model",
+            SystemPrompt = SystemPromptBuilder.Build(_project, registry, InstructionLoader.Load(_project)),
+            InitialPermissionMode = config.DefaultPermissionMode,
+            ToolInvocationMode = config.ToolInvocationMode,
+        };
+        using var loop = new AgentLoop(holder, registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance), options,
+            NullLogger<AgentLoop>.Instance, new CompactionService(holder, NullLogger<CompactionService>.Instance));
+        var streamed = new List<string>();
+        loop.OnStreamingText += streamed.Add;
+
+        await loop.RunAsync("hello there", new TuiToolContext(_project, config.DefaultPermissionMode, new PermissionEvaluator()), CancellationToken.None);
+
+        // The XML parser hands text on in pieces while it streams, holding back a tail that
+        // might start a tool call.
+        var answer = "echo: hello there" + new string('.', 600);
+        Assert.True(streamed.Count > 1);
+        Assert.Equal(answer, string.Concat(streamed));
+        Assert.Equal(ChatRole.System, client.Seen[0].Role);
+        Assert.Equal(answer, loop.GetMessagesSnapshot()[^1].Text);
+    }
+
+    /// <summary>Streams back the last user message, then 600 dots in two parts.</summary>
+    private sealed class EchoClient : IChatClient
+    {
+        public List<ChatMessage> Seen { get; } = [];
+
+        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+            => throw new NotSupportedException();
+
+        public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            Seen.AddRange(messages);
+            foreach (var part in new[] { "echo: " + Seen[^1].Text, new string('.', 300), new string('.', 300) })
+            {
+                await Task.Yield();
+                yield return new ChatResponseUpdate(ChatRole.Assistant, part);
+            }
+        }
+
+        public object? GetService(Type serviceType, object? serviceKey = null) => null;
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void Status_bar_fills_the_width_and_drops_the_session_id_first_when_narrow()
+    {
+        var state = new StatusBarState(false, default, PermissionMode.Default, "local/stub-model", "$0.12", "1.4K", "abcd1234",
+            0, VoiceActivity.Idle, false, 0, null);
+        string Plain(int width)
+        {
+            var writer = new StringWriter();
+            var console = AnsiConsole.Create(new AnsiConsoleSettings
+            {
+                Ansi = AnsiSupport.No, ColorSystem = ColorSystemSupport.NoColors, Out = new AnsiConsoleOutput(writer),
+            });
+            console.Profile.Width = 200;
+            console.Write(new StatusBar().Render(state, width));
+            return writer.ToString().TrimEnd();
+        }
+
+        var wide = Plain(120);
+        Assert.StartsWith("[Default] ", wide);
+        Assert.EndsWith("$0.12 · local/stub-model · 1.4K · abcd1234", wide);
+        Assert.Equal(120, wide.Length);
+        var narrow = Plain(40);
+        Assert.EndsWith("$0.12 · stub-model · 1.4K", narrow);
+        Assert.Equal(40, narrow.Length);
+    }
+
+    [Fact]
+    public void Accepting_a_file_completion_replaces_only_the_at_word()
+    {
+        Directory.CreateDirectory(Path.Combine(_project, "src"));
+        File.WriteAllText(Path.Combine(_project, "src", "Main.cs"), "");
+        var editor = new PromptEditor(new PromptHistory(), new CombinedCompletionHandler(_project).Handle);
+
+        editor.InsertText("fix @Mai");
+        Assert.True(editor.TryAcceptCompletion());
+        Assert.Equal("fix @src/Main.cs", editor.Text);
+    }
+}
