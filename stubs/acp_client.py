@@ -3,9 +3,10 @@
 
 It plays the IDE's part to drive `cyvaza --acp` here: it starts the agent as a
 child process and speaks newline-delimited JSON-RPC 2.0 over the child's
-stdin/stdout. It sends initialize, (authenticate), session/new and one
-session/prompt per --prompt, and answers the agent's requests: fs/read_text_file,
-fs/write_text_file, terminal/*, session/request_permission, elicitation/create.
+stdin/stdout. It sends initialize, (authenticate), session/new (or session/load,
+session/resume), then the steps below in command-line order, and answers the
+agent's requests: fs/read_text_file, fs/write_text_file, terminal/*,
+session/request_permission, elicitation/create.
 Every frame is printed to stdout as one JSON per line: `>> ` sent, `<< ` received.
 The child's stderr passes through. Python 3 standard library only.
 
@@ -13,8 +14,8 @@ Usage:
   python3 stubs/acp_client.py [options] -- cyvaza --acp
 
 Options:
-  --prompt TEXT            prompt to send (repeatable; each waits for its reply)
   --cwd DIR                session working directory (default: current folder)
+  --load ID / --resume ID  open session ID with session/load / session/resume
   --protocol-version N     protocolVersion sent in initialize (default 1)
   --no-fs                  do not offer fs.readTextFile / fs.writeTextFile
   --no-terminal            do not offer terminal
@@ -23,10 +24,26 @@ Options:
                            or optionId (default allow_once; also allow_always,
                            reject_once, reject_always), or `cancel`
   --answer TEXT            answer to elicitation/create (without it: decline)
+  --no-elicitation         answer elicitation/create with -32601 (method not found)
+  --hold METHOD            leave the agent's METHOD requests unanswered; one it then
+                           cancels with $/cancel_request gets error -32800
+  --cancel SECS            send session/cancel SECS into each prompt
+  --cancel-request SECS    send $/cancel_request for the held requests SECS into each prompt
+
+Steps (repeatable, run in order; each waits for its reply):
+  --prompt TEXT            session/prompt, with the blocks given before it
+  --image FILE / --resource FILE / --resource-link FILE
+                           add an image / resource / resource_link block to the next prompt
+  --mode ID                session/set_mode
+  --model ID               session/set_model
+  --config ID=VALUE        session/set_config_option
+  --fork                   session/fork; later steps go to the fork
+  --list                   session/list for the cwd, every page by its cursor
+  --close / --delete       session/close / session/delete
 
 Exit code: 0, or 1 when a request got an error reply (or the agent went away).
 """
-import argparse, json, os, queue, signal, subprocess, sys, threading
+import argparse, base64, json, mimetypes, os, queue, signal, subprocess, sys, threading
 
 out_lock = threading.Lock()
 POSIX = os.name == "posix"
@@ -42,6 +59,7 @@ class Connection:
     def __init__(self, proc, handlers):
         self.proc, self.handlers = proc, handlers
         self.next_id, self.pending, self.failed, self.closed = 0, {}, False, False
+        self.hold_methods, self.held = set(), {}
         self.lock = threading.Lock()
         threading.Thread(target=self._read_loop, daemon=True).start()
 
@@ -83,7 +101,15 @@ class Connection:
             except ValueError:
                 continue
             if "method" in msg and "id" in msg:  # request from the agent
-                threading.Thread(target=self._answer, args=(msg,), daemon=True).start()
+                if msg["method"] in self.hold_methods:
+                    self.held[msg["id"]] = msg
+                else:
+                    threading.Thread(target=self._answer, args=(msg,), daemon=True).start()
+            elif msg.get("method") == "$/cancel_request":  # the agent gave up one of its requests
+                rid = (msg.get("params") or {}).get("requestId")
+                if self.held.pop(rid, None):
+                    self.send({"jsonrpc": "2.0", "id": rid,
+                               "error": {"code": -32800, "message": "Request cancelled"}})
             elif "method" not in msg:  # reply to one of our requests
                 with self.lock:
                     box = self.pending.pop(msg.get("id"), None)
@@ -223,6 +249,9 @@ def make_handlers(opts):
         props = ((p.get("requestedSchema") or {}).get("properties") or {"answer": {}})
         return {"action": "accept", "content": {k: opts.answer for k in props}}
 
+    if opts.no_elicitation:
+        elicitation_create = None
+
     handlers = {  # agent -> client requests; anything else gets -32601
         "fs/read_text_file": read_text_file,
         "fs/write_text_file": write_text_file,
@@ -234,21 +263,95 @@ def make_handlers(opts):
         "session/request_permission": request_permission,
         "elicitation/create": elicitation_create,
     }
-    return handlers, terminals
+    return {k: v for k, v in handlers.items() if v}, terminals
+
+
+class Step(argparse.Action):
+    """Records an option as a step, so steps run in command-line order."""
+
+    def __call__(self, ap, ns, value, opt):
+        ns.steps.append((opt.lstrip("-"), value))
+
+
+def block(kind, path):
+    """A prompt content block for FILE: image, resource (embedded text) or resource_link."""
+    uri, mime = "file://" + os.path.abspath(path), mimetypes.guess_type(path)[0]
+    if kind == "image":
+        with open(path, "rb") as f:
+            return {"type": "image", "mimeType": mime or "image/png",
+                    "data": base64.b64encode(f.read()).decode()}
+    if kind == "resource":
+        with open(path, encoding="utf-8", errors="replace") as f:
+            return {"type": "resource", "resource": {"uri": uri, "mimeType": mime or "text/plain",
+                                                      "text": f.read()}}
+    return {"type": "resource_link", "uri": uri, "name": os.path.basename(path)}
+
+
+def prompt(conn, opts, sid, blocks):
+    """session/prompt; --cancel / --cancel-request fire from timers while it runs."""
+    timers = [threading.Timer(opts.cancel, conn.send, [{"jsonrpc": "2.0", "method": "session/cancel",
+                                                          "params": {"sessionId": sid}}])] if opts.cancel else []
+    if opts.cancel_request:
+        timers.append(threading.Timer(opts.cancel_request, lambda: [
+            conn.send({"jsonrpc": "2.0", "method": "$/cancel_request", "params": {"requestId": rid}})
+            for rid in list(conn.held) if conn.held.pop(rid, None)]))
+    for t in timers:
+        t.start()
+    conn.call("session/prompt", {"sessionId": sid, "prompt": blocks})
+    for t in timers:
+        t.cancel()
+
+
+def run_steps(conn, opts, sid):
+    blocks, cwd = [], os.path.abspath(opts.cwd)
+    for name, value in opts.steps:
+        if name in ("image", "resource", "resource-link"):
+            blocks.append(block(name, value))
+        elif name == "prompt":
+            prompt(conn, opts, sid, [{"type": "text", "text": value}] + blocks)
+            blocks = []
+        elif name == "mode":
+            conn.call("session/set_mode", {"sessionId": sid, "modeId": value})
+        elif name == "model":
+            conn.call("session/set_model", {"sessionId": sid, "modelId": value})
+        elif name == "config":
+            key, _, val = value.partition("=")
+            conn.call("session/set_config_option", {"sessionId": sid, "configId": key, "value": val})
+        elif name == "fork":
+            sid = (conn.call("session/fork", {"sessionId": sid, "cwd": cwd}) or {}).get("sessionId", sid)
+        elif name == "list":
+            cursor = None
+            while True:
+                page = conn.call("session/list", dict({"cwd": cwd}, **({"cursor": cursor} if cursor else {})))
+                cursor = (page or {}).get("nextCursor")
+                if not cursor:
+                    break
+        elif name in ("close", "delete"):
+            conn.call("session/" + name, {"sessionId": sid})
 
 
 def parse_args(argv):
     split = argv.index("--") if "--" in argv else len(argv)
     ap = argparse.ArgumentParser(usage="%(prog)s [options] -- cyvaza --acp", description=__doc__,
                                  formatter_class=argparse.RawDescriptionHelpFormatter)
-    ap.add_argument("--prompt", action="append", default=[])
+    ap.set_defaults(steps=[])
+    for name in ("--prompt", "--image", "--resource", "--resource-link", "--mode", "--model", "--config"):
+        ap.add_argument(name, action=Step)
+    for name in ("--fork", "--list", "--close", "--delete"):
+        ap.add_argument(name, action=Step, nargs=0)
     ap.add_argument("--cwd", default=os.getcwd())
+    ap.add_argument("--load")
+    ap.add_argument("--resume")
     ap.add_argument("--protocol-version", type=int, default=1)
     ap.add_argument("--no-fs", action="store_true")
     ap.add_argument("--no-terminal", action="store_true")
     ap.add_argument("--auth", metavar="METHOD_ID")
     ap.add_argument("--permission", default="allow_once")
     ap.add_argument("--answer")
+    ap.add_argument("--no-elicitation", action="store_true")
+    ap.add_argument("--hold", action="append", default=[])
+    ap.add_argument("--cancel", type=float)
+    ap.add_argument("--cancel-request", type=float)
     opts = ap.parse_args(argv[:split])
     opts.command = argv[split + 1:]
     if not opts.command:
@@ -265,7 +368,8 @@ def main(argv):
     except OSError as e:
         sys.exit("acp_client: cannot start %s: %s" % (opts.command[0], e))
     conn = Connection(proc, handlers)
-    try:  # client -> agent requests, in order; later: session/load, set_mode, cancel ...
+    conn.hold_methods.update(opts.hold)
+    try:  # client -> agent requests, in order
         caps = {"terminal": not opts.no_terminal}
         if not opts.no_fs:
             caps["fs"] = {"readTextFile": True, "writeTextFile": True}
@@ -276,11 +380,17 @@ def main(argv):
         })
         if init is not None and opts.auth and init.get("authMethods"):
             conn.call("authenticate", {"methodId": opts.auth})
-        session = init and conn.call("session/new", {"cwd": os.path.abspath(opts.cwd), "mcpServers": []})
-        if session:
-            for text in opts.prompt:
-                conn.call("session/prompt", {"sessionId": session["sessionId"],
-                                             "prompt": [{"type": "text", "text": text}]})
+        where = {"cwd": os.path.abspath(opts.cwd), "mcpServers": []}
+        if init is None:
+            pass
+        elif opts.load or opts.resume:  # their replies carry no sessionId: it is the one asked for
+            method, sid = ("session/load", opts.load) if opts.load else ("session/resume", opts.resume)
+            if conn.call(method, dict(where, sessionId=sid)) is not None:
+                run_steps(conn, opts, sid)
+        else:
+            session = conn.call("session/new", where)
+            if session:
+                run_steps(conn, opts, session["sessionId"])
     except KeyboardInterrupt:
         conn.failed = True
     finally:

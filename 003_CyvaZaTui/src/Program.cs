@@ -91,7 +91,8 @@ internal static class Program
             Console.Error.WriteLine(ex.Message);
             return 1;
         }
-        await server.RunAsync(cancellation_token);
+        await using (server)
+            await server.RunAsync(cancellation_token);
         return 0;
     }
 

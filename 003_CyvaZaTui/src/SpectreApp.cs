@@ -1631,7 +1631,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         catch (Exception ex)
         {
             _renderer.WriteErrorMessage($"  Failed to construct new client: {ex.Message}");
-            _renderer.WriteSystemMessage($"  Saved {chosen} as DefaultModel but kept active session on {(_model.Length == 0 ? "(no model)" : _model)}. Restart to apply.");
+            if (persist_default)
+                _renderer.WriteSystemMessage($"  Saved {chosen} as DefaultModel but kept active session on {(_model.Length == 0 ? "(no model)" : _model)}. Restart to apply.");
             return;
         }
 

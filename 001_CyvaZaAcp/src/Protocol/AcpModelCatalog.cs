@@ -112,13 +112,14 @@ public static class AcpModelCatalog
 
     private static bool HasEnv(string name) => !string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name));
 
-    /// <summary>True when the model id equals the current model id or is one of the
-    /// curated models.</summary>
-    public static bool IsKnownModel(string model_id, string current_model_id)
+    /// <summary>True when the model id equals the current model id, is one the configured
+    /// providers list, or is one of the curated models.</summary>
+    public static bool IsKnownModel(string model_id, string current_model_id, IReadOnlyList<string>? provider_models = null)
     {
         // Unlike the picker, this ignores provider keys: a curated model counts as known even if
         // its provider has no key set.
         if (string.Equals(model_id, current_model_id, StringComparison.OrdinalIgnoreCase)) return true;
+        if (provider_models is not null && provider_models.Contains(model_id, StringComparer.OrdinalIgnoreCase)) return true;
         return CuratedModels.Any(m => string.Equals(m.ModelId, model_id, StringComparison.OrdinalIgnoreCase));
     }
 }

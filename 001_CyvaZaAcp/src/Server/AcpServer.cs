@@ -126,9 +126,8 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     public AcpCapabilities Capabilities => _capabilities;
 
     /// <summary>
-    /// Look up an in-memory <see cref="AcpSession"/> by session id. Used by ACP tool factories
-    /// (e.g. <see cref="CyvaZa.Acp.Tools.AcpAskUserQuestionTool"/>) that need to inject
-    /// per-turn state — notification queues, tool-call ids — into the agent loop. Returns
+    /// Look up an in-memory <see cref="AcpSession"/> by session id. Used by
+    /// <see cref="AcpToolContext"/> to register permission waits that session/cancel aborts. Returns
     /// <c>false</c> when the session has been closed or was never opened against this server.
     /// </summary>
     internal bool TryGetSession(string session_id, out AcpSession session) => _sessions.TryGetValue(session_id, out session!);
@@ -170,7 +169,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         // The target is added with single-object parameter deserialization. Each handler receives
         // the whole params object as its one parameter, plus an optional CancellationToken tied to
         // the inbound request.
-        _rpc = new JsonRpc(active_handler);
+        _rpc = new AcpJsonRpc(active_handler, this);
 
         // Register the server as a local RPC target. All public methods on this type are
         // exposed as RPC methods; the target's return values are returned via JSON-RPC,
@@ -1156,8 +1155,10 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     private async Task SwapSessionModelAsync(AcpSession session, string model_id)
     {
         // Validate before we try to construct a client — the catalog gives users a clean
-        // pre-apply check, but direct callers could still push arbitrary strings here.
-        if (string.IsNullOrWhiteSpace(model_id) || !AcpModelCatalog.IsKnownModel(model_id, session.CurrentModel))
+        // pre-apply check, but direct callers could still push arbitrary strings here. The models
+        // the configured providers list count as known too.
+        var provider_models = _model_catalog is null ? null : await _model_catalog.ListAsync(CancellationToken.None).ConfigureAwait(false);
+        if (string.IsNullOrWhiteSpace(model_id) || !AcpModelCatalog.IsKnownModel(model_id, session.CurrentModel, provider_models))
             throw new LocalRpcException($"Unknown or unavailable model id: {model_id}")
             {
                 ErrorCode = JsonRpcInvalidParams,
@@ -1411,7 +1412,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         _pending_reverse_calls[call_id] = cancel_cts;
         try
         {
-            return await _rpc.InvokeWithParameterObjectAsync<T>(method, args, cancel_cts.Token);
+            return await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<T>(call_id, method, args, cancel_cts.Token);
         }
         catch (OperationCanceledException) when (timeout_cts is not null && timeout_cts.IsCancellationRequested && !cancellation_token.IsCancellationRequested)
         {
@@ -1457,7 +1458,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         _pending_reverse_calls[call_id] = cancel_cts;
         try
         {
-            await _rpc.InvokeWithParameterObjectAsync(method, args, cancel_cts.Token);
+            await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<object?>(call_id, method, args, cancel_cts.Token);
         }
         catch (OperationCanceledException) when (timeout_cts is not null && timeout_cts.IsCancellationRequested && !cancellation_token.IsCancellationRequested)
         {
@@ -1477,6 +1478,19 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             // Removal on every exit path, as in the typed overload.
             _pending_reverse_calls.TryRemove(call_id, out _);
         }
+    }
+
+    /// <summary>
+    /// JsonRpc whose outbound request ids come from <see cref="_next_reverse_call_id"/> and which
+    /// sends a reverse call under the id registered for it, so the ids in
+    /// <see cref="_pending_reverse_calls"/> and in $/cancel_request are the JSON-RPC ids on the wire.
+    /// </summary>
+    private sealed class AcpJsonRpc(IJsonRpcMessageHandler handler, AcpServer server) : JsonRpc(handler)
+    {
+        protected override RequestId CreateNewRequestId() => new(Interlocked.Increment(ref server._next_reverse_call_id));
+
+        internal Task<T> InvokeWithIdAsync<T>(long id, string method, object? args, CancellationToken cancellation_token) =>
+            InvokeCoreAsync<T>(new RequestId(id), method, new[] { args }, cancellation_token, isParameterObject: true);
     }
 
     /// <summary>
@@ -1535,9 +1549,10 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     }
 
     /// <summary>
-    /// Ask the IDE to collect free-text input (e.g. <see cref="AcpAskUserQuestionTool"/>) via
-    /// <c>elicitation/create</c>. Returns <c>null</c> when RPC isn't running or the IDE doesn't
-    /// implement the reverse call — callers should then fall back to an <c>unresolved</c> answer.
+    /// Ask the IDE to collect free-text input (AskUserQuestion, through
+    /// <see cref="AcpToolContext.AskUserAsync"/>) via <c>elicitation/create</c>. Returns <c>null</c>
+    /// when RPC isn't running or the IDE doesn't implement the reverse call — callers should then
+    /// fall back to an empty answer.
     /// </summary>
     public async Task<ElicitationCreateResult?> CreateElicitationAsync(
         string session_id,
@@ -1714,11 +1729,12 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var sub_agent_catalog = CustomAgentLoader
             .LoadAll(working_directory, logger: null)
             .ToDictionary(a => a.Name, a => a, StringComparer.OrdinalIgnoreCase);
-        // The client and the agent options are built for _default_model. The model recorded on the
-        // session is applied afterwards through SetInitialModel.
-        var primary_client = _client_factory.Create(_default_model);
-        var primary_holder = new ChatClientHolder(primary_client, _default_model);
-        tool_registry.RegisterRange(ToolRegistry.CreateBuiltInTools(subAgentRunner, _default_model, sub_agent_catalog, primary_holder));
+        // The client and the agent options are built for the model recorded on the session, so a
+        // loaded, resumed or forked session runs on its own model; SetInitialModel reports it.
+        var session_model = session_record.Model ?? _default_model;
+        var primary_client = _client_factory.Create(session_model);
+        var primary_holder = new ChatClientHolder(primary_client, session_model);
+        tool_registry.RegisterRange(ToolRegistry.CreateBuiltInTools(subAgentRunner, session_model, sub_agent_catalog, primary_holder));
 
         // ClientCapabilityRouter rewrites the local tools to delegate back to the IDE
         // for any client that advertised the matching capability.
@@ -1744,7 +1760,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var agent_options = new AgentOptions
         {
             WorkingDirectory = working_directory,
-            Model = _default_model,
+            Model = session_model,
             SessionId = session_record.Id,
             SystemPrompt = system_prompt,
             InitialPermissionMode = initial_mode,
@@ -1777,7 +1793,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
 
         // A non-blank stored title is passed as already generated.
         var session = new AcpSession(session_record.Id, agent, tool_context, EnqueueNotification, _session_store, _logger_factory.CreateLogger<AcpSession>(), recapService, has_existing_title: !string.IsNullOrWhiteSpace(session_record.Title), cost_tracking, _config.ContextWindowTokens, build_config_option_update: BuildConfigOptionUpdateAsync, chat_client_holder: primary_holder, client_factory: _client_factory);
-        session.SetInitialModel(session_record.Model ?? _default_model);
+        session.SetInitialModel(session_model);
         // The indexer replaces any session already registered under the same id, so a repeated
         // load of an open id leaves the newly built session in the map.
         _sessions[session_record.Id] = session;

@@ -32,7 +32,7 @@ public sealed class AcpSession : IAsyncDisposable
 	private readonly RecapService? _recap_service;
 	private readonly IChatClientHolder? _chat_client_holder;
 	private readonly IChatClientFactory? _client_factory;
-	private readonly CostTrackingChatClient? _cost_tracker;
+	private CostTrackingChatClient? _cost_tracker;
 	private readonly long _context_window_tokens;
 	private readonly ILogger<AcpSession> _logger;
 	private readonly object _lock = new();
@@ -182,8 +182,10 @@ public sealed class AcpSession : IAsyncDisposable
 			_agent_loop.SetChatClient(chat_client, model_id);
 		}
 
-		// Keep the session's reported model id in sync with the client just installed.
+		// Keep the session's reported model id in sync with the client just installed, and count
+		// usage on its cost tracker from now on.
 		_current_model = model_id;
+		_cost_tracker = CostTrackingChatClient.FindIn(chat_client);
 	}
 
 	/// <summary>

@@ -18,7 +18,8 @@ namespace CyvaZa.Acp.Tools;
 ///   2. <c>terminal/wait_for_exit</c> — block until exit, capped by a per-call
 ///      timeout (default 120s).
 ///   3. <c>terminal/output</c> — pull whatever the spawned process emitted.
-///   4. <c>terminal/kill</c> — release the IDE-side terminal so it doesn't leak.
+///   4. <c>terminal/release</c> — release the IDE-side terminal so it doesn't leak
+///      (after a <c>terminal/kill</c> when the wait timed out).
 ///
 /// Flow when there is no session or <c>terminal/create</c> fails: forward to the
 /// inner tool unchanged. Same tool surface, no behavioural mode swapping
@@ -73,8 +74,8 @@ public sealed class IdeBashTool : ITool
                 session_id: session_id,
                 command: shell,
                 args: shell_args,
-                cwd: null,
-                env: null,
+                cwd: context.WorkingDirectory,
+                env: EnvSelector.BuildForIdeTerminal(),
                 output_byte_limit: 1024 * 1024, // 1 MiB scrollback ceiling
                 cancellation_token: cancellation_token);
         }
@@ -107,6 +108,7 @@ public sealed class IdeBashTool : ITool
                 // token because the linked one is already cancelled.
                 await TryKillAsync(session_id, create.TerminalId);
                 TerminalOutputResult partial = await _server.TerminalOutputAsync(session_id, create.TerminalId, default);
+                await TryReleaseAsync(session_id, create.TerminalId);
                 return new ToolResult(
                     Content: $"Error: Command timed out after {timeout_ms}ms\n{partial.Output}",
                     IsError: true);
@@ -117,10 +119,10 @@ public sealed class IdeBashTool : ITool
         // wait_for_exit return and output read; pulling immediately tends to
         // observe a stale snapshot missing the last few lines.
         await Task.Delay(500, CancellationToken.None);
-        // Output is read before the kill on the next line, because kill releases the IDE-side
+        // Output is read before the release on the next line, because release frees the IDE-side
         // terminal.
         TerminalOutputResult output = await _server.TerminalOutputAsync(session_id, create.TerminalId, default);
-        await TryKillAsync(session_id, create.TerminalId);
+        await TryReleaseAsync(session_id, create.TerminalId);
 
         var sb = new StringBuilder();
         if (output.Truncated)
@@ -155,14 +157,14 @@ public sealed class IdeBashTool : ITool
             : ("bash", new[] { "-lc", command });
 
     /// <summary>
-    /// This is a best-effort release that never throws, so a kill failure cannot hide the command's
+    /// This is a best-effort kill that never throws, so a kill failure cannot hide the command's
     /// result or its timeout message.
     /// </summary>
     private async Task TryKillAsync(string session_id, string terminal_id)
     {
         try
         {
-            // No token is passed, so the terminal is still released when the caller has cancelled.
+            // No token is passed, so the command is still killed when the caller has cancelled.
             await _server.TerminalKillAsync(session_id, terminal_id, CancellationToken.None);
         }
         catch (Exception ex)
@@ -170,6 +172,20 @@ public sealed class IdeBashTool : ITool
             // Kill failures are non-fatal, but log so we can see them
             // when investigating leaks.
             _logger?.LogDebug(ex, "terminal/kill failed for {TerminalId}", terminal_id);
+        }
+    }
+
+    /// <summary>Best-effort <c>terminal/release</c>, never throws; without it the IDE keeps the
+    /// terminal open.</summary>
+    private async Task TryReleaseAsync(string session_id, string terminal_id)
+    {
+        try
+        {
+            await _server.TerminalReleaseAsync(session_id, terminal_id, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogDebug(ex, "terminal/release failed for {TerminalId}", terminal_id);
         }
     }
 }

@@ -10,7 +10,7 @@ using Microsoft.Extensions.AI;
 
 namespace CyvaZa.Tests.Tools;
 
-/// <summary>Allows every tool, answers every question with <c>answer</c>, and records both.</summary>
+/// <summary>Allows every tool and answers every question with <c>answer</c>, keeping the questions.</summary>
 internal sealed class TestToolContext(string working_directory, string answer = "blue") : IToolContext
 {
     public List<string> Questions { get; } = [];

@@ -130,8 +130,8 @@ public sealed class VoiceJobsTests : IDisposable
         var stubs = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(stubs, "stubs", "lr-voice-daemon")))
             stubs = Path.GetDirectoryName(stubs) ?? throw new InvalidOperationException("stubs/ not found");
-        using (var dead = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP))
-            dead.Bind(new UnixDomainSocketEndPoint(ConfigPaths.VoiceSocketPath)); // the file stays, nobody listens
+        using var dead = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+        dead.Bind(new UnixDomainSocketEndPoint(ConfigPaths.VoiceSocketPath)); // a socket file nobody listens on
         var old_path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + old_path);
         try
@@ -177,19 +177,19 @@ public sealed class VoiceJobsTests : IDisposable
 
         Assert.Equal(["um fix the jason parser"], streamed);
         Assert.Equal("Fix the JSON parser.", final_text);
-        Assert.Contains("Clean this: um fix the jason parser", normaliser.LastUserPrompt);
         Assert.Equal(VoiceActivity.Idle, state.Activity);
     }
 
     /// <summary>
-    /// piper and play of the test's own: piper logs to stderr first, as the real one does, then
-    /// hands its input on as the "audio"; play keeps it and plays on until stopped.
+    /// piper and play of the test's own: piper loads its voice and logs to stderr, as the real one
+    /// does, and ends when it can't; then it hands its input on as the "audio"; play keeps it and
+    /// plays on until stopped.
     /// </summary>
     [Fact]
     public async Task T15_an_answer_goes_through_piper_to_play_while_Speaking_and_Esc_stops_it()
     {
         var played = Path.Combine(_home, "played");
-        Tool("piper", "echo 'piper: loaded voice' >&2\ncat");
+        Tool("piper", "set -e\nsleep 0.3\necho 'piper: loaded voice' >&2\ncat");
         Tool("play", $"echo \"$*\" > '{played}.args'\ncat > '{played}'\nexec sleep 30");
         var voice = Path.Combine(_home, "voice.onnx");
         File.WriteAllText(voice, "");

@@ -100,6 +100,7 @@ public class VoiceNormalizerTests
     }
 }
 
+[Collection("HOME")] // it changes PATH, as the daemon test in VoiceJobsTests does
 public class SttStreamingTests
 {
     /// <summary>
@@ -152,20 +153,11 @@ public class VoiceDaemonClientTests
     public async Task Activity_names_are_taken_only_when_they_match_the_enum_exactly()
     {
         var sock_path = Path.Combine(Path.GetTempPath(), $"vd-{Guid.NewGuid():N}.sock");
-        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-        listener.Bind(new UnixDomainSocketEndPoint(sock_path));
-        listener.Listen(1);
-        var daemon = Task.Run(async () =>
-        {
-            using var stream = new NetworkStream(await listener.AcceptAsync(), ownsSocket: true);
-            using var reader = new StreamReader(stream);
-            using var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
-            var id = JsonDocument.Parse((await reader.ReadLineAsync())!).RootElement.GetProperty("id").GetRawText();
-            await writer.WriteLineAsync($$$"""{"jsonrpc":"2.0","id":{{{id}}},"result":{"DaemonVersion":"t","SttAvailable":true,"TtsAvailable":true}}""");
-            foreach (var name in new[] { "Speaking", "speaking", "listening", "Recording" })
-                await writer.WriteLineAsync($$$"""{"jsonrpc":"2.0","method":"voice/activityChanged","params":[{"Activity":"{{{name}}}"}]}""");
-            await reader.ReadLineAsync(); // held open until the client goes
-        });
+        var daemon = new SocketDaemon(sock_path, (method, _) => method == "voice/connect"
+            ? ("""{"DaemonVersion":"t","SttAvailable":true,"TtsAvailable":true}""",
+                [.. new[] { "Speaking", "speaking", "listening", "Recording" }
+                    .Select(name => SocketDaemon.Notify("voice/activityChanged", $$"""{"Activity":"{{name}}"}"""))])
+            : ("null", []));
 
         var seen = new List<VoiceActivity>();
         var two_seen = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -178,7 +170,7 @@ public class VoiceDaemonClientTests
             await Task.Delay(200); // room for a wrongly accepted name to show up
             lock (seen) Assert.Equal([VoiceActivity.Recording, VoiceActivity.Speaking], seen.Order());
         }
-        await daemon.WaitAsync(TimeSpan.FromSeconds(5));
+        await daemon.DisposeAsync();
         File.Delete(sock_path);
     }
 }
