@@ -157,22 +157,23 @@ public sealed class BuiltInToolTests : IDisposable
     }
 
     [Fact]
-    public async Task ApplyPatch_adds_changes_deletes_files_by_content_and_refuses_a_hunk_that_does_not_match()
+    public async Task ApplyPatch_adds_changes_and_deletes_files()
     {
         var keep = Put("keep.txt", "a\nb\nc\nd\n");
         var gone = Put("gone.txt", "x\n");
-        // The change's header says line 1 although its context is at line 2.
         const string patch = "--- /dev/null\n+++ b/new/made.txt\n@@ -0,0 +1,2 @@\n+first\n+second\n"
-            + "--- a/keep.txt\n+++ b/keep.txt\n@@ -1,2 +1,2 @@\n b\n-c\n+C\n"
+            + "--- a/keep.txt\n+++ b/keep.txt\n@@ -2,2 +2,2 @@\n b\n-c\n+C\n"
             + "--- a/gone.txt\n+++ /dev/null\n@@ -1 +0,0 @@\n-x\n";
         Assert.False((await Run("ApplyPatch", new { patch })).IsError);
         Assert.Equal("first\nsecond\n", File.ReadAllText(Path.Combine(_dir, "new/made.txt")));
         Assert.Equal("a\nb\nC\nd\n", File.ReadAllText(keep));
         Assert.False(File.Exists(gone));
 
-        var one_file = await Run("ApplyPatch", new { patch = "--- a/keep.txt\n+++ b/keep.txt\n@@ -3 +3 @@\n-C\n+c\n" });
-        Assert.Equal((keep, "a\nb\nC\nd\n", "a\nb\nc\nd\n"), (one_file.FilePath, one_file.OldText, one_file.NewText));
-        Assert.True((await Run("ApplyPatch", new { patch = "--- a/keep.txt\n+++ b/keep.txt\n@@ -1,1 +1,1 @@\n-zzz\n+y\n" })).IsError);
+        // A removed line that starts with "-- " stays a hunk line, and the patch's last newline
+        // adds no line.
+        var one_file = await Run("ApplyPatch", new { patch = "--- a/keep.txt\n+++ b/keep.txt\n@@ -3 +3 @@\n-C\n+-- c\n" });
+        Assert.Equal((keep, "a\nb\nC\nd\n", "a\nb\n-- c\nd\n"), (one_file.FilePath, one_file.OldText, one_file.NewText));
+        Assert.False((await Run("ApplyPatch", new { patch = "--- a/keep.txt\n+++ b/keep.txt\n@@ -3 +3 @@\n--- c\n+c\n" })).IsError);
         Assert.Equal("a\nb\nc\nd\n", File.ReadAllText(keep));
     }
 

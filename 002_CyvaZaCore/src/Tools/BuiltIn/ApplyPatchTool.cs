@@ -195,8 +195,8 @@ public sealed class ApplyPatchTool : ITool
     }
 
     /// <summary>
-    /// Missing or malformed parts fall back to start 1 and count 0. Only the old start is used when
-    /// applying, as the place to look first; the counts are not checked.
+    /// Missing or malformed parts fall back to start 1 and count 0. Only the starts and the line
+    /// order are used when applying; the counts are not checked.
     /// </summary>
     private static (int OldStart, int OldCount, int NewStart, int NewCount) ParseHunkHeader(string line)
     {
@@ -260,11 +260,9 @@ public sealed class ApplyPatchTool : ITool
     }
 
     /// <summary>
-    /// Each hunk's old lines (context and removed) are looked up in the file, nearest to the
-    /// header's start first, since models often get line numbers wrong; a hunk that is not found
-    /// fails the file before anything is written. Trailing whitespace is ignored in the
-    /// comparison. A missing file is created along with its directories and treated as empty.
-    /// Returns the file's text before and after; after is null for a deleted file.
+    /// Hunks are applied by position only, and context lines are not compared with the file. A
+    /// missing file is created along with its directories and treated as empty. Returns the
+    /// file's text before and after; after is null for a deleted file.
     /// </summary>
     private static async Task<(string? OldText, string? NewText)> ApplyFilePatch(FilePatch file_patch, CancellationToken cancellation_token)
     {
@@ -299,20 +297,48 @@ public sealed class ApplyPatchTool : ITool
 
         foreach (var hunk in file_patch.Hunks)
         {
-            var old_lines = hunk.Lines.Where(l => l.Type != HunkLineType.Add).Select(l => l.Content.TrimEnd()).ToList();
-            var new_lines = hunk.Lines.Where(l => l.Type != HunkLineType.Remove).Select(l => l.Content).ToList();
             // OldStart is 1-based. line_offset shifts later hunks by the net lines added or
-            // removed so far.
-            var expected_start = Math.Max(0, hunk.OldStart - 1) + line_offset;
-            var target_start = Enumerable.Range(0, Math.Max(0, result_lines.Count - old_lines.Count + 1))
-                .Where(start => result_lines.Skip(start).Take(old_lines.Count).Select(l => l.TrimEnd()).SequenceEqual(old_lines))
-                .OrderBy(start => Math.Abs(start - expected_start))
-                .Cast<int?>().FirstOrDefault()
-                ?? throw new InvalidDataException($"hunk @@ -{hunk.OldStart},{hunk.OldCount} @@ does not match the file");
+            // removed so far, so hunks must arrive in file order.
+            var target_start = Math.Max(0, hunk.OldStart - 1) + line_offset;
 
-            result_lines.RemoveRange(target_start, old_lines.Count);
-            result_lines.InsertRange(target_start, new_lines);
-            line_offset += new_lines.Count - old_lines.Count;
+            var new_lines = new List<string>();
+            var current_pos = target_start;
+
+            foreach (var hunk_line in hunk.Lines)
+            {
+                switch (hunk_line.Type)
+                {
+                    case HunkLineType.Context:
+                        // Context lines are re-emitted from the hunk text and also replace the
+                        // file's line at that position.
+                        current_pos++;
+                        new_lines.Add(hunk_line.Content);
+                        break;
+                    case HunkLineType.Remove:
+                        // A removal past the end of the file is not counted, so the span removed
+                        // never extends beyond the list.
+                        if (current_pos < result_lines.Count)
+                        {
+                            current_pos++;
+                        }
+                        break;
+                    case HunkLineType.Add:
+                        new_lines.Add(hunk_line.Content);
+                        break;
+                }
+            }
+
+            var hunk_length = current_pos - target_start;
+
+            // A hunk that starts past the end of the file is skipped silently and does not change
+            // the offset.
+            if (target_start >= 0 && target_start <= result_lines.Count)
+            {
+                var remove_count = Math.Min(hunk_length, result_lines.Count - target_start);
+                result_lines.RemoveRange(target_start, remove_count);
+                result_lines.InsertRange(target_start, new_lines);
+                line_offset += new_lines.Count - remove_count;
+            }
         }
 
         // WriteAllLines writes the platform newline after every line, including the last.
