@@ -28,7 +28,8 @@ Options:
   --hold METHOD            leave the agent's METHOD requests unanswered; one it then
                            cancels with $/cancel_request gets error -32800
   --cancel SECS            send session/cancel SECS into each prompt
-  --cancel-request SECS    send $/cancel_request for the held requests SECS into each prompt
+  --cancel-request SECS    SECS into each prompt, send $/cancel_request for each held
+                           request, then answer it with error -32800
 
 Steps (repeatable, run in order; each waits for its reply):
   --prompt TEXT            session/prompt, with the blocks given before it
@@ -293,7 +294,8 @@ def prompt(conn, opts, sid, blocks):
                                                           "params": {"sessionId": sid}}])] if opts.cancel else []
     if opts.cancel_request:
         timers.append(threading.Timer(opts.cancel_request, lambda: [
-            conn.send({"jsonrpc": "2.0", "method": "$/cancel_request", "params": {"requestId": rid}})
+            (conn.send({"jsonrpc": "2.0", "method": "$/cancel_request", "params": {"requestId": rid}}),
+             conn.send({"jsonrpc": "2.0", "id": rid, "error": {"code": -32800, "message": "Request cancelled"}}))
             for rid in list(conn.held) if conn.held.pop(rid, None)]))
     for t in timers:
         t.start()

@@ -64,7 +64,7 @@ internal sealed class PiperSynthesizer
             .WithValidation(CommandResultValidation.None)
             // piper logs to stderr; CliWrap closes an unread stderr, and the first log line would
             // then end piper (broken pipe) before it writes any audio.
-            /**/;
+            .WithStandardErrorPipe(PipeTarget.ToDelegate(line => VoiceLog.Write("Piper.stderr", line)));
 
         // The arguments must match piper's --output_raw stream: headerless 16-bit signed mono at
         // the voice's sample rate, read from stdin ("-").

@@ -189,7 +189,7 @@ public sealed class VoiceJobsTests : IDisposable
     public async Task T15_an_answer_goes_through_piper_to_play_while_Speaking_and_Esc_stops_it()
     {
         var played = Path.Combine(_home, "played");
-        Tool("piper", "readlink /proc/$$/fd/2 > /tmp/voice_fd2.txt\nset -e\nsleep 0.3\necho 'piper: loaded voice' >&2\ncat");
+        Tool("piper", "set -e\nsleep 0.3\necho 'piper: loaded voice' >&2\ncat");
         Tool("play", $"echo \"$*\" > '{played}.args'\ncat > '{played}'\nexec sleep 30");
         var voice = Path.Combine(_home, "voice.onnx");
         File.WriteAllText(voice, "");
