@@ -160,7 +160,7 @@ internal static class ToolArgFormatter
     /// </summary>
     private static string FormatAgentArgs(string input)
     {
-        var type = ExtractJsonString(input, "subagent_type") ?? ExtractJsonString(input, "type") ?? "general";
+        var type = ExtractJsonString(input, "agent_type") ?? ExtractJsonString(input, "subagent_type") ?? ExtractJsonString(input, "type") ?? "general";
         var desc = ExtractJsonString(input, "description");
         if (desc == null) return type;
         return $"{type}: {Truncate(desc, 50)}";
