@@ -290,13 +290,16 @@ def block(kind, path):
 
 def prompt(conn, opts, sid, blocks):
     """session/prompt; --cancel / --cancel-request fire from timers while it runs."""
+    def cancel_held():  # give up the agent's held requests, then answer them as JSON-RPC wants
+        for rid in list(conn.held):
+            if conn.held.pop(rid, None):
+                conn.send({"jsonrpc": "2.0", "method": "$/cancel_request", "params": {"requestId": rid}})
+                conn.send({"jsonrpc": "2.0", "id": rid, "error": {"code": -32800, "message": "Request cancelled"}})
+
     timers = [threading.Timer(opts.cancel, conn.send, [{"jsonrpc": "2.0", "method": "session/cancel",
                                                           "params": {"sessionId": sid}}])] if opts.cancel else []
     if opts.cancel_request:
-        timers.append(threading.Timer(opts.cancel_request, lambda: [
-            (conn.send({"jsonrpc": "2.0", "method": "$/cancel_request", "params": {"requestId": rid}}),
-             conn.send({"jsonrpc": "2.0", "id": rid, "error": {"code": -32800, "message": "Request cancelled"}}))
-            for rid in list(conn.held) if conn.held.pop(rid, None)]))
+        timers.append(threading.Timer(opts.cancel_request, cancel_held))
     for t in timers:
         t.start()
     conn.call("session/prompt", {"sessionId": sid, "prompt": blocks})

@@ -232,8 +232,8 @@ public sealed class AcpToolContext : IToolContext, ISessionAware, ITrackingToolC
     }
 
     /// <summary>
-    /// Apply an "allow always" outcome: add an allow rule to the session-scoped
-    /// evaluator AND persist it via <see cref="IPermissionRulePersister"/>
+    /// Apply an "allow always" outcome: add an allow rule to the evaluator the
+    /// server's sessions share AND persist it via <see cref="IPermissionRulePersister"/>
     /// so the rule survives across sessions/restarts.
     /// </summary>
     private PermissionDecision ApplyAlwaysAllow(ToolDescriptor tool, JsonElement input)

@@ -69,6 +69,9 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     private readonly IPermissionRulePersister? _rule_persister;
     private readonly string? _run_log_dir;
     private readonly IProviderModelCatalog? _model_catalog;
+    /// <summary>One for the whole connection, as in the TUI, so an "always allow" chosen in one
+    /// session holds in the sessions opened after it.</summary>
+    private readonly PermissionEvaluator _permission_evaluator;
     private readonly AcpCapabilities _capabilities = new();
     private readonly ConcurrentDictionary<string, AcpSession> _sessions = new();
     private readonly SqliteSessionStore _session_store = new();
@@ -120,6 +123,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         _rule_persister = rule_persister;
         _run_log_dir = run_log_dir;
         _model_catalog = model_catalog;
+        _permission_evaluator = new PermissionEvaluator(config.PermissionRules);
         _logger = logger_factory.CreateLogger<AcpServer>();
     }
 
@@ -630,6 +634,11 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
 
         foreach (var message in messages)
         {
+            // The stored history starts with the system prompt, which is no part of the
+            // conversation the transcript shows.
+            if (message.Role == ChatRole.System)
+                continue;
+
             // Start a fresh message-id group whenever a new ChatMessage arrives so the
             // assistant's tool-call/text/result chain replays under its own logical turn.
             current_message_id = Guid.NewGuid().ToString();
@@ -1357,7 +1366,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         return await _rpc.InvokeWithParameterObjectAsync<TerminalWaitForExitResult>(
             "terminal/wait_for_exit",
             new TerminalWaitForExitParams(session_id, terminal_id),
-            cancellation_token);
+            cancellation_token).WaitAsync(cancellation_token);
     }
 
     /// <summary>Release a terminal once we've finished reading its output. <c>terminal/release</c>.</summary>
@@ -1412,7 +1421,9 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         _pending_reverse_calls[call_id] = cancel_cts;
         try
         {
-            return await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<T>(call_id, method, args, cancel_cts.Token);
+            // StreamJsonRpc keeps waiting for the reply to a cancelled request; WaitAsync ends the
+            // wait at once, so the catches below run and tell the client.
+            return await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<T>(call_id, method, args, cancel_cts.Token).WaitAsync(cancel_cts.Token);
         }
         catch (OperationCanceledException) when (timeout_cts is not null && timeout_cts.IsCancellationRequested && !cancellation_token.IsCancellationRequested)
         {
@@ -1458,7 +1469,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         _pending_reverse_calls[call_id] = cancel_cts;
         try
         {
-            await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<object?>(call_id, method, args, cancel_cts.Token);
+            await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<object?>(call_id, method, args, cancel_cts.Token).WaitAsync(cancel_cts.Token);
         }
         catch (OperationCanceledException) when (timeout_cts is not null && timeout_cts.IsCancellationRequested && !cancellation_token.IsCancellationRequested)
         {
@@ -1580,7 +1591,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             // exception forms below, maps to null. Any other remote error, and cancellation,
             // propagates to the caller.
             return await _rpc.InvokeWithParameterObjectAsync<ElicitationCreateResult>(
-                "elicitation/create", args, cancellation_token);
+                "elicitation/create", args, cancellation_token).WaitAsync(cancellation_token);
         }
         catch (RemoteMethodNotFoundException)
         {
@@ -1610,10 +1621,11 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             throw new System.InvalidOperationException("RPC not initialized");
 
         var message = new RequestPermissionParams(session_id, tool_call, options);
+        // WaitAsync: a cancelled wait ends at once rather than when the client answers.
         var result = await _rpc.InvokeWithParameterObjectAsync<RequestPermissionResult>(
             "session/request_permission",
             message,
-            cancellation_token);
+            cancellation_token).WaitAsync(cancellation_token);
 
         // Treat a null/missing outcome as if the user cancelled — spec requires the client to
         // always return an outcome, but a mis-behaving client shouldn't wedge the agent.
@@ -1755,7 +1767,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         // directories as in scope.
         var system_prompt = SystemPromptBuilder.Build(working_directory, ide_wrapped_registry, instructions, additional_directories);
 
-        var permission_evaluator = new PermissionEvaluator(_config.PermissionRules);
+        var permission_evaluator = _permission_evaluator;
         var initial_mode = ResolveInitialMode(session_record);
         var agent_options = new AgentOptions
         {

@@ -356,26 +356,27 @@ public sealed class AcpSession : IAsyncDisposable
 			return false;
 		}
 
-		// Unblock any in-flight RequestPermissionAsync first — otherwise the prompt task
-		// would remain parked on editor-side JSON-RPC even after cts.Cancel() fired,
-		// and the synthesised cancel updates we emit a few lines below would race the
-		// late-arriving permission outcome.
-		CancelPendingPermissionWaits();
-
 		// Finalise every in-flight tool call as cancelled. Without this, editor UIs
 		// (Zed's agent panel, VS Code's Copilot chat) display tool calls as "running"
-		// indefinitely after a cancel.
+		// indefinitely after a cancel. Done first, so these updates go out before the
+		// turn's cancelled reply.
 		FinaliseInFlightToolCallsAsCancelled();
 
+		// The turn's token goes before the permission waits: a wait unblocked first runs on at
+		// once and hands the loop a denial it carries on from, so the turn would end as end_turn.
 		try
 		{
 			cts.Cancel();
-			return true;
 		}
 		catch (ObjectDisposedException)
 		{
 			return false;
 		}
+
+		// Unblock any in-flight RequestPermissionAsync — otherwise the prompt task
+		// would remain parked on editor-side JSON-RPC.
+		CancelPendingPermissionWaits();
+		return true;
 	}
 
 	/// <summary>

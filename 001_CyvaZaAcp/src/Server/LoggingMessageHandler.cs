@@ -44,7 +44,10 @@ internal sealed class LoggingMessageHandler : IJsonRpcMessageHandler, IDisposabl
 
     public void Dispose()
     {
-        _writer.Dispose();
+        // JsonRpc, which owns this handler, and the server both dispose it, possibly at once; the
+        // lock keeps the second from flushing a writer the first is closing.
+        lock (_lock)
+            _writer.Dispose();
     }
 
     private void Log(string direction, string text)

@@ -15,7 +15,7 @@ namespace CyvaZa.Tests.Acp;
 /// <summary>
 /// A2 through the server's stream entry: the test plays the IDE on one end of a duplex pipe.
 /// </summary>
-public sealed class AcpServerStreamTests : IDisposable
+public sealed partial class AcpServerStreamTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("cyvaza-acp-home").FullName;
     private readonly string _work = Directory.CreateTempSubdirectory("cyvaza-acp-work").FullName;
@@ -83,9 +83,18 @@ public sealed class AcpServerStreamTests : IDisposable
         await run;
     }
 
-    private sealed class FakeFactory : IChatClientFactory
+    /// <summary>Makes FakeChatClient, or the client <c>create</c> makes; Created lists the models
+    /// asked for.</summary>
+    private sealed class FakeFactory(Func<string, IChatClient>? create = null) : IChatClientFactory
     {
-        public IChatClient Create(string model_id) => new FakeChatClient();
+        public List<string> Created { get; } = [];
+
+        public IChatClient Create(string model_id)
+        {
+            Created.Add(model_id);
+            return create?.Invoke(model_id) ?? new FakeChatClient();
+        }
+
         public void DisposeClient(IChatClient client) => client.Dispose();
     }
 
@@ -115,7 +124,7 @@ public sealed class AcpServerStreamTests : IDisposable
 /// <summary>
 /// Shapes a client parses; the options are the server's: its formatter's, nulls left out.
 /// </summary>
-public sealed class AcpWireShapeTests
+public sealed partial class AcpWireShapeTests
 {
     private static readonly JsonSerializerOptions Options = CreateOptions();
 
