@@ -1743,7 +1743,8 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             .ToDictionary(a => a.Name, a => a, StringComparer.OrdinalIgnoreCase);
         // The client and the agent options are built for the model recorded on the session, so a
         // loaded, resumed or forked session runs on its own model; SetInitialModel reports it.
-        var session_model = session_record.Model ?? _default_model;
+        // A session created with no model (a TUI start without DefaultModel) stores an empty one.
+        var session_model = string.IsNullOrEmpty(session_record.Model) ? _default_model : session_record.Model;
         var primary_client = _client_factory.Create(session_model);
         var primary_holder = new ChatClientHolder(primary_client, session_model);
         tool_registry.RegisterRange(ToolRegistry.CreateBuiltInTools(subAgentRunner, session_model, sub_agent_catalog, primary_holder));
