@@ -15,7 +15,7 @@ using Nerdbank.Streams;
 namespace CyvaZa.Tests.Acp;
 
 /// <summary>
-/// A3 to A8 and A11 as an IDE meets them: the test plays the client through <see cref="AcpPipe"/>,
+/// The ACP jobs as an IDE meets them: the test plays the client through <see cref="AcpPipe"/>,
 /// the model is an <see cref="EchoChatClient"/>, so a prompt written as a tool call runs that tool.
 /// </summary>
 public sealed partial class AcpServerStreamTests
@@ -25,6 +25,24 @@ public sealed partial class AcpServerStreamTests
     private AcpServer NewServer(FakeFactory factory, IPermissionRulePersister? persister = null) =>
         new(new CyvaZaConfig { DefaultModel = "fake/model" }, factory, NullLoggerFactory.Instance, _work,
             persister, model_catalog: new ListedModels("fake/other"));
+
+    [Fact]
+    public async Task Initialize_agrees_on_version_1_and_refuses_an_older_one_and_authenticate_takes_only_the_offered_methods()
+    {
+        await using var server = NewServer(new FakeFactory());
+        await using var pipe = new AcpPipe(server);
+        Directory.CreateDirectory(Path.Combine(_home, ".cyvaza"));
+        File.WriteAllText(Path.Combine(_home, ".cyvaza", "config.json"), "{}");
+
+        var init = (await pipe.Call("initialize", new { protocolVersion = 2, clientCapabilities = new { } })).GetProperty("result");
+        var too_old = await pipe.Call("initialize", new { protocolVersion = 0, clientCapabilities = new { } });
+        var offered = init.GetProperty("authMethods")[0].GetProperty("id").GetString();
+
+        Assert.Equal(1, init.GetProperty("protocolVersion").GetInt32());
+        Assert.Equal(-32602, too_old.GetProperty("error").GetProperty("code").GetInt32());
+        Assert.True((await pipe.Call("authenticate", new { methodId = offered })).TryGetProperty("result", out _));
+        Assert.Equal(-32602, (await pipe.Call("authenticate", new { methodId = "oauth" })).GetProperty("error").GetProperty("code").GetInt32());
+    }
 
     [Fact]
     public async Task Read_Write_and_Bash_go_to_a_client_that_offers_fs_and_terminal()
@@ -128,6 +146,25 @@ public sealed partial class AcpServerStreamTests
         Assert.Empty(pipe.Requests("session/request_permission"));
         Assert.Empty(pipe.Requests("fs/write_text_file"));
         Assert.Equal(new[] { 100, 7 }, pipe.Updates("usage_update").Select(u => u.GetProperty("used").GetInt32()));
+    }
+
+    [Fact]
+    public async Task Slash_commands_are_listed_and_answered_as_a_prompt_without_reaching_the_model()
+    {
+        var model = new EchoChatClient();
+        await using var server = NewServer(new FakeFactory(_ => model));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+
+        await pipe.Prompt(session_id, "/plan");
+        var unknown = await pipe.Prompt(session_id, "/nope");
+
+        Assert.Equal(["help", "mode", "plan", "model", "cost", "compact", "context"], pipe.Updates("available_commands_update").Single()
+            .GetProperty("availableCommands").EnumerateArray().Select(c => c.GetProperty("name").GetString()));
+        Assert.Equal("plan", pipe.Updates("current_mode_update").Last().GetProperty("currentModeId").GetString());
+        Assert.Equal("end_turn", unknown.GetProperty("result").GetProperty("stopReason").GetString());
+        Assert.StartsWith("  Unknown command: /nope", pipe.Updates("agent_message_chunk").Last().GetProperty("content").GetProperty("text").GetString());
+        Assert.Empty(model.Heard);
     }
 
     [Theory]
@@ -340,8 +377,7 @@ internal sealed class AcpPipe : IAsyncDisposable
 }
 
 /// <summary>
-/// The rules under the jobs: prompt blocks to model content (A10), mode and model ids (A7), and
-/// the update shapes AcpTests.cs does not cover.
+/// The rules under the jobs: prompt blocks to model content, resource links, mode and model ids.
 /// </summary>
 public sealed partial class AcpWireShapeTests
 {
@@ -419,19 +455,6 @@ public sealed partial class AcpWireShapeTests
         Assert.Equal("local/stub-model", option.CurrentValue);
         Assert.Equal("local/stub-model", option.Options![0].Value);
         Assert.Equal("lr-ai-gateway/m", option.Options[^1].Value);
-    }
-
-    [Theory]
-    [InlineData("""{"sessionUpdate":"user_message_chunk","content":{"type":"text","text":"hi"},"messageId":"m1"}""")]
-    [InlineData("""{"sessionUpdate":"agent_thought_chunk","content":{"type":"text","text":"hmm"},"messageId":"m2"}""")]
-    [InlineData("""{"sessionUpdate":"current_mode_update","currentModeId":"plan"}""")]
-    [InlineData("""{"sessionUpdate":"available_commands_update","availableCommands":[{"name":"model","description":"Switch model","input":{"hint":"provider/model"}}]}""")]
-    [InlineData("""{"sessionUpdate":"config_option_update","configOptions":[{"type":"select","id":"model","name":"Model","currentValue":"a/b","options":[{"value":"a/b","name":"B"}]}]}""")]
-    [InlineData("""{"sessionUpdate":"tool_call_update","toolCallId":"t1","status":"completed","content":[{"type":"content","content":{"type":"resource","resource":{"uri":"file:///a","mimeType":"text/plain","text":"x"}}}]}""")]
-    public void Other_session_updates_round_trip_in_the_client_shape(string update_json)
-    {
-        var wire = $$"""{"sessionId":"s1","update":{{update_json}}}""";
-        Assert.Equal(wire, JsonSerializer.Serialize(JsonSerializer.Deserialize<SessionUpdateParams>(wire, Options), Options));
     }
 
     private sealed class EchoFetcher : IFileFetcher

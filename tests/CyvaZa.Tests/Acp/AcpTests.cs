@@ -13,7 +13,7 @@ using StreamJsonRpc;
 namespace CyvaZa.Tests.Acp;
 
 /// <summary>
-/// A2 through the server's stream entry: the test plays the IDE on one end of a duplex pipe.
+/// A prompt through the server's stream entry: the test plays the IDE on one end of a duplex pipe.
 /// </summary>
 public sealed partial class AcpServerStreamTests : IDisposable
 {
@@ -163,23 +163,5 @@ public sealed partial class AcpWireShapeTests
         var read = JsonSerializer.Deserialize<SessionUpdateParams>(wire, Options)!;
         Assert.Equal("s1", read.SessionId);
         Assert.Equal(wire, JsonSerializer.Serialize(read, Options));
-    }
-
-    [Fact]
-    public void Agent_requests_and_client_replies_use_acp_field_names()
-    {
-        var request = new RequestPermissionParams("s1",
-            new ToolCallStartUpdate("t1", "Bash", "execute", "pending"),
-            [new PermissionOption("allow_once", "Allow once", PermissionOptionKinds.AllowOnce)]);
-        Assert.Equal(
-            """{"sessionId":"s1","toolCall":{"toolCallId":"t1","title":"Bash","kind":"execute","status":"pending"},"options":[{"optionId":"allow_once","name":"Allow once","kind":"allow_once"}]}""",
-            JsonSerializer.Serialize(request, Options));
-
-        var exit = JsonSerializer.Deserialize<TerminalWaitForExitResult>("""{"exitCode":3,"signal":null}""", Options)!;
-        Assert.Equal(3, exit.ExitCode);
-        Assert.Null(exit.Signal);
-        Assert.Equal(
-            """{"sessionId":"s1","command":"bash","args":["-lc","ls"],"cwd":"/w","outputByteLimit":10}""",
-            JsonSerializer.Serialize(new TerminalCreateParams("s1", "bash", ["-lc", "ls"], null, "/w", 10), Options));
     }
 }

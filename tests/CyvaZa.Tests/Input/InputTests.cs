@@ -14,7 +14,7 @@ using Spectre.Console;
 namespace CyvaZa.Tests.Input;
 
 /// <summary>
-/// T8, T9, T11, T12 and the custom theme through the classes SpectreApp wires.
+/// @file, images, prompt history, keys and the custom theme through the classes SpectreApp wires.
 /// </summary>
 [Collection("HOME")]
 public sealed class InputTests : IDisposable, IAttachmentRefreshSink

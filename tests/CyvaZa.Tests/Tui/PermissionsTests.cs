@@ -15,9 +15,9 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace CyvaZa.Tests.Tui;
 
 /// <summary>
-/// T4 and T5 through the pieces Program.RunTuiAsync builds from the merged config: the tool
-/// context with the config's mode and rules, the executor with the config's hooks, and the
-/// permission modal answered by keys as SpectreApp routes them.
+/// Permissions and hooks through the pieces Program.RunTuiAsync builds from the merged config:
+/// the tool context with the config's mode and rules, the executor with the config's hooks, and
+/// the permission modal answered by keys as SpectreApp routes them.
 /// </summary>
 [Collection("HOME")]
 public sealed class PermissionsTests : IDisposable

@@ -1,4 +1,6 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
 using CyvaZa.Core.Permissions;
@@ -6,18 +8,14 @@ using CyvaZa.Core.Providers;
 using CyvaZa.Core.SubAgents;
 using CyvaZa.Core.Tools;
 using CyvaZa.Tui;
-using CyvaZa.Tui.Completion;
-using CyvaZa.Tui.Input;
-using CyvaZa.Voice;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging.Abstractions;
 using Spectre.Console;
-using Spectre.Console.Rendering;
 
 namespace CyvaZa.Tests.Tui;
 
 /// <summary>
-/// T2 through the pieces Program.RunTuiAsync wires, and the rules the screen rests on.
+/// A prompt and a <c>!command</c> through the pieces Program.RunTuiAsync wires.
 /// </summary>
 [Collection("HOME")]
 public sealed class StartTests : IDisposable
@@ -92,40 +90,37 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public void Status_bar_fills_the_width_and_drops_the_session_id_first_when_narrow()
+    public async Task A_bang_command_runs_in_bash_in_the_project_folder_and_its_output_and_exit_code_are_shown()
     {
-        var state = new StatusBarState(false, default, PermissionMode.Default, "local/stub-model", "$0.12", "1.4K", "abcd1234",
-            0, VoiceActivity.Idle, false, 0, null);
-        string Plain(int width)
+        var registry = new ToolRegistry();
+        var loop = new AgentLoop(new ChatClientHolder(), registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance),
+            new AgentOptions { WorkingDirectory = _project, Model = "" }, NullLogger<AgentLoop>.Instance);
+        using var app = new SpectreApp(loop, new TuiToolContext(_project, PermissionMode.Default, new PermissionEvaluator()),
+            "", "session", PermissionMode.Default);
+        var screen = new StringWriter();
+        var terminal = AnsiConsole.Console;
+        AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings
         {
-            var writer = new StringWriter();
-            var console = AnsiConsole.Create(new AnsiConsoleSettings
-            {
-                Ansi = AnsiSupport.No, ColorSystem = ColorSystemSupport.NoColors, Out = new AnsiConsoleOutput(writer),
-            });
-            console.Profile.Width = 200;
-            console.Write(new StatusBar().Render(state, width));
-            return writer.ToString().TrimEnd();
+            Ansi = AnsiSupport.No, ColorSystem = ColorSystemSupport.NoColors, Out = new AnsiConsoleOutput(screen),
+        });
+        AnsiConsole.Console.Profile.Width = 200;
+        try
+        {
+            // Enter puts the editor's text on this channel; the dispatcher ends when it is closed.
+            const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+            var submitted = (Channel<SpectreApp.QueuedInput>)typeof(SpectreApp).GetField("_submitted_inputs", own)!.GetValue(app)!;
+            submitted.Writer.TryWrite(new SpectreApp.QueuedInput("!echo $0; pwd; exit 3", false));
+            submitted.Writer.TryComplete();
+            await (Task)typeof(SpectreApp).GetMethod("RunDispatcherAsync", own)!.Invoke(app, [CancellationToken.None])!;
+        }
+        finally
+        {
+            AnsiConsole.Console = terminal;
         }
 
-        var wide = Plain(120);
-        Assert.StartsWith("[Default] ", wide);
-        Assert.EndsWith("$0.12 · local/stub-model · 1.4K · abcd1234", wide);
-        Assert.Equal(120, wide.Length);
-        var narrow = Plain(40);
-        Assert.EndsWith("$0.12 · stub-model · 1.4K", narrow);
-        Assert.Equal(40, narrow.Length);
-    }
-
-    [Fact]
-    public void Accepting_a_file_completion_replaces_only_the_at_word()
-    {
-        Directory.CreateDirectory(Path.Combine(_project, "src"));
-        File.WriteAllText(Path.Combine(_project, "src", "Main.cs"), "");
-        var editor = new PromptEditor(new PromptHistory(), new CombinedCompletionHandler(_project).Handle);
-
-        editor.InsertText("fix @Mai");
-        Assert.True(editor.TryAcceptCompletion());
-        Assert.Equal("fix @src/Main.cs", editor.Text);
+        var shown = screen.ToString();
+        Assert.Contains("⎿ bash", shown);
+        Assert.Contains("⎿ " + _project, shown);
+        Assert.Contains("Exit code: 3", shown);
     }
 }

@@ -53,7 +53,8 @@ internal sealed class SocketDaemon : IAsyncDisposable
     }
 }
 
-/// <summary>T14–T16 through the pieces Program.CreateVoiceAsync and --setup-voice use.</summary>
+/// <summary>Voice through the daemon, local dictation and speech, and voice setup, through the pieces
+/// Program.CreateVoiceAsync and --setup-voice use.</summary>
 [Collection("HOME")]
 public sealed class VoiceJobsTests : IDisposable
 {
@@ -82,7 +83,7 @@ public sealed class VoiceJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task T14_the_daemon_client_listens_hands_on_the_final_text_speaks_and_sets_auto_mode()
+    public async Task The_daemon_client_listens_hands_on_the_final_text_speaks_and_sets_auto_mode()
     {
         await using var daemon = new SocketDaemon(ConfigPaths.VoiceSocketPath, (method, param) => method switch
         {
@@ -152,7 +153,7 @@ public sealed class VoiceJobsTests : IDisposable
     /// after them (the runner keeps the last real line), then only noise.
     /// </summary>
     [Fact]
-    public async Task T15_dictation_drops_escape_codes_and_noise_and_is_normalised_by_the_model()
+    public async Task Local_dictation_drops_escape_codes_and_noise_and_is_normalised_by_the_model()
     {
         Tool("whisper-stream", """
             printf 'init: found 1 capture devices\n[Start speaking]\n'
@@ -186,7 +187,7 @@ public sealed class VoiceJobsTests : IDisposable
     /// plays on until stopped.
     /// </summary>
     [Fact]
-    public async Task T15_an_answer_goes_through_piper_to_play_while_Speaking_and_Esc_stops_it()
+    public async Task An_answer_goes_through_piper_to_play_while_Speaking_and_Esc_stops_it()
     {
         var played = Path.Combine(_home, "played");
         Tool("piper", "set -e\nsleep 0.3\necho 'piper: loaded voice' >&2\ncat");
@@ -214,7 +215,7 @@ public sealed class VoiceJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task T16_setup_creates_the_voice_folders_and_reports_each_tool_and_model()
+    public async Task Voice_setup_creates_the_voice_folders_and_reports_each_tool_and_model()
     {
         Tool("piper", "echo piper 1.0");
         var output = new StringWriter();
