@@ -164,10 +164,10 @@ public static class VoiceSetup
 
     static async Task<bool> InstallWhisperAsync(TextWriter console, string bin_dir, string os, string arch, CancellationToken ct)
     {
-        var whisper_name = os == "windows" ? "whisper-cli.exe" : "whisper-cli";
-        if (File.Exists(Path.Combine(bin_dir, whisper_name)))
+        // SttEngine runs whisper-stream, found where WhisperStreamRunner looks for it
+        if (ProcessHelper.ResolveBinary("whisper-stream") != "whisper-stream")
         {
-            console.WriteLine("[whisper-cli] Already installed, skipping.");
+            console.WriteLine("[whisper-stream] Already installed, skipping.");
             return true;
         }
 
@@ -176,7 +176,7 @@ public static class VoiceSetup
 
         if (os == "linux")
         {
-            console.WriteLine("[whisper-cli] whisper.cpp does not provide pre-built Linux binaries.");
+            console.WriteLine("[whisper-stream] whisper.cpp does not provide pre-built Linux binaries.");
             console.WriteLine("  Install via package manager or build from source:");
             console.WriteLine("  Ubuntu/Debian: See https://github.com/ggml-org/whisper.cpp#building");
             console.WriteLine("  Or install via Homebrew for Linux: brew install whisper-cpp");
@@ -191,30 +191,30 @@ public static class VoiceSetup
         var asset_name = "whisper-bin-x64.zip";
         var download_url = $"https://github.com/ggml-org/whisper.cpp/releases/download/{WhisperVersion}/{asset_name}";
 
-        console.WriteLine($"[whisper-cli] Downloading from {download_url}...");
+        console.WriteLine($"[whisper-stream] Downloading from {download_url}...");
         try
         {
             var archive_path = Path.Combine(Path.GetTempPath(), $"whisper-{WhisperVersion}.zip");
             await DownloadFileAsync(download_url, archive_path, console, ct);
 
-            console.WriteLine("[whisper-cli] Extracting...");
+            console.WriteLine("[whisper-stream] Extracting...");
             var extract_dir = Path.Combine(Path.GetTempPath(), $"whisper-{WhisperVersion}-extract");
             if (Directory.Exists(extract_dir))
                 Directory.Delete(extract_dir, true);
 
             System.IO.Compression.ZipFile.ExtractToDirectory(archive_path, extract_dir);
 
-            var whisper_exe = FindFileRecursive(extract_dir, "whisper-cli.exe")
-                              ?? FindFileRecursive(extract_dir, "main.exe");
+            var whisper_exe = FindFileRecursive(extract_dir, "whisper-stream.exe")
+                              ?? FindFileRecursive(extract_dir, "stream.exe");
 
             if (whisper_exe is null)
             {
-                console.WriteLine("[whisper-cli] Could not find whisper binary in archive.");
+                console.WriteLine("[whisper-stream] Could not find whisper binary in archive.");
                 CleanupTemp(archive_path, extract_dir);
                 return false;
             }
 
-            var dest = Path.Combine(bin_dir, "whisper-cli.exe");
+            var dest = Path.Combine(bin_dir, "whisper-stream.exe");
             File.Copy(whisper_exe, dest, true);
 
             // Copy any required DLLs from the same directory
@@ -230,12 +230,12 @@ public static class VoiceSetup
             }
 
             CleanupTemp(archive_path, extract_dir);
-            console.WriteLine($"[whisper-cli] Installed to {dest}");
+            console.WriteLine($"[whisper-stream] Installed to {dest}");
             return true;
         }
         catch (Exception ex)
         {
-            console.WriteLine($"[whisper-cli] Download failed: {ex.Message}");
+            console.WriteLine($"[whisper-stream] Download failed: {ex.Message}");
             return false;
         }
     }
@@ -340,7 +340,7 @@ public static class VoiceSetup
             else
             {
                 var r = await Cli.Wrap("sh")
-                    .WithArguments(["-c", "curl -LsSf https://astral.sh/uv/install.sh | sh"])
+                    .WithArguments(["-c", "s=$(curl -LsSf https://astral.sh/uv/install.sh) && printf '%s\\n' \"$s\" | sh"])
                     .WithValidation(CommandResultValidation.None)
                     .ExecuteBufferedAsync(ct);
                 if (r.ExitCode == 0) { console.WriteLine("[uv] Installed."); return true; }
@@ -504,7 +504,7 @@ public static class VoiceSetup
     static async Task VerifyAsync(TextWriter console)
     {
         await VerifyBinaryAsync(console, "sox", ["--version"]);
-        await VerifyBinaryAsync(console, "whisper-cli", ["--help"]);
+        await VerifyBinaryAsync(console, "whisper-stream", ["--help"]);
         await VerifyBinaryAsync(console, "piper", ["--version"]);
     }
 

@@ -230,4 +230,24 @@ public sealed class VoiceJobsTests : IDisposable
                      "[silero vad] Download failed", "[piper] OK — piper 1.0", "Some components could not be installed" })
             Assert.Contains(line, text);
     }
+
+    [Fact]
+    public async Task Setup_is_complete_with_whisper_stream_the_tool_dictation_runs()
+    {
+        foreach (var (name, version) in new[] { ("sox", "sox v14"), ("whisper-stream", "usage: whisper-stream [options]"), ("piper", "piper 1.0") })
+            Tool(name, $"echo '{version}'");
+        foreach (var model in new[] { Path.Combine(ConfigPaths.WhisperModelsDir, "ggml-large-v3-turbo-q5_0.bin"),
+                     Path.Combine(ConfigPaths.PiperModelsDir, "en_GB-cori-high.onnx"), Path.Combine(ConfigPaths.VadModelsDir, "silero_vad.onnx") })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(model)!);
+            File.WriteAllText(model, "");
+        }
+        var output = new StringWriter();
+        using var offline = new CancellationTokenSource();
+        offline.Cancel();
+
+        Assert.True(await VoiceSetup.RunAsync(output, offline.Token), output.ToString());
+        Assert.Contains("[whisper-stream] Already installed", output.ToString());
+        Assert.Contains("[whisper-stream] OK — usage: whisper-stream [options]", output.ToString());
+    }
 }
