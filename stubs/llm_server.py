@@ -1,6 +1,5 @@
-"""Stand-in for an OpenAI-compatible chat-completions server, used to try and test CyvaZa here.
-
-No real LLM is involved: every answer is derived from the request alone.
+"""Stand-in for an OpenAI-compatible chat-completions server, so CyvaZa can be run and tested
+without an LLM: every answer is derived from the request alone.
   * last message is a tool result (role "tool", or an XML-mode "[Tool Results]" user message)
     -> "Tool result: ..." quoting the result(s)
   * last user message has lines `call <Tool> <json object>` -> those tool calls
@@ -19,7 +18,7 @@ import time
 import uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-MODELS = [("stub-model", "llm"), ("stub-vision-model", "vlm"), ("stub-small-model", "llm")]
+MODELS = ["stub-model", "stub-vision-model", "stub-small-model"]
 CONTEXT = 32768
 DELAY = float(os.environ.get("LLM_STUB_DELAY", "0") or 0)
 CALL_IDS = itertools.count(1)
@@ -126,11 +125,9 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         if self.path.split("?")[0].rstrip("/") in ("/v1/models", "/models"):
-            self.send_json({"object": "list", "data": [
-                {"id": mid, "object": "model", "owned_by": "stub", "created": 0, "type": kind,
-                 "context_length": CONTEXT, "max_context_length": CONTEXT, "max_output_tokens": 4096,
-                 "state": "loaded"}
-                for mid, kind in MODELS]})
+            self.send_json({"data": [
+                {"id": mid, "context_length": CONTEXT, "max_output_tokens": 4096}
+                for mid in MODELS]})
         else:
             self.send_json({"error": {"message": f"not found: {self.path}"}}, 404)
 
@@ -149,7 +146,7 @@ class Handler(BaseHTTPRequestHandler):
         prompt = max(1, len(raw) // 4)
         completion = max(1, (len(text) + sum(len(c["function"]["arguments"]) for c in tool_calls)) // 4)
         usage = {"prompt_tokens": prompt, "completion_tokens": completion, "total_tokens": prompt + completion}
-        model = req.get("model") or MODELS[0][0]
+        model = req.get("model") or MODELS[0]
         stream = bool(req.get("stream"))
         sys.stderr.write(f"[llm-stub] model={model} messages={len(req.get('messages') or [])} "
                          f"tools={len(req.get('tools') or [])} stream={stream} -> "

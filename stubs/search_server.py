@@ -1,4 +1,4 @@
-"""Stand-in for a web search service (SearXNG's JSON API), used to try and test CyvaZa here.
+"""Stand-in for a web search service (SearXNG's JSON API), so WebSearch can be run and tested without one.
 
 GET /search?q=WORDS&format=json searches the text files under --root (recursively, skipping
 binary files and .git) for the query's words, case-insensitively, and answers in SearXNG's
