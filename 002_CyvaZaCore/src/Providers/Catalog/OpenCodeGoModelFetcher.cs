@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using System.Text.Json;
 
 namespace CyvaZa.Core.Providers.Catalog;
 
@@ -20,10 +21,16 @@ public sealed class OpenCodeGoModelFetcher(HttpClient http, string provider_id =
         // An endpoint set in the config replaces the default base URL, and the models path is
         // appended to whichever one is used.
         var url = EndpointNormalizer.AppendModelsPath(config.Endpoint ?? DefaultBaseUrl);
-        // Non-success statuses throw rather than yielding an empty list, so callers see an auth or
-        // endpoint failure.
-        var json = await ModelListJsonParser.GetJsonAsync(http, url,
-            headers => headers.Authorization = new AuthenticationHeaderValue("Bearer", key), ct).ConfigureAwait(false);
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+
+        using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
+
+        // Non-success statuses throw here rather than yielding an empty list, so callers see an
+        // auth or endpoint failure.
+        response.EnsureSuccessStatusCode();
+        using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        var json = await JsonSerializer.DeserializeAsync<JsonElement>(body, cancellationToken: ct).ConfigureAwait(false);
 
         // Parsed models carry ProviderId, which is the instance key when built by the factory.
         return ModelListJsonParser.ParseOpenAiShapeWithMetadata(json, ProviderId);
