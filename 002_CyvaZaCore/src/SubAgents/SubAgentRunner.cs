@@ -37,9 +37,9 @@ public sealed class SubAgentRunner
     /// <summary>Fires when a sub-agent completes.</summary>
     public event Action<string, TimeSpan>? OnSubAgentComplete;
     /// <summary>Fires when a tool call starts inside the sub-agent.</summary>
-    public event Action<string, string, string>? OnToolCallStart; // agent_name, tool_name, input
+    public event Action<string, string, string, string>? OnToolCallStart; // agent_name, call_id, tool_name, input
     /// <summary>Fires when a tool call completes inside the sub-agent.</summary>
-    public event Action<string, string, ToolResult>? OnToolCallComplete;
+    public event Action<string, string, string, ToolResult>? OnToolCallComplete; // agent_name, call_id, tool_name, result
     /// <summary>Fires with streaming text from the sub-agent's LLM.</summary>
     public event Action<string, string>? OnStreamingText; // agent_name, text delta
     /// <summary>Fires when the sub-agent reports progress via ReportProgress.</summary>
@@ -105,8 +105,8 @@ public sealed class SubAgentRunner
             // Loop events are re-raised tagged with the agent name so listeners can tell nested
             // output apart from the parent's.
             loop.OnStreamingText += text => OnStreamingText?.Invoke(agent_name, text);
-            loop.OnToolCallStart += (_, tool_name, input) => OnToolCallStart?.Invoke(agent_name, tool_name, input);
-            loop.OnToolCallComplete += (_, tool_name, result) => OnToolCallComplete?.Invoke(agent_name, tool_name, result);
+            loop.OnToolCallStart += (call_id, tool_name, input) => OnToolCallStart?.Invoke(agent_name, call_id, tool_name, input);
+            loop.OnToolCallComplete += (call_id, tool_name, result) => OnToolCallComplete?.Invoke(agent_name, call_id, tool_name, result);
 
             OnSubAgentStart?.Invoke(agent_name);
             var start_time = DateTime.UtcNow;

@@ -18,8 +18,8 @@ public sealed class AgentEventBridge : IDisposable
     private readonly Action<string> _on_agent_message;
     private readonly Action<string>? _sa_on_start;
     private readonly Action<string, TimeSpan>? _sa_on_complete;
-    private readonly Action<string, string, string>? _sa_on_tool_start;
-    private readonly Action<string, string, ToolResult>? _sa_on_tool_complete;
+    private readonly Action<string, string, string, string>? _sa_on_tool_start;
+    private readonly Action<string, string, string, ToolResult>? _sa_on_tool_complete;
     private readonly Action<string, string>? _sa_on_streaming;
     private readonly Action<string, string>? _sa_on_progress;
 
@@ -39,10 +39,10 @@ public sealed class AgentEventBridge : IDisposable
         // Main agent event handlers
         _on_streaming_text = (text) => renderer.AppendStreamingText(text);
 
-        // The first argument, ignored here, is not passed on to the renderer.
-        _on_tool_call_start = (_, name, input) => renderer.WriteToolCallStart(name, input);
+        // The call id keeps parallel calls of one tool apart.
+        _on_tool_call_start = (call_id, name, input) => renderer.WriteToolCallStart(call_id, name, input);
 
-        _on_tool_call_complete = (_, name, result) => renderer.WriteToolCallComplete(name, result);
+        _on_tool_call_complete = (call_id, name, result) => renderer.WriteToolCallComplete(call_id, name, result);
 
         _on_agent_message = (message) => renderer.WriteSystemMessage(message);
 
@@ -57,8 +57,8 @@ public sealed class AgentEventBridge : IDisposable
         {
             _sa_on_start = (name) => renderer.WriteSubAgentStart(name);
             _sa_on_complete = (name, elapsed) => renderer.WriteSubAgentComplete(name, elapsed);
-            _sa_on_tool_start = (agent, tool, input) => renderer.WriteSubAgentToolCallStart(agent, tool, input);
-            _sa_on_tool_complete = (agent, tool, result) => renderer.WriteSubAgentToolCallComplete(agent, tool, result);
+            _sa_on_tool_start = (agent, call_id, tool, input) => renderer.WriteSubAgentToolCallStart(agent, call_id, tool, input);
+            _sa_on_tool_complete = (agent, call_id, tool, result) => renderer.WriteSubAgentToolCallComplete(agent, call_id, tool, result);
             _sa_on_streaming = (agent, text) => renderer.AppendSubAgentStreamingText(agent, text);
             _sa_on_progress = (agent, message) => renderer.WriteSubAgentProgress(agent, message);
 
@@ -67,8 +67,6 @@ public sealed class AgentEventBridge : IDisposable
             sub_agent_runner.OnToolCallStart += _sa_on_tool_start;
             sub_agent_runner.OnToolCallComplete += _sa_on_tool_complete;
             sub_agent_runner.OnStreamingText += _sa_on_streaming;
-            // The agent name passed to the streaming handler is not used by ChatRenderer when
-            // appending text.
             sub_agent_runner.OnProgress += _sa_on_progress;
         }
     }

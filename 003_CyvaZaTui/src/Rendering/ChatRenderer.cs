@@ -91,26 +91,26 @@ public sealed class ChatRenderer
     /// <summary>
     /// Signals tool call start.
     /// </summary>
-    public void WriteToolCallStart(string name, string input)
+    public void WriteToolCallStart(string call_id, string name, string input)
     {
         lock (_lock)
         {
             // Flush pending main and sub-agent streaming before the tool line so it starts on its
             // own line.
             FinalizePendingStreaming();
-            _tool_calls.Start(name, input);
+            _tool_calls.Start(call_id, name, input);
         }
     }
 
     /// <summary>
     /// Writes the tool call completion.
     /// </summary>
-    public void WriteToolCallComplete(string name, ToolResult result)
+    public void WriteToolCallComplete(string call_id, string name, ToolResult result)
     {
         lock (_lock)
         {
             FinalizePendingStreaming();
-            _tool_calls.Complete(name, result);
+            _tool_calls.Complete(call_id, name, result);
         }
     }
 
@@ -164,18 +164,18 @@ public sealed class ChatRenderer
     /// <summary>
     /// Sub-agent tool call start.
     /// </summary>
-    public void WriteSubAgentToolCallStart(string agent_name, string tool_name, string input)
+    public void WriteSubAgentToolCallStart(string agent_name, string call_id, string tool_name, string input)
     {
         // Unlike sub-agent start, these sub-agent calls do not flush main streaming text first.
-        lock (_lock) _sub_agent.ToolCallStart(agent_name, tool_name, input);
+        lock (_lock) _sub_agent.ToolCallStart(agent_name, call_id, tool_name, input);
     }
 
     /// <summary>
     /// Sub-agent tool call complete.
     /// </summary>
-    public void WriteSubAgentToolCallComplete(string agent_name, string tool_name, ToolResult result)
+    public void WriteSubAgentToolCallComplete(string agent_name, string call_id, string tool_name, ToolResult result)
     {
-        lock (_lock) _sub_agent.ToolCallComplete(agent_name, tool_name, result);
+        lock (_lock) _sub_agent.ToolCallComplete(agent_name, call_id, tool_name, result);
     }
 
     /// <summary>
@@ -183,8 +183,7 @@ public sealed class ChatRenderer
     /// </summary>
     public void AppendSubAgentStreamingText(string agent_name, string text)
     {
-        // The agent name is not passed on; sub-agent streaming goes into a single shared buffer.
-        lock (_lock) _sub_agent.AppendStreamingText(text);
+        lock (_lock) _sub_agent.AppendStreamingText(agent_name, text);
     }
 
     /// <summary>

@@ -23,62 +23,61 @@ internal sealed class SubAgentRenderer
 	private const string AssistantGlyph = "\u25cf";
 	private const string BorderGlyph = "\u2502";
 	private readonly IScrollbackSink _sink;
-	private bool _is_active;
-	private string? _agent_name;
-	private readonly System.Text.StringBuilder _line_buffer = new();
-	private sealed record ToolCallState(string Name, string Input, DateTime StartTime);
+	private sealed record ToolCallState(string Agent, string Name, string Input, DateTime StartTime);
 	private readonly Dictionary<string, ToolCallState> _active_tools = [];
-	private readonly Dictionary<string, int> _tool_counts = [];
+	/// <summary>
+	/// Line buffer and tool counts per running agent, so sub-agents that run in parallel each keep
+	/// their own lines and summary.
+	/// </summary>
+	private readonly Dictionary<string, (System.Text.StringBuilder LineBuffer, Dictionary<string, int> ToolCounts)> _agents = [];
 
 	public SubAgentRenderer(IScrollbackSink sink)
 	{
 		_sink = sink;
 	}
 
-	public bool IsActive => _is_active;
+	public bool IsActive => _agents.Count > 0;
 
 	public void Start(string agent_name)
 	{
 		using (_sink.BeginBatch())
 		{
-			_is_active = true;
-			_agent_name = agent_name;
-			_tool_counts.Clear();
-			_active_tools.Clear();
+			// Tools left by a cancelled run are dropped when a new run starts.
+			if (_agents.Count == 0) _active_tools.Clear();
+			_agents[agent_name] = (new(), []);
 		}
 	}
 
-	public void AppendStreamingText(string text)
+	public void AppendStreamingText(string agent_name, string text)
 	{
-		if (!_is_active) return;
+		if (!_agents.TryGetValue(agent_name, out var agent)) return;
 
 		foreach (char c in text) {
 			if (c == '\n') {
-				FlushLineBuffer();
+				FlushLineBuffer(agent.LineBuffer);
 				continue;
 			}
 			if (c != '\r')
-				_line_buffer.Append(c);
+				agent.LineBuffer.Append(c);
 		}
 	}
 
-	public void ToolCallStart(string agent_name, string tool_name, string input)
+	public void ToolCallStart(string agent_name, string call_id, string tool_name, string input)
 	{
 		FinalizeStreaming();
 
-		// The key has no call id, so concurrent calls of the same tool by one agent share a slot
-		// and the later start overwrites the earlier.
-		var key = $"{agent_name}:{tool_name}";
-		_active_tools[key] = new ToolCallState(tool_name, input, DateTime.UtcNow);
+		// Call ids are numbered per agent loop, so the key carries the agent name too.
+		var key = $"{agent_name}:{call_id}";
+		_active_tools[key] = new ToolCallState(agent_name, tool_name, input, DateTime.UtcNow);
 	}
 
-	public void ToolCallComplete(string agent_name, string tool_name, ToolResult result)
+	public void ToolCallComplete(string agent_name, string call_id, string tool_name, ToolResult result)
 	{
 		using (_sink.BeginBatch())
 		{
 			FinalizeStreaming();
 
-			var key = $"{agent_name}:{tool_name}";
+			var key = $"{agent_name}:{call_id}";
 			var elapsed = TimeSpan.Zero;
 			var input = "";
 			// A completion with no matching start is still shown, with zero elapsed time and empty
@@ -90,7 +89,8 @@ internal sealed class SubAgentRenderer
 			}
 
 			// Track counts for completion summary
-			_tool_counts[tool_name] = _tool_counts.GetValueOrDefault(tool_name, 0) + 1;
+			if (_agents.TryGetValue(agent_name, out var agent))
+				agent.ToolCounts[tool_name] = agent.ToolCounts.GetValueOrDefault(tool_name, 0) + 1;
 
 			string child_prefix = $"[{ThemeColors.Markup.Dim}]  {BorderGlyph}[/]";
 			string arg_preview = ToolArgFormatter.Format(tool_name, input);
@@ -131,13 +131,13 @@ internal sealed class SubAgentRenderer
 			FinalizeStreaming();
 
 			// Show completion summary with tool breakdown
-			if (_tool_counts.Count > 0)
+			if (_agents.Remove(agent_name, out var agent) && agent.ToolCounts.Count > 0)
 			{
 				var sb = new System.Text.StringBuilder();
 				// With no tool completed, no summary line is written at all, but state is still
 				// reset.
 				sb.Append($"[{ThemeColors.Markup.Dim}]  {BorderGlyph} \u2500\u2500 {MarkupEscape.For(agent_name)} complete");
-				foreach (var kvp in _tool_counts)
+				foreach (var kvp in agent.ToolCounts)
 				{
 					sb.Append($" \u00b7 {MarkupEscape.For(kvp.Key)}");
 					if (kvp.Value > 1)
@@ -146,11 +146,6 @@ internal sealed class SubAgentRenderer
 				sb.Append($" ({TimeFormat.Elapsed(elapsed)}) \u2500\u2500[/]");
 				_sink.MarkupLine(sb.ToString());
 			}
-
-			_is_active = false;
-			_agent_name = null;
-			_tool_counts.Clear();
-			_active_tools.Clear();
 		}
 	}
 
@@ -169,7 +164,7 @@ internal sealed class SubAgentRenderer
 
 		// Show the last started tool (most recent)
 		var latest = _active_tools.Values.OrderByDescending(s => s.StartTime).First();
-		string agent_name = _agent_name ?? "Agent";
+		string agent_name = latest.Agent;
 		string arg_preview = ToolArgFormatter.Format(latest.Name, latest.Input);
 
 		if (!string.IsNullOrEmpty(arg_preview))
@@ -180,16 +175,16 @@ internal sealed class SubAgentRenderer
 	/// <summary>Flush any partially-buffered sub-agent text to scrollback.</summary>
 	public void FinalizeStreaming()
 	{
-		if (_is_active && _line_buffer.Length > 0)
-			FlushLineBuffer();
+		foreach (var agent in _agents.Values)
+			FlushLineBuffer(agent.LineBuffer);
 	}
 
-	private void FlushLineBuffer()
+	private void FlushLineBuffer(System.Text.StringBuilder line_buffer)
 	{
-		if (_line_buffer.Length == 0)
+		if (line_buffer.Length == 0)
 			return;
-		string line = _line_buffer.ToString();
-		_line_buffer.Clear();
+		string line = line_buffer.ToString();
+		line_buffer.Clear();
 		// Whitespace-only lines are discarded here, unlike the main stream, which keeps a single
 		// blank line.
 		if (string.IsNullOrWhiteSpace(line))

@@ -9,8 +9,7 @@ internal sealed class ToolCallRenderer
 {
     private readonly IScrollbackSink _sink;
     /// <summary>
-    /// Keyed by tool name, so two overlapping calls to the same tool share one entry; the later
-    /// Start replaces the earlier one.
+    /// Keyed by call id, so parallel calls of one tool each keep their own input.
     /// </summary>
     private readonly Dictionary<string, ToolCallState> _active_tools = new();
     /// <summary>
@@ -30,9 +29,9 @@ internal sealed class ToolCallRenderer
         _sink = sink;
     }
 
-    public void Start(string name, string input)
+    public void Start(string call_id, string name, string input)
     {
-        _active_tools[name] = new ToolCallState(name, input, DateTime.UtcNow);
+        _active_tools[call_id] = new ToolCallState(name, input, DateTime.UtcNow);
     }
 
     public string? ActiveToolDisplay()
@@ -49,7 +48,7 @@ internal sealed class ToolCallRenderer
     /// subtree. Header line: "● Name(args) (elapsed)". Output lines use the
     /// ⎿ subtree glyph condensed per the compaction-cap rules.
     /// </summary>
-    public void Complete(string name, Core.Tools.ToolResult result)
+    public void Complete(string call_id, string name, Core.Tools.ToolResult result)
     {
         using var _ = _sink.BeginBatch();
         var elapsed = TimeSpan.Zero;
@@ -57,11 +56,10 @@ internal sealed class ToolCallRenderer
 
         // When Complete arrives with no matching Start, elapsed stays zero and the args are
         // formatted from empty input.
-        if (_active_tools.TryGetValue(name, out var state))
+        if (_active_tools.Remove(call_id, out var state))
         {
             elapsed = DateTime.UtcNow - state.StartTime;
             rawInput = state.Input;
-            _active_tools.Remove(name);
         }
 
         var formatted = ToolArgFormatter.Format(name, rawInput);

@@ -1,9 +1,13 @@
 using System.Text.Json;
 using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
+using CyvaZa.Core.SubAgents;
 using CyvaZa.Core.Tools;
+using CyvaZa.Core.Tools.BuiltIn;
+using CyvaZa.Tui.Rendering;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging.Abstractions;
+using Spectre.Console;
 
 namespace CyvaZa.Tests.Tools;
 
@@ -53,6 +57,43 @@ public sealed class ToolTurnTests
             Assert.Equal("Record", declared.Name);
             Assert.Equal(tool.Descriptor.InputSchema.GetRawText(), declared.JsonSchema.GetRawText());
         }
+    }
+
+    [Fact]
+    public async Task Parallel_calls_show_their_own_arguments_over_their_own_output_and_each_sub_agent_its_own_summary()
+    {
+        var dir = Directory.CreateTempSubdirectory("cyvaza-turn").FullName;
+        File.WriteAllText(Path.Combine(dir, "a.txt"), "alpha\n");
+        File.WriteAllText(Path.Combine(dir, "b.txt"), "bravo\n");
+        string Call(string tool, string parameters) => $"<tool_call>\n<tool>{tool}</tool> {parameters}\n</tool_call>\n";
+        var client = new ScriptedChatClient(
+            [new TextContent(Call("Read", "<file_path>a.txt</file_path>") + Call("Read", "<file_path>b.txt</file_path>")
+                + Call("Agent", "<agent_type>Explore</agent_type> <prompt>look</prompt>") + Call("Agent", "<agent_type>Plan</agent_type> <prompt>plan</prompt>"))],
+            [new TextContent(Call("Read", "<file_path>a.txt</file_path>"))], [new TextContent(Call("Read", "<file_path>a.txt</file_path>"))]);
+        var registry = new ToolRegistry();
+        var runner = new SubAgentRunner(new FakeFactory(client), registry, NullLoggerFactory.Instance);
+        registry.RegisterRange([new ReadTool(), new AgentTool(runner, "local/m")]);
+        var options = new AgentOptions { WorkingDirectory = dir, Model = "local/m" };
+        using var loop = new AgentLoop(client, registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance), options, NullLogger<AgentLoop>.Instance);
+        var writer = new StringWriter();
+        var terminal = AnsiConsole.Console;
+        AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings { Ansi = AnsiSupport.No, Out = new AnsiConsoleOutput(writer) });
+        try
+        {
+            using var bridge = new AgentEventBridge(new ChatRenderer(), loop, runner);
+            await loop.RunToCompletionAsync("go", new TestToolContext(dir), CancellationToken.None);
+        }
+        finally { AnsiConsole.Console = terminal; }
+
+        var lines = writer.ToString().Split('\n').Select(l => l.Trim()).ToList();
+        string Under(string header) => lines[lines.FindIndex(l => l.StartsWith(header)) + 1];
+        Assert.Contains("alpha", Under("● Read(a.txt)"));
+        Assert.Contains("bravo", Under("● Read(b.txt)"));
+        Assert.Contains(lines, l => l.StartsWith("● Agent(Explore)"));
+        Assert.Contains(lines, l => l.StartsWith("● Agent(Plan)"));
+        Assert.Contains(lines, l => l.StartsWith("│ ── Explore complete · Read ("));
+        Assert.Contains(lines, l => l.StartsWith("│ ── Plan complete · Read ("));
+        Directory.Delete(dir, true);
     }
 
     [Fact]
