@@ -66,16 +66,8 @@ public sealed class PermissionEvaluator
         PermissionMode mode,
         bool is_plan_mode)
     {
-        // Non-mutating tools are always allowed
-        if (!tool.RequiresPermission)
-        {
-            // This returns before plan mode and deny rules, so no rule can block a tool that needs
-            // no permission.
-            return new PermissionDecision(PermissionVerdict.Allow);
-        }
-
         // Plan mode: deny mutating tools
-        if (is_plan_mode && tool.IsMutating)
+        if (is_plan_mode && tool.IsMutating && tool.RequiresPermission)
         {
             return new PermissionDecision(
                 PermissionVerdict.Deny,
@@ -98,6 +90,10 @@ public sealed class PermissionEvaluator
             if (MatchesPattern(specifier, rule.ToolPattern))
                 return new PermissionDecision(PermissionVerdict.AskUser, rule.Reason ?? $"Requires approval: {rule.ToolPattern}");
         }
+
+        // Tools that need no permission run unasked in every mode unless a deny or ask rule matched.
+        if (!tool.RequiresPermission)
+            return new PermissionDecision(PermissionVerdict.Allow);
 
         foreach (var rule in _allow_rules)
         {

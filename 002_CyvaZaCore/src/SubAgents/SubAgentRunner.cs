@@ -181,11 +181,7 @@ internal sealed class SubAgentToolContext : IToolContext
         ToolDescriptor tool, System.Text.Json.JsonElement input,
         CancellationToken cancellation_token, string? tool_call_id = null)
     {
-        // Tools that need no permission are allowed here without asking the parent; the rest defer
-        // to the parent's decision flow.
-        if (!tool.RequiresPermission)
-            return Task.FromResult(new PermissionDecision(PermissionVerdict.Allow));
-
+        // Every tool defers to the parent's decision flow, so its deny and ask rules hold here too.
         return _parent.RequestPermissionAsync(tool, input, cancellation_token, tool_call_id);
     }
 

@@ -4,12 +4,15 @@ using CyvaZa.Core.Config;
 using CyvaZa.Core.Hooks;
 using CyvaZa.Core.Permissions;
 using CyvaZa.Core.Providers;
+using CyvaZa.Core.SubAgents;
 using CyvaZa.Core.Tools;
 using CyvaZa.Core.Tools.BuiltIn;
+using CyvaZa.Tests.Tools;
 using CyvaZa.Tui;
 using CyvaZa.Tui.Modal;
 using CyvaZa.Tui.Modal.Primitives;
 using CyvaZa.Tui.Rendering;
+using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CyvaZa.Tests.Tui;
@@ -41,7 +44,7 @@ public sealed class PermissionsTests : IDisposable
     {
         var config = ConfigLoader.Load(_project);
         var registry = new ToolRegistry();
-        registry.RegisterRange([new BashTool(), new WriteTool()]);
+        registry.RegisterRange([new BashTool(), new WriteTool(), new ReadTool(), new GrepTool()]);
         var hooks = config.Hooks.Count > 0 ? new HookRunner(config.Hooks, _project, NullLogger<HookRunner>.Instance) : null;
         var context = new TuiToolContext(_project, config.DefaultPermissionMode, new PermissionEvaluator(config.PermissionRules))
         {
@@ -127,6 +130,34 @@ public sealed class PermissionsTests : IDisposable
         Assert.Equal(PermissionVerdict.Allow, Verdict(new WriteTool(), write));
         app.ApplyMode(PermissionMode.Auto);
         Assert.Equal(PermissionVerdict.Allow, Verdict(new BashTool(), Input("""{"command":"ls"}""")));
+    }
+
+    [Fact]
+    public async Task Deny_and_ask_rules_hold_for_tools_that_need_no_permission_and_the_rest_run_unasked()
+    {
+        Directory.CreateDirectory(Path.Combine(_project, ".cyvaza"));
+        File.WriteAllText(Path.Combine(_project, ".cyvaza", "config.json"),
+            """{"Permissions":{"Deny":["Read(secret.txt)","Grep"],"Ask":["Read(ask.txt)"]}}""");
+        foreach (var name in new[] { "secret.txt", "ask.txt", "open.txt" })
+            File.WriteAllText(Path.Combine(_project, name), $"text of {name}");
+        var (executor, context) = Start();
+        var asked = new List<string>();
+        context.OnPermissionRequest = (tool, _, _) => { asked.Add(tool); return Task.FromResult(new PermissionChoice(PermissionAction.Deny)); };
+        Task<ToolResult> Run(string tool, string json) => executor.ExecuteAsync(tool, Input(json), context, CancellationToken.None);
+
+        Assert.Contains("Denied by rule: Read(secret.txt)", (await Run("Read", """{"file_path":"secret.txt"}""")).Content);
+        Assert.Contains("Denied by rule: Grep", (await Run("Grep", """{"pattern":"text"}""")).Content);
+        Assert.Contains("Denied by user", (await Run("Read", """{"file_path":"ask.txt"}""")).Content);
+        Assert.Contains("text of open.txt", (await Run("Read", """{"file_path":"open.txt"}""")).Content);
+        Assert.Equal(["Read"], asked);
+
+        // A sub-agent's Read goes through the same rules.
+        var client = new ScriptedChatClient([new TextContent("<tool_call>\n<tool>Read</tool> <file_path>secret.txt</file_path>\n</tool_call>")]);
+        var registry = new ToolRegistry();
+        registry.Register(new ReadTool());
+        await new SubAgentRunner(new FakeFactory(client), registry, NullLoggerFactory.Instance)
+            .RunAsync(BuiltInAgents.All["Explore"], "look", context, "local/m", CancellationToken.None);
+        Assert.Contains("Denied by rule: Read(secret.txt)", client.Requests[1].Messages[^1].Text);
     }
 
     [Fact]
