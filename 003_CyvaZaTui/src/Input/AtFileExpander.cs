@@ -189,8 +189,9 @@ public static class AtFileExpander
 
             var lang = ResolveLanguage(relative_path);
             var sb = new StringBuilder();
-            // Produces "`src/a.cs`", a newline, "```csharp", the content and a closing "```". The
-            // label keeps the path as typed.
+            // Produces "`src/a.cs`", a newline, "```csharp", the content and a closing "```" with a
+            // newline, so the rest of the prompt starts after the fence. The label keeps the path as
+            // typed.
             sb.Append('`').Append(relative_path).Append('`').Append('\n');
             sb.Append("```");
             sb.Append(lang);
@@ -199,7 +200,7 @@ public static class AtFileExpander
             // Ensures the closing fence starts on its own line.
             if (!content.EndsWith('\n'))
                 sb.Append('\n');
-            sb.Append("```");
+            sb.Append("```\n");
             return sb.ToString();
         }
         catch (Exception ex)

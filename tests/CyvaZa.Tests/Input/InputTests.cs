@@ -60,6 +60,14 @@ public sealed class InputTests : IDisposable, IAttachmentRefreshSink
     }
 
     [Fact]
+    public void Text_after_an_inlined_file_starts_on_the_line_after_its_closing_fence()
+    {
+        File.WriteAllText(Path.Combine(_project, "cfg.toml"), "a = 1");
+        (string text, _) = AtFileExpander.ExpandWithAttachments("explain @notes.txt please, then @cfg.toml too", _project);
+        Assert.Equal("explain `notes.txt`\n```\nline1\nline2\n```\n please, then `cfg.toml`\n```toml\na = 1\n```\n too", text);
+    }
+
+    [Fact]
     public void An_attached_path_goes_out_as_image_content_only_to_a_vision_model()
     {
         var attachments = new AttachmentManager(new NoClipboard(), new ChatRenderer(), this, "local/stub-vision-model", () => _project);
