@@ -8,6 +8,8 @@ session/resume), then the steps below in command-line order, and answers the
 agent's requests: fs/read_text_file, fs/write_text_file, terminal/*,
 session/request_permission, elicitation/create.
 Every frame is printed to stdout as one JSON per line: `>> ` sent, `<< ` received.
+After the last step it waits until the agent has sent nothing for a second (late
+updates, such as the title), then closes the agent's stdin.
 The child's stderr passes through. Python 3 standard library only.
 
 Usage:
@@ -44,7 +46,7 @@ Steps (repeatable, run in order; each waits for its reply):
 
 Exit code: 0, or 1 when a request got an error reply (or the agent went away).
 """
-import argparse, base64, json, mimetypes, os, queue, signal, subprocess, sys, threading
+import argparse, base64, json, mimetypes, os, queue, signal, subprocess, sys, threading, time
 
 out_lock = threading.Lock()
 POSIX = os.name == "posix"
@@ -60,7 +62,7 @@ class Connection:
     def __init__(self, proc, handlers):
         self.proc, self.handlers = proc, handlers
         self.next_id, self.pending, self.failed, self.closed = 0, {}, False, False
-        self.hold_methods, self.held = set(), {}
+        self.hold_methods, self.held, self.last_read = set(), {}, time.monotonic()
         self.lock = threading.Lock()
         threading.Thread(target=self._read_loop, daemon=True).start()
 
@@ -92,6 +94,7 @@ class Connection:
 
     def _read_loop(self):
         for raw in self.proc.stdout:
+            self.last_read = time.monotonic()
             line = raw.decode("utf-8", "replace").strip()
             if not line:
                 continue
@@ -399,6 +402,8 @@ def main(argv):
     except KeyboardInterrupt:
         conn.failed = True
     finally:
+        while not conn.closed and time.monotonic() - conn.last_read < 1:
+            time.sleep(0.05)
         for t in list(terminals.values()):
             t.kill()
         try:

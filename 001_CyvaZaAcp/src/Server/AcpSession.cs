@@ -234,10 +234,9 @@ public sealed class AcpSession : IAsyncDisposable
 			_logger.LogDebug(
 				"Returning session/prompt result (stopReason={StopReason}) for session {SessionId}",
 				acp_stop_reason, _session_id);
-			// Awaited so the title update is queued before the prompt result: a client may close
-			// the connection once the result arrives, and an update sent later would be lost. It
-			// runs once per session, and the method catches its own non-cancellation failures.
-			await TryDeriveAndEmitTitleAsync(CancellationToken.None);
+			// Fire-and-forget so the prompt result isn't held up by title generation. The method
+			// catches its own non-cancellation failures.
+			_ = TryDeriveAndEmitTitleAsync(CancellationToken.None);
 			return new SessionPromptResult(acp_stop_reason, usage, user_message_id);
 		}
 		catch (OperationCanceledException)

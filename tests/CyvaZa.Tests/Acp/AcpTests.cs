@@ -30,11 +30,12 @@ public sealed partial class AcpServerStreamTests : IDisposable
     }
 
     [Fact]
-    public async Task Prompt_reply_comes_after_the_turns_message_chunks_and_title()
+    public async Task Prompt_reply_comes_after_the_turns_message_chunks_and_does_not_wait_for_the_title()
     {
         var (client_stream, server_stream) = FullDuplexStream.CreatePair();
         var config = new CyvaZaConfig { DefaultModel = "fake/model" };
-        await using var server = new AcpServer(config, new FakeFactory(), NullLoggerFactory.Instance, _work);
+        var title_gate = new TaskCompletionSource();
+        await using var server = new AcpServer(config, new FakeFactory(_ => new FakeChatClient(title_gate.Task)), NullLoggerFactory.Instance, _work);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var run = server.RunAsync(server_stream, server_stream, cts.Token);
 
@@ -76,8 +77,20 @@ public sealed partial class AcpServerStreamTests : IDisposable
             .Where(u => u.GetProperty("sessionUpdate").GetString() == "agent_message_chunk")
             .Select(u => u.GetProperty("content").GetProperty("text").GetString()));
         Assert.Equal(string.Concat(FakeChatClient.Parts), text);
-        Assert.Contains(updates, u => u.GetProperty("sessionUpdate").GetString() == "session_info_update"
-            && u.TryGetProperty("title", out var title) && title.GetString() == "Greeting");
+
+        // The title is still being generated when the reply comes; its update follows.
+        title_gate.SetResult();
+        while (true)
+        {
+            var line = await reader.ReadLineAsync(cts.Token) ?? throw new EndOfStreamException();
+            var frame = JsonDocument.Parse(line).RootElement;
+            if (frame.TryGetProperty("params", out var late) && late.TryGetProperty("update", out var update)
+                && update.TryGetProperty("title", out var title))
+            {
+                Assert.Equal("Greeting", title.GetString());
+                break;
+            }
+        }
 
         cts.Cancel();
         await run;
@@ -99,13 +112,16 @@ public sealed partial class AcpServerStreamTests : IDisposable
     }
 
     /// <summary>Streams Parts, the last larger than the pipes hold; a non-streaming call (the title)
-    /// answers "Greeting".</summary>
-    private sealed class FakeChatClient : IChatClient
+    /// answers "Greeting" once <c>title_gate</c> has ended.</summary>
+    private sealed class FakeChatClient(Task? title_gate = null) : IChatClient
     {
         public static readonly string[] Parts = ["Hello", ", ", "world", new string('.', 300_000)];
 
-        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
-            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "Greeting")));
+        public async Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+        {
+            await (title_gate ?? Task.CompletedTask).WaitAsync(cancellationToken);
+            return new ChatResponse(new ChatMessage(ChatRole.Assistant, "Greeting"));
+        }
 
         public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
