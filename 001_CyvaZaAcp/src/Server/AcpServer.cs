@@ -1358,15 +1358,13 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         string terminal_id,
         CancellationToken cancellation_token)
     {
-        // This goes straight to the RPC instead of through InvokeReverseAsync. The configured
-        // reverse-call timeout does not cap the wait, and the call is not registered for
-        // $/cancel_request. Only the supplied token ends it early.
-        if (_rpc is null)
-            throw new System.InvalidOperationException("RPC not initialized");
-        return await _rpc.InvokeWithParameterObjectAsync<TerminalWaitForExitResult>(
+        // The configured reverse-call timeout does not cap the wait. Only the supplied token, or
+        // the client's $/cancel_request, ends it early.
+        return await InvokeReverseAsync<TerminalWaitForExitResult>(
             "terminal/wait_for_exit",
             new TerminalWaitForExitParams(session_id, terminal_id),
-            cancellation_token).WaitAsync(cancellation_token);
+            cancellation_token,
+            timed: false);
     }
 
     /// <summary>Release a terminal once we've finished reading its output. <c>terminal/release</c>.</summary>
@@ -1399,7 +1397,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     /// timeout or an inbound <c>$/cancel_request</c>, and invokes the method
     /// via JSON-RPC so timeouts and responses are correlated.
     /// </summary>
-    private async Task<T> InvokeReverseAsync<T>(string method, object? args, CancellationToken cancellation_token)
+    private async Task<T> InvokeReverseAsync<T>(string method, object? args, CancellationToken cancellation_token, bool timed = true)
     {
         if (_rpc is null)
             throw new InvalidOperationException("RPC not initialized");
@@ -1409,7 +1407,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var call_id = Interlocked.Increment(ref _next_reverse_call_id);
 
         // Linked timeout CTS — gives us a distinguishable cancel reason vs. caller cancel.
-        using var timeout_cts = ApplyTimeout(cancellation_token, out var effective);
+        using var timeout_cts = ApplyTimeout(cancellation_token, out var effective, timed);
         // Declared after timeout_cts, so it is disposed first. The finally below removes it from
         // the registry before either source is disposed.
         using var cancel_cts = CancellationTokenSource.CreateLinkedTokenSource(effective);
@@ -1423,7 +1421,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         {
             // StreamJsonRpc keeps waiting for the reply to a cancelled request; WaitAsync ends the
             // wait at once, so the catches below run and tell the client.
-            return await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<T>(call_id, method, args, cancel_cts.Token).WaitAsync(cancel_cts.Token);
+            return await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<T>(call_id, method, args).WaitAsync(cancel_cts.Token);
         }
         catch (OperationCanceledException) when (timeout_cts is not null && timeout_cts.IsCancellationRequested && !cancellation_token.IsCancellationRequested)
         {
@@ -1469,7 +1467,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         _pending_reverse_calls[call_id] = cancel_cts;
         try
         {
-            await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<object?>(call_id, method, args, cancel_cts.Token).WaitAsync(cancel_cts.Token);
+            await ((AcpJsonRpc)_rpc).InvokeWithIdAsync<object?>(call_id, method, args).WaitAsync(cancel_cts.Token);
         }
         catch (OperationCanceledException) when (timeout_cts is not null && timeout_cts.IsCancellationRequested && !cancellation_token.IsCancellationRequested)
         {
@@ -1495,13 +1493,15 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     /// JsonRpc whose outbound request ids come from <see cref="_next_reverse_call_id"/> and which
     /// sends a reverse call under the id registered for it, so the ids in
     /// <see cref="_pending_reverse_calls"/> and in $/cancel_request are the JSON-RPC ids on the wire.
+    /// The call gets no token, so a cancel reaches the client as ACP's $/cancel_request alone and
+    /// not also as StreamJsonRpc's $/cancelRequest.
     /// </summary>
     private sealed class AcpJsonRpc(IJsonRpcMessageHandler handler, AcpServer server) : JsonRpc(handler)
     {
         protected override RequestId CreateNewRequestId() => new(Interlocked.Increment(ref server._next_reverse_call_id));
 
-        internal Task<T> InvokeWithIdAsync<T>(long id, string method, object? args, CancellationToken cancellation_token) =>
-            InvokeCoreAsync<T>(new RequestId(id), method, new[] { args }, cancellation_token, isParameterObject: true);
+        internal Task<T> InvokeWithIdAsync<T>(long id, string method, object? args) =>
+            InvokeCoreAsync<T>(new RequestId(id), method, new[] { args }, CancellationToken.None, isParameterObject: true);
     }
 
     /// <summary>
@@ -1540,11 +1540,11 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
     /// when the feature is disabled and <paramref name="effective"/> is the
     /// caller's token unchanged.
     /// </summary>
-    private CancellationTokenSource? ApplyTimeout(CancellationToken caller, out CancellationToken effective)
+    private CancellationTokenSource? ApplyTimeout(CancellationToken caller, out CancellationToken effective, bool timed = true)
     {
-        // Zero or a negative value disables the deadline. The caller's token is handed back
-        // unchanged and no source is allocated.
-        if (_config.IdeReverseCallTimeoutSeconds <= 0)
+        // Zero or a negative value disables the deadline, as does a call that waits on the user or
+        // a command. The caller's token is handed back unchanged and no source is allocated.
+        if (!timed || _config.IdeReverseCallTimeoutSeconds <= 0)
         {
             effective = caller;
             return null;
@@ -1587,11 +1587,11 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
 
         try
         {
-            // No timeout wrapper here either. Only a method-not-found answer, in either of the two
+            // No timeout here either. Only a method-not-found answer, in either of the two
             // exception forms below, maps to null. Any other remote error, and cancellation,
             // propagates to the caller.
-            return await _rpc.InvokeWithParameterObjectAsync<ElicitationCreateResult>(
-                "elicitation/create", args, cancellation_token).WaitAsync(cancellation_token);
+            return await InvokeReverseAsync<ElicitationCreateResult>(
+                "elicitation/create", args, cancellation_token, timed: false);
         }
         catch (RemoteMethodNotFoundException)
         {
@@ -1615,17 +1615,16 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         PermissionOption[] options,
         CancellationToken cancellation_token)
     {
-        // Like wait_for_exit, this bypasses InvokeReverseAsync, so no reverse-call timeout
-        // applies. The agent waits for the user's choice until the token is cancelled.
-        if (_rpc is null)
-            throw new System.InvalidOperationException("RPC not initialized");
-
+        // The updates queued so far, this tool call's announcement among them, go out first.
+        await WaitForQueuedNotificationsAsync();
         var message = new RequestPermissionParams(session_id, tool_call, options);
-        // WaitAsync: a cancelled wait ends at once rather than when the client answers.
-        var result = await _rpc.InvokeWithParameterObjectAsync<RequestPermissionResult>(
+        // Like wait_for_exit, no reverse-call timeout applies. The agent waits for the user's
+        // choice until the token is cancelled.
+        var result = await InvokeReverseAsync<RequestPermissionResult>(
             "session/request_permission",
             message,
-            cancellation_token).WaitAsync(cancellation_token);
+            cancellation_token,
+            timed: false);
 
         // Treat a null/missing outcome as if the user cancelled — spec requires the client to
         // always return an outcome, but a mis-behaving client shouldn't wedge the agent.

@@ -109,6 +109,8 @@ public sealed class IdeBashTool : ITool
                 await TryKillAsync(session_id, create.TerminalId);
                 TerminalOutputResult partial = await _server.TerminalOutputAsync(session_id, create.TerminalId, default);
                 await TryReleaseAsync(session_id, create.TerminalId);
+                // The caller's cancel ends the turn as cancelled; only the timeout is a result.
+                cancellation_token.ThrowIfCancellationRequested();
                 return new ToolResult(
                     Content: $"Error: Command timed out after {timeout_ms}ms\n{partial.Output}",
                     IsError: true);

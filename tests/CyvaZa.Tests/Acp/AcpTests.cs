@@ -96,6 +96,61 @@ public sealed partial class AcpServerStreamTests : IDisposable
         await run;
     }
 
+    [Fact]
+    public async Task Each_tool_call_is_announced_before_its_permission_is_asked()
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = "allow_once" } });
+        var session_id = await pipe.NewSession(_work, ide_tools: false);
+
+        await pipe.Prompt(session_id, string.Concat(Enumerable.Range(1, 5).Select(i => ToolCall("Write", $"<file_path>w{i}.txt</file_path>\n<content>x</content>"))));
+
+        var met = pipe.Frames.Where(f => f.TryGetProperty("method", out _)).Select(f => f.GetProperty("params")).Select(p =>
+            p.TryGetProperty("toolCall", out var asked) ? "ask " + asked.GetProperty("toolCallId").GetString()
+            : p.TryGetProperty("update", out var u) && u.GetProperty("sessionUpdate").GetString() == "tool_call" ? "call " + u.GetProperty("toolCallId").GetString()
+            : null).OfType<string>();
+        Assert.Equal(Enumerable.Range(0, 5).SelectMany(i => new[] { $"call xml_{i}", $"ask xml_{i}" }), met);
+    }
+
+    [Theory]
+    [InlineData("session/request_permission")]
+    [InlineData("terminal/wait_for_exit")]
+    public async Task Session_cancel_gives_up_a_held_request_with_cancel_request_and_ends_cancelled(string held)
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+        pipe.Answer = (method, call_params) =>
+        {
+            if (method == held)
+            {
+                _ = pipe.Notify("session/cancel", new { sessionId = session_id });
+                return new TaskCompletionSource<object?>().Task;
+            }
+            return Task.FromResult<object?>(method switch
+            {
+                "session/request_permission" => new { outcome = new { outcome = "selected", optionId = "allow_once" } },
+                "terminal/create" => new { terminalId = "t1" },
+                "terminal/output" => new { output = "", truncated = false },
+                _ => new { },
+            });
+        };
+
+        var reply = await pipe.Prompt(session_id, ToolCall("Bash", "<command>sleep 5</command>"));
+
+        Assert.Equal("cancelled", reply.GetProperty("result").GetProperty("stopReason").GetString());
+        await pipe.Until(() => pipe.Notifications("$/cancel_request").Any());
+        Assert.Equal(RequestId(pipe, held), pipe.Notifications("$/cancel_request").Single().GetProperty("requestId").GetInt64());
+        Assert.Empty(pipe.Notifications("$/cancelRequest")); // StreamJsonRpc's own, which an ACP client does not know
+        if (held == "terminal/wait_for_exit")
+            Assert.Single(pipe.Requests("terminal/release")); // the command was still killed and released
+    }
+
+    /// <summary>The JSON-RPC id of the server's last request named <c>method</c>.</summary>
+    private static long RequestId(AcpPipe pipe, string method) =>
+        pipe.Frames.Last(f => f.TryGetProperty("method", out var m) && m.GetString() == method && f.TryGetProperty("id", out _)).GetProperty("id").GetInt64();
+
     /// <summary>Makes FakeChatClient, or the client <c>create</c> makes; Created lists the models
     /// asked for.</summary>
     private sealed class FakeFactory(Func<string, IChatClient>? create = null) : IChatClientFactory
