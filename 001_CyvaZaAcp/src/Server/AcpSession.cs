@@ -242,6 +242,9 @@ public sealed class AcpSession : IAsyncDisposable
 		catch (OperationCanceledException)
 		{
 			FlushBuffers();
+			// A turn cancelled other than through Cancel, e.g. by the client's $/cancel_request,
+			// still finalises its in-flight tool calls.
+			FinaliseInFlightToolCallsAsCancelled();
 			// The cancelled path flushes, saves, stamps activity and reports usage just like the
 			// normal path. A cancelled turn still keeps its partial history and cost.
 			await _session_store.SaveMessagesAsync(_session_id, _agent_loop.Messages, CancellationToken.None);
@@ -425,7 +428,8 @@ public sealed class AcpSession : IAsyncDisposable
 	/// Emits a synthetic <c>ToolCallProgressUpdate</c> with <c>status=cancelled</c> for
 	/// every tool call currently tracked as in-flight, marks each as suppressed so the
 	/// actual tool result (when it eventually arrives) won't double-fire, and clears the
-	/// in-flight map. Called only from <see cref="Cancel"/>.
+	/// in-flight map. Called from <see cref="Cancel"/> and from the cancelled path of
+	/// <see cref="RunPromptAsync"/>.
 	/// </summary>
 	private void FinaliseInFlightToolCallsAsCancelled()
 	{

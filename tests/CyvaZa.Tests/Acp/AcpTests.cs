@@ -147,6 +147,24 @@ public sealed partial class AcpServerStreamTests : IDisposable
             Assert.Single(pipe.Requests("terminal/release")); // the command was still killed and released
     }
 
+    [Fact]
+    public async Task A_tool_call_whose_client_request_the_client_cancels_ends_cancelled()
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+        pipe.Answer = (method, call_params) =>
+        {
+            _ = pipe.Notify("$/cancel_request", new { requestId = RequestId(pipe, method) });
+            return new TaskCompletionSource<object?>().Task;
+        };
+
+        var reply = await pipe.Prompt(session_id, ToolCall("Read", "<file_path>a.txt</file_path>"));
+
+        Assert.Equal("cancelled", reply.GetProperty("result").GetProperty("stopReason").GetString());
+        Assert.Equal("cancelled", pipe.Updates("tool_call_update").Last().GetProperty("status").GetString());
+    }
+
     /// <summary>The JSON-RPC id of the server's last request named <c>method</c>.</summary>
     private static long RequestId(AcpPipe pipe, string method) =>
         pipe.Frames.Last(f => f.TryGetProperty("method", out var m) && m.GetString() == method && f.TryGetProperty("id", out _)).GetProperty("id").GetInt64();
