@@ -30,11 +30,12 @@ public sealed partial class AcpServerStreamTests : IDisposable
     }
 
     [Fact]
-    public async Task Prompt_reply_comes_after_the_turns_message_chunks_and_title()
+    public async Task Prompt_reply_comes_after_the_turns_message_chunks_and_does_not_wait_for_the_title()
     {
         var (client_stream, server_stream) = FullDuplexStream.CreatePair();
         var config = new CyvaZaConfig { DefaultModel = "fake/model" };
-        await using var server = new AcpServer(config, new FakeFactory(), NullLoggerFactory.Instance, _work);
+        var title_gate = new TaskCompletionSource();
+        await using var server = new AcpServer(config, new FakeFactory(_ => new FakeChatClient(title_gate.Task)), NullLoggerFactory.Instance, _work);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var run = server.RunAsync(server_stream, server_stream, cts.Token);
 
@@ -76,12 +77,97 @@ public sealed partial class AcpServerStreamTests : IDisposable
             .Where(u => u.GetProperty("sessionUpdate").GetString() == "agent_message_chunk")
             .Select(u => u.GetProperty("content").GetProperty("text").GetString()));
         Assert.Equal(string.Concat(FakeChatClient.Parts), text);
-        Assert.Contains(updates, u => u.GetProperty("sessionUpdate").GetString() == "session_info_update"
-            && u.TryGetProperty("title", out var title) && title.GetString() == "Greeting");
+
+        // The title is still being generated when the reply comes; its update follows.
+        title_gate.SetResult();
+        while (true)
+        {
+            var line = await reader.ReadLineAsync(cts.Token) ?? throw new EndOfStreamException();
+            var frame = JsonDocument.Parse(line).RootElement;
+            if (frame.TryGetProperty("params", out var late) && late.TryGetProperty("update", out var update)
+                && update.TryGetProperty("title", out var title))
+            {
+                Assert.Equal("Greeting", title.GetString());
+                break;
+            }
+        }
 
         cts.Cancel();
         await run;
     }
+
+    [Fact]
+    public async Task Each_tool_call_is_announced_before_its_permission_is_asked()
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = "allow_once" } });
+        var session_id = await pipe.NewSession(_work, ide_tools: false);
+
+        await pipe.Prompt(session_id, string.Concat(Enumerable.Range(1, 5).Select(i => ToolCall("Write", $"<file_path>w{i}.txt</file_path>\n<content>x</content>"))));
+
+        var met = pipe.Frames.Where(f => f.TryGetProperty("method", out _)).Select(f => f.GetProperty("params")).Select(p =>
+            p.TryGetProperty("toolCall", out var asked) ? "ask " + asked.GetProperty("toolCallId").GetString()
+            : p.TryGetProperty("update", out var u) && u.GetProperty("sessionUpdate").GetString() == "tool_call" ? "call " + u.GetProperty("toolCallId").GetString()
+            : null).OfType<string>();
+        Assert.Equal(Enumerable.Range(0, 5).SelectMany(i => new[] { $"call xml_{i}", $"ask xml_{i}" }), met);
+    }
+
+    [Theory]
+    [InlineData("session/request_permission")]
+    [InlineData("terminal/wait_for_exit")]
+    public async Task Session_cancel_gives_up_a_held_request_with_cancel_request_and_ends_cancelled(string held)
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+        pipe.Answer = (method, call_params) =>
+        {
+            if (method == held)
+            {
+                _ = pipe.Notify("session/cancel", new { sessionId = session_id });
+                return new TaskCompletionSource<object?>().Task;
+            }
+            return Task.FromResult<object?>(method switch
+            {
+                "session/request_permission" => new { outcome = new { outcome = "selected", optionId = "allow_once" } },
+                "terminal/create" => new { terminalId = "t1" },
+                "terminal/output" => new { output = "", truncated = false },
+                _ => new { },
+            });
+        };
+
+        var reply = await pipe.Prompt(session_id, ToolCall("Bash", "<command>sleep 5</command>"));
+
+        Assert.Equal("cancelled", reply.GetProperty("result").GetProperty("stopReason").GetString());
+        await pipe.Until(() => pipe.Notifications("$/cancel_request").Any());
+        Assert.Equal(RequestId(pipe, held), pipe.Notifications("$/cancel_request").Single().GetProperty("requestId").GetInt64());
+        Assert.Empty(pipe.Notifications("$/cancelRequest")); // StreamJsonRpc's own, which an ACP client does not know
+        if (held == "terminal/wait_for_exit")
+            Assert.Single(pipe.Requests("terminal/release")); // the command was still killed and released
+    }
+
+    [Fact]
+    public async Task A_tool_call_whose_client_request_the_client_cancels_ends_cancelled()
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+        pipe.Answer = (method, call_params) =>
+        {
+            _ = pipe.Notify("$/cancel_request", new { requestId = RequestId(pipe, method) });
+            return new TaskCompletionSource<object?>().Task;
+        };
+
+        var reply = await pipe.Prompt(session_id, ToolCall("Read", "<file_path>a.txt</file_path>"));
+
+        Assert.Equal("cancelled", reply.GetProperty("result").GetProperty("stopReason").GetString());
+        Assert.Equal("cancelled", pipe.Updates("tool_call_update").Last().GetProperty("status").GetString());
+    }
+
+    /// <summary>The JSON-RPC id of the server's last request named <c>method</c>.</summary>
+    private static long RequestId(AcpPipe pipe, string method) =>
+        pipe.Frames.Last(f => f.TryGetProperty("method", out var m) && m.GetString() == method && f.TryGetProperty("id", out _)).GetProperty("id").GetInt64();
 
     /// <summary>Makes FakeChatClient, or the client <c>create</c> makes; Created lists the models
     /// asked for.</summary>
@@ -99,13 +185,16 @@ public sealed partial class AcpServerStreamTests : IDisposable
     }
 
     /// <summary>Streams Parts, the last larger than the pipes hold; a non-streaming call (the title)
-    /// answers "Greeting".</summary>
-    private sealed class FakeChatClient : IChatClient
+    /// answers "Greeting" once <c>title_gate</c> has ended.</summary>
+    private sealed class FakeChatClient(Task? title_gate = null) : IChatClient
     {
         public static readonly string[] Parts = ["Hello", ", ", "world", new string('.', 300_000)];
 
-        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
-            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "Greeting")));
+        public async Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+        {
+            await (title_gate ?? Task.CompletedTask).WaitAsync(cancellationToken);
+            return new ChatResponse(new ChatMessage(ChatRole.Assistant, "Greeting"));
+        }
 
         public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
