@@ -916,8 +916,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         if (sent_attachments.Count > 0 && vision)
             _renderer.WriteSystemMessage($"  📎 sending: {string.Join(", ", sent_attachments.Select(a => a.DisplayName))}");
 
-        // The run scope owns the run's cancellation and is disposed
-        // when this method returns.
+        // The run scope owns the run's cancellation; it ends in the finally below, before the
+        // last repaint, so the status bar goes back to idle without a key press.
         using AgentRunController.RunScope run_scope = _agent_run.Begin(outer_token);
         // Capture the run-start timestamp so the summary below can report
         // the elapsed time even if the agent throws.
@@ -951,6 +951,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             // above.
             TimeSpan elapsed = DateTime.UtcNow - run_started_at;
             _renderer.WriteTurnSummary(elapsed);
+            run_scope.Dispose();
             _sink?.RefreshLive();
         }
 

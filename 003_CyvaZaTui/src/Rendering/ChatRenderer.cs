@@ -211,6 +211,8 @@ public sealed class ChatRenderer
         lock (_lock)
         {
             FinalizePendingStreaming();
+            // Once a prompt is sent the welcome list is left behind, so digits typed later are text.
+            _welcome.ClearDisplayedSessions();
             _messages.WriteUserMessage(text);
         }
     }

@@ -85,6 +85,9 @@ public sealed class LiveScrollbackSink(Spectre.Console.LiveDisplayContext ctx, F
 		// unchanged.
 		if (width <= 0)
 			return markup;
+		// Each row of a multi-line markup is padded on its own, so no row keeps a prior frame's residue.
+		if (markup.Contains('\n'))
+			return string.Join('\n', markup.Split('\n').Select(line => PadToWidth(line, width)));
 		int visible = MarkupMeasure.VisibleLength(markup);
 		if (visible == 0)
 			return markup + new string(' ', width);

@@ -83,22 +83,22 @@ internal sealed class CustomTheme : ITheme
     {
         public CustomMarkupColors(ThemeJsonDto dto)
         {
-            Accent = dto.Accent;
-            AccentSoft = dto.AccentSoft;
-            User = dto.User;
-            Tool = dto.Tool;
-            ToolSuccess = dto.ToolSuccess;
-            Error = dto.Error;
-            DiffAdded = dto.DiffAdded;
-            DiffRemoved = dto.DiffRemoved;
-            Heading = dto.Heading;
-            Code = dto.Code;
-            System = dto.System;
-            Dim = dto.Dim;
-            Text = dto.Text;
-            Rule = dto.Rule;
-            VoiceHighlight = dto.VoiceHighlight;
-            PlanMode = dto.PlanMode;
+            Accent = Hex(dto.Accent);
+            AccentSoft = Hex(dto.AccentSoft);
+            User = Hex(dto.User);
+            Tool = Hex(dto.Tool);
+            ToolSuccess = Hex(dto.ToolSuccess);
+            Error = Hex(dto.Error);
+            DiffAdded = Hex(dto.DiffAdded);
+            DiffRemoved = Hex(dto.DiffRemoved);
+            Heading = Hex(dto.Heading);
+            Code = Hex(dto.Code);
+            System = Hex(dto.System);
+            Dim = Hex(dto.Dim);
+            Text = Hex(dto.Text);
+            Rule = Hex(dto.Rule);
+            VoiceHighlight = Hex(dto.VoiceHighlight);
+            PlanMode = Hex(dto.PlanMode);
         }
 
         public string Accent { get; }
@@ -117,6 +117,9 @@ internal sealed class CustomTheme : ITheme
         public string Rule { get; }
         public string VoiceHighlight { get; }
         public string PlanMode { get; }
+
+        /// <summary>Markup needs the '#' that ParseHex lets the file leave out, else Spectre reads a colour name.</summary>
+        private static string Hex(string? hex) => "#" + hex!.TrimStart('#');
     }
 
     /// <summary>

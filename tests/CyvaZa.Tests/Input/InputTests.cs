@@ -175,7 +175,8 @@ public sealed class InputTests : IDisposable, IAttachmentRefreshSink
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string[] keys = ["Accent", "AccentSoft", "User", "Tool", "ToolSuccess", "Error", "DiffAdded", "DiffRemoved",
             "Heading", "Code", "System", "Dim", "Text", "Rule", "VoiceHighlight", "PlanMode"];
-        File.WriteAllText(path, "{" + string.Join(",", keys.Select(k => $"\"{k}\":\"#1e90ff\"")) + "}");
+        // ParseHex takes a colour with or without its '#'; the markup colours get it either way.
+        File.WriteAllText(path, "{" + string.Join(",", keys.Select(k => $"\"{k}\":\"1e90ff\"")) + "}");
         try
         {
             Theme.LoadFromConfig();

@@ -3,11 +3,13 @@ using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
 using CyvaZa.Core.Permissions;
 using CyvaZa.Core.Providers;
+using CyvaZa.Core.Session;
 using CyvaZa.Core.SubAgents;
 using CyvaZa.Core.Tools;
 using CyvaZa.Tui;
 using CyvaZa.Tui.Completion;
 using CyvaZa.Tui.Input;
+using CyvaZa.Tui.Rendering;
 using CyvaZa.Voice;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -115,6 +117,27 @@ public sealed class StartTests : IDisposable
         var narrow = Plain(40);
         Assert.EndsWith("$0.12 · stub-model · 1.4K", narrow);
         Assert.Equal(40, narrow.Length);
+    }
+
+    [Fact]
+    public void Every_row_of_a_multi_line_system_message_is_cleared_to_the_width()
+    {
+        var rows = LiveScrollbackSink.PadToWidth("[bold]/help[/] — Show help\n/clear — Clear conversation", 40).Split('\n');
+
+        Assert.Equal([40, 40], rows.Select(MarkupMeasure.VisibleLength));
+    }
+
+    [Fact]
+    public void Digits_stop_naming_welcome_sessions_once_a_prompt_is_sent()
+    {
+        var renderer = new ChatRenderer();
+        renderer.WriteWelcome("local/stub-model", "Default", _project,
+            [new SessionRecord("old-session", _project, "local/stub-model", "earlier work", DateTime.UtcNow, DateTime.UtcNow, 0, 0, 0)], "current");
+        Assert.Single(renderer.DisplayedSessions);
+
+        renderer.WriteUserMessage("hello");
+
+        Assert.Empty(renderer.DisplayedSessions);
     }
 
     [Fact]
