@@ -64,6 +64,8 @@ public sealed class AgentLoop : IDisposable
             // This mutates the shared options instance, so any other holder of the same
             // AgentOptions sees the reconciled model too.
             _options.Model = current;
+            // The model's own window wins over the configured one, as on a switch below.
+            _options.ContextWindowTokens = ModelInfoResolver.Resolve(current, _holder.CurrentModelInfo).ContextWindowTokens ?? _options.ContextWindowTokens;
         }
 
         // Seeded from options. It is replaced only when the holder raises Changed, and only if the

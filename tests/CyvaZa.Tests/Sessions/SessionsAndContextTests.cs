@@ -82,8 +82,9 @@ public class CompactionTests
     [Fact]
     public async Task Compact_now_shrinks_a_long_history()
     {
-        var options = new AgentOptions { WorkingDirectory = "/", Model = "local/stub", ContextWindowTokens = 2000 };
-        var holder = new ChatClientHolder(new SummaryClient(), "local/stub");
+        // The window comes from the model info the holder is given, as Program.cs gives the config's.
+        var options = new AgentOptions { WorkingDirectory = "/", Model = "local/stub" };
+        var holder = new ChatClientHolder(new SummaryClient(), "local/stub", new ModelInfo { Id = "local/stub", ContextWindowTokens = 2000 });
         var registry = new ToolRegistry();
         using var loop = new AgentLoop(holder, registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance), options,
             NullLogger<AgentLoop>.Instance, new CompactionService(holder, NullLogger<CompactionService>.Instance));
