@@ -17,6 +17,12 @@ public sealed class StatusController
     /// reads it.
     /// </summary>
     private volatile CostTrackingChatClient? _cost_tracker;
+    /// <summary>
+    /// Totals of the trackers swapped away from, so /cost and the bar count the whole session.
+    /// </summary>
+    private double _earlier_cost_usd;
+    private long _earlier_input_tokens;
+    private long _earlier_output_tokens;
     private IChatClientHolder? _watched_holder;
     private Action<IChatClient, string>? _holder_handler;
     /// <summary>
@@ -44,8 +50,16 @@ public sealed class StatusController
         _holder_handler = (client, _) =>
         {
             // May yield null if the new client has no cost tracker; status then falls back to
-            // estimation.
-            _cost_tracker = CostTrackingChatClient.FindIn(client);
+            // estimation. The old tracker's totals are carried over, as a switch does not start
+            // the session's cost again.
+            var next = CostTrackingChatClient.FindIn(client);
+            if (_cost_tracker is { } old && old != next)
+            {
+                _earlier_cost_usd += old.TotalCostUsd;
+                _earlier_input_tokens += old.TotalInputTokens;
+                _earlier_output_tokens += old.TotalOutputTokens;
+            }
+            _cost_tracker = next;
             Refresh();
         };
         _watched_holder = holder;
@@ -77,12 +91,12 @@ public sealed class StatusController
     /// <summary>
     /// Total input tokens across all API calls.
     /// </summary>
-    public long TotalInputTokens => _cost_tracker?.TotalInputTokens ?? 0;
+    public long TotalInputTokens => _earlier_input_tokens + (_cost_tracker?.TotalInputTokens ?? 0);
 
     /// <summary>
     /// Total output tokens across all API calls.
     /// </summary>
-    public long TotalOutputTokens => _cost_tracker?.TotalOutputTokens ?? 0;
+    public long TotalOutputTokens => _earlier_output_tokens + (_cost_tracker?.TotalOutputTokens ?? 0);
 
     /// <summary>
     /// Last turn's context tokens (input + output from most recent API call).
@@ -108,7 +122,7 @@ public sealed class StatusController
 
         if (_cost_tracker is not null)
         {
-            var cost_text = $"${_cost_tracker.TotalCostUsd:F2}";
+            var cost_text = $"${_earlier_cost_usd + _cost_tracker.TotalCostUsd:F2}";
             // Context size is the last call's input plus output, e.g. 60,000 + 6,000 gives 66,000
             // shown as "66.0K".
             var context_tokens = _cost_tracker.LastInputTokens + _cost_tracker.LastOutputTokens;

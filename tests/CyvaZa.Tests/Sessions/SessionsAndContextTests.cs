@@ -3,8 +3,11 @@ using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
 using CyvaZa.Core.Permissions;
 using CyvaZa.Core.Providers;
+using CyvaZa.Core.Providers.Middleware;
 using CyvaZa.Core.Session;
 using CyvaZa.Core.Tools;
+using CyvaZa.Tui;
+using CyvaZa.Tui.Status;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -122,6 +125,62 @@ public class CompactionTests
         Assert.Equal("question 4", compacted[2].Text);
         Assert.Equal("done", compacted[^1].Text);
         AssertEveryResultFollowsItsCall(compacted);
+    }
+}
+
+public class StatusFigureTests
+{
+    /// <summary>Streams a turn that reports 1,400 input tokens; a one-shot call (the recap) reports 150.</summary>
+    private sealed class UsageClient : IChatClient
+    {
+        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken ct = default) =>
+            Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "recap")) { Usage = new UsageDetails { InputTokenCount = 150 } });
+        public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken ct = default)
+        {
+            await Task.Yield();
+            yield return new ChatResponseUpdate(ChatRole.Assistant, [new TextContent("ok"), new UsageContent(new UsageDetails { InputTokenCount = 1400 })]);
+        }
+        public object? GetService(Type service_type, object? key = null) => null;
+        public void Dispose() { }
+    }
+
+    private static readonly TuiToolContext Context = new("/", PermissionMode.Default, new PermissionEvaluator());
+
+    private static (ChatClientHolder, AgentLoop, StatusController) Start()
+    {
+        var holder = new ChatClientHolder(new CostTrackingChatClient(new UsageClient()), "anthropic/a");
+        var registry = new ToolRegistry();
+        var loop = new AgentLoop(holder, registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance),
+            new AgentOptions { WorkingDirectory = "/", Model = "anthropic/a" }, NullLogger<AgentLoop>.Instance);
+        var status = new StatusController(loop, CostTrackingChatClient.FindIn(holder.Current));
+        status.WatchHolder(holder);
+        return (holder, loop, status);
+    }
+
+    [Fact]
+    public async Task The_context_figure_stays_the_turns_after_the_recap_on_the_same_client()
+    {
+        var (holder, loop, status) = Start();
+        await loop.RunAsync("hi", Context, default);
+
+        await new RecapService(holder, NullLogger<RecapService>.Instance).GenerateAsync(loop.GetMessagesSnapshot(), default);
+        status.Refresh();
+
+        Assert.Equal("1.4K", status.Current.TokenText);
+        Assert.Equal(1550, status.TotalInputTokens);
+    }
+
+    [Fact]
+    public async Task Cost_totals_keep_the_turns_of_the_model_switched_from()
+    {
+        var (holder, loop, status) = Start();
+        await loop.RunAsync("hi", Context, default);
+
+        holder.Set(new CostTrackingChatClient(new UsageClient()), "anthropic/b");
+        await loop.RunAsync("again", Context, default);
+        status.Refresh();
+
+        Assert.Equal((2800, "$0.01"), (status.TotalInputTokens, status.Current.CostText));
     }
 }
 

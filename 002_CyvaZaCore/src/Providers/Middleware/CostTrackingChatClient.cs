@@ -117,11 +117,12 @@ public sealed class CostTrackingChatClient : DelegatingChatClient
     public override async Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
     {
         // Usage is counted only after the call succeeds; a failed or cancelled request adds
-        // nothing.
+        // nothing. The conversation streams; one-shot calls on its client (the recap, a compaction
+        // summary) add to the totals but leave Last* on the conversation's request.
         var response = await base.GetResponseAsync(messages, options, cancellationToken);
         if (response.Usage is { } usage)
         {
-            TrackUsage(usage.InputTokenCount ?? 0, usage.OutputTokenCount ?? 0);
+            TrackUsage(usage.InputTokenCount ?? 0, usage.OutputTokenCount ?? 0, is_last: false);
         }
         return response;
     }
@@ -140,7 +141,7 @@ public sealed class CostTrackingChatClient : DelegatingChatClient
         }
     }
 
-    private void TrackUsage(long input_tokens, long output_tokens)
+    private void TrackUsage(long input_tokens, long output_tokens, bool is_last = true)
     {
         // Skipping empty usage keeps Last* showing the most recent request that reported tokens.
         if (input_tokens == 0 && output_tokens == 0)
@@ -154,8 +155,11 @@ public sealed class CostTrackingChatClient : DelegatingChatClient
             _total_output_tokens += output_tokens;
             // Last* hold the most recent single report, so with streaming they reflect one update,
             // not the whole response.
-            _last_input_tokens = input_tokens;
-            _last_output_tokens = output_tokens;
+            if (is_last)
+            {
+                _last_input_tokens = input_tokens;
+                _last_output_tokens = output_tokens;
+            }
             _total_cost_usd += EstimateCost(input_tokens, output_tokens);
         }
     }
