@@ -635,15 +635,16 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         foreach (var message in messages)
         {
             // The stored history starts with the system prompt, which is no part of the
-            // conversation the transcript shows.
-            if (message.Role == ChatRole.System)
+            // conversation the transcript shows; nor are XML mode's tool results, stored as a user
+            // message.
+            if (message.Role == ChatRole.System || (message.Role == ChatRole.User && message.Text.StartsWith("[Tool Results]")))
                 continue;
 
             // Start a fresh message-id group whenever a new ChatMessage arrives so the
             // assistant's tool-call/text/result chain replays under its own logical turn.
             current_message_id = Guid.NewGuid().ToString();
 
-            foreach (var content in message.Contents)
+            foreach (var content in message.Role == ChatRole.Assistant ? ToolCallXmlParser.SplitContents(message.Contents) : message.Contents)
             {
                 SessionUpdate? update = null;
                 switch (content)

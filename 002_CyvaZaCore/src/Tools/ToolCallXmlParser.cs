@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.AI;
 
 namespace CyvaZa.Core.Tools;
 
@@ -155,6 +156,28 @@ public sealed class ToolCallXmlParser {
     }
 
     public IReadOnlyList<ParsedToolCall> GetCompletedCalls() => _completed_calls;
+
+    /// <summary>
+    /// XML mode stores the model's raw text, markup included, as the assistant message. Resumed and
+    /// replayed sessions read stored contents through this so such text comes back as its text and
+    /// tool calls, as function-calling turns are stored; other contents pass through.
+    /// </summary>
+    public static IEnumerable<AIContent> SplitContents(IEnumerable<AIContent> contents) {
+        foreach (var content in contents) {
+            if (content is not TextContent { Text: { } text }) {
+                yield return content;
+                continue;
+            }
+            var parser = new ToolCallXmlParser();
+            parser.Feed(text);
+            parser.Flush();
+            foreach (var parsed in parser.GetEvents()) {
+                yield return parsed is ToolCallEvent { Call: var call }
+                    ? new FunctionCallContent(call.Id, call.ToolName, call.Parameters.ToDictionary(p => p.Key, p => (object?)p.Value))
+                    : new TextContent(((TextEvent)parsed).Text);
+            }
+        }
+    }
 
     public IReadOnlyList<ParsedEvent> GetEvents() => _events;
 

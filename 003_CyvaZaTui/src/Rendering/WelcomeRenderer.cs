@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using CyvaZa.Core.Session;
+using CyvaZa.Core.Tools;
 using Microsoft.Extensions.AI;
 using Spectre.Console;
 
@@ -352,7 +353,7 @@ internal sealed class WelcomeRenderer
             if (msg.Role == ChatRole.User)
             {
                 // Skip empty rows and compaction summaries.
-                var user_text = ExtractText(msg);
+                var user_text = ExtractText(msg.Contents);
                 // Compaction summaries and XML-mode tool results are stored as user messages and
                 // would otherwise appear as if the user had typed them.
                 if (string.IsNullOrEmpty(user_text) || user_text.StartsWith("[Conversation compacted") || user_text.StartsWith("[Tool Results]"))
@@ -375,8 +376,9 @@ internal sealed class WelcomeRenderer
 
             if (msg.Role == ChatRole.Assistant)
             {
+                var contents = ToolCallXmlParser.SplitContents(msg.Contents).ToList();
                 // Skip blank assistant text (e.g. messages holding only tool calls).
-                var text = ExtractText(msg);
+                var text = ExtractText(contents);
                 if (!string.IsNullOrEmpty(text))
                 {
                     // Carriage returns are removed first so CRLF text does not leave a stray "\r"
@@ -415,7 +417,7 @@ internal sealed class WelcomeRenderer
 
                 // Tool calls are listed after the message text, each on its own line with the
                 // assistant glyph, whether or not any text was shown.
-                foreach (var c in System.Linq.Enumerable.OfType<FunctionCallContent>(msg.Contents))
+                foreach (var c in System.Linq.Enumerable.OfType<FunctionCallContent>(contents))
                 {
                     var sub = ToolArgFormatter.Format(c.Name, c.Arguments != null
                         ? System.Text.Json.JsonSerializer.Serialize(c.Arguments) : "");
@@ -455,13 +457,13 @@ internal sealed class WelcomeRenderer
         _sink.WriteLine();
     }
 
-    private static string ExtractText(ChatMessage msg)
+    private static string ExtractText(IEnumerable<AIContent> contents)
     {
         // Joins every text part of the message with no separator and ignores non-text content such
         // as tool calls.
         return string.Join("", System.Linq.Enumerable.Select(
             System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.OfType<TextContent>(msg.Contents),
+                System.Linq.Enumerable.OfType<TextContent>(contents),
                 t => t.Text != null),
             (TextContent t) => t.Text));
     }

@@ -127,6 +127,27 @@ public sealed partial class AcpServerStreamTests
     }
 
     [Fact]
+    public async Task A_loaded_xml_mode_session_replays_its_text_and_tool_calls_but_not_the_markup_or_the_stored_results()
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = "allow_once" } });
+        var session_id = await pipe.NewSession(_work);
+        await pipe.Prompt(session_id, "Writing.\n" + ToolCall("Write", "<file_path>b.txt</file_path>\n<content>bee</content>"));
+        await pipe.Call("session/close", new { sessionId = session_id });
+        var before_load = pipe.Frames.Count;
+
+        await pipe.Call("session/load", new { sessionId = session_id, cwd = _work, mcpServers = Array.Empty<object>() });
+
+        var replay = pipe.Frames.Skip(before_load).TakeWhile(f => f.TryGetProperty("method", out _))
+            .Select(f => f.GetProperty("params").GetProperty("update")).ToList();
+        Assert.Equal(new[] { "user_message_chunk", "agent_message_chunk Writing.\n", "tool_call Write b.txt", "agent_message_chunk \n", "agent_message_chunk done" }, replay
+            .Where(u => u.GetProperty("sessionUpdate").GetString() is "user_message_chunk" or "agent_message_chunk" or "tool_call")
+            .Select(u => u.GetProperty("sessionUpdate").GetString() + (u.TryGetProperty("title", out var title) ? " " + title.GetString()
+                : u.GetProperty("sessionUpdate").GetString() == "agent_message_chunk" ? " " + u.GetProperty("content").GetProperty("text").GetString() : "")));
+    }
+
+    [Fact]
     public async Task Set_mode_and_set_model_change_the_session_and_usage_counts_the_new_client()
     {
         await using var server = NewServer(new FakeFactory(model_id =>

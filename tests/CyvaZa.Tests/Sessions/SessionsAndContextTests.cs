@@ -6,7 +6,9 @@ using CyvaZa.Core.Providers;
 using CyvaZa.Core.Session;
 using CyvaZa.Core.Tools;
 using Microsoft.Extensions.AI;
+using CyvaZa.Tui.Rendering;
 using Microsoft.Extensions.Logging.Abstractions;
+using Spectre.Console;
 
 namespace CyvaZa.Tests.Sessions;
 
@@ -56,6 +58,27 @@ public class SessionResumeTests
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public void Resumed_xml_mode_turns_show_their_text_and_tool_lines_not_the_markup()
+    {
+        var writer = new StringWriter();
+        AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings
+        {
+            Ansi = AnsiSupport.No, ColorSystem = ColorSystemSupport.NoColors, Out = new AnsiConsoleOutput(writer),
+        });
+
+        new ChatRenderer().WriteSessionHistory([
+            new ChatMessage(ChatRole.User, "read it"),
+            new ChatMessage(ChatRole.Assistant, "Reading.\n<tool_call>\n<tool>Read</tool>\n<file_path>a.txt</file_path>\n</tool_call>\n"),
+            new ChatMessage(ChatRole.User, "[Tool Results]\n<tool_result>\n<output>hello</output>\n</tool_result>\n"),
+        ]);
+
+        var shown = writer.ToString();
+        Assert.Contains("Reading.", shown);
+        Assert.Contains("Read(a.txt)", shown);
+        Assert.DoesNotContain("<tool", shown);
     }
 }
 
