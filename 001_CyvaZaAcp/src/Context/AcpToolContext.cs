@@ -161,8 +161,8 @@ public sealed class AcpToolContext : IToolContext, ISessionAware, ITrackingToolC
             return new PermissionDecision(PermissionVerdict.Deny, "Permission prompt cancelled by session/cancel.");
         }
 
-        // Only allow_always adds a rule to the in-memory evaluator. reject_always is recorded only
-        // through the persister. Unrecognised option ids and outcome types end as Deny.
+        // allow_always and reject_always add a rule to the shared evaluator and the persister.
+        // Unrecognised option ids and outcome types end as Deny.
         return outcome switch
         {
             SelectedPermissionOutcome { OptionId: "allow_once" } => new PermissionDecision(PermissionVerdict.Allow),
@@ -251,12 +251,13 @@ public sealed class AcpToolContext : IToolContext, ISessionAware, ITrackingToolC
     }
 
     /// <summary>
-    /// Apply an "reject always" outcome: persist the rejection via
-    /// <see cref="IPermissionRulePersister"/>.
+    /// Apply an "reject always" outcome: add a deny rule to the shared evaluator and persist the
+    /// rejection via <see cref="IPermissionRulePersister"/>.
     /// </summary>
     private PermissionDecision ApplyAlwaysReject(ToolDescriptor tool, JsonElement input)
     {
         var specifier = ToolSpecifier.BuildSpecifier(tool, input);
+        _permission_evaluator.AddDenyRule(specifier);
 
         if (_rule_persister is not null)
         {

@@ -58,6 +58,12 @@ public sealed class PermissionEvaluator
     }
 
     /// <summary>
+    /// The deny counterpart of <see cref="AddAllowRule"/>: an "always reject" holds at once for every
+    /// session sharing this evaluator, not only after a restart reads the saved rule.
+    /// </summary>
+    public void AddDenyRule(string pattern) => _deny_rules.Add(new PermissionRule(pattern, PermissionVerdict.Deny, Reason: null));
+
+    /// <summary>
     /// Evaluates whether a tool invocation should be permitted.
     /// </summary>
     public PermissionDecision Evaluate(

@@ -72,12 +72,14 @@ public sealed partial class AcpServerStreamTests
         Assert.Contains(model.Heard, h => h.Contains("from-ide") && h.Contains("ran-in-ide"));
     }
 
-    [Fact]
-    public async Task Always_allow_is_saved_to_the_user_config_and_holds_in_the_next_session()
+    [Theory]
+    [InlineData("allow_always")]
+    [InlineData("reject_always")]
+    public async Task Always_allow_or_reject_is_saved_to_the_user_config_and_holds_in_the_next_session(string option_id)
     {
         await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()), new UserConfigPermissionPersister());
         await using var pipe = new AcpPipe(server);
-        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = "allow_always" } });
+        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = option_id } });
         var bash = ToolCall("Bash", "<command>echo hi</command>");
 
         await pipe.Prompt(await pipe.NewSession(_work, ide_tools: false), bash);
