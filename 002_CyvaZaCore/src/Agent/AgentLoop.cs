@@ -117,6 +117,20 @@ public sealed class AgentLoop : IDisposable
         _options.ThinkingBudgetTokens = budget_tokens;
     }
 
+    /// <summary>
+    /// ChatOptions has no token budget for thinking: Microsoft.Extensions.AI and the Anthropic client
+    /// take an effort (Anthropic derives its budget_tokens from it), so the budget maps to the effort
+    /// of the thought level it covers (4K low, 16K medium, above that high). Null, sending no
+    /// thinking setting, when the budget is 0.
+    /// </summary>
+    private ReasoningOptions? ThinkingReasoning() => _options.ThinkingBudgetTokens switch
+    {
+        <= 0 => null,
+        <= 4096 => new ReasoningOptions { Effort = ReasoningEffort.Low },
+        <= 16384 => new ReasoningOptions { Effort = ReasoningEffort.Medium },
+        _ => new ReasoningOptions { Effort = ReasoningEffort.High },
+    };
+
     public event Action<string>? OnStreamingText;
     public event Action<string>? OnStreamingThought;
     public event Action<string, string, string>? OnToolCallStart;  // call_id, tool_name, input_summary
@@ -335,7 +349,8 @@ public sealed class AgentLoop : IDisposable
     {
         var options = new ChatOptions
         {
-            MaxOutputTokens = _options.MaxOutputTokens
+            MaxOutputTokens = _options.MaxOutputTokens,
+            Reasoning = ThinkingReasoning()
         };
 
         // The whole raw text, including the tool-call markup, is stored as the assistant message
@@ -600,7 +615,8 @@ public sealed class AgentLoop : IDisposable
         var options = new ChatOptions
         {
             Tools = [.. tool_definitions],
-            MaxOutputTokens = _options.MaxOutputTokens
+            MaxOutputTokens = _options.MaxOutputTokens,
+            Reasoning = ThinkingReasoning()
         };
 
         // Text and call parts are collected into one assistant message in stream order. This keeps

@@ -172,6 +172,20 @@ public sealed partial class AcpServerStreamTests
     }
 
     [Fact]
+    public async Task Thought_level_reaches_the_model_as_its_reasoning_effort()
+    {
+        var model = new EchoChatClient();
+        await using var server = NewServer(new FakeFactory(_ => model));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+
+        await pipe.Call("session/set_config_option", new { sessionId = session_id, configId = "thought-level", value = "high" });
+        await pipe.Prompt(session_id, "hi");
+
+        Assert.Equal(ReasoningEffort.High, model.Reasoning?.Effort);
+    }
+
+    [Fact]
     public async Task Slash_commands_are_listed_and_answered_as_a_prompt_without_reaching_the_model()
     {
         var model = new EchoChatClient();
@@ -251,6 +265,7 @@ public sealed partial class AcpServerStreamTests
     private sealed class EchoChatClient(int input_tokens = 10) : IChatClient
     {
         public ConcurrentQueue<string> Heard { get; } = new();
+        public ReasoningOptions? Reasoning { get; private set; }
 
         public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
             => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "Title")));
@@ -259,6 +274,7 @@ public sealed partial class AcpServerStreamTests
         {
             var last = messages.Last(m => m.Role == ChatRole.User).Text;
             Heard.Enqueue(last);
+            Reasoning = options?.Reasoning;
             await Task.Yield();
             yield return new ChatResponseUpdate(ChatRole.Assistant, last.StartsWith("[Tool Results]") ? "done" : last);
             yield return new ChatResponseUpdate { Contents = [new UsageContent(new UsageDetails { InputTokenCount = input_tokens, OutputTokenCount = 1 })] };
