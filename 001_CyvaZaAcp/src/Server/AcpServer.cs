@@ -272,15 +272,15 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
                 ErrorCode = JsonRpcInvalidParams,
             };
 
-        // Image support is derived from the default model for the whole connection. The client's
-        // _meta is echoed back unchanged.
+        // Image support is derived from the default model and its configured info for the whole
+        // connection. The client's _meta is echoed back unchanged.
         return new InitializeResult(
             agreedVersion,
             new AgentInfo(AgentName, "CyvaZa", AgentVersion),
             new AgentCapabilities(
                 LoadSession: true,
                 PromptCapabilities: new PromptCapabilities(
-                    Image: ModelSupportsVision(_default_model),
+                    Image: ModelInfoResolver.Resolve(_default_model, ConfiguredModel(_default_model)).SupportsVision == true,
                     Audio: false,
                     EmbeddedContext: true),
                 McpCapabilities: new McpCapabilities(Http: false, Sse: false),
@@ -831,9 +831,9 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         ChatMessage user_message;
         try
         {
-            // Vision support is taken from the default model here. An ArgumentException from the
-            // mapper is reported to the client as InvalidParams.
-            user_message = AcpContentMapper.ToChatMessage(resolved_blocks, ModelSupportsVision(_default_model));
+            // Vision support is taken from the session's current model. An ArgumentException from
+            // the mapper is reported to the client as InvalidParams.
+            user_message = AcpContentMapper.ToChatMessage(resolved_blocks, session.CurrentModelInfo.SupportsVision == true);
         }
         catch (ArgumentException)
         {
@@ -1182,7 +1182,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             // its old model. The validation above sits outside this try, so its error is not
             // rewrapped.
             var new_client = _client_factory.Create(model_id);
-            session.SetModel(new_client, model_id);
+            session.SetModel(new_client, model_id, ConfiguredModel(model_id));
             await _session_store.UpdateModelAsync(session.SessionId, model_id, CancellationToken.None);
 
             var id = session.SessionId;
@@ -1747,7 +1747,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         // A session created with no model (a TUI start without DefaultModel) stores an empty one.
         var session_model = string.IsNullOrEmpty(session_record.Model) ? _default_model : session_record.Model;
         var primary_client = _client_factory.Create(session_model);
-        var primary_holder = new ChatClientHolder(primary_client, session_model);
+        var primary_holder = new ChatClientHolder(primary_client, session_model, ConfiguredModel(session_model));
         tool_registry.RegisterRange(ToolRegistry.CreateBuiltInTools(subAgentRunner, session_model, sub_agent_catalog, primary_holder));
 
         // ClientCapabilityRouter rewrites the local tools to delegate back to the IDE
@@ -1850,8 +1850,12 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
 
     // ──── UTILITY METHODS ────
 
-    private static bool ModelSupportsVision(string model_id) =>
-        ModelCapabilities.ModelSupportsVision(model_id);
+    /// <summary>
+    /// The config's "Models" entry for <paramref name="model_id"/>, given to the session's holder
+    /// as the TUI does, so vision and the context window come from it before ModelCapabilities.
+    /// </summary>
+    private ModelInfo? ConfiguredModel(string model_id) =>
+        _config.Models.FirstOrDefault(m => string.Equals(m.Id, model_id, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Cheap heuristic for an environment-configured agent that can service prompts

@@ -114,6 +114,9 @@ public sealed class AcpSession : IAsyncDisposable
 
 	public string CurrentModel => _current_model;
 
+	/// <summary>The current model's info: the holder's (configured) info first, then ModelCapabilities.</summary>
+	public ModelInfo CurrentModelInfo => ModelInfoResolver.Resolve(_current_model, _chat_client_holder?.CurrentModelInfo);
+
 	/// <summary>Tracks the budget most recently passed to <see cref="AgentLoop.SetThinkingBudget"/>
 	/// because the agent loop doesn't expose a public getter. Surfaced through
 	/// <see cref="ThinkingBudgetTokens"/>.</summary>
@@ -150,7 +153,7 @@ public sealed class AcpSession : IAsyncDisposable
 	/// When a chat client holder and a client factory are wired, the previous client is
 	/// disposed through the factory once the new one is in place.
 	/// </remarks>
-	public void SetModel(IChatClient chat_client, string model_id)
+	public void SetModel(IChatClient chat_client, string model_id, ModelInfo? model_info = null)
 	{
 		// This check comes before any state changes, so a rejected switch leaves the client and
 		// the model id untouched.
@@ -167,7 +170,7 @@ public sealed class AcpSession : IAsyncDisposable
 		if (_chat_client_holder is not null)
 		{
 			IChatClient? previous = _chat_client_holder.Current;
-			_chat_client_holder.Set(chat_client, model_id, null);
+			_chat_client_holder.Set(chat_client, model_id, model_info);
 			// The old client is disposed only when it differs from the new one. Disposing the same
 			// instance would kill the client just installed.
 			if (_client_factory is not null && previous is not null && !ReferenceEquals(previous, chat_client))
@@ -746,9 +749,9 @@ public sealed class AcpSession : IAsyncDisposable
 		long context_used = _cost_tracker.LastInputTokens > 0
 			? _cost_tracker.LastInputTokens
 			: _cost_tracker.TotalInputTokens;
-		// With no known window size, the window is reported as equal to the tokens used. For
-		// example, 12000 used gives 12000 / 12000.
-		long context_window = _context_window_tokens > 0 ? _context_window_tokens : context_used;
+		// The current model's window, else the configured one. With no known window size, the
+		// window is reported as equal to the tokens used. For example, 12000 used gives 12000 / 12000.
+		long context_window = CurrentModelInfo.ContextWindowTokens ?? (_context_window_tokens > 0 ? _context_window_tokens : context_used);
 		double cost_usd = _cost_tracker.TotalCostUsd;
 		// A zero cost is sent as no cost rather than as 0 USD.
 		UsageCost? usage_cost = cost_usd > 0d ? new UsageCost(cost_usd, "USD") : null;

@@ -172,6 +172,26 @@ public sealed partial class AcpServerStreamTests
     }
 
     [Fact]
+    public async Task A_session_set_to_a_configured_vision_model_takes_images_and_reports_that_models_context_window()
+    {
+        var model = new EchoChatClient();
+        await using var server = new AcpServer(
+            new CyvaZaConfig { DefaultModel = "fake/model", Models = [new ModelInfo { Id = "fake/other", SupportsVision = true, ContextWindowTokens = 32768 }] },
+            new FakeFactory(_ => new CostTrackingChatClient(model, "ollama")), NullLoggerFactory.Instance, _work, model_catalog: new ListedModels("fake/other"));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+        await pipe.Call("session/set_model", new { sessionId = session_id, modelId = "fake/other" });
+
+        await pipe.Call("session/prompt", new { sessionId = session_id, prompt = new object[]
+        {
+            new { type = "image", data = "iVBORw0KGgo=", mimeType = "image/png" }, new { type = "text", text = "see" },
+        } });
+
+        Assert.Equal("see", model.Heard.Single());
+        Assert.Equal(32768, pipe.Updates("usage_update").Single().GetProperty("size").GetInt32());
+    }
+
+    [Fact]
     public async Task Thought_level_reaches_the_model_as_its_reasoning_effort()
     {
         var model = new EchoChatClient();
