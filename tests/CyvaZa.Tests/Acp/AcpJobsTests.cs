@@ -72,12 +72,14 @@ public sealed partial class AcpServerStreamTests
         Assert.Contains(model.Heard, h => h.Contains("from-ide") && h.Contains("ran-in-ide"));
     }
 
-    [Fact]
-    public async Task Always_allow_is_saved_to_the_user_config_and_holds_in_the_next_session()
+    [Theory]
+    [InlineData("allow_always")]
+    [InlineData("reject_always")]
+    public async Task Always_allow_or_reject_is_saved_to_the_user_config_and_holds_in_the_next_session(string option_id)
     {
         await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()), new UserConfigPermissionPersister());
         await using var pipe = new AcpPipe(server);
-        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = "allow_always" } });
+        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = option_id } });
         var bash = ToolCall("Bash", "<command>echo hi</command>");
 
         await pipe.Prompt(await pipe.NewSession(_work, ide_tools: false), bash);
@@ -127,6 +129,27 @@ public sealed partial class AcpServerStreamTests
     }
 
     [Fact]
+    public async Task A_loaded_xml_mode_session_replays_its_text_and_tool_calls_but_not_the_markup_or_the_stored_results()
+    {
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        pipe.Answer = (_, _) => Task.FromResult<object?>(new { outcome = new { outcome = "selected", optionId = "allow_once" } });
+        var session_id = await pipe.NewSession(_work);
+        await pipe.Prompt(session_id, "Writing.\n" + ToolCall("Write", "<file_path>b.txt</file_path>\n<content>bee</content>"));
+        await pipe.Call("session/close", new { sessionId = session_id });
+        var before_load = pipe.Frames.Count;
+
+        await pipe.Call("session/load", new { sessionId = session_id, cwd = _work, mcpServers = Array.Empty<object>() });
+
+        var replay = pipe.Frames.Skip(before_load).TakeWhile(f => f.TryGetProperty("method", out _))
+            .Select(f => f.GetProperty("params").GetProperty("update")).ToList();
+        Assert.Equal(new[] { "user_message_chunk", "agent_message_chunk Writing.\n", "tool_call Write b.txt", "agent_message_chunk \n", "agent_message_chunk done" }, replay
+            .Where(u => u.GetProperty("sessionUpdate").GetString() is "user_message_chunk" or "agent_message_chunk" or "tool_call")
+            .Select(u => u.GetProperty("sessionUpdate").GetString() + (u.TryGetProperty("title", out var title) ? " " + title.GetString()
+                : u.GetProperty("sessionUpdate").GetString() == "agent_message_chunk" ? " " + u.GetProperty("content").GetProperty("text").GetString() : "")));
+    }
+
+    [Fact]
     public async Task Set_mode_and_set_model_change_the_session_and_usage_counts_the_new_client()
     {
         await using var server = NewServer(new FakeFactory(model_id =>
@@ -146,6 +169,40 @@ public sealed partial class AcpServerStreamTests
         Assert.Empty(pipe.Requests("session/request_permission"));
         Assert.Empty(pipe.Requests("fs/write_text_file"));
         Assert.Equal(new[] { 100, 7 }, pipe.Updates("usage_update").Select(u => u.GetProperty("used").GetInt32()));
+    }
+
+    [Fact]
+    public async Task A_session_set_to_a_configured_vision_model_takes_images_and_reports_that_models_context_window()
+    {
+        var model = new EchoChatClient();
+        await using var server = new AcpServer(
+            new CyvaZaConfig { DefaultModel = "fake/model", Models = [new ModelInfo { Id = "fake/other", SupportsVision = true, ContextWindowTokens = 32768 }] },
+            new FakeFactory(_ => new CostTrackingChatClient(model, "ollama")), NullLoggerFactory.Instance, _work, model_catalog: new ListedModels("fake/other"));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+        await pipe.Call("session/set_model", new { sessionId = session_id, modelId = "fake/other" });
+
+        await pipe.Call("session/prompt", new { sessionId = session_id, prompt = new object[]
+        {
+            new { type = "image", data = "iVBORw0KGgo=", mimeType = "image/png" }, new { type = "text", text = "see" },
+        } });
+
+        Assert.Equal("see", model.Heard.Single());
+        Assert.Equal(32768, pipe.Updates("usage_update").Single().GetProperty("size").GetInt32());
+    }
+
+    [Fact]
+    public async Task Thought_level_reaches_the_model_as_its_reasoning_effort()
+    {
+        var model = new EchoChatClient();
+        await using var server = NewServer(new FakeFactory(_ => model));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work);
+
+        await pipe.Call("session/set_config_option", new { sessionId = session_id, configId = "thought-level", value = "high" });
+        await pipe.Prompt(session_id, "hi");
+
+        Assert.Equal(ReasoningEffort.High, model.Reasoning?.Effort);
     }
 
     [Fact]
@@ -228,6 +285,7 @@ public sealed partial class AcpServerStreamTests
     private sealed class EchoChatClient(int input_tokens = 10) : IChatClient
     {
         public ConcurrentQueue<string> Heard { get; } = new();
+        public ReasoningOptions? Reasoning { get; private set; }
 
         public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
             => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "Title")));
@@ -236,6 +294,7 @@ public sealed partial class AcpServerStreamTests
         {
             var last = messages.Last(m => m.Role == ChatRole.User).Text;
             Heard.Enqueue(last);
+            Reasoning = options?.Reasoning;
             await Task.Yield();
             yield return new ChatResponseUpdate(ChatRole.Assistant, last.StartsWith("[Tool Results]") ? "done" : last);
             yield return new ChatResponseUpdate { Contents = [new UsageContent(new UsageDetails { InputTokenCount = input_tokens, OutputTokenCount = 1 })] };
