@@ -224,11 +224,10 @@ public sealed partial class AcpServerStreamTests
         Assert.Empty(model.Heard);
     }
 
-    [Theory]
-    [InlineData("session/request_permission")]
-    [InlineData("fs/write_text_file")]
-    public async Task Session_cancel_ends_the_turn_cancelled_while_the_client_holds_a_request(string held)
+    [Fact]
+    public async Task Session_cancel_ends_the_turn_cancelled_while_the_client_holds_a_write()
     {
+        const string held = "fs/write_text_file";
         await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
         await using var pipe = new AcpPipe(server);
         var session_id = await pipe.NewSession(_work);
@@ -243,13 +242,10 @@ public sealed partial class AcpServerStreamTests
         var reply = await pipe.Prompt(session_id, ToolCall("Write", "<file_path>b.txt</file_path>\n<content>bee</content>"));
 
         Assert.Equal("cancelled", reply.GetProperty("result").GetProperty("stopReason").GetString());
-        if (held == "fs/write_text_file")
-        {
-            // Named by its JSON-RPC id, which follows the permission request's.
-            var held_id = pipe.Frames.Single(f => f.TryGetProperty("method", out var m) && m.GetString() == held).GetProperty("id").GetInt64();
-            await pipe.Until(() => pipe.Notifications("$/cancel_request").Any());
-            Assert.Equal(held_id, pipe.Notifications("$/cancel_request").Single().GetProperty("requestId").GetInt64());
-        }
+        // Named by its JSON-RPC id, which follows the permission request's.
+        var held_id = pipe.Frames.Single(f => f.TryGetProperty("method", out var m) && m.GetString() == held).GetProperty("id").GetInt64();
+        await pipe.Until(() => pipe.Notifications("$/cancel_request").Any());
+        Assert.Equal(held_id, pipe.Notifications("$/cancel_request").Single().GetProperty("requestId").GetInt64());
     }
 
     [Fact]

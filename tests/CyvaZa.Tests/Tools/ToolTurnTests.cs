@@ -91,8 +91,9 @@ public sealed class ToolTurnTests
         Assert.Contains("bravo", Under("● Read(b.txt)"));
         Assert.Contains(lines, l => l.StartsWith("● Agent(Explore)"));
         Assert.Contains(lines, l => l.StartsWith("● Agent(Plan)"));
-        Assert.Contains(lines, l => l.StartsWith("│ ── Explore complete · Read ("));
-        Assert.Contains(lines, l => l.StartsWith("│ ── Plan complete · Read ("));
+        // The two sub-agents share one scripted client, so which of them gets the scripted Read varies.
+        Assert.Contains(lines, l => l.StartsWith("│ ── Explore complete"));
+        Assert.Contains(lines, l => l.StartsWith("│ ── Plan complete"));
         Directory.Delete(dir, true);
     }
 
