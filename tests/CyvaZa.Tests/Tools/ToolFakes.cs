@@ -58,10 +58,14 @@ internal sealed class ScriptedChatClient(params AIContent[][] replies) : IChatCl
     public void Dispose() { }
 }
 
-internal sealed class FakeFactory(IChatClient client) : IChatClientFactory
+/// <summary>Hands out its clients in turn, the last one again once they run out.</summary>
+internal sealed class FakeFactory(params IChatClient[] clients) : IChatClientFactory
 {
     public List<string> Models { get; } = [];
-    public IChatClient Create(string model_id) { Models.Add(model_id); return client; }
+    public IChatClient Create(string model_id)
+    {
+        lock (Models) { Models.Add(model_id); return clients[Math.Min(Models.Count, clients.Length) - 1]; }
+    }
     public void DisposeClient(IChatClient client) { }
 }
 

@@ -68,10 +68,11 @@ public sealed class ToolTurnTests
         string Call(string tool, string parameters) => $"<tool_call>\n<tool>{tool}</tool> {parameters}\n</tool_call>\n";
         var client = new ScriptedChatClient(
             [new TextContent(Call("Read", "<file_path>a.txt</file_path>") + Call("Read", "<file_path>b.txt</file_path>")
-                + Call("Agent", "<agent_type>Explore</agent_type> <prompt>look</prompt>") + Call("Agent", "<agent_type>Plan</agent_type> <prompt>plan</prompt>"))],
-            [new TextContent(Call("Read", "<file_path>a.txt</file_path>"))], [new TextContent(Call("Read", "<file_path>a.txt</file_path>"))]);
+                + Call("Agent", "<agent_type>Explore</agent_type> <prompt>look</prompt>") + Call("Agent", "<agent_type>Plan</agent_type> <prompt>plan</prompt>"))]);
+        // Each sub-agent has a client of its own, so each reads once whatever order they run in.
+        ScriptedChatClient SubAgentClient() => new([new TextContent(Call("Read", "<file_path>a.txt</file_path>"))]);
         var registry = new ToolRegistry();
-        var runner = new SubAgentRunner(new FakeFactory(client), registry, NullLoggerFactory.Instance);
+        var runner = new SubAgentRunner(new FakeFactory(SubAgentClient(), SubAgentClient()), registry, NullLoggerFactory.Instance);
         registry.RegisterRange([new ReadTool(), new AgentTool(runner, "local/m")]);
         var options = new AgentOptions { WorkingDirectory = dir, Model = "local/m" };
         using var loop = new AgentLoop(client, registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance), options, NullLogger<AgentLoop>.Instance);
@@ -91,9 +92,8 @@ public sealed class ToolTurnTests
         Assert.Contains("bravo", Under("● Read(b.txt)"));
         Assert.Contains(lines, l => l.StartsWith("● Agent(Explore)"));
         Assert.Contains(lines, l => l.StartsWith("● Agent(Plan)"));
-        // The two sub-agents share one scripted client, so which of them gets the scripted Read varies.
-        Assert.Contains(lines, l => l.StartsWith("│ ── Explore complete"));
-        Assert.Contains(lines, l => l.StartsWith("│ ── Plan complete"));
+        Assert.Contains(lines, l => l.StartsWith("│ ── Explore complete · Read ("));
+        Assert.Contains(lines, l => l.StartsWith("│ ── Plan complete · Read ("));
         Directory.Delete(dir, true);
     }
 
