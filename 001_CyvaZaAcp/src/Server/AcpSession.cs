@@ -36,6 +36,8 @@ public sealed class AcpSession : IAsyncDisposable
 	private readonly long _context_window_tokens;
 	private readonly ILogger<AcpSession> _logger;
 	private readonly object _lock = new();
+	/// <summary>Makes a flush's copy and send one step, so overlapping flushes send their text in order.</summary>
+	private readonly Lock _flush_lock = new();
 	private readonly StringBuilder _text_buffer = new();
 	private readonly StringBuilder _thought_buffer = new();
 	private readonly ConcurrentDictionary<string, ToolCallStartUpdate> _in_flight_tool_calls = new();
@@ -470,6 +472,7 @@ public sealed class AcpSession : IAsyncDisposable
 
 	private void FlushBuffers()
 	{
+		using var flush_scope = _flush_lock.EnterScope();
 		string? thought_text;
 		string? message_text;
 
