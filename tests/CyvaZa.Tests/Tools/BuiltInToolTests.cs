@@ -198,6 +198,10 @@ public sealed class BuiltInToolTests : IDisposable
         Assert.Equal("class NewName {}", File.ReadAllText(Path.Combine(_dir, "NewName/NewName.cs")));
         Assert.Equal("uses NewName", File.ReadAllText(other));
         Assert.False(Directory.Exists(Path.Combine(_dir, "OldName")));
+
+        // A new name that contains the old one renames the folder once, and the file stays in it.
+        await Run("RenameReplace", new { replacements = new[] { new { old = "NewName", @new = "NewNameTwo" } } });
+        Assert.True(File.Exists(Path.Combine(_dir, "NewNameTwo/NewNameTwo.cs")));
     }
 
     [Fact]

@@ -211,11 +211,12 @@ public sealed class RenameReplaceTool : ITool
             if (!IsNotGitPath(file))
                 continue;
 
-            // Only the part below the target directory is renamed
-            var newPath = file[directory.Length..];
+            // Only the file name is renamed: its directories were renamed in the earlier pass, and
+            // a new text that contains the old one would otherwise rename them a second time
+            var newPath = Path.GetFileName(file);
             foreach (var (old, nw) in replacements)
                 newPath = newPath.Replace(old, nw);
-            newPath = Path.GetFullPath(directory + newPath);
+            newPath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, newPath));
 
             if (newPath == file)
                 continue;
