@@ -708,20 +708,34 @@ public sealed class AgentLoop : IDisposable
 
         if (pending_calls.Count > 0)
         {
-            // If all pending tools are non-mutating, run them concurrently via Task.WhenAll.
-            if (_options.ParallelToolExecution && pending_calls.Count > 1 && pending_calls.All(p =>
-                _tool_registry.GetTool(p.Call.Name) is { } t && !t.Descriptor.IsMutating))
+            try
             {
-                await ExecuteFcParallelAsync(pending_calls, tool_results_message, context, cancellation_token);
+                // If all pending tools are non-mutating, run them concurrently via Task.WhenAll.
+                if (_options.ParallelToolExecution && pending_calls.Count > 1 && pending_calls.All(p =>
+                    _tool_registry.GetTool(p.Call.Name) is { } t && !t.Descriptor.IsMutating))
+                {
+                    await ExecuteFcParallelAsync(pending_calls, tool_results_message, context, cancellation_token);
+                }
+                else
+                {
+                    await ExecuteFcSequentialAsync(pending_calls, tool_results_message, context, cancellation_token);
+                }
             }
-            else
+            catch (OperationCanceledException)
             {
-                await ExecuteFcSequentialAsync(pending_calls, tool_results_message, context, cancellation_token);
+                // A cancelled batch still answers each of its calls, or every later request is
+                // refused for a tool call id without a result.
+                var answered = tool_results_message.Contents.OfType<FunctionResultContent>().Select(r => r.CallId).ToHashSet();
+                foreach (var (call, _) in pending_calls.Where(p => !answered.Contains(p.Call.CallId)))
+                    tool_results_message.Contents.Add(new FunctionResultContent(call.CallId, "Cancelled."));
+                lock (_messages)
+                    _messages.Add(tool_results_message);
+                throw;
             }
         }
 
-        // Sequential execution can stop early on an open breaker. In that case some call ids get
-        // no result, and the loop stops because the breaker is open.
+        // Sequential execution can stop early on an open breaker. In that case the calls not run
+        // get a "Not run" result, and the loop stops because the breaker is open.
         if (tool_results_message.Contents.Count > 0)
         {
             lock (_messages)
@@ -748,6 +762,10 @@ public sealed class AgentLoop : IDisposable
             if (_circuit_breaker.IsOpen)
             {
                 RaiseEvent(() => OnAgentMessage?.Invoke("Circuit breaker open — too many consecutive errors. Stopping."));
+                // The calls not run still get a result each, or the next request is refused for
+                // a tool call id without one.
+                foreach (var (skipped, _) in calls.SkipWhile(c => c.Call != call))
+                    tool_results_message.Contents.Add(new FunctionResultContent(skipped.CallId, "Not run: too many consecutive errors."));
                 break;
             }
 

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
+using System.Text.RegularExpressions;
 using CliWrap.Buffered;
 using Microsoft.Extensions.Logging;
 using CyvaZa.Core.Tools;
@@ -37,19 +38,19 @@ public sealed class HookRunner
             .Where(h => h.ToolNameFilter == null || h.ToolNameFilter.Equals(tool.Name, StringComparison.OrdinalIgnoreCase)
                                           || h.ToolNameFilter == "*");
 
+        HookResult? failure = null;
         foreach (var hook in matching)
         {
             try
             {
-                // When a tool result is available, splice it into the command as well
-                string cmd = hook.Command
-                    .Replace("{tool}", ShellEscape(tool.Name))
-                    .Replace("{input}", ShellEscape(input.ToString()));
-
-                if (tool_result != null)
+                // All placeholders are replaced in one pass, so a placeholder inside the input or
+                // result text stays text. {result} is spliced in only when a tool result is available.
+                string cmd = Regex.Replace(hook.Command, @"\{(tool|input|result)\}", m => m.Value switch
                 {
-                    cmd = cmd.Replace("{result}", ShellEscape(tool_result.Content));
-                }
+                    "{tool}" => ShellEscape(tool.Name),
+                    "{input}" => ShellEscape(input.ToString()),
+                    _ => tool_result != null ? ShellEscape(tool_result.Content) : m.Value,
+                });
 
                 using var timeout_cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(hook.TimeoutMs));
                 using var linked_cts = CancellationTokenSource.CreateLinkedTokenSource(cancellation_token, timeout_cts.Token);
@@ -117,11 +118,12 @@ public sealed class HookRunner
                 {
                     return new HookResult(true, $"PreToolUse hook threw an exception: {ex.Message}", null);
                 }
-                return new HookResult(false, null, "Hook failed: " + ex.Message);
+                // Other hooks go on to the next match, as after a timeout; the first failure is reported.
+                failure ??= new HookResult(false, null, "Hook failed: " + ex.Message);
             }
         }
 
-        return new HookResult(false, null, null);
+        return failure ?? new HookResult(false, null, null);
     }
 
     private static string ShellEscape(string value) => "'" + value.Replace("'", "'\\''") + "'";

@@ -1,9 +1,14 @@
 using System.Text.Json;
+using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
+using CyvaZa.Core.Hooks;
 using CyvaZa.Core.Permissions;
 using CyvaZa.Core.Providers;
 using CyvaZa.Core.Tools;
 using CyvaZa.Core.Tools.BuiltIn;
+using CyvaZa.Tests.Tools;
+using Microsoft.Extensions.AI;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CyvaZa.Tests.Core;
 
@@ -139,5 +144,49 @@ public class ConfigAndModelTests : IDisposable
     public void ModelResolver_splits_on_the_first_slash(string id, string provider, string model)
     {
         Assert.Equal((provider, model), ModelResolver.Parse(id));
+    }
+}
+
+public class AgentLoopAndHookTests
+{
+    private static AgentLoop FunctionCallingLoop(AIContent[] reply, int max_consecutive_errors, params ITool[] tools)
+    {
+        var registry = new ToolRegistry();
+        registry.RegisterRange(tools);
+        var options = new AgentOptions
+        {
+            WorkingDirectory = "/", Model = "local/m", ToolInvocationMode = ToolInvocationMode.FunctionCalling, MaxConsecutiveErrors = max_consecutive_errors,
+        };
+        return new AgentLoop(new ScriptedChatClient(reply), registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance), options, NullLogger<AgentLoop>.Instance);
+    }
+
+    private static IEnumerable<string> ResultIds(AgentLoop loop) =>
+        loop.Messages.SelectMany(m => m.Contents).OfType<FunctionResultContent>().Select(r => r.CallId);
+
+    [Fact]
+    public async Task Calls_left_unrun_by_the_circuit_breaker_or_a_cancel_still_get_a_result()
+    {
+        using var stopped = FunctionCallingLoop([new FunctionCallContent("c1", "Nope"), new FunctionCallContent("c2", "Nope")], 1);
+        await stopped.RunAsync("go", new TestToolContext("/"), default);
+        Assert.Equal(["c1", "c2"], ResultIds(stopped));
+
+        using var cancelled = FunctionCallingLoop([new FunctionCallContent("c1", "Bash", new Dictionary<string, object?> { ["command"] = "sleep 5" })], 10, new BashTool());
+        using var cts = new CancellationTokenSource(300);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled.RunAsync("go", new TestToolContext("/"), cts.Token));
+        Assert.Equal(["c1"], ResultIds(cancelled));
+    }
+
+    [Fact]
+    public async Task Post_tool_hook_gets_the_input_and_the_result_each_as_one_word()
+    {
+        var dir = Directory.CreateTempSubdirectory("cyvaza-hook").FullName;
+        var hook = new HookDefinition(HookType.PostToolUse, null, "printf '%s|' {input} {result} > out.txt");
+        var input = JsonDocument.Parse("""{"command":"echo {result}"}""").RootElement;
+
+        await new HookRunner([hook], dir, NullLogger<HookRunner>.Instance)
+            .RunAsync(HookType.PostToolUse, new BashTool().Descriptor, input, default, new ToolResult("a  b"));
+
+        Assert.Equal("""{"command":"echo {result}"}|a  b|""", File.ReadAllText(Path.Combine(dir, "out.txt")));
+        Directory.Delete(dir, true);
     }
 }
