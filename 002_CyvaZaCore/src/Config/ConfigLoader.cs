@@ -180,18 +180,18 @@ public static class ConfigLoader
             if (TryGetProperty(root, nameof(CyvaZaConfig.Voice), out var voice_el) && voice_el.ValueKind == JsonValueKind.Object)
             {
                 VoiceConfig? base_voice = voice_config;
-                bool stt_enabled =
-                    (!TryGetProperty(voice_el, nameof(VoiceConfig.SttEnabled), out var ste) || ste.ValueKind != JsonValueKind.False)
-                    && (base_voice?.SttEnabled ?? true);
+                bool stt_enabled = TryGetProperty(voice_el, nameof(VoiceConfig.SttEnabled), out var ste)
+                    ? ste.ValueKind != JsonValueKind.False
+                    : base_voice?.SttEnabled ?? true;
 
                 string? stt_model = TryGetString(voice_el, nameof(VoiceConfig.SttModel)) ?? base_voice?.SttModel ?? "ggml-large-v3-turbo-q5_0.bin";
                 string? stt_mic_device = TryGetString(voice_el, nameof(VoiceConfig.SttMicDevice)) ?? base_voice?.SttMicDevice;
                 int stt_timeout_ms = TryGetProperty(voice_el, nameof(VoiceConfig.SttTimeoutMs), out var stt) && stt.TryGetInt32(out var stv) ? stv : base_voice?.SttTimeoutMs ?? 60000;
                 string? stt_norm_model = TryGetString(voice_el, nameof(VoiceConfig.SttNormalizationModel)) ?? base_voice?.SttNormalizationModel;
-                bool tts_enabled =
-                    (!TryGetProperty(voice_el, nameof(VoiceConfig.TtsEnabled), out var te) || te.ValueKind != JsonValueKind.False)
-                    && (base_voice?.TtsEnabled ?? true);
-                bool tts_auto = TryGetProperty(voice_el, nameof(VoiceConfig.TtsAutoMode), out var ta) && ta.ValueKind == JsonValueKind.True || (base_voice?.TtsAutoMode ?? false);
+                bool tts_enabled = TryGetProperty(voice_el, nameof(VoiceConfig.TtsEnabled), out var te)
+                    ? te.ValueKind != JsonValueKind.False
+                    : base_voice?.TtsEnabled ?? true;
+                bool tts_auto = TryGetProperty(voice_el, nameof(VoiceConfig.TtsAutoMode), out var ta) ? ta.ValueKind == JsonValueKind.True : base_voice?.TtsAutoMode ?? false;
                 string? tts_voice = TryGetString(voice_el, nameof(VoiceConfig.TtsVoice)) ?? base_voice?.TtsVoice ?? "en_GB-cori-high.onnx";
                 int tts_sample = TryGetProperty(voice_el, nameof(VoiceConfig.TtsSampleRate), out var ts) && ts.TryGetInt32(out var tsr) ? tsr : base_voice?.TtsSampleRate ?? 22050;
                 string? tts_norm_model = TryGetString(voice_el, nameof(VoiceConfig.TtsNormalizationModel)) ?? base_voice?.TtsNormalizationModel;
@@ -249,7 +249,8 @@ public static class ConfigLoader
 
             foreach (var rule_el in rules_el.EnumerateArray())
             {
-                var pattern = rule_el.GetString();
+                // A rule that is not a string is skipped, as other non-string values are.
+                var pattern = rule_el.ValueKind == JsonValueKind.String ? rule_el.GetString() : null;
                 if (pattern != null)
                     yield return new CyvaZa.Core.Permissions.PermissionRule(pattern, verdict, null);
             }

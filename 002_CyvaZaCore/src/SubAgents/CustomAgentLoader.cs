@@ -115,7 +115,7 @@ public static class CustomAgentLoader
                 AllowedTools: allowed_tools.Count > 0 ? allowed_tools : ["Read", "Glob", "Grep", "LS"],
                 Model: model);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // A file that cannot be read or parsed is logged and skipped so one bad file does not
             // stop the others loading.

@@ -4,6 +4,7 @@ using CyvaZa.Core.Config;
 using CyvaZa.Core.Hooks;
 using CyvaZa.Core.Permissions;
 using CyvaZa.Core.Providers;
+using CyvaZa.Core.SubAgents;
 using CyvaZa.Core.Tools;
 using CyvaZa.Core.Tools.BuiltIn;
 using CyvaZa.Tests.Tools;
@@ -135,6 +136,33 @@ public class ConfigAndModelTests : IDisposable
         Assert.Equal("http://p", config.Providers["local"].Endpoint);
         Assert.True(config.Providers.ContainsKey("anthropic"));
         Assert.Equal(["Read", "Bash(rm*)"], config.PermissionRules.Select(r => r.ToolPattern));
+    }
+
+    [Fact]
+    public void Voice_switches_of_a_later_level_override_the_earlier_ones()
+    {
+        Directory.CreateDirectory(Path.Combine(_home, ".cyvaza"));
+        Directory.CreateDirectory(Path.Combine(_project, ".cyvaza"));
+        File.WriteAllText(Path.Combine(_home, ".cyvaza", "config.json"),
+            """{"Voice":{"SttEnabled":false,"TtsEnabled":false,"TtsAutoMode":true}}""");
+        File.WriteAllText(Path.Combine(_project, ".cyvaza", "config.json"), """{"Voice":{"SttEnabled":true,"TtsAutoMode":false}}""");
+        File.WriteAllText(Path.Combine(_project, ".cyvaza", "config.local.json"), """{"Voice":{"TtsEnabled":true}}""");
+
+        var voice = ConfigLoader.Load(_project).Voice!;
+
+        Assert.Equal((true, true, false), (voice.SttEnabled, voice.TtsEnabled, voice.TtsAutoMode));
+    }
+
+    [Fact]
+    public void Custom_agents_load_past_an_agent_file_that_cannot_be_read()
+    {
+        // A link to a write-only system file, which no user may read.
+        Directory.CreateDirectory(ConfigPaths.UserAgentsDir);
+        File.CreateSymbolicLink(Path.Combine(ConfigPaths.UserAgentsDir, "locked.md"), "/proc/sys/vm/drop_caches");
+        Directory.CreateDirectory(ConfigPaths.AgentsDir(_project));
+        File.WriteAllText(Path.Combine(ConfigPaths.AgentsDir(_project), "reviewer.md"), "---\nname: reviewer\n---\nReview.");
+
+        Assert.Equal(["reviewer"], CustomAgentLoader.LoadAll(_project).Select(a => a.Name));
     }
 
     [Theory]
