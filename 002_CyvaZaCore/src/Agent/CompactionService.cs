@@ -257,8 +257,9 @@ public sealed class CompactionService(IChatClientHolder holder, ILogger<Compacti
 
             return compacted;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellation_token.IsCancellationRequested)
         {
+            // A cancelled compaction reaches the caller; only a failed summary falls back here.
             _logger.LogWarning(ex, "Summarization failed, falling back to truncation");
 
             // Fallback: just drop old messages without summary

@@ -15,11 +15,11 @@ using Spectre.Console;
 
 namespace CyvaZa.Tests.Sessions;
 
-/// <summary>Answers every request with one fixed text, as the summarizer of a compaction.</summary>
+/// <summary>Answers every request with one fixed text, as the summarizer of a compaction, unless cancelled.</summary>
 internal sealed class SummaryClient : IChatClient
 {
     public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken ct = default) =>
-        Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "summary")));
+        ct.IsCancellationRequested ? Task.FromCanceled<ChatResponse>(ct) : Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, "summary")));
     public IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken ct = default) =>
         throw new NotSupportedException();
     public object? GetService(Type service_type, object? key = null) => null;
@@ -148,6 +148,16 @@ public class CompactionTests
         Assert.Equal("question 4", compacted[2].Text);
         Assert.Equal("done", compacted[^1].Text);
         AssertEveryResultFollowsItsCall(compacted);
+    }
+
+    [Fact]
+    public async Task A_cancelled_summary_cancels_the_compaction_instead_of_dropping_turns()
+    {
+        var service = new CompactionService(new SummaryClient(), NullLogger<CompactionService>.Instance);
+        List<ChatMessage> history = [.. Enumerable.Range(1, 8).SelectMany(i => Turn(i, 400))];
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            service.CompactAsync(history, CompactionService.EstimateTokens(history), 800, new CancellationToken(true)));
     }
 }
 
