@@ -35,8 +35,9 @@ public sealed class ProviderModelCatalog : IProviderModelCatalog
     public Task<IReadOnlyList<ModelInfo>> ListModelsAsync(CancellationToken ct) {
         lock (_gate) {
             // The task itself is cached, so concurrent callers share one in-flight fetch; a
-            // faulted or cancelled task stays cached until InvalidateCache or ReplaceFetchers
-            // runs. The first caller's token governs that shared fetch.
+            // faulted task stays cached until InvalidateCache or ReplaceFetchers runs. The first
+            // caller's token governs that shared fetch, so a cancelled one is fetched again.
+            if (_cached is { IsCanceled: true }) _cached = null;
             _cached ??= FetchAllAsync(ct);
             return _cached;
         }

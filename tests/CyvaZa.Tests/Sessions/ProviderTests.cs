@@ -76,6 +76,18 @@ public class ProviderTests
     }
 
     [Fact]
+    public async Task Catalog_lists_again_after_a_cancelled_listing()
+    {
+        var providers = new Dictionary<string, ProviderConfig> { ["local"] = new() { Name = "local", Endpoint = "http://h/v1" } };
+        using var http = new HttpClient(new RecordingHandler(_ => """{"data":[{"id":"stub-model"}]}"""));
+        var catalog = new ProviderModelCatalog([ProviderModelFetcherFactory.Create("local", providers["local"], http)!], providers,
+            NullLogger<ProviderModelCatalog>.Instance);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => catalog.ListModelsAsync(new CancellationToken(true)));
+        Assert.Equal(["local/stub-model"], (await catalog.ListModelsAsync(default)).Select(m => m.Id));
+    }
+
+    [Fact]
     public void Factory_builds_each_provider_type_and_refuses_a_missing_key_or_endpoint()
     {
         var providers = new Dictionary<string, ProviderConfig>
