@@ -57,9 +57,10 @@ public static class AcpModelCatalog
 
         foreach (var (provider, model_id, name, description) in CuratedModels)
         {
-            // A curated model is shown only when its provider has a non-empty key variable; ollama
-            // is always shown, and unknown prefixes are never shown.
-            if (!IsProviderReachable(provider)) continue;
+            // A curated model is shown only when its provider has a non-empty key variable, or when
+            // it is the current model; ollama is always shown, and unknown prefixes are never shown.
+            if (!IsProviderReachable(provider)
+                && !string.Equals(model_id, current_model_id, StringComparison.OrdinalIgnoreCase)) continue;
             options.Add(new SessionConfigOptionValue(model_id, name, description));
         }
 

@@ -512,6 +512,14 @@ public sealed partial class AcpWireShapeTests
         Assert.Equal("lr-ai-gateway/m", option.Options[^1].Value);
     }
 
+    [Fact]
+    public void The_model_option_lists_a_curated_current_model_whose_provider_has_no_key()
+    {
+        var option = AcpModelCatalog.BuildModelConfigOption("openai/gpt-5", new CyvaZaConfig());
+
+        Assert.Contains(option.Options!, o => o.Value == "openai/gpt-5" && o.Name == "GPT-5");
+    }
+
     private sealed class EchoFetcher : IFileFetcher
     {
         public Task<string> ReadAsync(string session_id, string path, CancellationToken cancellation_token) => Task.FromResult("read " + path);
