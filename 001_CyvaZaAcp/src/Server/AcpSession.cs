@@ -925,8 +925,9 @@ public sealed class AcpSession : IAsyncDisposable
 					&& fp.GetString() is { Length: > 0 } fp_str)
 				{
 					int? line = null;
+					// XML-mode calls give the offset as a string, function calls as a number.
 					if (input.TryGetProperty("offset", out JsonElement off)
-						&& off.TryGetInt32(out int off_line)
+						&& int.TryParse(off.ToString(), out int off_line)
 						&& off_line > 0)
 					{
 						// Read tool uses 0-based internal offset; ACP wants 1-based line numbers.

@@ -150,6 +150,22 @@ public sealed partial class AcpServerStreamTests
     }
 
     [Fact]
+    public async Task A_read_from_an_offset_shows_its_line_in_the_tool_call_live_and_when_the_session_is_loaded()
+    {
+        File.WriteAllText(Path.Combine(_work, "a.txt"), "one\ntwo\n");
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work, ide_tools: false);
+        await pipe.Prompt(session_id, ToolCall("Read", "<file_path>a.txt</file_path>\n<offset>1</offset>"));
+        await pipe.Call("session/close", new { sessionId = session_id });
+
+        var loaded = await pipe.Call("session/load", new { sessionId = session_id, cwd = _work, mcpServers = Array.Empty<object>() });
+
+        Assert.True(loaded.TryGetProperty("result", out _));
+        Assert.Equal(new[] { 2, 2 }, pipe.Updates("tool_call").Select(u => u.GetProperty("locations")[0].GetProperty("line").GetInt32()));
+    }
+
+    [Fact]
     public async Task Set_mode_and_set_model_change_the_session_and_usage_counts_the_new_client()
     {
         await using var server = NewServer(new FakeFactory(model_id =>
