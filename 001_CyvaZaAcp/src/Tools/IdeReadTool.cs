@@ -110,8 +110,9 @@ public sealed class IdeReadTool : ITool
         // Split into lines and cap at the requested limit.
         string[] lines = content.Split('\n');
         // Splitting on '\n' keeps any '\r', and a trailing newline gives a final empty element
-        // that is numbered too. With limit 3 on five lines, elements 0 to 2 are kept.
-        if (lines.Length > limit)
+        // that is numbered too. With limit 3 on five lines, elements 0 to 2 are kept; a non-positive
+        // limit, sent to the IDE as no limit, keeps them all.
+        if (limit > 0 && lines.Length > limit)
         {
             string[] sliceLimited = new string[limit];
             Array.Copy(lines, 0, sliceLimited, 0, limit);
