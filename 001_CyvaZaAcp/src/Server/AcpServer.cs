@@ -1807,8 +1807,10 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         // A non-blank stored title is passed as already generated.
         var session = new AcpSession(session_record.Id, agent, tool_context, EnqueueNotification, _session_store, _logger_factory.CreateLogger<AcpSession>(), recapService, has_existing_title: !string.IsNullOrWhiteSpace(session_record.Title), cost_tracking, _config.ContextWindowTokens, build_config_option_update: BuildConfigOptionUpdateAsync, chat_client_holder: primary_holder, client_factory: _client_factory);
         session.SetInitialModel(session_model);
-        // The indexer replaces any session already registered under the same id, so a repeated
-        // load of an open id leaves the newly built session in the map.
+        // A repeated load of an open id leaves the newly built session in the map; the one it
+        // replaces is disposed, so its loop and any running prompt end.
+        if (_sessions.TryRemove(session_record.Id, out var replaced))
+            _ = replaced.DisposeAsync();
         _sessions[session_record.Id] = session;
 
         return session;
