@@ -39,7 +39,7 @@ public sealed record ContentToolCallContent(
 /// <param name="Deleted">Whether file was deleted</param>
 public sealed record DiffToolCallContent(
     [property: JsonPropertyName("path")] string Path,
-    [property: JsonPropertyName("oldText")] string OldText,
+    [property: JsonPropertyName("oldText")] string? OldText,
     [property: JsonPropertyName("newText")] string NewText,
     [property: JsonPropertyName("deleted")] bool? Deleted = null
 ) : ToolCallContent("diff");
