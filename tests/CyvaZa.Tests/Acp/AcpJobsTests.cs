@@ -150,6 +150,22 @@ public sealed partial class AcpServerStreamTests
     }
 
     [Fact]
+    public async Task A_read_from_an_offset_shows_its_line_in_the_tool_call_live_and_when_the_session_is_loaded()
+    {
+        File.WriteAllText(Path.Combine(_work, "a.txt"), "one\ntwo\n");
+        await using var server = NewServer(new FakeFactory(_ => new EchoChatClient()));
+        await using var pipe = new AcpPipe(server);
+        var session_id = await pipe.NewSession(_work, ide_tools: false);
+        await pipe.Prompt(session_id, ToolCall("Read", "<file_path>a.txt</file_path>\n<offset>1</offset>"));
+        await pipe.Call("session/close", new { sessionId = session_id });
+
+        var loaded = await pipe.Call("session/load", new { sessionId = session_id, cwd = _work, mcpServers = Array.Empty<object>() });
+
+        Assert.True(loaded.TryGetProperty("result", out _));
+        Assert.Equal(new[] { 2, 2 }, pipe.Updates("tool_call").Select(u => u.GetProperty("locations")[0].GetProperty("line").GetInt32()));
+    }
+
+    [Fact]
     public async Task Set_mode_and_set_model_change_the_session_and_usage_counts_the_new_client()
     {
         await using var server = NewServer(new FakeFactory(model_id =>
@@ -510,6 +526,14 @@ public sealed partial class AcpWireShapeTests
         Assert.Equal("local/stub-model", option.CurrentValue);
         Assert.Equal("local/stub-model", option.Options![0].Value);
         Assert.Equal("lr-ai-gateway/m", option.Options[^1].Value);
+    }
+
+    [Fact]
+    public void The_model_option_lists_a_curated_current_model_whose_provider_has_no_key()
+    {
+        var option = AcpModelCatalog.BuildModelConfigOption("openai/gpt-5", new CyvaZaConfig());
+
+        Assert.Contains(option.Options!, o => o.Value == "openai/gpt-5" && o.Name == "GPT-5");
     }
 
     private sealed class EchoFetcher : IFileFetcher
