@@ -193,8 +193,8 @@ public static class AttachmentPathDetector
     /// (<c>~/Desktop/foo.png</c>), and paths relative to
     /// <paramref name="working_directory"/> (<c>./foo.png</c>).
     ///
-    /// The URI form is decoded to a local path; it is not checked for
-    /// existence.
+    /// The URI form is decoded to a local path, which must exist like the
+    /// others.
     /// </summary>
     private static string? TryResolvePath(string token, string working_directory)
     {
@@ -215,7 +215,7 @@ public static class AttachmentPathDetector
                 // LocalPath unescapes percent-encoding, so "%20" in the URI becomes a space in the
                 // returned path.
                 var full = Path.GetFullPath(uri.LocalPath);
-                return full;
+                return File.Exists(full) ? full : null;
             }
             catch (UriFormatException)
             {

@@ -150,14 +150,14 @@ public sealed class BracketedPasteDecoder
             return;
         }
 
-        // A false end-marker start is treated as pasted text, including the key that broke the
-        // match.
+        // A false end-marker start is treated as pasted text. The key that broke the match goes
+        // through the paste handling again, so an ESC there may still open the real end marker.
         foreach (var buffered in _buffered_keys)
             AppendToPaste(buffered.KeyChar);
-        AppendToPaste(key.KeyChar);
         _buffered_keys.Clear();
         _match_index = 0;
         _state = DecoderState.InPaste;
+        HandleInPaste(key, events);
     }
 
     private void AppendToPaste(char ch)

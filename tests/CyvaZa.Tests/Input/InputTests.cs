@@ -89,6 +89,19 @@ public sealed class InputTests : IDisposable, IAttachmentRefreshSink
     }
 
     [Fact]
+    public void A_file_uri_becomes_an_attachment_only_when_the_image_exists()
+    {
+        string pic = Path.Combine(_project, "pic.png");
+        AttachmentExtraction found = AttachmentPathDetector.ExtractAndStrip($"see {new Uri(pic)} now", _project);
+        Assert.Equal((pic, "see  now"), (Assert.Single(found.Attachments).ResolvedPath, found.StrippedInput));
+
+        string missing = new Uri(Path.Combine(_project, "gone.png")).ToString();
+        AttachmentExtraction kept = AttachmentPathDetector.ExtractAndStrip($"see {missing} now", _project);
+        Assert.Empty(kept.Attachments);
+        Assert.Equal($"see {missing} now", kept.StrippedInput);
+    }
+
+    [Fact]
     public void The_pending_image_count_keeps_the_status_bar_on_one_row()
     {
         var state = new StatusBarState(false, default, PermissionMode.Auto, "local/stub-vision-model", "$0.00", "1.4K", "abcd1234",
@@ -161,7 +174,7 @@ public sealed class InputTests : IDisposable, IAttachmentRefreshSink
     }
 
     [Fact]
-    public void A_paste_split_across_reads_arrives_whole_and_a_bare_escape_is_released()
+    public void A_paste_split_across_reads_or_ending_in_escape_arrives_whole_and_a_bare_escape_is_released()
     {
         var decoder = new BracketedPasteDecoder(TimeSpan.Zero);
         List<BracketedPasteDecoder.Event> Feed(string keys) =>
@@ -170,6 +183,10 @@ public sealed class InputTests : IDisposable, IAttachmentRefreshSink
         Assert.Empty(Feed("\u001b[200~first\r\nsec"));
         var paste = Assert.IsType<BracketedPasteDecoder.Paste>(Assert.Single(Feed("ond\u001b[201~")));
         Assert.Equal("first\nsecond", paste.Text);
+        // An escape as the last pasted character does not hide the end marker right after it.
+        var ending_in_escape = Assert.IsType<BracketedPasteDecoder.Paste>(Assert.Single(Feed("\u001b[200~a\u001b\u001b[201~")));
+        Assert.Equal("a\u001b", ending_in_escape.Text);
+        Assert.IsType<BracketedPasteDecoder.Pass>(Assert.Single(Feed("b")));
 
         Assert.Empty(Feed("\u001b"));
         var flush = Assert.IsType<BracketedPasteDecoder.Flush>(Assert.Single(decoder.Tick(DateTime.UtcNow.AddSeconds(1))));
