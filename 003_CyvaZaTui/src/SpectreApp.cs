@@ -49,8 +49,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     private readonly ChatRenderer _renderer = new();
     private readonly PromptHistory _history = new();
     /// <summary>
-    /// There is one reader, the dispatcher. Writers are input-loop code and the requeue inside
-    /// DrainAndMerge.
+    /// There is one reader, the dispatcher, and one writer, the input loop.
     /// </summary>
     private readonly Channel<QueuedInput> _submitted_inputs = Channel.CreateUnbounded<QueuedInput>(new UnboundedChannelOptions
     {
@@ -583,19 +582,18 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     {
         List<string>? rest = null;
         bool all_rendered = first.AlreadyRendered;
-        // Every item pulled off the channel decrements the counter, so pushing one back must
-        // increment it again. Otherwise the status bar's queued count would drift low by one for
-        // each command that is put back.
-        while (_submitted_inputs.Reader.TryRead(out QueuedInput next))
+        // Items are looked at before they are taken, so a command stays at the head of the channel
+        // and keeps its place ahead of anything submitted after it. Every item taken off the
+        // channel decrements the counter.
+        while (_submitted_inputs.Reader.TryPeek(out QueuedInput next))
         {
-            Interlocked.Decrement(ref _queued_count);
             if (next.Text.StartsWith('/') || next.Text.StartsWith('!'))
             {
-                // Push it back; the dispatcher will pick it up next iteration.
-                _submitted_inputs.Writer.TryWrite(next);
-                Interlocked.Increment(ref _queued_count);
+                // Leave it in place; the dispatcher will pick it up next iteration.
                 break;
             }
+            _submitted_inputs.Reader.TryRead(out _);
+            Interlocked.Decrement(ref _queued_count);
             (rest ??= []).Add(next.Text);
             all_rendered = all_rendered && next.AlreadyRendered;
         }

@@ -135,7 +135,7 @@ public sealed class DirectAnsiSink : IScrollbackSink
 	/// <summary>
 	/// Count physical lines a renderable occupies at the current
 	/// terminal width: the number of line-break segments it renders
-	/// to, plus one for the trailing row.
+	/// to, plus one for a last row that does not end in a break.
 	/// </summary>
 	internal static int MeasureRenderableHeight(Spectre.Console.Rendering.IRenderable renderable)
 	{
@@ -146,13 +146,16 @@ public sealed class DirectAnsiSink : IScrollbackSink
 			// same way they appear on screen.
 			var options = Spectre.Console.Rendering.RenderOptions.Create(AnsiConsole.Console, null);
 			int count = 0;
+			bool ends_with_break = false;
 			foreach (var segment in renderable.Render(options, width))
 			{
 				if (segment.IsLineBreak)
 					count++;
+				ends_with_break = segment.IsLineBreak;
 			}
-			// Trailing break yields row count = breaks + 1.
-			return count + 1;
+			// Output ending in a break (a Panel's does) leaves the cursor on the row below it, so
+			// its rows are just the breaks; otherwise the unfinished last row counts too.
+			return ends_with_break ? count : count + 1;
 		}
 		catch
 		{

@@ -12,7 +12,8 @@ internal static class ToolArgFormatter
     public static string Format(string name, string input)
     {
         // An unknown name, or a missing or empty key, falls back to a default; this never throws
-        // on malformed JSON because every helper catches JsonException.
+        // on malformed JSON because every helper catches JsonException, and the RenameReplace
+        // helper also the InvalidOperationException of a value of the wrong kind.
         return name switch
         {
             "Read" => ExtractPath(input),
@@ -144,14 +145,15 @@ internal static class ToolArgFormatter
                 if (count == 0) return dir;
                 var first = reps[0];
                 // GetString throws InvalidOperationException when "old" or "new" is not a string
-                // or null, and the catch below does not handle that.
+                // or null, and TryGetProperty when the root or the first replacement is not an
+                // object; the catch below turns both into the plain directory.
                 var old = first.TryGetProperty("old", out var o) ? o.GetString() : null;
                 var @new = first.TryGetProperty("new", out var n) ? n.GetString() : null;
                 var pair = old != null && @new != null ? $"{Truncate(old, 20)}→{Truncate(@new, 20)}" : "?";
                 return count > 1 ? $"{dir} {pair} +{count - 1} more" : $"{dir} {pair}";
             }
         }
-        catch (JsonException) { }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
         return dir;
     }
 

@@ -17,7 +17,8 @@ using Spectre.Console;
 namespace CyvaZa.Tests.Tui;
 
 /// <summary>
-/// A prompt and a <c>!command</c> through the pieces Program.RunTuiAsync wires.
+/// A prompt, a <c>!command</c>, queued lines and what the screen shows of tools and modals, through
+/// the pieces Program.RunTuiAsync wires.
 /// </summary>
 [Collection("HOME")]
 public sealed class StartTests : IDisposable
@@ -91,39 +92,92 @@ public sealed class StartTests : IDisposable
         public void Dispose() { }
     }
 
-    [Fact]
-    public async Task A_bang_command_runs_in_bash_in_the_project_folder_and_its_output_and_exit_code_are_shown()
+    /// <summary>Runs the action with AnsiConsole and Console writing into one text, and returns that text.</summary>
+    private static async Task<string> ScreenOf(Func<Task> action)
+    {
+        var screen = new StringWriter();
+        var (terminal, console_out) = (AnsiConsole.Console, Console.Out);
+        AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings
+        {
+            Ansi = AnsiSupport.No, ColorSystem = ColorSystemSupport.NoColors, Out = new AnsiConsoleOutput(screen),
+        });
+        AnsiConsole.Console.Profile.Width = 200;
+        Console.SetOut(screen);
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            AnsiConsole.Console = terminal;
+            Console.SetOut(console_out);
+        }
+        return screen.ToString();
+    }
+
+    /// <summary>Submits the lines as Enter would, then runs the dispatcher until they are done.</summary>
+    private async Task<string> Dispatch(params string[] lines)
     {
         var registry = new ToolRegistry();
         var loop = new AgentLoop(new ChatClientHolder(), registry, new ToolExecutor(registry, NullLogger<ToolExecutor>.Instance),
             new AgentOptions { WorkingDirectory = _project, Model = "" }, NullLogger<AgentLoop>.Instance);
         using var app = new SpectreApp(loop, new TuiToolContext(_project, PermissionMode.Default, new PermissionEvaluator()),
             "", "session", PermissionMode.Default);
-        var screen = new StringWriter();
-        var terminal = AnsiConsole.Console;
-        AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings
-        {
-            Ansi = AnsiSupport.No, ColorSystem = ColorSystemSupport.NoColors, Out = new AnsiConsoleOutput(screen),
-        });
-        AnsiConsole.Console.Profile.Width = 200;
-        try
-        {
-            // Enter puts the editor's text on this channel; the dispatcher ends when it is closed.
-            const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
-            var submitted = (Channel<SpectreApp.QueuedInput>)typeof(SpectreApp).GetField("_submitted_inputs", own)!.GetValue(app)!;
-            submitted.Writer.TryWrite(new SpectreApp.QueuedInput("!echo $0; pwd; exit 3", false));
-            submitted.Writer.TryComplete();
-            await (Task)typeof(SpectreApp).GetMethod("RunDispatcherAsync", own)!.Invoke(app, [CancellationToken.None])!;
-        }
-        finally
-        {
-            AnsiConsole.Console = terminal;
-        }
+        // Enter puts the editor's text on this channel; the dispatcher ends when it is closed.
+        const BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+        var submitted = (Channel<SpectreApp.QueuedInput>)typeof(SpectreApp).GetField("_submitted_inputs", own)!.GetValue(app)!;
+        foreach (var line in lines)
+            submitted.Writer.TryWrite(new SpectreApp.QueuedInput(line, false));
+        submitted.Writer.TryComplete();
+        return await ScreenOf(() => (Task)typeof(SpectreApp).GetMethod("RunDispatcherAsync", own)!.Invoke(app, [CancellationToken.None])!);
+    }
 
-        var shown = screen.ToString();
+    [Fact]
+    public async Task A_bang_command_runs_in_bash_in_the_project_folder_and_its_output_and_exit_code_are_shown()
+    {
+        var shown = await Dispatch("!echo $0; pwd; exit 3");
+
         Assert.Contains("⎿ bash", shown);
         Assert.Contains("⎿ " + _project, shown);
         Assert.Contains("Exit code: 3", shown);
+    }
+
+    [Fact]
+    public async Task A_command_queued_between_two_prompts_runs_before_the_later_prompt()
+    {
+        var shown = await Dispatch("first", "!echo between", "last");
+
+        int command = shown.IndexOf("⎿ between");
+        Assert.InRange(command, 0, shown.IndexOf("last") - 1);
+    }
+
+    [Fact]
+    public async Task A_rename_header_shows_its_folder_whatever_kind_of_values_the_replacements_hold()
+    {
+        var renderer = new ChatRenderer();
+        var shown = await ScreenOf(() =>
+        {
+            renderer.WriteToolCallStart("c1", "RenameReplace", """{"directory":"src","replacements":[{"old":1,"new":2}]}""");
+            renderer.WriteToolCallComplete("c1", "RenameReplace", new ToolResult("renamed"));
+            return Task.CompletedTask;
+        });
+
+        Assert.Contains("● RenameReplace(src)", shown);
+    }
+
+    [Fact]
+    public async Task Clearing_a_modal_panel_moves_up_over_its_own_rows_only()
+    {
+        var sink = new DirectAnsiSink();
+        var shown = await ScreenOf(() =>
+        {
+            sink.WriteEphemeral(new Panel("allow?"));
+            sink.ClearEphemeral();
+            return Task.CompletedTask;
+        });
+
+        // The panel is three rows, and its output ends with a line break.
+        Assert.Equal(3, shown.Split("\u001b[1A").Length - 1);
     }
 
     [Fact]
