@@ -247,9 +247,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             await ShowSessionListAsync().ConfigureAwait(false);
         });
 
-        _slash_actions.Register("resume-pick", async _ =>
+        _slash_actions.Register("resume-pick", async ct =>
         {
-            await ShowSessionPickerAsync().ConfigureAwait(false);
+            await ShowSessionPickerAsync(ct).ConfigureAwait(false);
         });
 
         _slash_actions.Register("voice", _ =>
@@ -1092,7 +1092,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             ApplyMode(new_mode);
 
         if (result.Action is not null)
-            await HandleSlashActionAsync(result.Action);
+            await HandleSlashActionAsync(result.Action, cancellation_token);
 
         if (result.ClearConversation)
         {
@@ -1115,8 +1115,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     /// <summary>
     /// Dispatch a slash action token through the registry.
     /// </summary>
-    private Task HandleSlashActionAsync(string action) =>
-        _slash_actions.TryDispatchAsync(action, CancellationToken.None);
+    private Task HandleSlashActionAsync(string action, CancellationToken cancellation_token) =>
+        _slash_actions.TryDispatchAsync(action, cancellation_token);
 
     /// <summary>
     /// Load a previous session's messages into the agent loop and
@@ -2064,7 +2064,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     /// /resume with no arguments: open an interactive session picker
     /// and resume the picked session.
     /// </summary>
-    private async Task ShowSessionPickerAsync()
+    private async Task ShowSessionPickerAsync(CancellationToken ct)
     {
         if (_session_store is null)
         {
@@ -2093,9 +2093,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             }
 
             var picker = new SessionPicker(displayed);
-            // No token is passed, so this picker stays open until the user closes it, even during
-            // shutdown.
-            SessionRecord? picked = await _modal_coordinator.RunAsync(_sink!, picker, CancellationToken.None);
+            // The app's token closes the picker at shutdown, so the dispatcher it holds can end.
+            SessionRecord? picked = await _modal_coordinator.RunAsync(_sink!, picker, ct);
 
             if (picked is not null)
                 await ResumeSessionAsync(picked.Id);

@@ -54,9 +54,12 @@ public sealed class TuiToolContext : IToolContext
         }
 
         var tool_specifier = ToolSpecifier.BuildSpecifier(tool, input);
-        // Lock-free first check so calls already covered by a session rule never wait behind an
-        // open prompt.
-        if (_session_allowed.Contains(tool_specifier) || MatchesAnySessionPattern(tool_specifier))
+        // First check outside the gate so calls already covered by a session rule never wait
+        // behind an open prompt. The short lock keeps it from reading the rules while an
+        // always-allow adds to them.
+        bool covered;
+        lock (_session_patterns) covered = _session_allowed.Contains(tool_specifier) || MatchesAnySessionPattern(tool_specifier);
+        if (covered)
         {
             return new PermissionDecision(PermissionVerdict.Allow);
         }
@@ -104,8 +107,11 @@ public sealed class TuiToolContext : IToolContext
     /// </summary>
     private PermissionDecision ApplyAlwaysAllow(string pattern, PersistenceScope scope)
     {
-        _session_allowed.Add(pattern);
-        _session_patterns.Add(pattern);
+        lock (_session_patterns)
+        {
+            _session_allowed.Add(pattern);
+            _session_patterns.Add(pattern);
+        }
         _permission_evaluator.AddAllowRule(pattern);
 
         if (scope == PersistenceScope.Project || scope == PersistenceScope.User)

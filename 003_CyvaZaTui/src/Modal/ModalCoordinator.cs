@@ -85,21 +85,14 @@ public sealed class ModalCoordinator
 
     /// <summary>
     ///     Runs a modal asynchronously (blocks the calling task) and returns its result.
-    ///     Throws <see cref="InvalidOperationException" /> if another modal is already on the stack — nesting must go through
+    ///     Fails with <see cref="InvalidOperationException" /> if another modal is already on the stack — nesting must go through
     ///     <see cref="IModalContext.PushAsync{TResult}" />.
     /// </summary>
     public Task<TResult> RunAsync<TResult>(IScrollbackSink sink, ITuiModal<TResult> modal, CancellationToken ct)
     {
-        lock (_lock)
-        {
-            // The check and the push below happen under separate locks. Two callers racing here
-            // could both pass the check, and nested frames only come through PushModalAsync.
-            if (_stack.Count > 0)
-                throw new InvalidOperationException(
-                    "ModalCoordinator already has an active modal — use IModalContext.PushAsync to nest.");
-        }
-
-        return RunModalFrameAsync(sink, modal, ct);
+        // The check is made under the same lock as the push, so two callers racing here cannot
+        // both pass it; nested frames only come through PushModalAsync.
+        return RunModalFrameAsync(sink, modal, ct, nested: false);
     }
 
     /// <summary>
@@ -107,10 +100,10 @@ public sealed class ModalCoordinator
     ///     Unlike the public <see cref="RunAsync{TResult}" /> this allows nesting.
     /// </summary>
     internal Task<TResult> PushModalAsync<TResult>(IScrollbackSink sink, ITuiModal<TResult> child, CancellationToken ct)
-        => RunModalFrameAsync(sink, child, ct);
+        => RunModalFrameAsync(sink, child, ct, nested: true);
 
     private async Task<TResult> RunModalFrameAsync<TResult>(IScrollbackSink sink, ITuiModal<TResult> modal,
-        CancellationToken ct)
+        CancellationToken ct, bool nested)
     {
         // Each frame gets its own channel, so keys queued for one modal never reach another. There
         // is one writer (TryRouteKey under the lock) and one reader (the modal's ShowAsync).
@@ -122,7 +115,13 @@ public sealed class ModalCoordinator
         var frame = new ModalFrame(channel, modal.Title, DateTime.UtcNow, true);
         // The push happens before focus moves and before ShowAsync runs. TryRouteKey can therefore
         // route keys to this frame as soon as the modal starts reading.
-        lock (_lock) _stack.Push(frame);
+        lock (_lock)
+        {
+            if (!nested && _stack.Count > 0)
+                throw new InvalidOperationException(
+                    "ModalCoordinator already has an active modal — use IModalContext.PushAsync to nest.");
+            _stack.Push(frame);
+        }
 
         _focus?.Set(new InputFocus.Modal(modal.Title));
 

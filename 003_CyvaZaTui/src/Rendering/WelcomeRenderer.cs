@@ -77,9 +77,9 @@ internal sealed class WelcomeRenderer
 
         var display_cwd = working_directory;
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        // Prefix match is plain string comparison, so a sibling folder such as "/home/user2" under
-        // home "/home/user" would also be shortened.
-        if (!string.IsNullOrEmpty(home) && display_cwd.StartsWith(home))
+        // Only home itself or a folder below it is shortened, not a sibling such as "/home/user2"
+        // of home "/home/user".
+        if (!string.IsNullOrEmpty(home) && (display_cwd == home || display_cwd.StartsWith(home + Path.DirectorySeparatorChar)))
         {
             display_cwd = "~" + display_cwd.Substring(home.Length);
         }
@@ -190,9 +190,9 @@ internal sealed class WelcomeRenderer
         var title = "✻ Welcome to cyvaza";
         var title_markup = $"[bold {primary}]{MarkupEscape.For(title)}[/]";
         var title_width = MarkupMeasure.VisibleLength(title_markup);
-        // 4 accounts for "╭─", the two spaces around the title and "╮", so the top border matches
+        // 5 accounts for "╭─", the two spaces around the title and "╮", so the top border matches
         // panel width; clamped to 3 when the title nearly fills it.
-        var top_fill = panel - title_width - 4;
+        var top_fill = panel - title_width - 5;
         if (top_fill < 3)
         {
             top_fill = 3;

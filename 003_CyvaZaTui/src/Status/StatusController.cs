@@ -105,8 +105,8 @@ public sealed class StatusController
     {
         get
         {
-            if (_cost_tracker is not null)
-                return _cost_tracker.LastInputTokens + _cost_tracker.LastOutputTokens;
+            if (_cost_tracker is { } tracker)
+                return tracker.LastInputTokens + tracker.LastOutputTokens;
             return 0;
         }
     }
@@ -120,12 +120,13 @@ public sealed class StatusController
         // it.
         var current = _current;
 
-        if (_cost_tracker is not null)
+        // The tracker is read once, as the holder may swap it for null on another thread.
+        if (_cost_tracker is { } tracker)
         {
-            var cost_text = $"${_earlier_cost_usd + _cost_tracker.TotalCostUsd:F2}";
+            var cost_text = $"${_earlier_cost_usd + tracker.TotalCostUsd:F2}";
             // Context size is the last call's input plus output, e.g. 60,000 + 6,000 gives 66,000
             // shown as "66.0K".
-            var context_tokens = _cost_tracker.LastInputTokens + _cost_tracker.LastOutputTokens;
+            var context_tokens = tracker.LastInputTokens + tracker.LastOutputTokens;
 
             // If no API calls yet, fall back to character estimation
             if (context_tokens == 0)
