@@ -49,8 +49,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     private readonly ChatRenderer _renderer = new();
     private readonly PromptHistory _history = new();
     /// <summary>
-    /// There is one reader, the dispatcher. Writers are input-loop code and the requeue inside
-    /// DrainAndMerge.
+    /// There is one reader, the dispatcher, and one writer, the input loop.
     /// </summary>
     private readonly Channel<QueuedInput> _submitted_inputs = Channel.CreateUnbounded<QueuedInput>(new UnboundedChannelOptions
     {
@@ -248,9 +247,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             await ShowSessionListAsync().ConfigureAwait(false);
         });
 
-        _slash_actions.Register("resume-pick", async _ =>
+        _slash_actions.Register("resume-pick", async ct =>
         {
-            await ShowSessionPickerAsync().ConfigureAwait(false);
+            await ShowSessionPickerAsync(ct).ConfigureAwait(false);
         });
 
         _slash_actions.Register("voice", _ =>
@@ -583,19 +582,18 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     {
         List<string>? rest = null;
         bool all_rendered = first.AlreadyRendered;
-        // Every item pulled off the channel decrements the counter, so pushing one back must
-        // increment it again. Otherwise the status bar's queued count would drift low by one for
-        // each command that is put back.
-        while (_submitted_inputs.Reader.TryRead(out QueuedInput next))
+        // Items are looked at before they are taken, so a command stays at the head of the channel
+        // and keeps its place ahead of anything submitted after it. Every item taken off the
+        // channel decrements the counter.
+        while (_submitted_inputs.Reader.TryPeek(out QueuedInput next))
         {
-            Interlocked.Decrement(ref _queued_count);
             if (next.Text.StartsWith('/') || next.Text.StartsWith('!'))
             {
-                // Push it back; the dispatcher will pick it up next iteration.
-                _submitted_inputs.Writer.TryWrite(next);
-                Interlocked.Increment(ref _queued_count);
+                // Leave it in place; the dispatcher will pick it up next iteration.
                 break;
             }
+            _submitted_inputs.Reader.TryRead(out _);
+            Interlocked.Decrement(ref _queued_count);
             (rest ??= []).Add(next.Text);
             all_rendered = all_rendered && next.AlreadyRendered;
         }
@@ -1094,7 +1092,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             ApplyMode(new_mode);
 
         if (result.Action is not null)
-            await HandleSlashActionAsync(result.Action);
+            await HandleSlashActionAsync(result.Action, cancellation_token);
 
         if (result.ClearConversation)
         {
@@ -1117,8 +1115,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     /// <summary>
     /// Dispatch a slash action token through the registry.
     /// </summary>
-    private Task HandleSlashActionAsync(string action) =>
-        _slash_actions.TryDispatchAsync(action, CancellationToken.None);
+    private Task HandleSlashActionAsync(string action, CancellationToken cancellation_token) =>
+        _slash_actions.TryDispatchAsync(action, cancellation_token);
 
     /// <summary>
     /// Load a previous session's messages into the agent loop and
@@ -2066,7 +2064,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
     /// /resume with no arguments: open an interactive session picker
     /// and resume the picked session.
     /// </summary>
-    private async Task ShowSessionPickerAsync()
+    private async Task ShowSessionPickerAsync(CancellationToken ct)
     {
         if (_session_store is null)
         {
@@ -2095,9 +2093,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             }
 
             var picker = new SessionPicker(displayed);
-            // No token is passed, so this picker stays open until the user closes it, even during
-            // shutdown.
-            SessionRecord? picked = await _modal_coordinator.RunAsync(_sink!, picker, CancellationToken.None);
+            // The app's token closes the picker at shutdown, so the dispatcher it holds can end.
+            SessionRecord? picked = await _modal_coordinator.RunAsync(_sink!, picker, ct);
 
             if (picked is not null)
                 await ResumeSessionAsync(picked.Id);
