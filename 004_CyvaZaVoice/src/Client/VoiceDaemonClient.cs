@@ -395,6 +395,13 @@ public sealed class VoiceDaemonClient : IDisposable
                     // Handle disconnection
                     rpc.Disconnected += (_, _) =>
                     {
+                        // A connection whose registration failed is disposed below and was never
+                        // this client's: it changes no activity and starts no reconnect of its own.
+                        lock (_connectionLock)
+                        {
+                            if (!_disposed && _rpc != rpc) return;
+                        }
+
                         _activity = VoiceActivity.Idle;
                         OnActivityChanged?.Invoke(VoiceActivity.Idle);
 

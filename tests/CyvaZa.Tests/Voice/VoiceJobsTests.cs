@@ -13,7 +13,8 @@ namespace CyvaZa.Tests.Voice;
 /// <summary>
 /// A voice daemon of the test's own on a Unix socket, speaking newline-delimited JSON-RPC to one
 /// client: each request is answered through <c>answer</c> (method, first parameter) with a raw JSON
-/// result and notifications written before it; the requests are kept.
+/// result, or an error when it starts with <c>{"code"</c>, and notifications written before it; the
+/// requests are kept.
 /// </summary>
 internal sealed class SocketDaemon : IAsyncDisposable
 {
@@ -41,7 +42,7 @@ internal sealed class SocketDaemon : IAsyncDisposable
                 foreach (var notification in notifications)
                     await writer.WriteLineAsync(notification);
                 if (message.TryGetProperty("id", out var id))
-                    await writer.WriteLineAsync($$"""{"jsonrpc":"2.0","id":{{id.GetRawText()}},"result":{{result}}}""");
+                    await writer.WriteLineAsync($$"""{"jsonrpc":"2.0","id":{{id.GetRawText()}},"{{(result.StartsWith("{\"code\"") ? "error" : "result")}}":{{result}}}""");
             }
         });
     }
@@ -61,6 +62,7 @@ public sealed class VoiceJobsTests : IDisposable
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _home = Directory.CreateTempSubdirectory("cyvaza-home").FullName;
     private readonly string? _old_home = Environment.GetEnvironmentVariable("HOME");
+    private readonly string? _old_path = Environment.GetEnvironmentVariable("PATH");
 
     public VoiceJobsTests()
     {
@@ -71,6 +73,7 @@ public sealed class VoiceJobsTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("HOME", _old_home);
+        Environment.SetEnvironmentVariable("PATH", _old_path);
         Directory.Delete(_home, true);
     }
 
@@ -122,6 +125,24 @@ public sealed class VoiceJobsTests : IDisposable
         Assert.Equal("All done.", speak.GetProperty("Text").GetString());
         Assert.True(speak.GetProperty("IsAuto").GetBoolean());
         Assert.Equal(daemon.Received[0].Param.GetProperty("ClientId").GetString(), speak.GetProperty("ClientId").GetString());
+    }
+
+    [Fact]
+    public async Task A_daemon_refusing_the_connect_leaves_the_client_unconnected_with_no_activity_change()
+    {
+        await using var daemon = new SocketDaemon(ConfigPaths.VoiceSocketPath, (_, _) => ("""{"code":-32000,"message":"busy"}""", []));
+        using var client = new VoiceDaemonClient("cyvaza");
+        var changes = 0;
+        client.OnActivityChanged += _ => Interlocked.Increment(ref changes);
+
+        // With no lr-voice-daemon to start (it would find this one running and connect again) the refusal is final.
+        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator,
+            _old_path!.Split(Path.PathSeparator).Where(dir => !File.Exists(Path.Combine(dir, "lr-voice-daemon")))));
+        Assert.False(await client.ConnectAsync(CancellationToken.None));
+        await Task.Delay(1500); // a reconnect would have begun after a second
+
+        Assert.False(client.IsConnected);
+        Assert.Equal(0, changes);
     }
 
     /// <summary>Runs the lr-voice-daemon stand-in from stubs/, whose start removes a stale socket file.</summary>
