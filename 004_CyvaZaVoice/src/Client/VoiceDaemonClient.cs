@@ -281,7 +281,7 @@ public sealed class VoiceDaemonClient : IDisposable
 
             // The process is started with "start --background" and waited on until it exits, on
             // the expectation that it leaves the daemon running and exits itself.
-            var process = System.Diagnostics.Process.Start(startInfo);
+            using var process = System.Diagnostics.Process.Start(startInfo);
             if (process is null)
             {
                 return false;
