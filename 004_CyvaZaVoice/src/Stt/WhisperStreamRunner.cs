@@ -87,11 +87,12 @@ internal sealed partial class WhisperStreamRunner : IDisposable
       {
         bool was_running;
         // Reading and clearing _running together decides whether this exit was unexpected; Stop
-        // clears it first, so exits caused by Stop see false.
+        // clears it first, so exits caused by Stop see false. A run whose Stop gave up waiting may
+        // end after a new Start, so only the run that still owns _process_cts may clear the flag.
         lock (_lock)
         {
-          was_running = _running;
-          _running = false;
+          was_running = _running && _process_cts == cts;
+          if (was_running) _running = false;
         }
 
         if (t.IsFaulted && t.Exception?.InnerException is not OperationCanceledException)
