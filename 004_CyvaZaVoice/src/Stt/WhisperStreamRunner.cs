@@ -115,12 +115,14 @@ internal sealed partial class WhisperStreamRunner : IDisposable
     catch (OperationCanceledException)
     {
       VoiceLog.Write("Runner", "Start cancelled during ExecuteAsync");
+      Interlocked.Exchange(ref _process_cts, null)?.Dispose();
       // Clears the flag so a later Start is not refused as already running.
       _running = false;
     }
     catch (Exception ex)
     {
       VoiceLog.Write("Runner", $"Start failed: {ex.Message}");
+      Interlocked.Exchange(ref _process_cts, null)?.Dispose();
       _running = false;
       throw;
     }
