@@ -175,6 +175,8 @@ internal sealed partial class WhisperStreamRunner : IDisposable
     try
     {
       byte[] buffer = new byte[4096];
+      char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+      Decoder decoder = Encoding.UTF8.GetDecoder();
       int total_reads = 0;
 
       // Checked only between reads; a blocking Read returns when the process ends or its output
@@ -199,9 +201,9 @@ internal sealed partial class WhisperStreamRunner : IDisposable
         }
 
         total_reads++;
-        // Each read is decoded on its own, so a multibyte UTF-8 character split across two reads
-        // decodes as replacement characters.
-        string raw_chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+        // One decoder for all reads keeps the first bytes of a multibyte UTF-8 character split across
+        // two reads until the rest arrives.
+        string raw_chunk = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
         VoiceLog.Write("Reader", $"Read #{total_reads}: {bytesRead} bytes, hex: {Convert.ToHexString(buffer, 0, Math.Min(100, bytesRead))}");
 
         // Strip ANSI escape sequences and terminal control codes
