@@ -214,10 +214,10 @@ internal sealed partial class WhisperStreamRunner : IDisposable
 
         VoiceLog.Write("Reader", $"Segments after strip: {segments.Length} — [{string.Join(" | ", segments.Select(s => "'" + s.Trim() + "'"))}]");
 
-        // Find the last real (non-noise) text
+        // Gather the real (non-noise) text of the read, in order
         string? last_text = null;
-        // Only the last usable line of each read is kept, since earlier lines in the same read are
-        // overwritten updates of the same output.
+        // With --step equal to --length every line ends finished with \n, and a \r redraw only
+        // blanks it first, so each usable line of a read is new speech and all are kept.
         for (int i = segments.Length - 1; i >= 0; i--)
         {
           string text = segments[i].Trim();
@@ -230,8 +230,7 @@ internal sealed partial class WhisperStreamRunner : IDisposable
             continue;
           }
 
-          last_text = text;
-          break;
+          last_text = last_text is null ? text : $"{text} {last_text}";
         }
 
         if (last_text is not null)

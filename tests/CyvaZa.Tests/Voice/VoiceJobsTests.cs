@@ -171,7 +171,7 @@ public sealed class VoiceJobsTests : IDisposable
 
     /// <summary>
     /// whisper-stream of the test's own: one output with escape codes, the words and noise lines
-    /// after them (the runner keeps the last real line), then only noise.
+    /// after them (the runner drops the noise), then only noise.
     /// </summary>
     [Fact]
     public async Task Local_dictation_drops_escape_codes_and_noise_and_is_normalised_by_the_model()
