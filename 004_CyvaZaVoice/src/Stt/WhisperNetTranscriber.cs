@@ -36,14 +36,16 @@ public sealed class WhisperNetTranscriber : ISttBackend, IAsyncDisposable
         if (string.IsNullOrEmpty(text) || IsHallucination(text))
           return;
 
+        string partial;
         lock (_lock)
         {
           _accumulated_text.Append(text);
           _accumulated_text.Append(' ');
+          // Taken under the lock, so a concurrent Reset cannot clear the builder mid-read.
+          partial = _accumulated_text.ToString().Trim();
         }
 
-        // Builder is read outside the lock, so this snapshot may race a concurrent Reset.
-        OnPartialTranscription?.Invoke(_accumulated_text.ToString().Trim());
+        OnPartialTranscription?.Invoke(partial);
       })
       .Build();
 
