@@ -83,6 +83,12 @@ public sealed class TtsEngine : IDisposable
         {
             _state.SetActivity(VoiceActivity.Idle);
         }
+        catch (Exception)
+        {
+            // Any other failure (the model call, piper) still reaches the caller, after Idle.
+            _state.SetActivity(VoiceActivity.Idle);
+            throw;
+        }
     }
 
     /// <summary>

@@ -236,6 +236,17 @@ public sealed class VoiceJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_reading_whose_model_call_fails_reports_it_and_returns_to_Idle()
+    {
+        var state = new VoiceState();
+        using var tts = new TtsEngine(new VoiceConfig { TtsNormalizationModel = "m" }, state,
+            new ScriptedChatClient(() => throw new HttpRequestException("connection refused")));
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => tts.SpeakAsync("All tests pass.", is_auto: true, CancellationToken.None));
+        Assert.Equal(VoiceActivity.Idle, state.Activity);
+    }
+
+    [Fact]
     public async Task Voice_setup_creates_the_voice_folders_and_reports_each_tool_and_model()
     {
         Tool("piper", "echo piper 1.0");
