@@ -81,7 +81,11 @@ public sealed class TtsEngine : IDisposable
         }
         catch (OperationCanceledException)
         {
-            _state.SetActivity(VoiceActivity.Idle);
+            // A stop or a newer reading that cancelled this one has set Idle already, and the newer
+            // reading may have moved on since; only a cancel through ct is left to this call.
+            bool own;
+            lock (_cts_lock) { own = _playback_cts?.Token == playback_token; }
+            if (own) _state.SetActivity(VoiceActivity.Idle);
         }
         catch (Exception)
         {
