@@ -90,9 +90,13 @@ internal sealed class PiperSynthesizer
                 _ => bridge.Writer.Complete(),
                 TaskScheduler.Default);
 
+        // Likewise the reader is completed once play ends, even early (no audio device): piper's
+        // further audio is then dropped instead of filling the pipe and holding piper_task forever.
         var play_task = play_in
             .WithStandardInputPipe(PipeSource.FromStream(bridge.Reader.AsStream()))
-            .ExecuteAsync(ct).Task;
+            .ExecuteAsync(ct).Task.ContinueWith(
+                t => { bridge.Reader.Complete(); t.GetAwaiter().GetResult(); },
+                TaskScheduler.Default);
 
         // Both tasks are awaited, so a cancellation or failure in either one surfaces to the
         // caller.

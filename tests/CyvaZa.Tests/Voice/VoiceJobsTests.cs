@@ -235,6 +235,22 @@ public sealed class VoiceJobsTests : IDisposable
         Assert.Empty(errors);
     }
 
+    /// <summary>play of the test's own that, like SoX's on a machine with no sound card, fails at once.</summary>
+    [Fact]
+    public async Task A_reading_ends_when_play_finds_no_audio_device()
+    {
+        Tool("piper", "cat > /dev/null\nhead -c 1000000 /dev/zero");
+        Tool("play", "echo 'play FAIL sox: Sorry, there is no default audio device configured' >&2\nexit 1");
+        var voice = Path.Combine(_home, "voice.onnx");
+        File.WriteAllText(voice, "");
+        var state = new VoiceState();
+        using var tts = new TtsEngine(new VoiceConfig { TtsVoice = voice, TtsNormalizationModel = "m" }, state,
+            new ScriptedChatClient(() => "All tests pass."));
+
+        await tts.SpeakAsync("All tests pass.", is_auto: false, CancellationToken.None).WaitAsync(Wait);
+        Assert.Equal(VoiceActivity.Idle, state.Activity);
+    }
+
     [Fact]
     public async Task A_reading_whose_model_call_fails_reports_it_and_returns_to_Idle()
     {
