@@ -87,7 +87,7 @@ internal sealed class PiperSynthesizer
             .WithStandardInputPipe(PipeSource.FromString(text))
             .WithStandardOutputPipe(PipeTarget.ToStream(bridge.Writer.AsStream()))
             .ExecuteAsync(ct).Task.ContinueWith(
-                _ => bridge.Writer.Complete(),
+                t => { bridge.Writer.Complete(); t.GetAwaiter().GetResult(); },
                 TaskScheduler.Default);
 
         // Likewise the reader is completed once play ends, even early (no audio device): piper's
