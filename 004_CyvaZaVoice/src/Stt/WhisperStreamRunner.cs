@@ -87,11 +87,12 @@ internal sealed partial class WhisperStreamRunner : IDisposable
       {
         bool was_running;
         // Reading and clearing _running together decides whether this exit was unexpected; Stop
-        // clears it first, so exits caused by Stop see false.
+        // clears it first, so exits caused by Stop see false. A run whose Stop gave up waiting may
+        // end after a new Start, so only the run that still owns _process_cts may clear the flag.
         lock (_lock)
         {
-          was_running = _running;
-          _running = false;
+          was_running = _running && _process_cts == cts;
+          if (was_running) _running = false;
         }
 
         if (t.IsFaulted && t.Exception?.InnerException is not OperationCanceledException)
@@ -114,12 +115,14 @@ internal sealed partial class WhisperStreamRunner : IDisposable
     catch (OperationCanceledException)
     {
       VoiceLog.Write("Runner", "Start cancelled during ExecuteAsync");
+      Interlocked.Exchange(ref _process_cts, null)?.Dispose();
       // Clears the flag so a later Start is not refused as already running.
       _running = false;
     }
     catch (Exception ex)
     {
       VoiceLog.Write("Runner", $"Start failed: {ex.Message}");
+      Interlocked.Exchange(ref _process_cts, null)?.Dispose();
       _running = false;
       throw;
     }
@@ -172,6 +175,8 @@ internal sealed partial class WhisperStreamRunner : IDisposable
     try
     {
       byte[] buffer = new byte[4096];
+      char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+      Decoder decoder = Encoding.UTF8.GetDecoder();
       int total_reads = 0;
 
       // Checked only between reads; a blocking Read returns when the process ends or its output
@@ -196,9 +201,9 @@ internal sealed partial class WhisperStreamRunner : IDisposable
         }
 
         total_reads++;
-        // Each read is decoded on its own, so a multibyte UTF-8 character split across two reads
-        // decodes as replacement characters.
-        string raw_chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+        // One decoder for all reads keeps the first bytes of a multibyte UTF-8 character split across
+        // two reads until the rest arrives.
+        string raw_chunk = new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
         VoiceLog.Write("Reader", $"Read #{total_reads}: {bytesRead} bytes, hex: {Convert.ToHexString(buffer, 0, Math.Min(100, bytesRead))}");
 
         // Strip ANSI escape sequences and terminal control codes
@@ -209,10 +214,10 @@ internal sealed partial class WhisperStreamRunner : IDisposable
 
         VoiceLog.Write("Reader", $"Segments after strip: {segments.Length} — [{string.Join(" | ", segments.Select(s => "'" + s.Trim() + "'"))}]");
 
-        // Find the last real (non-noise) text
+        // Gather the real (non-noise) text of the read, in order
         string? last_text = null;
-        // Only the last usable line of each read is kept, since earlier lines in the same read are
-        // overwritten updates of the same output.
+        // With --step equal to --length every line ends finished with \n, and a \r redraw only
+        // blanks it first, so each usable line of a read is new speech and all are kept.
         for (int i = segments.Length - 1; i >= 0; i--)
         {
           string text = segments[i].Trim();
@@ -225,8 +230,7 @@ internal sealed partial class WhisperStreamRunner : IDisposable
             continue;
           }
 
-          last_text = text;
-          break;
+          last_text = last_text is null ? text : $"{text} {last_text}";
         }
 
         if (last_text is not null)

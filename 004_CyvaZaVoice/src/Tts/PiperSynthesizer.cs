@@ -87,12 +87,16 @@ internal sealed class PiperSynthesizer
             .WithStandardInputPipe(PipeSource.FromString(text))
             .WithStandardOutputPipe(PipeTarget.ToStream(bridge.Writer.AsStream()))
             .ExecuteAsync(ct).Task.ContinueWith(
-                _ => bridge.Writer.Complete(),
+                t => { bridge.Writer.Complete(); t.GetAwaiter().GetResult(); },
                 TaskScheduler.Default);
 
+        // Likewise the reader is completed once play ends, even early (no audio device): piper's
+        // further audio is then dropped instead of filling the pipe and holding piper_task forever.
         var play_task = play_in
             .WithStandardInputPipe(PipeSource.FromStream(bridge.Reader.AsStream()))
-            .ExecuteAsync(ct).Task;
+            .ExecuteAsync(ct).Task.ContinueWith(
+                t => { bridge.Reader.Complete(); t.GetAwaiter().GetResult(); },
+                TaskScheduler.Default);
 
         // Both tasks are awaited, so a cancellation or failure in either one surfaces to the
         // caller.
