@@ -723,11 +723,7 @@ public sealed class AgentLoop : IDisposable
             }
             catch (OperationCanceledException)
             {
-                // A cancelled batch still answers each of its calls, or every later request is
-                // refused for a tool call id without a result.
-                var answered = tool_results_message.Contents.OfType<FunctionResultContent>().Select(r => r.CallId).ToHashSet();
-                foreach (var (call, _) in pending_calls.Where(p => !answered.Contains(p.Call.CallId)))
-                    tool_results_message.Contents.Add(new FunctionResultContent(call.CallId, "Cancelled."));
+                AnswerUnrunCalls(pending_calls, tool_results_message, "Cancelled.");
                 lock (_messages)
                     _messages.Add(tool_results_message);
                 throw;
@@ -755,6 +751,18 @@ public sealed class AgentLoop : IDisposable
         return true;
     }
 
+    /// <summary>
+    /// Gives each call of the batch that has no result yet the text as its result: a cancel or an
+    /// open breaker leaves calls unrun, and a request whose history holds a tool call id without a
+    /// result is refused.
+    /// </summary>
+    private static void AnswerUnrunCalls(List<(FunctionCallContent Call, JsonElement Args)> calls, ChatMessage tool_results_message, string text)
+    {
+        var answered = tool_results_message.Contents.OfType<FunctionResultContent>().Select(r => r.CallId).ToHashSet();
+        foreach (var (call, _) in calls.Where(p => !answered.Contains(p.Call.CallId)))
+            tool_results_message.Contents.Add(new FunctionResultContent(call.CallId, text));
+    }
+
     private async Task ExecuteFcSequentialAsync(List<(FunctionCallContent Call, JsonElement Args)> calls, ChatMessage tool_results_message, IToolContext context, CancellationToken cancellation_token)
     {
         foreach (var (call, args) in calls)
@@ -762,10 +770,7 @@ public sealed class AgentLoop : IDisposable
             if (_circuit_breaker.IsOpen)
             {
                 RaiseEvent(() => OnAgentMessage?.Invoke("Circuit breaker open — too many consecutive errors. Stopping."));
-                // The calls not run still get a result each, or the next request is refused for
-                // a tool call id without one.
-                foreach (var (skipped, _) in calls.SkipWhile(c => c.Call != call))
-                    tool_results_message.Contents.Add(new FunctionResultContent(skipped.CallId, "Not run: too many consecutive errors."));
+                AnswerUnrunCalls(calls, tool_results_message, "Not run: too many consecutive errors.");
                 break;
             }
 
