@@ -23,7 +23,7 @@ CONTEXT = 32768
 DELAY = float(os.environ.get("LLM_STUB_DELAY", "0") or 0)
 CALL_IDS = itertools.count(1)
 CALL_LINE = re.compile(r"^[ \t]*call[ \t]+([A-Za-z_][\w.-]*)[ \t]+(?=\{)", re.M)
-# XML-mode results, as written by AgentLoop.AppendToolResultXml (002_CyvaZaCore/src/Agent/AgentLoop.cs).
+# XML-mode results, as written by AgentLoop.AppendToolResultXml (CyvaZa.Core/src/Agent/AgentLoop.cs).
 XML_RESULT = re.compile(r"<tool_result>\s*<call_id>(.*?)</call_id>\s*<tool>(.*?)</tool>\s*"
                         r"(<status>error</status>\s*)?<output>", re.S)
 
