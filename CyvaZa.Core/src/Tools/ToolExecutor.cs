@@ -7,17 +7,17 @@ using CyvaZa.Core.Permissions;
 using Microsoft.Extensions.Logging;
 
 public sealed class ToolExecutor {
-    private readonly ToolRegistry registry;
-    private readonly ILogger<ToolExecutor> logger;
-    private readonly HookRunner? hook_runner;
+    private readonly ToolRegistry _registry;
+    private readonly ILogger<ToolExecutor> _logger;
+    private readonly HookRunner? _hook_runner;
 
     public ToolExecutor(
-        ToolRegistry _registry,
-        ILogger<ToolExecutor> _logger,
-        HookRunner? _hook_runner = null) {
-        registry = _registry;
-        logger = _logger;
-        hook_runner = _hook_runner;
+        ToolRegistry registry,
+        ILogger<ToolExecutor> logger,
+        HookRunner? hook_runner = null) {
+        _registry = registry;
+        _logger = logger;
+        _hook_runner = hook_runner;
     }
 
     public async Task<ToolResult> ExecuteAsync(
@@ -27,7 +27,7 @@ public sealed class ToolExecutor {
         CancellationToken cancellation_token,
         string? tool_call_id = null,
         Action? on_executing = null) {
-        var tool = registry.GetTool(tool_name);
+        var tool = _registry.GetTool(tool_name);
         if (tool == null) {
             // Unknown tools fail without asking permission or running hooks.
             return new ToolResult("Unknown tool: " + tool_name, true, false, false, null, null, null, null, null, false);
@@ -38,8 +38,8 @@ public sealed class ToolExecutor {
             return new ToolResult("Permission denied: " + decision.Reason, true, false, true, null, null, null, null, null, false);
         }
 
-        if (hook_runner != null) {
-            HookResult pre_result = await hook_runner.RunAsync(HookType.PreToolUse, tool.Descriptor, input, cancellation_token, null);
+        if (_hook_runner != null) {
+            HookResult pre_result = await _hook_runner.RunAsync(HookType.PreToolUse, tool.Descriptor, input, cancellation_token, null);
             if (pre_result.ShouldAbort) {
                 return new ToolResult("Aborted by hook: " + pre_result.Reason, true, false, false, null, null, null, null, null, false);
             }
@@ -69,12 +69,12 @@ public sealed class ToolExecutor {
         // Elapsed time covers the tool alone, not the permission request or the hooks.
         stopwatch.Stop();
 
-        if (hook_runner != null) {
+        if (_hook_runner != null) {
             // Error results reach this hook too, and its result is not used.
-            await hook_runner.RunAsync(HookType.PostToolUse, tool.Descriptor, input, cancellation_token, result);
+            await _hook_runner.RunAsync(HookType.PostToolUse, tool.Descriptor, input, cancellation_token, result);
         }
 
-        logger.LogDebug(
+        _logger.LogDebug(
             "Tool {Name} executed in {Duration}ms (error={IsError})",
             tool_name,
             stopwatch.ElapsedMilliseconds,
