@@ -30,18 +30,18 @@ public sealed class ToolExecutor {
         var tool = _registry.GetTool(tool_name);
         if (tool == null) {
             // Unknown tools fail without asking permission or running hooks.
-            return new ToolResult("Unknown tool: " + tool_name, true, false, false, null, null, null, null, null, false);
+            return new ToolResult("Unknown tool: " + tool_name, IsError: true);
         }
 
         PermissionDecision decision = await context.RequestPermissionAsync(tool.Descriptor, input, cancellation_token, tool_call_id);
         if (decision.Verdict == PermissionVerdict.Deny) {
-            return new ToolResult("Permission denied: " + decision.Reason, true, false, true, null, null, null, null, null, false);
+            return new ToolResult("Permission denied: " + decision.Reason, IsError: true, IsRecoverable: true);
         }
 
         if (_hook_runner != null) {
-            HookResult pre_result = await _hook_runner.RunAsync(HookType.PreToolUse, tool.Descriptor, input, cancellation_token, null);
+            HookResult pre_result = await _hook_runner.RunAsync(HookType.PreToolUse, tool.Descriptor, input, cancellation_token);
             if (pre_result.ShouldAbort) {
-                return new ToolResult("Aborted by hook: " + pre_result.Reason, true, false, false, null, null, null, null, null, false);
+                return new ToolResult("Aborted by hook: " + pre_result.Reason, IsError: true);
             }
         }
 
@@ -60,7 +60,7 @@ public sealed class ToolExecutor {
             // hook and the timing log are skipped.
             throw;
         } catch (Exception ex) {
-            result = new ToolResult("Tool error: " + ex.Message, true, false, false, null, null, null, null, null, false);
+            result = new ToolResult("Tool error: " + ex.Message, IsError: true);
         } finally {
             // Cleared in finally so a failed or cancelled call leaves no stale call id on the
             // context.
