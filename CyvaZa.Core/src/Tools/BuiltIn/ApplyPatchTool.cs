@@ -13,14 +13,14 @@ public sealed class ApplyPatchTool : ITool
     {
         if (!input.TryGetProperty("patch", out var patch_elem) || patch_elem.ValueKind != JsonValueKind.String)
         {
-            return new ToolResult("Missing required parameter: patch", true, false, true);
+            return new ToolResult("Missing required parameter: patch", IsError: true, IsRecoverable: true);
         }
 
         var patch_content = patch_elem.GetString()!;
 
         if (string.IsNullOrWhiteSpace(patch_content))
         {
-            return new ToolResult("Patch content is empty", true, false, true);
+            return new ToolResult("Patch content is empty", IsError: true, IsRecoverable: true);
         }
 
         // Targets that resolve outside the working directory are dropped here while parsing, so
@@ -29,7 +29,7 @@ public sealed class ApplyPatchTool : ITool
 
         if (file_patches.Count == 0)
         {
-            return new ToolResult("No valid hunks found in patch", true, false, true);
+            return new ToolResult("No valid hunks found in patch", IsError: true, IsRecoverable: true);
         }
 
         var result = new StringBuilder();

@@ -15,7 +15,7 @@ public sealed class AskUserQuestionTool : ITool
 
         if (string.IsNullOrWhiteSpace(question))
         {
-            return new ToolResult("question is required", true, false, true);
+            return new ToolResult("question is required", IsError: true, IsRecoverable: true);
         }
 
         var response = await context.AskUserAsync(question, cancellation_token);

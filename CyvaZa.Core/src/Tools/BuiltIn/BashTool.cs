@@ -18,7 +18,7 @@ public sealed class BashTool : ITool
 
         if (string.IsNullOrWhiteSpace(command))
         {
-            return new ToolResult("command is required", true, false, true);
+            return new ToolResult("command is required", IsError: true, IsRecoverable: true);
         }
 
         // A missing or non-integer timeout falls back to 120000 ms.
@@ -27,7 +27,7 @@ public sealed class BashTool : ITool
 
         if (timeout_ms <= 0)
         {
-            return new ToolResult("timeout must be a positive integer", true, false, true);
+            return new ToolResult("timeout must be a positive integer", IsError: true, IsRecoverable: true);
         }
 
         try

@@ -23,24 +23,24 @@ public sealed class EditTool : ITool
 
         if (string.IsNullOrWhiteSpace(file_path))
         {
-            return new ToolResult("file_path is required", true, false, true);
+            return new ToolResult("file_path is required", IsError: true, IsRecoverable: true);
         }
 
         // An empty old_string is refused too: it matches everywhere, and counting its matches
         // would never end.
         if (string.IsNullOrEmpty(old_string))
         {
-            return new ToolResult("old_string is required", true, false, true);
+            return new ToolResult("old_string is required", IsError: true, IsRecoverable: true);
         }
 
         if (new_string == null)
         {
-            return new ToolResult("new_string is required", true, false, true);
+            return new ToolResult("new_string is required", IsError: true, IsRecoverable: true);
         }
 
         if (old_string == new_string)
         {
-            return new ToolResult("old_string and new_string must be different", true, false, true);
+            return new ToolResult("old_string and new_string must be different", IsError: true, IsRecoverable: true);
         }
 
         if (!Path.IsPathRooted(file_path))
@@ -54,7 +54,7 @@ public sealed class EditTool : ITool
         // prefix-sibling folders from matching.
         if (!file_path.StartsWith(working_directory + Path.DirectorySeparatorChar) && file_path != working_directory)
         {
-            return new ToolResult($"Access denied: path is outside the working directory: {file_path}", true, false, true);
+            return new ToolResult($"Access denied: path is outside the working directory: {file_path}", IsError: true, IsRecoverable: true);
         }
 
         try
@@ -63,7 +63,7 @@ public sealed class EditTool : ITool
             // not existing.
             if (await IsBinaryFile(file_path, cancellation_token))
             {
-                return new ToolResult($"File appears to be binary: {file_path}", true, false, true);
+                return new ToolResult($"File appears to be binary: {file_path}", IsError: true, IsRecoverable: true);
             }
             var content = await File.ReadAllTextAsync(file_path, cancellation_token);
 
@@ -75,7 +75,7 @@ public sealed class EditTool : ITool
                 {
                     return new ToolResult(
                         $"old_string not found in {file_path}. Make sure the string matches exactly, including whitespace and indentation.",
-                        true, false, true);
+                        IsError: true, IsRecoverable: true);
                 }
 
                 // If the first and last matches differ, there are at least two, so the edit is
@@ -86,7 +86,7 @@ public sealed class EditTool : ITool
                     var occurrence_count = CountOccurrences(content, old_string);
                     return new ToolResult(
                         $"old_string appears {occurrence_count} times in {file_path}. It must be unique. Provide more surrounding context to make the match unique, or use replace_all=true.",
-                        true, false, true);
+                        IsError: true, IsRecoverable: true);
                 }
 
                 // For content "abcabd", old "abd" found at 3, and new "x", the result is "abc" +
@@ -95,28 +95,28 @@ public sealed class EditTool : ITool
                 await File.WriteAllTextAsync(file_path, updated_content, cancellation_token);
                 // The original and new content are returned together with the path so the change
                 // can be shown as a diff.
-                return new ToolResult($"Edit applied to {file_path}", false, false, false, null, file_path,
+                return new ToolResult($"Edit applied to {file_path}", FilePath: file_path,
                     OldText: content, NewText: updated_content);
             }
 
             var count = CountOccurrences(content, old_string);
             if (count == 0)
             {
-                return new ToolResult($"old_string not found in {file_path}.", true, false, true);
+                return new ToolResult($"old_string not found in {file_path}.", IsError: true, IsRecoverable: true);
             }
 
             updated_content = content.Replace(old_string, new_string, StringComparison.Ordinal);
             await File.WriteAllTextAsync(file_path, updated_content, cancellation_token);
-            return new ToolResult($"Replaced {count} occurrence(s) in {file_path}", false, false, false, null, file_path,
+            return new ToolResult($"Replaced {count} occurrence(s) in {file_path}", FilePath: file_path,
                 OldText: content, NewText: updated_content);
         }
         catch (FileNotFoundException)
         {
-            return new ToolResult($"File does not exist: {file_path}", true, false, true);
+            return new ToolResult($"File does not exist: {file_path}", IsError: true, IsRecoverable: true);
         }
         catch (DirectoryNotFoundException)
         {
-            return new ToolResult($"File does not exist: {file_path}", true, false, true);
+            return new ToolResult($"File does not exist: {file_path}", IsError: true, IsRecoverable: true);
         }
         catch (Exception ex)
         {

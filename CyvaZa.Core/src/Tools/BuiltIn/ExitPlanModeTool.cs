@@ -17,7 +17,7 @@ public sealed class ExitPlanModeTool : ITool
 
         if (string.IsNullOrWhiteSpace(plan))
         {
-            return Task.FromResult(new ToolResult("plan content is required", true, false, true));
+            return Task.FromResult(new ToolResult("plan content is required", IsError: true, IsRecoverable: true));
         }
 
         context.ReportProgress("Plan mode deactivated. Returning to normal mode.");

@@ -49,12 +49,12 @@ public sealed class GitCommitMessageTool : ITool
         }
         catch (Exception ex)
         {
-            return new ToolResult($"Failed to get git diff ({ex.GetType().Name}): {ex.Message}", true, false, false);
+            return new ToolResult($"Failed to get git diff ({ex.GetType().Name}): {ex.Message}", IsError: true);
         }
 
         if (string.IsNullOrWhiteSpace(diff))
         {
-            return new ToolResult("No changes detected.", true, false, true);
+            return new ToolResult("No changes detected.", IsError: true, IsRecoverable: true);
         }
 
         // Truncate large diffs for token efficiency
@@ -79,10 +79,9 @@ public sealed class GitCommitMessageTool : ITool
         if (chat_client == null)
         {
             return new ToolResult(
-                                  "No model configured. Run /model to choose one before generating commit messages.",
-                                  true,
-                                  false,
-                                  true);
+                "No model configured. Run /model to choose one before generating commit messages.",
+                IsError: true,
+                IsRecoverable: true);
         }
 
         try
@@ -94,7 +93,7 @@ public sealed class GitCommitMessageTool : ITool
             var text = response.Text;
             if (string.IsNullOrWhiteSpace(text))
             {
-                return new ToolResult("Failed to generate commit message: empty response from model.", true, false, true);
+                return new ToolResult("Failed to generate commit message: empty response from model.", IsError: true, IsRecoverable: true);
             }
 
             // Strip any "Co-authored-by:" footer lines
@@ -103,7 +102,7 @@ public sealed class GitCommitMessageTool : ITool
             // Trim removes blank lines the removal leaves at the ends.
             text = string.Join("\n", lines.Where(line => !line.TrimStart().StartsWith("Co-authored-by:", StringComparison.OrdinalIgnoreCase))).Trim();
 
-            return new ToolResult(text, false, false, false);
+            return new ToolResult(text);
         }
         catch (OperationCanceledException)
         {
@@ -112,10 +111,8 @@ public sealed class GitCommitMessageTool : ITool
         catch (Exception ex)
         {
             return new ToolResult(
-                                  $"Failed to generate commit message ({ex.GetType().Name}): {ex.Message}",
-                                  true,
-                                  false,
-                                  false);
+                $"Failed to generate commit message ({ex.GetType().Name}): {ex.Message}",
+                IsError: true);
         }
     }
 

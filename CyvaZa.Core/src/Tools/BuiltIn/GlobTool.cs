@@ -32,13 +32,13 @@ public sealed class GlobTool : ITool
         var pattern = input.TryGetProperty("pattern", out var pv) ? pv.GetString() : null;
         if (string.IsNullOrWhiteSpace(pattern))
         {
-            return Task.FromResult(new ToolResult("pattern is required", true, false, true));
+            return Task.FromResult(new ToolResult("pattern is required", IsError: true, IsRecoverable: true));
         }
         // The matcher follows ".." segments, so such patterns could list files outside the
         // working directory.
         if (pattern.Split('/', '\\').Contains(".."))
         {
-            return Task.FromResult(new ToolResult($"Access denied: pattern reaches outside the working directory: {pattern}", true, false, true));
+            return Task.FromResult(new ToolResult($"Access denied: pattern reaches outside the working directory: {pattern}", IsError: true, IsRecoverable: true));
         }
 
         try
@@ -85,7 +85,7 @@ public sealed class GlobTool : ITool
 
             if (files.Count == 0)
             {
-                return Task.FromResult(new ToolResult("No files matched the pattern.", false, false, false,
+                return Task.FromResult(new ToolResult("No files matched the pattern.",
                     StructuredOutput: JsonSerializer.SerializeToElement(new
                     {
                         pattern,
@@ -107,11 +107,11 @@ public sealed class GlobTool : ITool
                 files = files.Select(f => new { path = f.Path, modified = f.LastModified.ToString("o") }).ToArray(),
             });
 
-            return Task.FromResult(new ToolResult(sb.ToString(), false, truncated, false, StructuredOutput: structured));
+            return Task.FromResult(new ToolResult(sb.ToString(), WasTruncated: truncated, StructuredOutput: structured));
         }
         catch (Exception ex)
         {
-            return Task.FromResult(new ToolResult($"Error matching pattern: {ex.Message}", true, false, false));
+            return Task.FromResult(new ToolResult($"Error matching pattern: {ex.Message}", IsError: true));
         }
     }
 }

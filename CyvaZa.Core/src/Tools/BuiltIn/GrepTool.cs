@@ -41,7 +41,7 @@ public sealed class GrepTool : ITool
 
         if (string.IsNullOrWhiteSpace(pattern))
         {
-            return new ToolResult("pattern is required", true, false, true);
+            return new ToolResult("pattern is required", IsError: true, IsRecoverable: true);
         }
 
         try
@@ -79,7 +79,7 @@ public sealed class GrepTool : ITool
             // 0 and 1 fall back to the .NET search.
             if (result.ExitCode == 1)
             {
-                return new ToolResult("No matches found.", false, false, false,
+                return new ToolResult("No matches found.",
                     StructuredOutput: BuildStructuredHits(pattern, Array.Empty<(string Path, int LineNumber, string Text)>(), false));
             }
 
@@ -102,7 +102,7 @@ public sealed class GrepTool : ITool
                 truncated = true;
             }
             var structured = BuildStructuredHits(pattern, ParseRgHits(output), truncated);
-            return new ToolResult(output, false, truncated, false, StructuredOutput: structured);
+            return new ToolResult(output, WasTruncated: truncated, StructuredOutput: structured);
         }
         catch (OperationCanceledException)
         {
@@ -122,7 +122,7 @@ public sealed class GrepTool : ITool
             // The length cap applies only to regex mode; literal text is escaped and cannot
             // backtrack.
             if (!literal && pattern.Length > MaxPatternLength)
-                return Task.FromResult(new ToolResult($"Regex pattern exceeds maximum length ({MaxPatternLength} chars)", true, false, true));
+                return Task.FromResult(new ToolResult($"Regex pattern exceeds maximum length ({MaxPatternLength} chars)", IsError: true, IsRecoverable: true));
 
             // Literal patterns get no timeout; regex patterns time out after 5 s, and the timeout
             // exception aborts the whole search through the outer catch, not just one file.
@@ -176,17 +176,17 @@ public sealed class GrepTool : ITool
             }
 
             if (matchCount == 0)
-                return Task.FromResult(new ToolResult("No matches found.", false, false, false,
+                return Task.FromResult(new ToolResult("No matches found.",
                     StructuredOutput: BuildStructuredHits(pattern, Array.Empty<(string Path, int LineNumber, string Text)>(), false)));
             var fallbackText = sb.ToString();
             // Reaching exactly 100 matches counts as truncated, even when no further match exists.
             var fallbackTruncated = matchCount >= MaxResults;
             var fallbackStructured = BuildStructuredHits(pattern, ParseRgHits(fallbackText), fallbackTruncated);
-            return Task.FromResult(new ToolResult(fallbackText, false, fallbackTruncated, false, StructuredOutput: fallbackStructured));
+            return Task.FromResult(new ToolResult(fallbackText, WasTruncated: fallbackTruncated, StructuredOutput: fallbackStructured));
         }
         catch (Exception ex)
         {
-            return Task.FromResult(new ToolResult($"Error searching: {ex.Message}", true, false, false));
+            return Task.FromResult(new ToolResult($"Error searching: {ex.Message}", IsError: true));
         }
     }
 

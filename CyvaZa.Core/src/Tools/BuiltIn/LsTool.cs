@@ -43,12 +43,12 @@ public sealed class LsTool : ITool
         // The comparison is ordinal and case-sensitive, and symlinks are not resolved.
         if (!resolvedPath.StartsWith(workDirFull + Path.DirectorySeparatorChar) && resolvedPath != workDirFull)
         {
-            return Task.FromResult(new ToolResult($"Access denied: path is outside the working directory: {resolvedPath}", true, false, true));
+            return Task.FromResult(new ToolResult($"Access denied: path is outside the working directory: {resolvedPath}", IsError: true, IsRecoverable: true));
         }
 
         if (!Directory.Exists(resolvedPath))
         {
-            return Task.FromResult(new ToolResult($"Directory does not exist: {resolvedPath}", true, false, true));
+            return Task.FromResult(new ToolResult($"Directory does not exist: {resolvedPath}", IsError: true, IsRecoverable: true));
         }
 
         try
@@ -82,14 +82,14 @@ public sealed class LsTool : ITool
             // reported as "(empty directory)".
             if (sb.Length == 0)
             {
-                return Task.FromResult(new ToolResult("(empty directory)", false, false, false, StructuredOutput: structured));
+                return Task.FromResult(new ToolResult("(empty directory)", StructuredOutput: structured));
             }
 
-            return Task.FromResult(new ToolResult(sb.ToString(), false, false, false, StructuredOutput: structured));
+            return Task.FromResult(new ToolResult(sb.ToString(), StructuredOutput: structured));
         }
         catch (Exception ex)
         {
-            return Task.FromResult(new ToolResult($"Error listing directory: {ex.Message}", true, false, false));
+            return Task.FromResult(new ToolResult($"Error listing directory: {ex.Message}", IsError: true));
         }
     }
 

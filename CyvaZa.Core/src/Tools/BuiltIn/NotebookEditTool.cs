@@ -41,10 +41,10 @@ public sealed class NotebookEditTool : ITool
         var new_source = input.TryGetProperty("new_source", out var srcProp) ? srcProp.GetString() : null;
         var cell_type = input.TryGetProperty("cell_type", out var typeProp) ? typeProp.GetString() : null;
 
-        if (string.IsNullOrWhiteSpace(file_path)) return new ToolResult("file_path is required", IsError: true, false, true);
-        if (cell_index is null) return new ToolResult("cell_index is required", IsError: true, false, true);
-        if (cell_index < 0) return new ToolResult("cell_index must be >= 0", IsError: true, false, true);
-        if (new_source is null) return new ToolResult("new_source is required", IsError: true, false, true);
+        if (string.IsNullOrWhiteSpace(file_path)) return new ToolResult("file_path is required", IsError: true, IsRecoverable: true);
+        if (cell_index is null) return new ToolResult("cell_index is required", IsError: true, IsRecoverable: true);
+        if (cell_index < 0) return new ToolResult("cell_index must be >= 0", IsError: true, IsRecoverable: true);
+        if (new_source is null) return new ToolResult("new_source is required", IsError: true, IsRecoverable: true);
 
         // Resolve path
         if (!Path.IsPathRooted(file_path)) file_path = Path.Combine(context.WorkingDirectory, file_path);
@@ -55,9 +55,9 @@ public sealed class NotebookEditTool : ITool
         // The separator is appended so that a sibling folder sharing the prefix does not pass:
         // with working folder /work, the path /work2/a.ipynb is refused.
         if (!file_path.StartsWith(fullWorkingDir + Path.DirectorySeparatorChar) && file_path != fullWorkingDir)
-            return new ToolResult($"Access denied: path is outside the working directory: {file_path}", IsError: true, false, true);
+            return new ToolResult($"Access denied: path is outside the working directory: {file_path}", IsError: true, IsRecoverable: true);
 
-        if (!File.Exists(file_path)) return new ToolResult($"File does not exist: {file_path}", IsError: true, false, true);
+        if (!File.Exists(file_path)) return new ToolResult($"File does not exist: {file_path}", IsError: true, IsRecoverable: true);
 
         try
         {
@@ -65,11 +65,11 @@ public sealed class NotebookEditTool : ITool
             using var doc = JsonDocument.Parse(json);
 
             if (!doc.RootElement.TryGetProperty("cells", out var cells) || cells.ValueKind != JsonValueKind.Array)
-                return new ToolResult("Invalid notebook format: missing 'cells' array", IsError: true, false, true);
+                return new ToolResult("Invalid notebook format: missing 'cells' array", IsError: true, IsRecoverable: true);
 
             var cellCount = cells.GetArrayLength();
             if (cell_index < 0 || cell_index >= cellCount)
-                return new ToolResult($"cell_index {cell_index} out of range (0-{cellCount - 1})", IsError: true, false, true);
+                return new ToolResult($"cell_index {cell_index} out of range (0-{cellCount - 1})", IsError: true, IsRecoverable: true);
 
             // Build the updated notebook JSON
             using var stream = new MemoryStream();

@@ -28,7 +28,7 @@ public async Task<ToolResult> ExecuteAsync(
     {
         var file_path = input.TryGetProperty("file_path", out var fp) ? fp.GetString() : null;
         if (string.IsNullOrWhiteSpace(file_path))
-            return new ToolResult("file_path is required", true, false, true);
+            return new ToolResult("file_path is required", IsError: true, IsRecoverable: true);
 
         if (!Path.IsPathRooted(file_path))
             file_path = Path.Combine(context.WorkingDirectory, file_path);
@@ -38,7 +38,7 @@ public async Task<ToolResult> ExecuteAsync(
         var root = Path.GetFullPath(context.WorkingDirectory);
         if (!file_path.StartsWith(root + Path.DirectorySeparatorChar) && file_path != root)
             return new ToolResult(
-                    $"Access denied: path is outside the working directory: {file_path}", true, false, true);
+                    $"Access denied: path is outside the working directory: {file_path}", IsError: true, IsRecoverable: true);
 
         var offset = input.TryGetProperty("offset", out var o) && o.TryGetInt32(out var oi)
                      ? oi : 0;
@@ -47,15 +47,15 @@ public async Task<ToolResult> ExecuteAsync(
                     ? li : 2000;
 
         if (offset < 0)
-            return new ToolResult("offset must be >= 0", true, false, true);
+            return new ToolResult("offset must be >= 0", IsError: true, IsRecoverable: true);
 
         if (limit <= 0)
-            return new ToolResult("limit must be > 0", true, false, true);
+            return new ToolResult("limit must be > 0", IsError: true, IsRecoverable: true);
 
         try
         {
             if (await IsBinaryFile(file_path, cancellation_token))
-                return new ToolResult($"File appears to be binary: {file_path}", true, false, true);
+                return new ToolResult($"File appears to be binary: {file_path}", IsError: true, IsRecoverable: true);
 
             var allLines = await File.ReadAllLinesAsync(file_path, cancellation_token);
 
@@ -81,15 +81,15 @@ public async Task<ToolResult> ExecuteAsync(
         }
         catch (FileNotFoundException)
         {
-            return new ToolResult($"File does not exist: {file_path}", true, false, true);
+            return new ToolResult($"File does not exist: {file_path}", IsError: true, IsRecoverable: true);
         }
         catch (DirectoryNotFoundException)
         {
-            return new ToolResult($"File does not exist: {file_path}", true, false, true);
+            return new ToolResult($"File does not exist: {file_path}", IsError: true, IsRecoverable: true);
         }
         catch (Exception ex)
         {
-            return new ToolResult($"Error reading file ({ex.GetType().Name}): {ex.Message}", true);
+            return new ToolResult($"Error reading file ({ex.GetType().Name}): {ex.Message}", IsError: true);
         }
     }
 

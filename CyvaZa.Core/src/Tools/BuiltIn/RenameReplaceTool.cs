@@ -43,17 +43,17 @@ public sealed class RenameReplaceTool : ITool
         var replacements = ParseReplacements(input);
         if (replacements == null || replacements.Length == 0)
             return Task.FromResult(new ToolResult(
-                "replacements must be a non-empty array of {old, new} pairs", true, false, true));
+                "replacements must be a non-empty array of {old, new} pairs", IsError: true, IsRecoverable: true));
 
         foreach (var (old, nw) in replacements)
         {
             if (string.IsNullOrEmpty(old))
                 return Task.FromResult(new ToolResult(
-                    "each replacement must have a non-empty 'old' value", true, false, true));
+                    "each replacement must have a non-empty 'old' value", IsError: true, IsRecoverable: true));
 
             if (old == nw)
                 return Task.FromResult(new ToolResult(
-                    $"replacement 'old' and 'new' must differ: \"{old}\"", true, false, true));
+                    $"replacement 'old' and 'new' must differ: \"{old}\"", IsError: true, IsRecoverable: true));
         }
 
         var directory = input.TryGetProperty("directory", out var dirEl)
@@ -68,11 +68,11 @@ public sealed class RenameReplaceTool : ITool
         var root = Path.GetFullPath(context.WorkingDirectory);
         if (!directory.StartsWith(root + Path.DirectorySeparatorChar) && directory != root)
             return Task.FromResult(new ToolResult(
-                    $"Access denied: path is outside the working directory: {directory}", true, false, true));
+                    $"Access denied: path is outside the working directory: {directory}", IsError: true, IsRecoverable: true));
 
         if (!Directory.Exists(directory))
             return Task.FromResult(new ToolResult(
-                    $"Directory does not exist: {directory}", true, false, true));
+                    $"Directory does not exist: {directory}", IsError: true, IsRecoverable: true));
 
         try
         {
@@ -137,7 +137,7 @@ public sealed class RenameReplaceTool : ITool
         catch (Exception ex)
         {
             return Task.FromResult(new ToolResult(
-                $"Error during rename/replace ({ex.GetType().Name}): {ex.Message}", true));
+                $"Error during rename/replace ({ex.GetType().Name}): {ex.Message}", IsError: true));
         }
     }
 

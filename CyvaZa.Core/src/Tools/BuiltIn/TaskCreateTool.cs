@@ -36,7 +36,7 @@ public sealed class TaskCreateTool : ITool
             input.TryGetProperty("priority", out var p) ? p.GetString() : null);
 
         if (string.IsNullOrWhiteSpace(subject))
-            return Task.FromResult(new ToolResult("subject is required", true, false, true));
+            return Task.FromResult(new ToolResult("subject is required", IsError: true, IsRecoverable: true));
 
         var id = Guid.NewGuid().ToString("N")[..8];
         TaskStore.Tasks[id] = new TaskItem(id, subject, description ?? "", "pending", priority);
@@ -87,10 +87,10 @@ public sealed class TaskUpdateTool : ITool
         var priority = input.TryGetProperty("priority", out var p) ? p.GetString() : null;
 
         if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(status))
-            return Task.FromResult(new ToolResult("task_id and status are required", true, false, true));
+            return Task.FromResult(new ToolResult("task_id and status are required", IsError: true, IsRecoverable: true));
 
         if (!TaskStore.Tasks.TryGetValue(id, out var existing))
-            return Task.FromResult(new ToolResult($"Task not found: {id}", true, false, true));
+            return Task.FromResult(new ToolResult($"Task not found: {id}", IsError: true, IsRecoverable: true));
 
         var updated = existing with { Status = status };
         if (!string.IsNullOrWhiteSpace(priority))

@@ -16,9 +16,9 @@ public sealed class WebFetchTool : ITool
     {
         var url = input.TryGetProperty("url", out var u) ? u.GetString() : null;
         if (string.IsNullOrWhiteSpace(url))
-            return new ToolResult("url is required", true, false, true);
+            return new ToolResult("url is required", IsError: true, IsRecoverable: true);
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-            return new ToolResult($"url must be an absolute http or https address: {url}", true, false, true);
+            return new ToolResult($"url must be an absolute http or https address: {url}", IsError: true, IsRecoverable: true);
 
         try
         {

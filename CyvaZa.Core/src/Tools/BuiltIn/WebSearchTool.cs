@@ -17,7 +17,7 @@ public sealed class WebSearchTool : ITool
     {
         var query = input.TryGetProperty("query", out var q) ? q.GetString() : null;
         if (string.IsNullOrWhiteSpace(query))
-            return new ToolResult("query is required", true, false, true);
+            return new ToolResult("query is required", IsError: true, IsRecoverable: true);
 
         var endpoint = Environment.GetEnvironmentVariable("SEARXNG_ENDPOINT") ?? "http://localhost:8888";
         var url = $"{endpoint.TrimEnd('/')}/search?q={Uri.EscapeDataString(query)}&format=json";

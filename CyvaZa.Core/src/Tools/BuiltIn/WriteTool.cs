@@ -14,10 +14,10 @@ public sealed class WriteTool : ITool
         var content = input.TryGetProperty("content", out var c) ? c.GetString() : null;
 
         if (string.IsNullOrWhiteSpace(file_path))
-            return new ToolResult("file_path is required", true, false, true);
+            return new ToolResult("file_path is required", IsError: true, IsRecoverable: true);
         // An empty string is a valid write; only a missing content is refused.
         if (content == null)
-            return new ToolResult("content is required", true, false, true);
+            return new ToolResult("content is required", IsError: true, IsRecoverable: true);
 
         if (!Path.IsPathRooted(file_path))
             file_path = Path.Combine(context.WorkingDirectory, file_path);
@@ -25,7 +25,7 @@ public sealed class WriteTool : ITool
 
         var working_directory = Path.GetFullPath(context.WorkingDirectory);
         if (!file_path.StartsWith(working_directory + Path.DirectorySeparatorChar) && file_path != working_directory)
-            return new ToolResult($"Access denied: path is outside the working directory: {file_path}", true, false, true);
+            return new ToolResult($"Access denied: path is outside the working directory: {file_path}", IsError: true, IsRecoverable: true);
 
         try
         {
@@ -34,7 +34,7 @@ public sealed class WriteTool : ITool
             Directory.CreateDirectory(Path.GetDirectoryName(file_path)!);
             await File.WriteAllTextAsync(file_path, content, cancellation_token);
             var verb = old_text == null ? "Created" : "Wrote";
-            return new ToolResult($"{verb} {file_path} ({content.Length} chars)", false, false, false, null, file_path,
+            return new ToolResult($"{verb} {file_path} ({content.Length} chars)", FilePath: file_path,
                 OldText: old_text, NewText: content);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
