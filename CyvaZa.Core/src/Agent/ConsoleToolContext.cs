@@ -18,11 +18,11 @@ public sealed class ConsoleToolContext : IToolContext
     /// </summary>
     private readonly HashSet<string> _session_allowed;
 
-    public ConsoleToolContext(string _working_directory, PermissionMode _initial_mode, PermissionEvaluator _permission_evaluator)
+    public ConsoleToolContext(string working_directory, PermissionMode initial_mode, PermissionEvaluator permission_evaluator)
     {
-        this._working_directory = _working_directory;
-        this._permission_evaluator = _permission_evaluator;
-        CurrentPermissionMode = _initial_mode;
+        _working_directory = working_directory;
+        _permission_evaluator = permission_evaluator;
+        CurrentPermissionMode = initial_mode;
         _session_allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 

@@ -22,11 +22,11 @@ public sealed class HookRunner
     private readonly string _working_directory;
     private readonly ILogger<HookRunner> _logger;
 
-    public HookRunner(IReadOnlyList<HookDefinition> _hooks, string _working_directory, ILogger<HookRunner> _logger)
+    public HookRunner(IReadOnlyList<HookDefinition> hooks, string working_directory, ILogger<HookRunner> logger)
     {
-        this._hooks = _hooks;
-        this._working_directory = _working_directory;
-        this._logger = _logger;
+        _hooks = hooks;
+        _working_directory = working_directory;
+        _logger = logger;
     }
 
     /// <summary>

@@ -27,13 +27,13 @@ public sealed class ChatClientFactory : IChatClientFactory, IDisposable
     private readonly List<IDisposable> _created_clients = [];
 
     public ChatClientFactory(
-        Dictionary<string, ProviderConfig> _providers,
-        string _default_provider,
-        ILoggerFactory _logger_factory)
+        Dictionary<string, ProviderConfig> providers,
+        string default_provider,
+        ILoggerFactory logger_factory)
     {
-        this._providers = _providers;
-        this._default_provider = _default_provider;
-        this._logger_factory = _logger_factory;
+        _providers = providers;
+        _default_provider = default_provider;
+        _logger_factory = logger_factory;
     }
 
     /// <summary>

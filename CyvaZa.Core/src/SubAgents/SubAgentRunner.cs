@@ -23,13 +23,13 @@ public sealed class SubAgentRunner
     /// Create a new sub-agent runner.
     /// </summary>
     public SubAgentRunner(
-        IChatClientFactory _client_factory,
-        ToolRegistry _parent_registry,
-        ILoggerFactory _logger_factory)
+        IChatClientFactory client_factory,
+        ToolRegistry parent_registry,
+        ILoggerFactory logger_factory)
     {
-        this._client_factory = _client_factory;
-        this._parent_registry = _parent_registry;
-        this._logger_factory = _logger_factory;
+        _client_factory = client_factory;
+        _parent_registry = parent_registry;
+        _logger_factory = logger_factory;
     }
 
     /// <summary>Fires when a sub-agent starts.</summary>
@@ -166,11 +166,11 @@ internal sealed class SubAgentToolContext : IToolContext
     private readonly string _agent_name;
     private readonly SubAgentRunner _runner;
 
-    public SubAgentToolContext(IToolContext _parent, string _agent_name, SubAgentRunner _runner)
+    public SubAgentToolContext(IToolContext parent, string agent_name, SubAgentRunner runner)
     {
-        this._parent = _parent;
-        this._agent_name = _agent_name;
-        this._runner = _runner;
+        _parent = parent;
+        _agent_name = agent_name;
+        _runner = runner;
     }
 
     public string WorkingDirectory => _parent.WorkingDirectory;

@@ -10,7 +10,7 @@ public sealed class CostTrackingChatClient : DelegatingChatClient
     /// <summary>
     /// Defaults to anthropic pricing when no provider is given.
     /// </summary>
-    public CostTrackingChatClient(IChatClient _inner, string provider = "anthropic") : base(_inner)
+    public CostTrackingChatClient(IChatClient inner, string provider = "anthropic") : base(inner)
     {
         _provider = provider;
         _lock = new object();

@@ -18,12 +18,12 @@ public sealed class AgentTool : ITool
     /// </summary>
     private IChatClientHolder? _holder;
 
-    public AgentTool(SubAgentRunner _runner, string _parent_model, IReadOnlyDictionary<string, SubAgentDefinition>? _custom_agents = null, IChatClientHolder? _holder = null)
+    public AgentTool(SubAgentRunner runner, string parent_model, IReadOnlyDictionary<string, SubAgentDefinition>? custom_agents = null, IChatClientHolder? holder = null)
     {
-        this._runner = _runner;
-        this._parent_model = _parent_model;
-        this._custom_agents = _custom_agents;
-        this._holder = _holder;
+        _runner = runner;
+        _parent_model = parent_model;
+        _custom_agents = custom_agents;
+        _holder = holder;
         // The model can only pick a custom agent it has been told about.
         if (_custom_agents is { Count: > 0 })
             Descriptor = Descriptor with { Description = Descriptor.Description + " Custom types: " + string.Join("; ", _custom_agents.Values.Select(a => $"{a.Name} ({a.Description})")) + "." };

@@ -16,9 +16,9 @@ public sealed class GitCommitMessageTool : ITool
 
     private IChatClientHolder ho;
 
-    public GitCommitMessageTool(IChatClientHolder _holder)
+    public GitCommitMessageTool(IChatClientHolder holder)
     {
-        ho = _holder;
+        ho = holder;
         Descriptor = new ToolDescriptor(
             "GitCommitMessage",
             "Generates a git commit message by analyzing the current diff with the AI model. Returns the commit message text following conventional commits format.",
