@@ -14,11 +14,11 @@ public sealed class GitCommitMessageTool : ITool
 {
     public ToolDescriptor Descriptor { get; }
 
-    private IChatClientHolder ho;
+    private IChatClientHolder _holder;
 
     public GitCommitMessageTool(IChatClientHolder holder)
     {
-        ho = holder;
+        _holder = holder;
         Descriptor = new ToolDescriptor(
             "GitCommitMessage",
             "Generates a git commit message by analyzing the current diff with the AI model. Returns the commit message text following conventional commits format.",
@@ -74,7 +74,7 @@ public sealed class GitCommitMessageTool : ITool
         IChatClient? chat_client;
         // The holder is read once per call, so a model switched mid-call does not affect this
         // request.
-        chat_client = ho.Current;
+        chat_client = _holder.Current;
 
         if (chat_client == null)
         {
