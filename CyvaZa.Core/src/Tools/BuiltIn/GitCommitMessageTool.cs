@@ -71,10 +71,9 @@ public sealed class GitCommitMessageTool : ITool
           Do not write like a typical AI.
           """;
 
-        IChatClient? chat_client;
         // The holder is read once per call, so a model switched mid-call does not affect this
         // request.
-        chat_client = _holder.Current;
+        var chat_client = _holder.Current;
 
         if (chat_client == null)
         {
