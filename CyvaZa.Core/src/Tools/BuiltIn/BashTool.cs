@@ -23,7 +23,7 @@ public sealed class BashTool : ITool
 
         // A missing or non-integer timeout falls back to 120000 ms.
         var timeout_ms = input.TryGetProperty("timeout", out var timeout_element) && timeout_element.TryGetInt32(out var timeout_value)
-            ? timeout_value : 120_000;
+            ? timeout_value : ToolConstants.DefaultTimeoutMs;
 
         if (timeout_ms <= 0)
         {
@@ -61,7 +61,7 @@ public sealed class BashTool : ITool
 
             var text = output.ToString();
             var was_truncated = false;
-            const int max_bytes = 50_000;
+            const int max_bytes = ToolConstants.MaxOutputBytes;
 
             // The limit counts UTF-16 chars, not bytes, despite the wording of the message.
             if (text.Length > max_bytes)

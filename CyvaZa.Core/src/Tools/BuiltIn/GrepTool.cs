@@ -12,7 +12,7 @@ namespace CyvaZa.Core.Tools.BuiltIn;
 /// </summary>
 public sealed class GrepTool : ITool
 {
-    private const int MaxResults = 100;
+    private const int MaxResults = ToolConstants.MaxGrepMatches;
     private const int MaxPatternLength = 1000;
 
     public ToolDescriptor Descriptor { get; } = new(
@@ -94,11 +94,11 @@ public sealed class GrepTool : ITool
             var hit_lines = result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             var truncated = hit_lines.Length > MaxResults;
             var output = string.Join("\n", hit_lines.Take(MaxResults).Select(l => l.StartsWith("./") ? l[2..] : l)) + "\n";
-            if (output.Length > 50000)
+            if (output.Length > ToolConstants.MaxOutputBytes)
             {
                 // The truncation note starts with "[", which ParseRgHits skips, so the note does
                 // not become a bogus hit.
-                output = output.Substring(0, 50000) + "\n[Output truncated]";
+                output = output.Substring(0, ToolConstants.MaxOutputBytes) + "\n[Output truncated]";
                 truncated = true;
             }
             var structured = BuildStructuredHits(pattern, ParseRgHits(output), truncated);

@@ -44,7 +44,7 @@ public async Task<ToolResult> ExecuteAsync(
                      ? oi : 0;
 
         var limit = input.TryGetProperty("limit", out var l) && l.TryGetInt32(out var li)
-                    ? li : 2000;
+                    ? li : ToolConstants.DefaultLineLimit;
 
         if (offset < 0)
             return new ToolResult("offset must be >= 0", IsError: true, IsRecoverable: true);

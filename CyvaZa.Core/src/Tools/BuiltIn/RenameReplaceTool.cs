@@ -123,9 +123,9 @@ public sealed class RenameReplaceTool : ITool
             var output = sb.ToString();
             var lineTruncated = false;
 
-            if (output.Length > 50_000)
+            if (output.Length > ToolConstants.MaxOutputBytes)
             {
-                output = output[..50_000] + $"\n[Output truncated to {50}KB]";
+                output = output[..ToolConstants.MaxOutputBytes] + $"\n[Output truncated to {ToolConstants.MaxOutputBytes / 1000}KB]";
                 lineTruncated = true;
             }
 
