@@ -2,7 +2,7 @@ namespace CyvaZa.Core.Agent;
 
 /// <summary>
 /// Why the agent loop ended for the current prompt. Mirrors the ACP
-/// <c>StopReason</c> enum and is returned by <see cref="AgenticLoop.RunAsync"/>
+/// <c>StopReason</c> enum and is returned by <see cref="AgentLoop.RunAsync"/>
 /// so surfaces (CLI, ACP) can branch on why a turn finished — produce a user
 /// message, escalate to an external monitor, decide whether to retry, etc.
 /// </summary>

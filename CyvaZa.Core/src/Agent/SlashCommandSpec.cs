@@ -3,7 +3,7 @@ namespace CyvaZa.Core.Agent;
 /// <summary>
 /// Metadata for a single slash command. The single source of truth used by
 /// the CLI dispatcher (<see cref="SlashCommandHandler"/>), the in-terminal
-/// autocomplete (<c>CliApp.ShowCommandSelector</c>), and the ACP integration
+/// autocomplete (<c>SlashCommandCompletionHandler</c>), and the ACP integration
 /// that exposes these commands to IDE clients via <c>session/update
 /// available_commands_update</c>.
 /// </summary>

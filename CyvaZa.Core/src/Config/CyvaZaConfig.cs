@@ -22,7 +22,7 @@ namespace CyvaZa.Core.Config
         public int MaxOutputTokens { get; init; } = 16_384;
 
         /// <summary>
-        /// IDE tool reverse calls made via <c>IdeMcpTransport</c> wait for the
+        /// IDE tool reverse calls made by <c>AcpServer</c> wait for the
         /// IDE's response for at most this long before failing. Covers the
         /// whole round trip: the call is queued on the IDE's dispatcher, run
         /// there, and its response written back. An IDE that is frozen,
@@ -35,8 +35,8 @@ namespace CyvaZa.Core.Config
         public int IdeReverseCallTimeoutSeconds { get; init; } = 30;
 
         /// <summary>
-        /// <c>ReadFilesTool</c> auto-inlines a requested file's content into the
-        /// result only when the file is at most this many bytes. Larger ones are
+        /// <c>AcpContentMapper</c> inlines a resource-linked file's content into the
+        /// prompt only when the file is at most this many bytes. Larger ones are
         /// reported but not inlined. Overridable per config file.
         /// </summary>
         public int MaxInlineFileBytes { get; init; } = 262_144;

@@ -2,7 +2,7 @@ namespace CyvaZa.Core.Permissions;
 
 /// <summary>
 /// Persists <c>Always allow</c> / <c>Always deny</c> decisions back to the
-/// permission store. Split from <see cref="IPermissionStore"/> because evaluation
+/// permission store. Split from <see cref="PermissionEvaluator"/> because evaluation
 /// is synchronous by design (it runs on every tool call) while persistence
 /// involves file IO and JSON round-trips — the two concerns should not share
 /// a signature. Keeping them split also lets host add non-writable stores (a

@@ -13,7 +13,7 @@ namespace CyvaZa.Core.Permissions;
 ///   reject_once  → <see cref="Deny"/>  (mapped server-side; the user
 ///                                       explicitly chose to reject this
 ///                                       single call)
-///   cancelled    → (handled separately via <see cref="PermissionDecision.Deny"/>)
+///   cancelled    → (handled separately via <see cref="PermissionVerdict.Deny"/>)
 ///
 /// AlwaysAllow / Deny must trigger a persist via
 /// <see cref="IPermissionRulePersister"/>; AllowOnce must NOT persist.

@@ -25,7 +25,7 @@ public interface IChatClientHolder
     /// Metadata for <see cref="Current"/>, including auto-discovered
     /// context window and max output tokens from the provider's model
     /// catalog. Falls back to hardcoded defaults from
-    /// <see cref="AnthropicProvider.ResolveModel"/> when the catalog
+    /// <see cref="ModelInfoResolver.Resolve"/> when the catalog
     /// does not contain the model.
     /// </summary>
     ModelInfo? CurrentModelInfo { get; }

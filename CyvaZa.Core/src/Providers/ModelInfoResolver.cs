@@ -20,8 +20,8 @@ public static class ModelInfoResolver
         bool? streaming = null;
         decimal? input_cost = null;
         decimal? output_cost = null;
-        // Starts as Hardcoded and takes the first non-Hardcoded source seen, so a later Configured
-        // source never overrides an earlier ProviderReported one.
+        // Starts as Hardcoded and takes the first non-Hardcoded source seen, so a later UserConfig
+        // source never overrides an earlier ProviderApi one.
         var source_used = ModelInfoSource.Hardcoded;
         var enabled = true;
 

@@ -5,10 +5,10 @@ namespace CyvaZa.Core.Providers;
 /// </summary>
 public enum ModelInfoSource
 {
-    /// <summary>Code-embedded fallback in <c>Anthropic/ClaudeModels.HardcodedModels</c>.</summary>
+    /// <summary>Code-embedded fallback in <see cref="ModelCapabilities"/>.</summary>
     Hardcoded,
     /// <summary>Fetched live from a provider's <c>/v1/models</c> endpoint.</summary>
     ProviderApi,
-    /// <summary>User-defined entry from <c>~/.cyvaza/settings.json</c>.</summary>
+    /// <summary>User-defined entry from <c>~/.cyvaza/config.json</c>.</summary>
     UserConfig,
 }

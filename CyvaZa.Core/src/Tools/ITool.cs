@@ -15,7 +15,7 @@ public enum ToolCategory
 
 // Exposes the id of the assistant tool call currently being executed so tools
 // can include it in outbound protocol updates. Kept separate from IToolContext
-// because the id is only populated by CompositeToolContext after parsing and
+// because the id is only populated by ToolExecutor after parsing and
 // is not available via the narrow permission/ask/progress interface.
 public interface ITrackingToolContext
 {

@@ -15,7 +15,7 @@ namespace CyvaZa.Core.Tools;
 //   <tool>name</tool> <path>...</path> <content><![CDATA[...]]></content>
 //   </tool_call>
 //
-// Any text accumulating outside a tool_call block is emitted as ParsedText.
+// Any text accumulating outside a tool_call block is emitted as a TextEvent.
 // Multiple tool_call blocks may appear in a single feed.
 public sealed class ToolCallXmlParser {
     private const string ToolCallOpen = "<tool_call>";

@@ -7,8 +7,8 @@ namespace CyvaZa.Core.Providers.Catalog;
 /// <summary>
 /// Fetches model metadata from a specific provider's live API endpoint.
 /// Implementations are next to their provider (e.g.
-/// <c>Anthropic.AnthropicModelFetcher</c>) so the merge layer
-/// (<see cref="ModelDiscovery"/>) does not have to know each API's shape.
+/// <see cref="AnthropicModelFetcher"/>) so the merge layer
+/// (<see cref="ProviderModelCatalog"/>) does not have to know each API's shape.
 ///
 /// <para>
 /// Each fetcher is responsible for parsing its provider's specific JSON wire format,
@@ -19,7 +19,7 @@ namespace CyvaZa.Core.Providers.Catalog;
 public interface IProviderModelFetcher
 {
     /// <summary>
-    /// Provider ID this fetcher handles, matching <see cref="ProviderInfo.Id"/>.
+    /// Provider ID this fetcher handles, matching <see cref="ProviderConfig.Name"/>.
     /// </summary>
     string ProviderId { get; }
 
