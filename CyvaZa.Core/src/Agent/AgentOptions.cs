@@ -22,7 +22,7 @@ public sealed record AgentOptions
     public int ContextWindowTokens { get; set; } = 200_000;
     public ToolInvocationMode ToolInvocationMode { get; init; }
     /// <summary>
-    /// Null and empty are distinct values here; the shown code gives them no meaning.
+    /// Null and empty are distinct values here: null allows every tool, an empty list none.
     /// </summary>
     public IReadOnlyList<string>? AllowedToolNames { get; init; }
     public bool IsSubAgent { get; init; }
