@@ -121,18 +121,18 @@ public sealed class RenameReplaceTool : ITool
             }
 
             var output = sb.ToString();
-            var lineTruncated = false;
+            var outputTruncated = false;
 
             if (output.Length > ToolConstants.MaxOutputBytes)
             {
                 output = output[..ToolConstants.MaxOutputBytes] + $"\n[Output truncated to {ToolConstants.MaxOutputBytes / 1000}KB]";
-                lineTruncated = true;
+                outputTruncated = true;
             }
 
             var isError = renamedDirs.Count == 0 && renamedFiles.Count == 0
                 && updatedFiles.Count == 0 && errors.Count > 0;
 
-            return Task.FromResult(new ToolResult(output, IsError: isError, WasTruncated: lineTruncated));
+            return Task.FromResult(new ToolResult(output, IsError: isError, WasTruncated: outputTruncated));
         }
         catch (Exception ex)
         {
