@@ -5,7 +5,7 @@ namespace CyvaZa.Core.Tools.BuiltIn;
 /// <summary>Reads a file from disk with optional line range.</summary>
 public sealed class ReadTool : ITool
 {
-static readonly System.Text.Json.JsonElement Schema = System.Text.Json.JsonDocument.Parse("""
+    static readonly System.Text.Json.JsonElement Schema = System.Text.Json.JsonDocument.Parse("""
 {
     "type": "object",
     "properties": {
@@ -17,12 +17,12 @@ static readonly System.Text.Json.JsonElement Schema = System.Text.Json.JsonDocum
 }
 """).RootElement.Clone();
 
-public ToolDescriptor Descriptor { get; } = new(
-    Name: "Read",
-    Description: "Reads a file from the filesystem. Returns the file content with line numbers. Supports offset and limit parameters for large files.",
-    InputSchema: Schema, IsMutating: false, RequiresPermission: false, Category: ToolCategory.BuiltIn);
+    public ToolDescriptor Descriptor { get; } = new(
+        Name: "Read",
+        Description: "Reads a file from the filesystem. Returns the file content with line numbers. Supports offset and limit parameters for large files.",
+        InputSchema: Schema, IsMutating: false, RequiresPermission: false, Category: ToolCategory.BuiltIn);
 
-public async Task<ToolResult> ExecuteAsync(
+    public async Task<ToolResult> ExecuteAsync(
         System.Text.Json.JsonElement input, IToolContext context,
         CancellationToken cancellation_token)
     {
@@ -93,7 +93,7 @@ public async Task<ToolResult> ExecuteAsync(
         }
     }
 
-private static async Task<bool> IsBinaryFile(string path, CancellationToken ct)
+    private static async Task<bool> IsBinaryFile(string path, CancellationToken ct)
     {
         // Read up to 512 bytes and check for null bytes (standard binary heuristic)
         var buffer = new byte[512];
