@@ -122,11 +122,11 @@ public static class ConfigLoader
                         InputTokenCostPer1M = TryGetProperty(item, nameof(ModelInfo.InputTokenCostPer1M), out var inc)
                             && inc.TryGetDecimal(out var inv)
                                 ? inv
-                                : (decimal?)null,
+                                : null,
                         OutputTokenCostPer1M = TryGetProperty(item, nameof(ModelInfo.OutputTokenCostPer1M), out var outc)
                             && outc.TryGetDecimal(out var ouv)
                                 ? ouv
-                                : (decimal?)null,
+                                : null,
                         Source = ParseModelInfoSource(TryGetString(item, nameof(ModelInfo.Source))) ?? ModelInfoSource.UserConfig,
                         IsEnabled = TryGetProperty(item, nameof(ModelInfo.IsEnabled), out var en)
                             ? en.ValueKind != JsonValueKind.False

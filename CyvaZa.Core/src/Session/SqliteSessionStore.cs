@@ -544,7 +544,7 @@ public sealed class SqliteSessionStore : ISessionStore, IDisposable
 									fc_args[arg_property.Name] = arg_property.Value.ValueKind switch
 									{
 										JsonValueKind.String => (object?)arg_property.Value.GetString(),
-										JsonValueKind.Number => (object?)arg_property.Value.Clone(),
+										JsonValueKind.Number => arg_property.Value.Clone(),
 										JsonValueKind.True => true,
 										JsonValueKind.False => false,
 										JsonValueKind.Null => null,
