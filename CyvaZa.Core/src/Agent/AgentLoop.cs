@@ -491,7 +491,7 @@ public sealed class AgentLoop : IDisposable
             }
 
             var input_summary = call.Parameters.Count > 0
-                ? System.Text.Json.JsonSerializer.Serialize(call.Parameters)
+                ? JsonSerializer.Serialize(call.Parameters)
                 : "";
             RaiseEvent(() => OnToolCallStart?.Invoke(call.Id, call.ToolName, input_summary));
 
@@ -529,7 +529,7 @@ public sealed class AgentLoop : IDisposable
         foreach (var call in calls)
         {
             var input_summary = call.Parameters.Count > 0
-                ? System.Text.Json.JsonSerializer.Serialize(call.Parameters)
+                ? JsonSerializer.Serialize(call.Parameters)
                 : "";
             RaiseEvent(() => OnToolCallStart?.Invoke(call.Id, call.ToolName, input_summary));
         }
@@ -886,8 +886,8 @@ public sealed class AgentLoop : IDisposable
         // Build obj as a Utf8JsonWriter over a MemoryStream so that JSON-special characters in any
         // string value (including those produced by LLM-generated tool arguments) are escaped
         // correctly. Manual $"\"{key}\": \"{value}\"" concatenation corrupts backslashes and quotes.
-        using var output_stream = new System.IO.MemoryStream();
-        using (var writer = new System.Text.Json.Utf8JsonWriter(output_stream))
+        using var output_stream = new MemoryStream();
+        using (var writer = new Utf8JsonWriter(output_stream))
         {
             writer.WriteStartObject();
 
@@ -934,7 +934,7 @@ public sealed class AgentLoop : IDisposable
             writer.WriteEndObject();
         }
 
-        using var doc = System.Text.Json.JsonDocument.Parse(output_stream.ToArray());
+        using var doc = JsonDocument.Parse(output_stream.ToArray());
         // Clone is required because the document is disposed on return, and a RootElement left
         // uncloned would point at freed memory.
         return doc.RootElement.Clone();
@@ -968,13 +968,13 @@ public sealed class AgentLoop : IDisposable
         {
             // Null or empty arguments become an empty object, so tools always receive a JSON
             // object.
-            using var empty_doc = System.Text.Json.JsonDocument.Parse("{}");
+            using var empty_doc = JsonDocument.Parse("{}");
             return empty_doc.RootElement.Clone();
         }
 
         // Serialize followed by Parse gives a standalone JsonElement. Any serialization exception
         // is caught by the caller and turned into a param error.
-        using var parsed_doc = System.Text.Json.JsonDocument.Parse(JsonSerializer.Serialize(arguments));
+        using var parsed_doc = JsonDocument.Parse(JsonSerializer.Serialize(arguments));
         return parsed_doc.RootElement.Clone();
     }
 

@@ -23,30 +23,30 @@ public static class ConfigLoader
     /// <summary>
     /// Load config by merging the three priority levels.
     /// </summary>
-    public static CyvaZaConfig Load(string working_directory, Microsoft.Extensions.Logging.ILogger? logger = null)
+    public static CyvaZaConfig Load(string working_directory, ILogger? logger = null)
     {
         var config = new CyvaZaConfig();
 
-        var user_path = System.IO.Path.Combine(ConfigPaths.UserConfigDir, "config.json");
+        var user_path = Path.Combine(ConfigPaths.UserConfigDir, "config.json");
         config = MergeFromFile(config, user_path, logger);
 
-        var project_path = System.IO.Path.Combine(working_directory, ".cyvaza", "config.json");
+        var project_path = Path.Combine(working_directory, ".cyvaza", "config.json");
         config = MergeFromFile(config, project_path, logger);
 
-        var local_path = System.IO.Path.Combine(working_directory, ".cyvaza", "config.local.json");
+        var local_path = Path.Combine(working_directory, ".cyvaza", "config.local.json");
         config = MergeFromFile(config, local_path, logger);
 
         return config;
     }
 
-    private static CyvaZaConfig MergeFromFile(CyvaZaConfig current, string path, Microsoft.Extensions.Logging.ILogger? logger)
+    private static CyvaZaConfig MergeFromFile(CyvaZaConfig current, string path, ILogger? logger)
     {
-        if (!System.IO.File.Exists(path))
+        if (!File.Exists(path))
             return current;
 
         try
         {
-            using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(path), new JsonDocumentOptions
+            using var doc = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions
             {
                 CommentHandling = JsonCommentHandling.Skip,
                 AllowTrailingCommas = true,
@@ -57,7 +57,7 @@ public static class ConfigLoader
             // Scalar overrides (missing in file → keep current value)
             string? default_provider = TryGetString(root, nameof(CyvaZaConfig.DefaultProvider)) ?? current.DefaultProvider;
             string? default_model = TryGetString(root, nameof(CyvaZaConfig.DefaultModel)) ?? current.DefaultModel;
-            CyvaZa.Core.Permissions.PermissionMode default_permission_mode = ParsePermissionMode(TryGetString(root, nameof(CyvaZaConfig.DefaultPermissionMode)))
+            PermissionMode default_permission_mode = ParsePermissionMode(TryGetString(root, nameof(CyvaZaConfig.DefaultPermissionMode)))
                 ?? current.DefaultPermissionMode;
             ToolInvocationMode tool_invocation_mode = ParseToolInvocationMode(TryGetString(root, nameof(CyvaZaConfig.ToolInvocationMode)))
                 ?? current.ToolInvocationMode;
@@ -240,7 +240,7 @@ public static class ConfigLoader
         }
     }
 
-    private static IEnumerable<CyvaZa.Core.Permissions.PermissionRule> ParsePermissionRules(JsonElement perms_el, PermissionVerdict verdict, string key)
+    private static IEnumerable<PermissionRule> ParsePermissionRules(JsonElement perms_el, PermissionVerdict verdict, string key)
     {
         if (TryGetProperty(perms_el, key, out var rules_el))
         {
@@ -252,7 +252,7 @@ public static class ConfigLoader
                 // A rule that is not a string is skipped, as other non-string values are.
                 var pattern = rule_el.ValueKind == JsonValueKind.String ? rule_el.GetString() : null;
                 if (pattern != null)
-                    yield return new CyvaZa.Core.Permissions.PermissionRule(pattern, verdict, null);
+                    yield return new PermissionRule(pattern, verdict, null);
             }
         }
     }
@@ -290,12 +290,12 @@ public static class ConfigLoader
     private static string? TryGetString(JsonElement el, string pascal_name)
         => TryGetProperty(el, pascal_name, out var val) && val.ValueKind == JsonValueKind.String ? val.GetString() : null;
 
-    private static CyvaZa.Core.Permissions.PermissionMode? ParsePermissionMode(string? value) => value?.ToLowerInvariant() switch
+    private static PermissionMode? ParsePermissionMode(string? value) => value?.ToLowerInvariant() switch
     {
-        "default"    => CyvaZa.Core.Permissions.PermissionMode.Default,
-        "acceptedits" => CyvaZa.Core.Permissions.PermissionMode.AcceptEdits,
-        "plan"       => CyvaZa.Core.Permissions.PermissionMode.Plan,
-        "auto"       => CyvaZa.Core.Permissions.PermissionMode.Auto,
+        "default"    => PermissionMode.Default,
+        "acceptedits" => PermissionMode.AcceptEdits,
+        "plan"       => PermissionMode.Plan,
+        "auto"       => PermissionMode.Auto,
         _            => null,
     };
 
