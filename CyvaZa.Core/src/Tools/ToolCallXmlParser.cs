@@ -89,8 +89,7 @@ public sealed class ToolCallXmlParser {
         // Only text older than the last 64 chars is emitted, so a "<tool_call>" split across
         // chunks is never flushed half-seen. Example: at 257 chars, 193 are emitted and 64 kept.
         if (_outside_buffer.Length > OutsideBufferFlushThreshold) {
-            int keep = OutsideBufferTailKeep;
-            int emit_len = _outside_buffer.Length - keep;
+            int emit_len = _outside_buffer.Length - OutsideBufferTailKeep;
             EmitOutsideText(_outside_buffer.ToString(0, emit_len));
             _outside_buffer.Remove(0, emit_len);
         }
