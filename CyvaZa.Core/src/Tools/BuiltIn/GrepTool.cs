@@ -49,9 +49,9 @@ public sealed class GrepTool : ITool
             // Try ripgrep first
             var args = new List<string>(4)
             {
-                $"--line-number",
-                $"--no-heading",
-                $"--color=never",
+                "--line-number",
+                "--no-heading",
+                "--color=never",
                 $"--max-count={MaxResults}",
             };
             if (literal)
