@@ -47,7 +47,7 @@ public sealed class GrepTool : ITool
         try
         {
             // Try ripgrep first
-            var args = new List<string>(4)
+            var args = new List<string>
             {
                 "--line-number",
                 "--no-heading",
