@@ -883,7 +883,7 @@ public sealed class AgentLoop : IDisposable
 
     internal static JsonElement ConvertParameters(Dictionary<string, string> parameters, JsonElement? schema)
     {
-        // Build obj as a Utf8JsonWriter over a MemoryStream so that JSON-special characters in any
+        // Build it with a Utf8JsonWriter over a MemoryStream so that JSON-special characters in any
         // string value (including those produced by LLM-generated tool arguments) are escaped
         // correctly. Manual $"\"{key}\": \"{value}\"" concatenation corrupts backslashes and quotes.
         using var output_stream = new MemoryStream();
