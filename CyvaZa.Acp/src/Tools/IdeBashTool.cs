@@ -31,11 +31,11 @@ public sealed class IdeBashTool : ITool
     private readonly AcpServer _server;
     private readonly ILogger<IdeBashTool>? _logger;
 
-    public IdeBashTool(ITool _fallback, AcpServer _server, ILogger<IdeBashTool>? _logger = null)
+    public IdeBashTool(ITool fallback, AcpServer server, ILogger<IdeBashTool>? logger = null)
     {
-        this._fallback = _fallback;
-        this._server = _server;
-        this._logger = _logger;
+        _fallback = fallback;
+        _server = server;
+        _logger = logger;
     }
 
     public ToolDescriptor Descriptor => _fallback.Descriptor;

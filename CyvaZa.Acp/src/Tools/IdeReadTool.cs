@@ -30,11 +30,11 @@ public sealed class IdeReadTool : ITool
     private readonly AcpServer _server;
     private readonly ILogger<IdeReadTool>? _logger;
 
-    public IdeReadTool(ITool _fallback, AcpServer _server, ILogger<IdeReadTool>? _logger = null)
+    public IdeReadTool(ITool fallback, AcpServer server, ILogger<IdeReadTool>? logger = null)
     {
-        this._fallback = _fallback;
-        this._server = _server;
-        this._logger = _logger;
+        _fallback = fallback;
+        _server = server;
+        _logger = logger;
     }
 
     public ToolDescriptor Descriptor => _fallback.Descriptor;

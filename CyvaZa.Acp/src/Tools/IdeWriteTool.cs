@@ -25,11 +25,11 @@ public sealed class IdeWriteTool : ITool
     private readonly AcpServer _server;
     private readonly ILogger<IdeWriteTool>? _logger;
 
-    public IdeWriteTool(ITool _fallback, AcpServer _server, ILogger<IdeWriteTool>? _logger = null)
+    public IdeWriteTool(ITool fallback, AcpServer server, ILogger<IdeWriteTool>? logger = null)
     {
-        this._fallback = _fallback;
-        this._server = _server;
-        this._logger = _logger;
+        _fallback = fallback;
+        _server = server;
+        _logger = logger;
     }
 
     public ToolDescriptor Descriptor => _fallback.Descriptor;
