@@ -57,7 +57,7 @@ public sealed class IdeBashTool : ITool
         string? command = input.TryGetProperty("command", out JsonElement commandEl) ? commandEl.GetString() : null;
         // A missing or non-integer "timeout" gets 120000 ms, which is two minutes and matches the
         // default in the class summary.
-        int timeout_ms = input.TryGetProperty("timeout", out JsonElement timeoutEl) && timeoutEl.TryGetInt32(out int t) ? t : 120_000;
+        int timeout_ms = input.TryGetProperty("timeout", out JsonElement timeoutEl) && timeoutEl.TryGetInt32(out int t) ? t : ToolConstants.DefaultTimeoutMs;
 
         if (string.IsNullOrWhiteSpace(command))
         {

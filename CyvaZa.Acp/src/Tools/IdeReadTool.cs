@@ -73,7 +73,7 @@ public sealed class IdeReadTool : ITool
         // offset 10 becomes ideLine 11.
         int offset = input.TryGetProperty("offset", out JsonElement offsetEl) && offsetEl.TryGetInt32(out int o) ? Math.Max(0, o) : 0;
         // The default cap is 2000 lines, and a non-integer value also gets the default.
-        int limit = input.TryGetProperty("limit", out JsonElement limitEl) && limitEl.TryGetInt32(out int l) ? l : 2000;
+        int limit = input.TryGetProperty("limit", out JsonElement limitEl) && limitEl.TryGetInt32(out int l) ? l : ToolConstants.DefaultLineLimit;
 
         // ACP enforces 1-based, so we only emit when > 0.
         int? ideLine = offset > 0 ? offset + 1 : null;
