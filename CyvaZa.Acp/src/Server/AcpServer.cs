@@ -1021,11 +1021,9 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             await session.SetModeAsync(new_mode.Value).ConfigureAwait(false);
             await _session_store.UpdatePermissionModeAsync(session.SessionId, config_params.Value, CancellationToken.None);
 
-            var id = session.SessionId;
-
             var config_update = await BuildConfigOptionUpdateAsync(session).ConfigureAwait(false);
             EnqueueNotification(new SessionUpdateParams(
-                SessionId: id,
+                SessionId: session.SessionId,
                 Update: config_update));
 
             // Clone detaches the element from the parsed document so it stays valid independently
@@ -1056,10 +1054,9 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             var budget = AcpThoughtLevelCatalog.ToBudgetTokens(config_params.Value);
             session.SetThinkingBudget(budget);
 
-            var update_id = session.SessionId;
             var config_update = await BuildConfigOptionUpdateAsync(session).ConfigureAwait(false);
             EnqueueNotification(new SessionUpdateParams(
-                SessionId: update_id,
+                SessionId: session.SessionId,
                 Update: config_update));
 
             return JsonDocument.Parse("{}").RootElement.Clone();
@@ -1185,10 +1182,9 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
             session.SetModel(new_client, model_id, ConfiguredModel(model_id));
             await _session_store.UpdateModelAsync(session.SessionId, model_id, CancellationToken.None);
 
-            var id = session.SessionId;
             var config_update = await BuildConfigOptionUpdateAsync(session).ConfigureAwait(false);
             EnqueueNotification(new SessionUpdateParams(
-                SessionId: id,
+                SessionId: session.SessionId,
                 Update: config_update));
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -1269,8 +1265,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         int? limit,
         CancellationToken cancellation_token)
     {
-        var extra = new FsReadTextFileParams(session_id, path, line, limit);
-        return InvokeReverseAsync<FsReadTextFileResult>("fs/read_text_file", extra, cancellation_token);
+        return InvokeReverseAsync<FsReadTextFileResult>("fs/read_text_file", new FsReadTextFileParams(session_id, path, line, limit), cancellation_token);
     }
 
     /// <summary>
@@ -1768,7 +1763,6 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         // directories as in scope.
         var system_prompt = SystemPromptBuilder.Build(working_directory, ide_wrapped_registry, instructions, additional_directories);
 
-        var permission_evaluator = _permission_evaluator;
         var initial_mode = ResolveInitialMode(session_record);
         var agent_options = new AgentOptions
         {
@@ -1794,7 +1788,7 @@ public sealed class AcpServer : IAsyncDisposable, IFileFetcher
         var tool_context = new AcpToolContext(
             working_directory: working_directory,
             initial_mode: initial_mode,
-            permission_evaluator: permission_evaluator,
+            permission_evaluator: _permission_evaluator,
             server: this,
             session_id: session_record.Id,
             rule_persister: _rule_persister);
