@@ -880,10 +880,10 @@ public sealed class AcpSession : IAsyncDisposable
 				break;
 
 			case "WebSearch":
-				if (input.TryGetProperty("query", out JsonElement qp2)
-					&& qp2.GetString() is { } qp2_str)
+				if (input.TryGetProperty("query", out JsonElement sq)
+					&& sq.GetString() is { } sq_str)
 				{
-					return $"Search \"{Truncate(qp2_str, 32)}\"";
+					return $"Search \"{Truncate(sq_str, 32)}\"";
 				}
 				break;
 
