@@ -333,7 +333,7 @@ public sealed class AcpSession : IAsyncDisposable
 
 		// The editor's dropdown still uses 'plan' / 'build' / 'ask' as ACP mode ids, so
 		// emit the legacy 'currentMode_update' alongside the 'config_option_update'.
-		// Editors that haven't yet picked up Option-A keep updating their mode dropdown.
+		// Editors that haven't yet picked up config options keep updating their mode dropdown.
 		string legacy_mode_id = AcpModeCatalog.ToAcpId(mode);
 		// The legacy mode update is sent synchronously, before any config option update.
 		SendUpdate(new CurrentModeUpdate(legacy_mode_id));
