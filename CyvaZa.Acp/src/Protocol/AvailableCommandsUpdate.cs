@@ -17,4 +17,4 @@ public sealed record AvailableCommandsUpdate(
 public sealed record AvailableCommand(
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("description")] string Description,
-    [property: JsonPropertyName("input")] JsonElement? Input = default);
+    [property: JsonPropertyName("input")] JsonElement? Input = null);

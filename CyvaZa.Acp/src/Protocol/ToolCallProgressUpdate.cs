@@ -13,6 +13,6 @@ public sealed record ToolCallProgressUpdate(
     [property: JsonPropertyName("kind")] string? Kind = null,
     [property: JsonPropertyName("content")] ToolCallContent[]? Content = null,
     [property: JsonPropertyName("locations")] ToolCallLocation[]? Locations = null,
-    [property: JsonPropertyName("rawInput")] JsonElement? RawInput = default,
-    [property: JsonPropertyName("rawOutput")] JsonElement? RawOutput = default
+    [property: JsonPropertyName("rawInput")] JsonElement? RawInput = null,
+    [property: JsonPropertyName("rawOutput")] JsonElement? RawOutput = null
 ) : SessionUpdate("tool_call_update");
