@@ -31,11 +31,11 @@ public sealed class IdeBashTool : ITool
     private readonly AcpServer _server;
     private readonly ILogger<IdeBashTool>? _logger;
 
-    public IdeBashTool(ITool _fallback, AcpServer _server, ILogger<IdeBashTool>? _logger = null)
+    public IdeBashTool(ITool fallback, AcpServer server, ILogger<IdeBashTool>? logger = null)
     {
-        this._fallback = _fallback;
-        this._server = _server;
-        this._logger = _logger;
+        _fallback = fallback;
+        _server = server;
+        _logger = logger;
     }
 
     public ToolDescriptor Descriptor => _fallback.Descriptor;
@@ -57,7 +57,7 @@ public sealed class IdeBashTool : ITool
         string? command = input.TryGetProperty("command", out JsonElement commandEl) ? commandEl.GetString() : null;
         // A missing or non-integer "timeout" gets 120000 ms, which is two minutes and matches the
         // default in the class summary.
-        int timeout_ms = input.TryGetProperty("timeout", out JsonElement timeoutEl) && timeoutEl.TryGetInt32(out int t) ? t : 120_000;
+        int timeout_ms = input.TryGetProperty("timeout", out JsonElement timeoutEl) && timeoutEl.TryGetInt32(out int t) ? t : ToolConstants.DefaultTimeoutMs;
 
         if (string.IsNullOrWhiteSpace(command))
         {

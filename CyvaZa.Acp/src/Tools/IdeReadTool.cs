@@ -30,11 +30,11 @@ public sealed class IdeReadTool : ITool
     private readonly AcpServer _server;
     private readonly ILogger<IdeReadTool>? _logger;
 
-    public IdeReadTool(ITool _fallback, AcpServer _server, ILogger<IdeReadTool>? _logger = null)
+    public IdeReadTool(ITool fallback, AcpServer server, ILogger<IdeReadTool>? logger = null)
     {
-        this._fallback = _fallback;
-        this._server = _server;
-        this._logger = _logger;
+        _fallback = fallback;
+        _server = server;
+        _logger = logger;
     }
 
     public ToolDescriptor Descriptor => _fallback.Descriptor;
@@ -73,7 +73,7 @@ public sealed class IdeReadTool : ITool
         // offset 10 becomes ideLine 11.
         int offset = input.TryGetProperty("offset", out JsonElement offsetEl) && offsetEl.TryGetInt32(out int o) ? Math.Max(0, o) : 0;
         // The default cap is 2000 lines, and a non-integer value also gets the default.
-        int limit = input.TryGetProperty("limit", out JsonElement limitEl) && limitEl.TryGetInt32(out int l) ? l : 2000;
+        int limit = input.TryGetProperty("limit", out JsonElement limitEl) && limitEl.TryGetInt32(out int l) ? l : ToolConstants.DefaultLineLimit;
 
         // ACP enforces 1-based, so we only emit when > 0.
         int? ideLine = offset > 0 ? offset + 1 : null;
