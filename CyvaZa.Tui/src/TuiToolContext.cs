@@ -14,13 +14,13 @@ public sealed class TuiToolContext : IToolContext
     private readonly SemaphoreSlim _permission_gate;
 
     public TuiToolContext(
-        string _working_directory,
-        PermissionMode _initial_mode,
-        PermissionEvaluator _permission_evaluator)
+        string working_directory,
+        PermissionMode initial_mode,
+        PermissionEvaluator permission_evaluator)
     {
-        this._working_directory = _working_directory;
-        this._permission_evaluator = _permission_evaluator;
-        CurrentPermissionMode = _initial_mode;
+        _working_directory = working_directory;
+        _permission_evaluator = permission_evaluator;
+        CurrentPermissionMode = initial_mode;
         _session_allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         _session_patterns = new List<string>();
         _permission_gate = new SemaphoreSlim(1, 1);
