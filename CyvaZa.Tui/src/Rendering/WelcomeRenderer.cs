@@ -417,7 +417,7 @@ internal sealed class WelcomeRenderer
 
                 // Tool calls are listed after the message text, each on its own line with the
                 // assistant glyph, whether or not any text was shown.
-                foreach (var c in System.Linq.Enumerable.OfType<FunctionCallContent>(contents))
+                foreach (var c in contents.OfType<FunctionCallContent>())
                 {
                     var sub = ToolArgFormatter.Format(c.Name, c.Arguments != null
                         ? System.Text.Json.JsonSerializer.Serialize(c.Arguments) : "");
@@ -461,11 +461,7 @@ internal sealed class WelcomeRenderer
     {
         // Joins every text part of the message with no separator and ignores non-text content such
         // as tool calls.
-        return string.Join("", System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.OfType<TextContent>(contents),
-                t => t.Text != null),
-            (TextContent t) => t.Text));
+        return string.Join("", contents.OfType<TextContent>().Where(t => t.Text != null).Select(t => t.Text));
     }
 
     /// <summary>
