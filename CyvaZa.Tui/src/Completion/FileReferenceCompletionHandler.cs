@@ -86,7 +86,7 @@ public sealed class FileReferenceCompletionHandler
             var dir_info = new DirectoryInfoWrapper(new DirectoryInfo(_working_directory));
             // Executes the full walk before the 20-item cap applies; the cap limits results, not
             // traversal.
-            var found = matcher.Execute((DirectoryInfoBase)dir_info);
+            var found = matcher.Execute(dir_info);
 
             foreach (FilePatternMatch match in found.Files)
             {

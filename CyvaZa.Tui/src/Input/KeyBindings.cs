@@ -25,7 +25,7 @@ public static class KeyBindings {
 		if (ctrl && k == ConsoleKey.J)
 			return new(InputAction.Newline, '\0');
 		// Shift+Tab must come before the plain Tab check, which would otherwise take it.
-		if ((k == ConsoleKey.Tab && shift))
+		if (k == ConsoleKey.Tab && shift)
 			return new(InputAction.CycleMode, '\0');
 
 		// While a popup is open, Tab and Enter accept the completion and
