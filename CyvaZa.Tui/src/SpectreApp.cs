@@ -1860,8 +1860,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                     PickerModal<string> modal = new PickerModal<string>(
                         "Provider type", ProviderConfig.KnownTypes, t => t,
                         "No items.", 50, "↑↓ select  Enter confirm  Esc cancel");
-                    string? chosen = await ctx.PushAsync(modal, ct2).ConfigureAwait(false);
-                    return chosen;
+                    return await ctx.PushAsync(modal, ct2).ConfigureAwait(false);
                 }),
 
             new FormField("API key", api_key != null ? "••••(set)" : "(not set)",

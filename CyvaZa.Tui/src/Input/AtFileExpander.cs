@@ -60,16 +60,14 @@ public static class AtFileExpander
             if (ch == '@' && at_boundary && i + 1 < user_text.Length
                 && !char.IsWhiteSpace(user_text[i + 1]))
             {
-                int end;
                 // TryMatch prefers the longest candidate naming an existing file, which lets paths
                 // contain spaces. On failure, end stops at the first whitespace after '@'.
-                var token = AtFileMatcher.TryMatch(user_text, i, working_directory, out end);
+                var token = AtFileMatcher.TryMatch(user_text, i, working_directory, out int end);
                 if (token is null)
                 {
                     // The fallback token is the first whitespace-free run, so TryExpand can still
                     // warn that it was not found.
-                    var raw = user_text[(i + 1)..end];
-                    token = raw;
+                    token = user_text[(i + 1)..end];
                 }
 
                 // Images are tried first. A HEIC file also returns true (as a skip marker), so it
