@@ -115,27 +115,27 @@ public sealed class CompletionPopup
 
         var sb = new StringBuilder();
         // Set once a line is written, so each later line is preceded by a newline.
-        bool first = false;
+        bool wrote_line = false;
 
         if (arrow_up_above)
         {
             sb.Append($"[{ThemeColors.Markup.Dim}]  ↑ {start} more[/]");
-            first = true;
+            wrote_line = true;
         }
 
         for (int v = start; v < end; v++)
         {
             var item = snap.Items[v];
-            if (first) sb.Append('\n');
+            if (wrote_line) sb.Append('\n');
 
             bool sel = v == _selected;
             string marker = sel ? "❯" : " ";
-            string label = sel ? ThemeColors.Markup.Accent : ThemeColors.Markup.AccentSoft;
-            sb.Append($"[{label}]{marker} {Escape(item.DisplayLabel)}[/]");
+            string color = sel ? ThemeColors.Markup.Accent : ThemeColors.Markup.AccentSoft;
+            sb.Append($"[{color}]{marker} {Escape(item.DisplayLabel)}[/]");
             if (!string.IsNullOrEmpty(item.Description))
                 sb.Append($"  [{ThemeColors.Markup.Dim}]{Escape(item.Description)}[/]");
 
-            first = true;
+            wrote_line = true;
         }
 
         if (arrow_down_below)

@@ -317,11 +317,11 @@ public static class PromptHighlighter
             var j = line.IndexOf(' ');
             // The command word runs to the first space, or to the end of the line if there is
             // none.
-            var word = j < 0 ? line.Length : j;
+            var word_end = j < 0 ? line.Length : j;
             sb.Append($"[bold {ThemeColors.Markup.Accent}]");
-            sb.Append(Escape(line[..word]));
+            sb.Append(Escape(line[..word_end]));
             sb.Append("[/]");
-            i = word;
+            i = word_end;
         }
         // Bang shell shorthand at line 0 only.
         else if (is_bang_start && line.Length > 0)

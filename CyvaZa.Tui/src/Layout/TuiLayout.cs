@@ -29,11 +29,11 @@ public static class TuiLayout
         // cells behind.
         IRenderable statusBar = new PaddedRenderable(status_bar.Render(status_state, width), width);
         // While voice input is active, both the footer rule and the divider take the voice colour.
-        var sessionColorHex = is_voice_active
+        var ruleColor = is_voice_active
             ? ThemeColors.VoiceHighlight
             : ThemeColors.Rule;
         var sessionRuleStyle = new Spectre.Console.Style(
-            foreground: sessionColorHex,
+            foreground: ruleColor,
             background: null,
             decoration: null);
         // The session-id footer is a Rule with the id as a centered caption.
@@ -50,11 +50,11 @@ public static class TuiLayout
 
         // Two blank filler rows separate the last committed transcript
         // line from the bottom chrome cluster.
-        var spinnerWidth = Math.Max(1, width);
-        string spinnerLineText = new string(' ', spinnerWidth);
-        IRenderable spinnerLine = new Markup(spinnerLineText);
+        var fillerWidth = Math.Max(1, width);
+        string fillerLineText = new string(' ', fillerWidth);
+        IRenderable firstFillerLine = new Markup(fillerLineText);
         // The second filler shares the same text, so both rows always have the same width.
-        IRenderable filler2Line = new Markup(spinnerLineText);
+        IRenderable secondFillerLine = new Markup(fillerLineText);
 
         // Without a popup the stack is the same, except that nothing sits between the fillers and
         // the footer.
@@ -62,8 +62,8 @@ public static class TuiLayout
         {
             // The popup sits between the filler rows and the session footer.
             return new Rows(
-                spinnerLine,
-                filler2Line,
+                firstFillerLine,
+                secondFillerLine,
                 popup,
                 sessionFooter,
                 editor_body,
@@ -72,8 +72,8 @@ public static class TuiLayout
         }
 
         return new Rows(
-            spinnerLine,
-            filler2Line,
+            firstFillerLine,
+            secondFillerLine,
             sessionFooter,
             editor_body,
             statusBarDivider,

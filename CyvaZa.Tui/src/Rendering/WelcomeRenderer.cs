@@ -126,7 +126,7 @@ internal sealed class WelcomeRenderer
         // trailing "voice (STT)" / "speak (TTS)" entries are also the first
         // chance the user has to discover ^Y / ^S — placing them in the
         // table beats burying them in a keyboard-reference doc.
-        var accent = ThemeColors.Markup.VoiceHighlight;
+        var voice_color = ThemeColors.Markup.VoiceHighlight;
         var general_shortcuts = new (string Token, string Label)[]
         {
             ("⇧Tab",  "perm mode"),
@@ -151,7 +151,7 @@ internal sealed class WelcomeRenderer
         // 9 is the visible width of "── voice " before the fill.
         var voice_fill = Math.Max(1, key_cell_width - 9); // tail of "── voice ─…"
         var general_sub = $"[{dim_color}]── [/][{primary}]general[/][{dim_color}] {new string('─', gen_fill)}[/]";
-        var voice_sub = $"[{dim_color}]── [/][{accent}]voice[/][{dim_color}] {new string('─', voice_fill)}[/]";
+        var voice_sub = $"[{dim_color}]── [/][{voice_color}]voice[/][{dim_color}] {new string('─', voice_fill)}[/]";
 
         var right = new List<string>
         {
@@ -176,7 +176,7 @@ internal sealed class WelcomeRenderer
                     : new string(' ', key_cell_width);
                 var voice_cell = r < voice_shortcuts.Length
                     ? FormatKeyCell(voice_shortcuts[r].Token, voice_shortcuts[r].Label,
-                        key_cell_width, 4, accent, secondary)
+                        key_cell_width, 4, voice_color, secondary)
                     : "";
                 right.Add($"{left_cell}  {right_cell}  {voice_cell}");
             }
