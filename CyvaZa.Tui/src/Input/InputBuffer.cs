@@ -267,18 +267,18 @@ public sealed class InputBuffer {
 		string line = _lines[CursorLine];
 		// The ends of the line are always boundaries, so nothing needs to be done there.
 		if (CursorCol <= 0 || CursorCol >= line.Length) return;
-		int byte_pos = 0;
-		while (byte_pos < CursorCol) {
-			int cell_len = System.Globalization.StringInfo.GetNextTextElementLength(line, byte_pos);
+		int char_pos = 0;
+		while (char_pos < CursorCol) {
+			int element_len = System.Globalization.StringInfo.GetNextTextElementLength(line, char_pos);
 			// A non-positive element length would loop forever, so the scan stops.
-			if (cell_len <= 0) break;
-			int next = byte_pos + cell_len;
+			if (element_len <= 0) break;
+			int next = char_pos + element_len;
 			// If the caret falls inside an element, it moves back to that element's start.
 			if (next > CursorCol) {
-				CursorCol = byte_pos;
+				CursorCol = char_pos;
 				break;
 			}
-			byte_pos = next;
+			char_pos = next;
 		}
 	}
 
@@ -293,15 +293,15 @@ public sealed class InputBuffer {
 		if (char_index <= 0) return 0;
 		if (char_index > line.Length) char_index = line.Length;
 		int prev = 0;
-		int byte_pos = 0;
-		while (byte_pos < char_index) {
-			int cell_len = System.Globalization.StringInfo.GetNextTextElementLength(line, byte_pos);
-			if (cell_len <= 0) return byte_pos;
-			int next = byte_pos + cell_len;
+		int char_pos = 0;
+		while (char_pos < char_index) {
+			int element_len = System.Globalization.StringInfo.GetNextTextElementLength(line, char_pos);
+			if (element_len <= 0) return char_pos;
+			int next = char_pos + element_len;
 			// Returns the start of the element that ends at or covers char_index.
-			if (next >= char_index) return byte_pos;
+			if (next >= char_index) return char_pos;
 			prev = next;
-			byte_pos = next;
+			char_pos = next;
 		}
 		return prev;
 	}
