@@ -643,11 +643,11 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                 // is still reachable while the daemon is Idle.
                 if (_voice_client is not null && _voice_client.Activity is not VoiceActivity.Idle)
                 {
-                    VoiceActivity a = _voice_client.Activity;
+                    VoiceActivity activity = _voice_client.Activity;
                     // While speech or a modal pause is active, only playback stops and the editor
                     // keeps its text. In any other busy state the listen cycle is stopped and the
                     // dictated text is cleared.
-                    if (a is VoiceActivity.Speaking or VoiceActivity.PausedForModal)
+                    if (activity is VoiceActivity.Speaking or VoiceActivity.PausedForModal)
                         _voice_client.StopSpeaking();
                     else
                     {
@@ -1579,8 +1579,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             {
                 // The throwaway client is disposed straight away through the factory. Only whether
                 // Create throws matters here.
-                IChatClient tmp = _client_factory!.Create(chosen);
-                _client_factory.DisposeClient(tmp);
+                IChatClient probe_client = _client_factory!.Create(chosen);
+                _client_factory.DisposeClient(probe_client);
             }
             catch (Exception ex)
             {
@@ -1950,9 +1950,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             () =>
             {
                 // The type field's display value holds the picked type.
-                string key_result = fields[0].DisplayValue;
-                bool type_changed = !string.Equals(key_result, provider.Name, StringComparison.Ordinal);
-                new_type = type_changed ? key_result : provider.Type;
+                string picked_type = fields[0].DisplayValue;
+                bool type_changed = !string.Equals(picked_type, provider.Name, StringComparison.Ordinal);
+                new_type = type_changed ? picked_type : provider.Type;
                 return provider with
                 {
                     Type = new_type,
@@ -2006,7 +2006,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         if (p.Name.StartsWith("+"))
             return p.Name;
 
-        string display = !string.Equals(p.Name, p.EffectiveType, StringComparison.Ordinal)
+        string type_suffix = !string.Equals(p.Name, p.EffectiveType, StringComparison.Ordinal)
             ? $"  ({p.EffectiveType})"
             : "";
 
@@ -2014,7 +2014,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             ? ""
             : p.EffectiveType is "ollama" or "lm-studio" or "local" ? "" : "  [no key]";
 
-        return $"{p.Name}{display}{key_status}";
+        return $"{p.Name}{type_suffix}{key_status}";
     }
 
     private void RebuildCatalogFetchers()
