@@ -93,14 +93,14 @@ public sealed class SlashActionRegistry
             await handler(ct).ConfigureAwait(false);
             return true;
         }
-        foreach (var (prefix, ph) in _prefix)
+        foreach (var (prefix, prefix_handler) in _prefix)
         {
             if (action.StartsWith(prefix, StringComparison.Ordinal))
             {
                 // The handler gets only the text after the prefix. "idle_timeout:30m" with the
                 // 13-character prefix "idle_timeout:" passes "30m", and the bare prefix passes "".
                 var arg = action.Substring(prefix.Length);
-                await ph(arg, ct).ConfigureAwait(false);
+                await prefix_handler(arg, ct).ConfigureAwait(false);
                 return true;
             }
         }

@@ -39,12 +39,12 @@ public sealed class PermissionPrompt : ITuiModal<PermissionChoice>
 
         while (!ct.IsCancellationRequested)
         {
-            ConsoleKeyInfo b;
-            try { b = await keys.ReadAsync(ct).ConfigureAwait(false); }
+            ConsoleKeyInfo key;
+            try { key = await keys.ReadAsync(ct).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
             catch (ChannelClosedException) { break; }
 
-            if (b.Key == ConsoleKey.UpArrow)
+            if (key.Key == ConsoleKey.UpArrow)
             {
                 // Up and Down wrap around. With 3 options, Up from index 0 goes to 2, and Down
                 // from index 2 goes to 0.
@@ -52,13 +52,13 @@ public sealed class PermissionPrompt : ITuiModal<PermissionChoice>
                 RenderPanel(sink, _tool_name, _display, _patterns, selected);
                 continue;
             }
-            if (b.Key == ConsoleKey.DownArrow)
+            if (key.Key == ConsoleKey.DownArrow)
             {
                 selected = (selected + 1) % _patterns.Length;
                 RenderPanel(sink, _tool_name, _display, _patterns, selected);
                 continue;
             }
-            if (b.Key == ConsoleKey.Escape)
+            if (key.Key == ConsoleKey.Escape)
             {
                 sink.ClearEphemeral();
                 PrintOutcome(sink, "Denied", ThemeColors.Markup.Error);
@@ -66,7 +66,7 @@ public sealed class PermissionPrompt : ITuiModal<PermissionChoice>
                 // since nothing is persisted.
                 return new PermissionChoice(PermissionAction.Deny, null, PersistenceScope.Session);
             }
-            if (b.Key == ConsoleKey.Enter)
+            if (key.Key == ConsoleKey.Enter)
             {
                 string selectedOption = _patterns[selected];
                 // Index 0 always means a one-time allow, whatever its label says. Callers must
@@ -127,29 +127,29 @@ public sealed class PermissionPrompt : ITuiModal<PermissionChoice>
         // chosen row.
         while (!cancellation_token.IsCancellationRequested)
         {
-            ConsoleKeyInfo b;
-            try { b = await keys.ReadAsync(cancellation_token).ConfigureAwait(false); }
+            ConsoleKeyInfo key;
+            try { key = await keys.ReadAsync(cancellation_token).ConfigureAwait(false); }
             catch (OperationCanceledException) { break; }
             catch (ChannelClosedException) { break; }
 
-            if (b.Key == ConsoleKey.UpArrow)
+            if (key.Key == ConsoleKey.UpArrow)
             {
                 selected = selected == 0 ? scopes.Length - 1 : selected - 1;
                 RenderScopePanel(sink, pattern, scopes, selected);
                 continue;
             }
-            if (b.Key == ConsoleKey.DownArrow)
+            if (key.Key == ConsoleKey.DownArrow)
             {
                 selected = (selected + 1) % scopes.Length;
                 RenderScopePanel(sink, pattern, scopes, selected);
                 continue;
             }
-            if (b.Key == ConsoleKey.Escape)
+            if (key.Key == ConsoleKey.Escape)
             {
                 sink.ClearEphemeral();
                 return PersistenceScope.Session;
             }
-            if (b.Key == ConsoleKey.Enter)
+            if (key.Key == ConsoleKey.Enter)
             {
                 sink.ClearEphemeral();
                 // This clears the scope panel. The caller then prints the outcome line to

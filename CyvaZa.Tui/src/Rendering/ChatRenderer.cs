@@ -59,10 +59,10 @@ public sealed class ChatRenderer
         {
             // Terminal height is the only state carried over; other writers start fresh, so
             // unflushed streaming text and collapsed tool groups are dropped.
-            var th = _tool_calls.TerminalHeight;
+            var terminal_height = _tool_calls.TerminalHeight;
             _sink = sink;
             _streaming = new StreamingTextWriter(sink);
-            _tool_calls = new ToolCallRenderer(sink) { TerminalHeight = th };
+            _tool_calls = new ToolCallRenderer(sink) { TerminalHeight = terminal_height };
             _sub_agent = new SubAgentRenderer(sink);
             _welcome = new WelcomeRenderer(sink);
             _messages = new SystemMessageWriter(sink);
