@@ -70,7 +70,7 @@ public static class AttachmentPathDetector
     /// the model can still process the textual path if it wants to
     /// reason about the file.
     /// </summary>
-    /// <param name="input">Raw user input from <c>TuiInputEditor.Submit()</c>.</param>
+    /// <param name="input">Raw user input from <c>PromptEditor.Submit()</c>.</param>
     /// <param name="working_directory">
     /// Project root for resolving relative paths. Most drag-and-drop
     /// actions paste absolute paths, but file-browser plugins sometimes

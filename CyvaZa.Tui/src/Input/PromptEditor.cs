@@ -116,7 +116,7 @@ public sealed class PromptEditor
     {
         // Multi-line buffer: Up arrow moves caret within buffer if not on first line.
         if (_buffer.LineCount > 1 && _buffer.Up()) return true;
-        // History receives the current text, which presumably lets it restore an unsent draft when
+        // History receives the current text, so it can hand back the unsent draft when
         // the user steps forward past the newest entry.
         if (_history.Previous(_buffer.Text) is string prev)
         {
