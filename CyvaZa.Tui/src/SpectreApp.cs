@@ -835,9 +835,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
         // Mirror the voice activity into the layout so it can show a
         // listening marker while voice is active.
-        VoiceActivity? daemon_activity = _voice_client?.Activity ?? _voice_state?.Activity;
-        bool voice_listening = daemon_activity is not null
-            && daemon_activity != VoiceActivity.Idle;
+        VoiceActivity? voice_activity = _voice_client?.Activity ?? _voice_state?.Activity;
+        bool voice_active = voice_activity is not null
+            && voice_activity != VoiceActivity.Idle;
         IRenderable? popup_renderable = _editor.Popup.IsActive
             ? _editor.RenderPopup()
             : null;
@@ -848,7 +848,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             BuildStatusState(),
             _status_bar,
             short_session,
-            voice_listening,
+            voice_active,
             term_width);
     }
 
