@@ -643,11 +643,11 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                 // is still reachable while the daemon is Idle.
                 if (_voice_client is not null && _voice_client.Activity is not VoiceActivity.Idle)
                 {
-                    VoiceActivity a = _voice_client.Activity;
+                    VoiceActivity activity = _voice_client.Activity;
                     // While speech or a modal pause is active, only playback stops and the editor
                     // keeps its text. In any other busy state the listen cycle is stopped and the
                     // dictated text is cleared.
-                    if (a is VoiceActivity.Speaking or VoiceActivity.PausedForModal)
+                    if (activity is VoiceActivity.Speaking or VoiceActivity.PausedForModal)
                         _voice_client.StopSpeaking();
                     else
                     {
@@ -835,9 +835,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
 
         // Mirror the voice activity into the layout so it can show a
         // listening marker while voice is active.
-        VoiceActivity? daemon_activity = _voice_client?.Activity ?? _voice_state?.Activity;
-        bool voice_listening = daemon_activity is not null
-            && daemon_activity != VoiceActivity.Idle;
+        VoiceActivity? voice_activity = _voice_client?.Activity ?? _voice_state?.Activity;
+        bool voice_active = voice_activity is not null
+            && voice_activity != VoiceActivity.Idle;
         IRenderable? popup_renderable = _editor.Popup.IsActive
             ? _editor.RenderPopup()
             : null;
@@ -848,7 +848,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             BuildStatusState(),
             _status_bar,
             short_session,
-            voice_listening,
+            voice_active,
             term_width);
     }
 
@@ -1579,8 +1579,8 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             {
                 // The throwaway client is disposed straight away through the factory. Only whether
                 // Create throws matters here.
-                IChatClient tmp = _client_factory!.Create(chosen);
-                _client_factory.DisposeClient(tmp);
+                IChatClient probe_client = _client_factory!.Create(chosen);
+                _client_factory.DisposeClient(probe_client);
             }
             catch (Exception ex)
             {
@@ -1860,8 +1860,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
                     PickerModal<string> modal = new PickerModal<string>(
                         "Provider type", ProviderConfig.KnownTypes, t => t,
                         "No items.", 50, "↑↓ select  Enter confirm  Esc cancel");
-                    string? chosen = await ctx.PushAsync(modal, ct2).ConfigureAwait(false);
-                    return chosen;
+                    return await ctx.PushAsync(modal, ct2).ConfigureAwait(false);
                 }),
 
             new FormField("API key", api_key != null ? "••••(set)" : "(not set)",
@@ -1951,9 +1950,9 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             () =>
             {
                 // The type field's display value holds the picked type.
-                string key_result = fields[0].DisplayValue;
-                bool type_changed = !string.Equals(key_result, provider.Name, StringComparison.Ordinal);
-                new_type = type_changed ? key_result : provider.Type;
+                string picked_type = fields[0].DisplayValue;
+                bool type_changed = !string.Equals(picked_type, provider.Name, StringComparison.Ordinal);
+                new_type = type_changed ? picked_type : provider.Type;
                 return provider with
                 {
                     Type = new_type,
@@ -2007,7 +2006,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
         if (p.Name.StartsWith("+"))
             return p.Name;
 
-        string display = !string.Equals(p.Name, p.EffectiveType, StringComparison.Ordinal)
+        string type_suffix = !string.Equals(p.Name, p.EffectiveType, StringComparison.Ordinal)
             ? $"  ({p.EffectiveType})"
             : "";
 
@@ -2015,7 +2014,7 @@ public sealed class SpectreApp : IDisposable, IAttachmentRefreshSink
             ? ""
             : p.EffectiveType is "ollama" or "lm-studio" or "local" ? "" : "  [no key]";
 
-        return $"{p.Name}{display}{key_status}";
+        return $"{p.Name}{type_suffix}{key_status}";
     }
 
     private void RebuildCatalogFetchers()

@@ -116,7 +116,7 @@ public sealed class PromptEditor
     {
         // Multi-line buffer: Up arrow moves caret within buffer if not on first line.
         if (_buffer.LineCount > 1 && _buffer.Up()) return true;
-        // History receives the current text, which presumably lets it restore an unsent draft when
+        // History receives the current text, so it can hand back the unsent draft when
         // the user steps forward past the newest entry.
         if (_history.Previous(_buffer.Text) is string prev)
         {
@@ -317,11 +317,11 @@ public static class PromptHighlighter
             var j = line.IndexOf(' ');
             // The command word runs to the first space, or to the end of the line if there is
             // none.
-            var word = j < 0 ? line.Length : j;
+            var word_end = j < 0 ? line.Length : j;
             sb.Append($"[bold {ThemeColors.Markup.Accent}]");
-            sb.Append(Escape(line[..word]));
+            sb.Append(Escape(line[..word_end]));
             sb.Append("[/]");
-            i = word;
+            i = word_end;
         }
         // Bang shell shorthand at line 0 only.
         else if (is_bang_start && line.Length > 0)

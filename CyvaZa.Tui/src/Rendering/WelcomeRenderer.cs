@@ -126,7 +126,7 @@ internal sealed class WelcomeRenderer
         // trailing "voice (STT)" / "speak (TTS)" entries are also the first
         // chance the user has to discover ^Y / ^S — placing them in the
         // table beats burying them in a keyboard-reference doc.
-        var accent = ThemeColors.Markup.VoiceHighlight;
+        var voice_color = ThemeColors.Markup.VoiceHighlight;
         var general_shortcuts = new (string Token, string Label)[]
         {
             ("⇧Tab",  "perm mode"),
@@ -151,7 +151,7 @@ internal sealed class WelcomeRenderer
         // 9 is the visible width of "── voice " before the fill.
         var voice_fill = Math.Max(1, key_cell_width - 9); // tail of "── voice ─…"
         var general_sub = $"[{dim_color}]── [/][{primary}]general[/][{dim_color}] {new string('─', gen_fill)}[/]";
-        var voice_sub = $"[{dim_color}]── [/][{accent}]voice[/][{dim_color}] {new string('─', voice_fill)}[/]";
+        var voice_sub = $"[{dim_color}]── [/][{voice_color}]voice[/][{dim_color}] {new string('─', voice_fill)}[/]";
 
         var right = new List<string>
         {
@@ -176,7 +176,7 @@ internal sealed class WelcomeRenderer
                     : new string(' ', key_cell_width);
                 var voice_cell = r < voice_shortcuts.Length
                     ? FormatKeyCell(voice_shortcuts[r].Token, voice_shortcuts[r].Label,
-                        key_cell_width, 4, accent, secondary)
+                        key_cell_width, 4, voice_color, secondary)
                     : "";
                 right.Add($"{left_cell}  {right_cell}  {voice_cell}");
             }
@@ -417,7 +417,7 @@ internal sealed class WelcomeRenderer
 
                 // Tool calls are listed after the message text, each on its own line with the
                 // assistant glyph, whether or not any text was shown.
-                foreach (var c in System.Linq.Enumerable.OfType<FunctionCallContent>(contents))
+                foreach (var c in contents.OfType<FunctionCallContent>())
                 {
                     var sub = ToolArgFormatter.Format(c.Name, c.Arguments != null
                         ? System.Text.Json.JsonSerializer.Serialize(c.Arguments) : "");
@@ -461,11 +461,7 @@ internal sealed class WelcomeRenderer
     {
         // Joins every text part of the message with no separator and ignores non-text content such
         // as tool calls.
-        return string.Join("", System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.OfType<TextContent>(contents),
-                t => t.Text != null),
-            (TextContent t) => t.Text));
+        return string.Join("", contents.OfType<TextContent>().Where(t => t.Text != null).Select(t => t.Text));
     }
 
     /// <summary>
