@@ -191,10 +191,10 @@ internal sealed class SttNormalizer
   private IChatClientFactory? _client_factory;
   private string? _normalization_model_id;
 
-  public SttNormalizer(IChatClientFactory? _client_factory, string? _model_id)
+  public SttNormalizer(IChatClientFactory? client_factory, string? model_id)
   {
-    this._client_factory = _client_factory;
-    this._normalization_model_id = _model_id;
+    _client_factory = client_factory;
+    _normalization_model_id = model_id;
   }
 
   // RULE: Return ONLY the cleaned text. No prefixes. No quotes. No explanation. No questions.

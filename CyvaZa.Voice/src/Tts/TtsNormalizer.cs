@@ -63,10 +63,10 @@ internal sealed class TtsNormalizer
     private IChatClientFactory _client_factory;
     private string _model_id;
 
-    public TtsNormalizer(IChatClientFactory _client_factory, string _model_id)
+    public TtsNormalizer(IChatClientFactory client_factory, string model_id)
     {
-        this._client_factory = _client_factory;
-        this._model_id = _model_id;
+        _client_factory = client_factory;
+        _model_id = model_id;
     }
 
     /// <summary>
