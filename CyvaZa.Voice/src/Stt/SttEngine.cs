@@ -147,8 +147,7 @@ public sealed class SttEngine : IDisposable
 
   private void HandleTextUpdated(string text)
   {
-    const string tag = "SttEngine";
-    VoiceLog.Write(tag, $"HandleTextUpdated: '{text}', invoking OnStreamingText ({OnStreamingText?.GetInvocationList().Length ?? 0} handlers)");
+    VoiceLog.Write("SttEngine", $"HandleTextUpdated: '{text}', invoking OnStreamingText ({OnStreamingText?.GetInvocationList().Length ?? 0} handlers)");
     OnStreamingText?.Invoke(text);
   }
 
