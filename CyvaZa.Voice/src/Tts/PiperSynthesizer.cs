@@ -126,7 +126,7 @@ internal sealed class PiperSynthesizer
         // The message lists every path that was tried, so a missing model can be placed by hand.
         throw new VoiceException(
             $"Piper voice model '{voice_model}' not found. Searched:\n" +
-            string.Join("\n", System.Linq.Enumerable.Select(VoiceSearchPaths, p => $"  {p}/{voice_model}")) +
+            string.Join("\n", VoiceSearchPaths.Select(p => $"  {p}/{voice_model}")) +
             "\n\nRun: cyvaza --setup-voice");
     }
 }
