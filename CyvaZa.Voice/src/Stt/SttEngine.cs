@@ -1,6 +1,7 @@
 using CyvaZa.Core.Providers;
 using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
+using Microsoft.Extensions.AI;
 
 namespace CyvaZa.Voice.Stt;
 
@@ -229,13 +230,13 @@ internal sealed class SttNormalizer
       ? $"Context: {session_context}\n\nClean this: {raw_transcription}"
       : $"Clean this: {raw_transcription}";
 
-    List<Microsoft.Extensions.AI.ChatMessage> messages =
+    List<ChatMessage> messages =
     [
-      new(Microsoft.Extensions.AI.ChatRole.System, SystemPrompt),
-      new(Microsoft.Extensions.AI.ChatRole.User, user_prompt),
+      new(ChatRole.System, SystemPrompt),
+      new(ChatRole.User, user_prompt),
     ];
 
-    Microsoft.Extensions.AI.ChatOptions options = new()
+    ChatOptions options = new()
     {
       MaxOutputTokens = 2048,
     };
