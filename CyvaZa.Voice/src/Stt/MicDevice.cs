@@ -1,11 +1,8 @@
 using System.Collections.Generic;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CliWrap;
-using CyvaZa.Voice.Stt;
 
 namespace CyvaZa.Voice.Stt;
 

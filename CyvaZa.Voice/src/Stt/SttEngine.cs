@@ -1,5 +1,4 @@
 using CyvaZa.Core.Providers;
-using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
 using Microsoft.Extensions.AI;
 

@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 using CliWrap;
-using CyvaZa.Core.Config;
 
 namespace CyvaZa.Voice.Stt;
 
