@@ -37,9 +37,9 @@ public static class MicDevice
                 return await ListWindowsDevicesAsync(ct);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            System.Console.Error.WriteLine(
+            Console.Error.WriteLine(
                 $"[MicDevice] Device enumeration failed: {ex.Message}");
         }
         return [];
