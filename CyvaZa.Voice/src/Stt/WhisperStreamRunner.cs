@@ -214,7 +214,7 @@ internal sealed partial class WhisperStreamRunner : IDisposable
         VoiceLog.Write("Reader", $"Segments after strip: {segments.Length} — [{string.Join(" | ", segments.Select(s => "'" + s.Trim() + "'"))}]");
 
         // Gather the real (non-noise) text of the read, in order
-        string? last_text = null;
+        string? usable_text = null;
         // With --step equal to --length every line ends finished with \n, and a \r redraw only
         // blanks it first, so each usable line of a read is new speech and all are kept.
         for (int i = segments.Length - 1; i >= 0; i--)
@@ -229,33 +229,33 @@ internal sealed partial class WhisperStreamRunner : IDisposable
             continue;
           }
 
-          last_text = last_text is null ? text : $"{text} {last_text}";
+          usable_text = usable_text is null ? text : $"{text} {usable_text}";
         }
 
-        if (last_text is not null)
+        if (usable_text is not null)
         {
-          string final_text;
+          string accumulated;
           lock (_lock)
           {
             // A space separates each appended segment from the previous one.
             if (_accumulated_text.Length > 0)
               _accumulated_text.Append(' ');
-            _accumulated_text.Append(last_text);
+            _accumulated_text.Append(usable_text);
             _latest_text = _accumulated_text.ToString();
-            final_text = _latest_text;
+            accumulated = _latest_text;
           }
-          VoiceLog.Write("Reader", $"Accumulated: '{final_text}'");
+          VoiceLog.Write("Reader", $"Accumulated: '{accumulated}'");
 
           try
           {
-            OnTextUpdated?.Invoke(final_text);
+            OnTextUpdated?.Invoke(accumulated);
             VoiceLog.Write("Reader", $"OnTextUpdated fired");
           }
           catch (Exception ex) { VoiceLog.Write("Reader", $"OnTextUpdated handler error: {ex.Message}"); }
         }
         else
         {
-          if (last_text is null)
+          if (usable_text is null)
             VoiceLog.Write("Reader", "No usable text in this chunk");
         }
       }
