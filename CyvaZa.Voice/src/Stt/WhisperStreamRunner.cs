@@ -249,14 +249,13 @@ internal sealed partial class WhisperStreamRunner : IDisposable
           try
           {
             OnTextUpdated?.Invoke(accumulated);
-            VoiceLog.Write("Reader", $"OnTextUpdated fired");
+            VoiceLog.Write("Reader", "OnTextUpdated fired");
           }
           catch (Exception ex) { VoiceLog.Write("Reader", $"OnTextUpdated handler error: {ex.Message}"); }
         }
         else
         {
-          if (usable_text is null)
-            VoiceLog.Write("Reader", "No usable text in this chunk");
+          VoiceLog.Write("Reader", "No usable text in this chunk");
         }
       }
 
