@@ -56,30 +56,30 @@ public static class MicDevice
         }
         var devices = new List<AudioDevice>();
         using var doc = JsonDocument.Parse(result.StandardOutput);
-            if (doc.RootElement.TryGetProperty("SPAudioDataType", out var devices_list))
+        if (doc.RootElement.TryGetProperty("SPAudioDataType", out var devices_list))
+        {
+            foreach (var device in devices_list.EnumerateArray())
             {
-                foreach (var device in devices_list.EnumerateArray())
+                if (device.TryGetProperty("_items", out var items))
                 {
-                    if (device.TryGetProperty("_items", out var items))
+                    foreach (var item in items.EnumerateArray())
                     {
-                        foreach (var item in items.EnumerateArray())
+                        var name = item.TryGetProperty("_name", out var n) ? n.GetString() : null;
+                        // A device counts as an input only when coreaudio_device_input is a
+                        // positive integer; output-only entries are skipped.
+                        var is_input = item.TryGetProperty("coreaudio_device_input", out var inp)
+                            && inp.TryGetInt32(out var val) && val > 0;
+                        if (name is not null && is_input)
                         {
-                            var name = item.TryGetProperty("_name", out var n) ? n.GetString() : null;
-                            // A device counts as an input only when coreaudio_device_input is a
-                            // positive integer; output-only entries are skipped.
-                            var is_input = item.TryGetProperty("coreaudio_device_input", out var inp)
-                                && inp.TryGetInt32(out var val) && val > 0;
-                            if (name is not null && is_input)
-                            {
-                                // On macOS and Windows no separate identifier is reported, so the
-                                // name is used as both name and identifier.
-                                devices.Add(new AudioDevice(name, name));
-                            }
+                            // On macOS and Windows no separate identifier is reported, so the
+                            // name is used as both name and identifier.
+                            devices.Add(new AudioDevice(name, name));
                         }
                     }
                 }
             }
-            return devices;
+        }
+        return devices;
     }
 
     private static async Task<IReadOnlyList<AudioDevice>> ListLinuxDevicesAsync(
