@@ -1,11 +1,8 @@
 using System.Collections.Generic;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using CliWrap;
-using CyvaZa.Voice.Stt;
 
 namespace CyvaZa.Voice.Stt;
 
@@ -40,9 +37,9 @@ public static class MicDevice
                 return await ListWindowsDevicesAsync(ct);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            System.Console.Error.WriteLine(
+            Console.Error.WriteLine(
                 $"[MicDevice] Device enumeration failed: {ex.Message}");
         }
         return [];
@@ -59,30 +56,30 @@ public static class MicDevice
         }
         var devices = new List<AudioDevice>();
         using var doc = JsonDocument.Parse(result.StandardOutput);
-            if (doc.RootElement.TryGetProperty("SPAudioDataType", out var devices_list))
+        if (doc.RootElement.TryGetProperty("SPAudioDataType", out var devices_list))
+        {
+            foreach (var device in devices_list.EnumerateArray())
             {
-                foreach (var device in devices_list.EnumerateArray())
+                if (device.TryGetProperty("_items", out var items))
                 {
-                    if (device.TryGetProperty("_items", out var items))
+                    foreach (var item in items.EnumerateArray())
                     {
-                        foreach (var item in items.EnumerateArray())
+                        var name = item.TryGetProperty("_name", out var n) ? n.GetString() : null;
+                        // A device counts as an input only when coreaudio_device_input is a
+                        // positive integer; output-only entries are skipped.
+                        var is_input = item.TryGetProperty("coreaudio_device_input", out var inp)
+                            && inp.TryGetInt32(out var val) && val > 0;
+                        if (name is not null && is_input)
                         {
-                            var name = item.TryGetProperty("_name", out var n) ? n.GetString() : null;
-                            // A device counts as an input only when coreaudio_device_input is a
-                            // positive integer; output-only entries are skipped.
-                            var is_input = item.TryGetProperty("coreaudio_device_input", out var inp)
-                                && inp.TryGetInt32(out var val) && val > 0;
-                            if (name is not null && is_input)
-                            {
-                                // On macOS and Windows no separate identifier is reported, so the
-                                // name is used as both name and identifier.
-                                devices.Add(new AudioDevice(name, name));
-                            }
+                            // On macOS and Windows no separate identifier is reported, so the
+                            // name is used as both name and identifier.
+                            devices.Add(new AudioDevice(name, name));
                         }
                     }
                 }
             }
-            return devices;
+        }
+        return devices;
     }
 
     private static async Task<IReadOnlyList<AudioDevice>> ListLinuxDevicesAsync(

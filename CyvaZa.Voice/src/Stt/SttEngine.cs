@@ -1,6 +1,6 @@
 using CyvaZa.Core.Providers;
-using CyvaZa.Core.Agent;
 using CyvaZa.Core.Config;
+using Microsoft.Extensions.AI;
 
 namespace CyvaZa.Voice.Stt;
 
@@ -147,8 +147,7 @@ public sealed class SttEngine : IDisposable
 
   private void HandleTextUpdated(string text)
   {
-    const string tag = "SttEngine";
-    VoiceLog.Write(tag, $"HandleTextUpdated: '{text}', invoking OnStreamingText ({OnStreamingText?.GetInvocationList().Length ?? 0} handlers)");
+    VoiceLog.Write("SttEngine", $"HandleTextUpdated: '{text}', invoking OnStreamingText ({OnStreamingText?.GetInvocationList().Length ?? 0} handlers)");
     OnStreamingText?.Invoke(text);
   }
 
@@ -191,10 +190,10 @@ internal sealed class SttNormalizer
   private IChatClientFactory? _client_factory;
   private string? _normalization_model_id;
 
-  public SttNormalizer(IChatClientFactory? _client_factory, string? _model_id)
+  public SttNormalizer(IChatClientFactory? client_factory, string? model_id)
   {
-    this._client_factory = _client_factory;
-    this._normalization_model_id = _model_id;
+    _client_factory = client_factory;
+    _normalization_model_id = model_id;
   }
 
   // RULE: Return ONLY the cleaned text. No prefixes. No quotes. No explanation. No questions.
@@ -230,13 +229,13 @@ internal sealed class SttNormalizer
       ? $"Context: {session_context}\n\nClean this: {raw_transcription}"
       : $"Clean this: {raw_transcription}";
 
-    List<Microsoft.Extensions.AI.ChatMessage> messages =
+    List<ChatMessage> messages =
     [
-      new(Microsoft.Extensions.AI.ChatRole.System, SystemPrompt),
-      new(Microsoft.Extensions.AI.ChatRole.User, user_prompt),
+      new(ChatRole.System, SystemPrompt),
+      new(ChatRole.User, user_prompt),
     ];
 
-    Microsoft.Extensions.AI.ChatOptions options = new()
+    ChatOptions options = new()
     {
       MaxOutputTokens = 2048,
     };
